@@ -1,0 +1,5 @@
+using ToolControlSystem.Enums;
+
+namespace ToolControlSystem.Wcf
+{
+}

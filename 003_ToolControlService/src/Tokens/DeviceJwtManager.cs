@@ -1,0 +1,23 @@
+using System.Security.Claims;
+using Microsoft.IdentityModel.JsonWebTokens;
+using Microsoft.IdentityModel.Tokens;
+using ToolControlOperations;
+using ToolControlSystem;
+using ToolControlSystem.Wcf;
+
+namespace ToolControlService.Tokens
+{
+    /// <summary>
+    /// Device tokens use the TCS-DEV audience and the base BaseWcfToken mapping.
+    /// </summary>
+    public class DeviceJwtManager : AbstractJwtManager<BaseWcfToken>
+    {
+        public DeviceJwtManager(string token) : base(token)
+        {
+        }
+
+        public DeviceJwtManager(BaseWcfToken wcfToken) : base(wcfToken) {}
+
+        protected override string Audience { get { return "TCS-DEV"; } }
+    }
+}

@@ -1,0 +1,24 @@
+using Newtonsoft.Json;
+
+using ToolControlService.Web_Service.DataTypes;
+using ToolControlService.Web_Service.Models;
+
+using ToolControlSystem.Wcf;
+
+using SystemService;
+
+namespace ToolControlService.Web_Service.Controllers
+{
+    /// <summary>
+    /// Kept as its own type so PATCH bodies bind to a separate model. The private JsonConstructor
+    /// lets Json.NET create it without a status.
+    /// </summary>
+    public class ApiToolStatusInstancePatch : ApiToolStatusInstance
+    {
+        public ApiToolStatusInstancePatch(WcfToolStatus status)
+            : base(status) { }
+
+        [JsonConstructor]
+        private ApiToolStatusInstancePatch() { }
+    }
+}

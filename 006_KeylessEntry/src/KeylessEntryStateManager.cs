@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using Common;
+using Common.Debug;
+using Common.DelegateCommand;
+using Common.EventAggregator.Events;
+using Config;
+using Database;
+using Database.DalSummary.ReportProcess;
+using Drawing;
+using GuiShared;
+using GuiShared.Device;
+using GuiShared.Device.BatteryManagment;
+using GuiShared.Device.Employees;
+using GuiShared.Device.ExtendedHardwareInterface.CabinetManagement;
+using GuiShared.Device.Hardware;
+using GuiShared.Device.Hardware.BatteryStatus;
+using GuiShared.Device.Hardware.LockReasons;
+using GuiShared.Device.Hardware.LockReasons.Dispensers;
+using GuiShared.Device.Hardware.Sensors.GuiHelpers;
+using GuiShared.Device.Hardware.Sensors.KeyStatus;
+using GuiShared.Device.Hardware.Sensors.MainDoor;
+using GuiShared.Device.LogoutMonitor;
+using GuiShared.Device.Sounds;
+using GuiShared.Device.TaskHelpers;
+using GuiShared.Device.TaskHelpers.Connectors.DarkMultiConnectors;
+using GuiShared.Device.TaskHelpers.Connectors.DrawerLatchConnectors;
+using GuiShared.Device.TaskHelpers.EmployeeAssignment;
+using GuiShared.Device.TaskHelpers.WaitConnector;
+using GuiShared.Events.Hardware.KeyStatus;
+using GuiShared.Events.Hardware.Sensors.InsertableClosingProduct;
+using GuiShared.Events.Hardware.Sensors.KeyStatus;
+using GuiShared.Events.Hardware.Sensors.MainDoor;
+using GuiShared.Misc;
+using GuiShared.Networking;
+using GuiShared.Reports.ExternalCommunication.Impl;
+using GuiShared.ServiceInterface;
+using GuiShared.User;
+using GuiShared.ViewModels;
+using Hardware.Interfaces;
+using KeylessEntry.Hardware;
+using KeylessEntry.Menus;
+using KeylessEntry.ServiceInterface;
+using KeylessEntry.Users;
+using KeylessEntry.ViewModels;
+using ToolControlSystem;
+using ToolControlSystem.Enums;
+using ToolControlSystem.Events.Hardware.Sensors.KeyStatus;
+using ToolControlSystem.Events.Hardware.Sensors.MainDoor;
+using ToolControlSystem.Events.Hardware.TaskActions;
+using ToolControlSystem.Events.Management.Maintenance;
+using ToolControlSystem.Wcf;
+
+namespace KeylessEntry
+{
+	class KeylessEntryStateManager : AbstractDeviceStateManagerBase
+	{
+		private EmbeddedDisplayControllerKeylessEntry mEmbeddedDisplayController;
+
+		protected override SoundFiles DeviceOpenNagSound { get; } = SoundFiles.WarnerHalfDoorOpenNag;
+
+		public KeylessEntryStateManager(IDeviceInfoBase deviceInfoBase, Action initCompleteCallback, bool isTestMode = false) : base(deviceInfoBase, isTestMode, initCompleteCallback)
+		{
+			
+		}
+
+		/// <summary>
+		/// After a hardware error or a non-standard login, X logs out instead of locking, and the
+		/// display shows this text.
+		/// </summary>
+		public override string LogOutMessage => mLoggedInWithHardwareError || IsNonStandardLogIn ? "PRESS X TO LOGOUT" : "PRESS X TO LOCK";
+
+		protected override IMainHwInterface CreateHwInterface(IDeviceInfoBase deviceInfo, bool isTestMode)
+		{
+			// A refrigerator hardware config selects the fridge variant of the same hardware
+			// class.
+			bool isFridge = deviceInfo.DeviceParameters.HardwareConfig == DeviceHardwareTypes.KeylessEntryRefrigerator;
+
+			return new KeylessEntryHardware(deviceInfo, isFridge, isTestMode);
+		}
+		
+		protected override void DeviceSpecificDispose()
+		{
+			if (mEmbeddedDisplayController != null)
+			{
+				mEmbeddedDisplayController.Dispose();
+				mEmbeddedDisplayController = null;
+			}
+		}
+
+		protected override void MenuCommandExecute(object callback)
+		{
+			var del = callback as Action;
+			// This menu is built without the display controller, unlike the one opened from the
+			// display page.
+			new MainMenuKeylessEntryVM(mDeviceInfoBase, mDeviceInfoBase?.HardwareLayerBase?.HardwareInterface?.SystemChangesMenuProvider, del).Launch();
+		}
+
+		protected override StateManagerStates OnInitHardwareResultSpecific(ConditionInfo result)
+		{
+			//only enable embedded display when actually used to avoid using the analog input (causes bootloops)
+			if (mDeviceInfoBase.EmbeddedDisplay != null)
+			{
+				mEmbeddedDisplayController = new EmbeddedDisplayControllerKeylessEntry(mDeviceInfoBase, LogOutCommand);
+			}
+
+			// Always reports Available, whatever the hardware init result.
+			return StateManagerStates.Available;
+		}
+
+		protected override AutoLogoutMonitor CreateAutoLogOutMonitor()
+		{
+			return new KeylessEntryAutoLogoutMonitor(mDeviceInfoBase);
+		}
+
+		protected override void PlatformSpecificInitChecks()
+		{
+			
+		}
+
+		protected override void StartLogInProcess(WcfEmployee logInEmployee, Action<LogInCompleteData> callback)
+		{
+			// Login completion forwards the hardware result together with the employee who started
+			// it.
+			HardwareInterface.LogIn(r => callback?.Invoke(new LogInCompleteData { Employee = logInEmployee, Result = r }));
+		}
+
+		protected override void StartLogOutProcess(Action<ConditionCodes, StateManagerStates, DateTime> callback)
+		{
+			// Logout always returns the device to Available and stamps the time in UTC. The
+			// hardware-error flag is passed through so the hardware can end that session
+			// differently.
+			HardwareInterface.LogOut(false, mLoggedInWithHardwareError, null, (r, _) => callback?.Invoke(r, StateManagerStates.Available, DateTime.UtcNow));
+		}
+
+		public override void HandleInitializeError(ConditionInfo result, List<ConditionInfo> additionalConditions, bool isLogInAttempt, Action<ConditionCodes> resultCallback)
+		{
+			base.HandleInitializeError(result, additionalConditions, isLogInAttempt, resultCallback);
+		}
+
+		protected override AbstractLogInPermissionChecker CreateLogInPermissionChecker(IDeviceInfoBase info)
+		{
+			return new LogInPermissionCheckerKeylessEntry(info);
+		}
+
+		/// <summary>
+		/// Lets the logged-in user change without a full logout first.
+		/// </summary>
+		protected override bool SupportsLoggedInUserImmediateChange => true;
+
+		protected override void HandleSpontaneousLockDeviceSpecific(Action<ConditionCodes> callback)
+		{
+			// Recovery from a spontaneous lock needs the concrete keyless hardware, and the cast
+			// throws for any other interface.
+			new KeylessEntryLockedRecoveryHelper(mDeviceInfoBase, callback).ChangeState((KeylessEntryHardware)HardwareInterface);
+		}
+
+		protected override bool ProcessSpontaneousLockEvents => true;
+	}
+}
