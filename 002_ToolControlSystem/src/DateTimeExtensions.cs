@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using System;
 
-namespace ToolControlSystem
+namespace ToolControlSystem.Extensions
 {
     public static class DateTimeExtensions
     {

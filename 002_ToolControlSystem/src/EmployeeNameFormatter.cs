@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text;
-using CommonStrings = ToolControlSystem.LocalizedText.CommonStrings;
 
 namespace ToolControlSystem
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using Common;
-using Common.Database.EntityType;
 using Database.Getters;
 using Database.Update;
 using Database.Update.Entity;

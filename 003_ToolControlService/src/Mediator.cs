@@ -137,7 +137,7 @@ namespace ToolControlService
             new ServicePreferencesFileManager().ConvertFromLegacyAndSave(mServicePreferences);
 
             // use sql server (mode 0; default)
-            DalFactory.SQLEngine = DalFactory.SQLEngineType.SQL;
+            DalFactory.SQLEngine = DalFactory.SQLEngineType.SQLServer;
             if (preferences.DatabaseUseWindowsAuthentication)
             {
                 mDbConnectionString = DalFactory.CreateSqlDatabaseConnectionString(preferences.DatabaseServer, preferences.DatabaseName);
@@ -293,7 +293,7 @@ namespace ToolControlService
             }
 
             mAutomatedDataRetentionManager = new FileManagement.AutomatedDataRetentionManager(mServicePreferences, mDbConnectionString);
-            BaseThreadHelper.BackgroundTaskWithExceptionLoggingAsync(() => mAutomatedDataRetentionManager.AutomatedDataCleanup());
+            BaseExceptionHelper.BackgroundTaskWithExceptionLoggingAsync(() => mAutomatedDataRetentionManager.AutomatedDataCleanup());
 
             // add monitor for the time so we run every day at midnight
             mDateChangeMonitor = new DateChangeMonitorWindows(mServiceEventAggregator);
@@ -370,7 +370,7 @@ namespace ToolControlService
             // at midnight we won't want to do any cleanup after just restarting.
             if (DateTime.Now < DateTime.Today.AddMinutes(5))
             {
-                BaseThreadHelper.BackgroundTaskWithExceptionLoggingAsync(() => mAutomatedDataRetentionManager.AutomatedDataCleanup());
+                BaseExceptionHelper.BackgroundTaskWithExceptionLoggingAsync(() => mAutomatedDataRetentionManager.AutomatedDataCleanup());
             }
             else
             {

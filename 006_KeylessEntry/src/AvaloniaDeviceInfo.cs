@@ -1,5 +1,3 @@
-using Common.DataAccessLayer;
-using Common.DataAccessLayer.Interfaces;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using GuiShared;

@@ -7,10 +7,10 @@ using GuiShared.Device.Hardware.Dispensers;
 using GuiShared.Events;
 using ToolControlSystem.Enums;
 using Common;
-using Common.Extensions;
 using GuiShared.Device.Hardware.EmbeddedDisplay;
 using ToolControlSystem.Wcf;
 using Common.Timers;
+using PeriodicTimer = Common.Timers.PeriodicTimer; // System.Threading has a PeriodicTimer on .NET 6+
 using Hardware.Interfaces;
 using System.Windows.Input;
 using Common.EventAggregator.Events;

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Common;
-using Common.Debug;
-using Common.DelegateCommand;
 using Common.EventAggregator.Events;
 using Config;
 using Database;

@@ -1,7 +1,6 @@
 #region includes
 using System.Reflection;
 using Common;
-using Common.Extensions;
 using Database;
 using Database.AllModels;
 using Database.DalSummary;
@@ -18,7 +17,6 @@ using ToolControlSystem.Wcf;
 using GuiShared.Networking;
 using GuiShared.User;
 using static GuiShared.Device.Login.LogInPermissionCheckerDb;
-using Common.Debug;
 using Common.EventAggregator.Events;
 using GuiShared.Events;
 using ToolControlSystem.LocalizedEnums;

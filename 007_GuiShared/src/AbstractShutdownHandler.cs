@@ -5,7 +5,7 @@ using System.Threading;
 using Common;
 using Database;
 using Database.Update;
-using Events;
+using GuiShared.Events;
 using GuiShared;
 using GuiShared.Device;
 using GuiShared.Enums;

@@ -26,7 +26,7 @@ namespace GuiShared
         {
             List<WcfCompartment> compartments = new WcfCompartmentGetter(dbConnection, null, null).GetAll();
             List<WcfPendingUpdate> compartmentPendingUpdates =
-                pendingUpdateDb.GetListOfAll().Where(pu => (WcfDatabaseTables) pu.UpdateType == WcfDatabaseTables.Compartments).ToList();
+                pendingUpdateDb.GetListOfAll().Where(pu => pu.UpdateType == ToolControlSystem.Enums.PendingUpdateTypes.CompartmentInfo).ToList();
 
             // A force flag wins over every other pending compartment change. Those other changes
             // are left in place, and only the flag rows are deleted.

@@ -147,12 +147,12 @@ namespace GuiShared
                             {
                                 new WcfToolChangeUpdate(
                                 deviceToolId.Value,
-                                toolData: null,
-                                issuedToolData: null,
-                                toolStatuses: statusUpdates.ToArray(),
-                                toolMaintenanceData: null,
+                                tool: null,
+                                issue: null,
+                                newStatus: statusUpdates.ToArray(),
+                                maintenance: null,
                                 newToolMasterInfo: null,
-                                eventLogs: null,
+                                eventLog: null,
                                 toolsParentChild: null)
                             };
                 var toolChangeUpdater = new ToolChangeLocalUpdater(updateList, deviceLocationId, info.UserDefinedFieldCache);

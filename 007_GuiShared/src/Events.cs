@@ -16,7 +16,7 @@ namespace GuiShared
   /// Event types for the application event aggregator. Many take an int payload, typically an
   /// entity id; the list versions carry several ids in one publish.
   /// </summary>
-  public class Events
+  namespace Events
   {
     public class OverlayRequestEvent : CompositePresentationEvent<AbstractOverlayBaseVM>
     {

@@ -3,7 +3,6 @@ using Common;
 using Common.EventAggregator.Events;
 using GuiShared.Events;
 using ToolControlSystem.Enums;
-using ToolControlSystem.EventAggregator;
 
 namespace GuiShared
 {

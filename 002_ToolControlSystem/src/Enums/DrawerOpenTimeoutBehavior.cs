@@ -8,5 +8,7 @@ namespace ToolControlSystem.Enums
         NoAction,
         LockAndLogUser = 2,
         OnlyLogUser = 1,
+        None = NoAction,
+        AudioWarning = OnlyLogUser,
     }
 }

@@ -1,11 +1,26 @@
 using Common;
 using System;
+using System.ComponentModel;
 using System.Globalization;
 
 using ToolControlSystem.LocalizedEnums;
 
 namespace ToolControlSystem.Enums
 {
+    [TypeConverter(typeof(LanguagesLocalizedEnumConverter))]
+    public enum Languages
+    {
+        English,
+        French,
+        German,
+        Italian,
+        Portuguese,
+        Spanish,
+        Korean,
+        Japanese,
+        Chinese
+    }
+
     /// <summary>
     /// Provides localized language descriptions for 
     /// <see cref="Languages"/>.

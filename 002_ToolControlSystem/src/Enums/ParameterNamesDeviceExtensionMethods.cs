@@ -20,12 +20,12 @@ namespace ToolControlSystem.Enums
             {
                 case ParameterNamesDevice.LockDelayCount:
                 case ParameterNamesDevice.UnlockDelayCount:
-                case ParameterNamesDevice.RfidDiagnosticTag:
+                case ParameterNamesDevice.RFIDDiagnosticTag:
                 case ParameterNamesDevice.PrinterLabel:
                 case ParameterNamesDevice.PrinterReceipt:
-                case ParameterNamesDevice.RfidReadTimeMilliSecs:
+                case ParameterNamesDevice.RFIDReadTimeMilliSecs:
                 case ParameterNamesDevice.SecondaryBadgeReaderDeviceID:
-                case ParameterNamesDevice.RfidReaderConfig:
+                case ParameterNamesDevice.RFIDReaderConfig:
                 case ParameterNamesDevice.CameraRgbLock:
                 case ParameterNamesDevice.SecurityCamerasEnabled:
                 case ParameterNamesDevice.HasLockerHub:
@@ -34,21 +34,21 @@ namespace ToolControlSystem.Enums
                     // number or MAC addresses, are left out of the backup.
                     return true;
 
-                case ParameterNamesDevice.DeviceIsLocked:
+                case ParameterNamesDevice.Locked:
                 case ParameterNamesDevice.ProperShutdown:
-                case ParameterNamesDevice.ServiceConnection:
-                case ParameterNamesDevice.HttpsServicePathOverride:
-                case ParameterNamesDevice.HttpsStreamingPathOverride:
+                case ParameterNamesDevice.ServiceConnectionComputerName:
+                case ParameterNamesDevice.ServiceConnectionHttpsServicePath:
+                case ParameterNamesDevice.ServiceConnectionHttpsStreamingPath:
                 case ParameterNamesDevice.RechargeableHardwareConfig:
                 case ParameterNamesDevice.SerialNumber:
                 case ParameterNamesDevice.FileSyncTimeStamp:
                 case ParameterNamesDevice.HardwareConfig:
-                case ParameterNamesDevice.ServiceLockOutFailedAttempts:
+                case ParameterNamesDevice.ServiceLockoutFailedAttempts:
                 case ParameterNamesDevice.LastEmployeeAccessName:
-                case ParameterNamesDevice.ResumeJoinServiceToken:
+                case ParameterNamesDevice.ResumeJoinServiceCredentialType:
                 case ParameterNamesDevice.ResumeJoinServiceToken2:
                 case ParameterNamesDevice.InitialServiceConnectionCompleted:
-                case ParameterNamesDevice.DTS:
+                case ParameterNamesDevice.DeviceTokenString:
                 case ParameterNamesDevice.MacAddresses:
                     return false;
 
@@ -68,29 +68,29 @@ namespace ToolControlSystem.Enums
                 case ParameterNamesDevice.PrinterReceipt:
                     return true;
 
-                case ParameterNamesDevice.DeviceIsLocked:
+                case ParameterNamesDevice.Locked:
                 case ParameterNamesDevice.ProperShutdown:
-                case ParameterNamesDevice.ServiceConnection:
-                case ParameterNamesDevice.HttpsServicePathOverride:
-                case ParameterNamesDevice.HttpsStreamingPathOverride:
+                case ParameterNamesDevice.ServiceConnectionComputerName:
+                case ParameterNamesDevice.ServiceConnectionHttpsServicePath:
+                case ParameterNamesDevice.ServiceConnectionHttpsStreamingPath:
                 case ParameterNamesDevice.LockDelayCount:
                 case ParameterNamesDevice.RechargeableHardwareConfig:
                 case ParameterNamesDevice.SerialNumber:
                 case ParameterNamesDevice.UnlockDelayCount:
                 case ParameterNamesDevice.FileSyncTimeStamp:
                 case ParameterNamesDevice.HardwareConfig:
-                case ParameterNamesDevice.RfidDiagnosticTag:
-                case ParameterNamesDevice.ServiceLockOutFailedAttempts:
+                case ParameterNamesDevice.RFIDDiagnosticTag:
+                case ParameterNamesDevice.ServiceLockoutFailedAttempts:
                 case ParameterNamesDevice.LastEmployeeAccessName:
-                case ParameterNamesDevice.ResumeJoinServiceToken:
+                case ParameterNamesDevice.ResumeJoinServiceCredentialType:
                 case ParameterNamesDevice.ResumeJoinServiceToken2:
-                case ParameterNamesDevice.RfidReadTimeMilliSecs:
+                case ParameterNamesDevice.RFIDReadTimeMilliSecs:
                 case ParameterNamesDevice.SecondaryBadgeReaderDeviceID:
-                case ParameterNamesDevice.RfidReaderConfig:
+                case ParameterNamesDevice.RFIDReaderConfig:
                 case ParameterNamesDevice.InitialServiceConnectionCompleted:
                 case ParameterNamesDevice.CameraRgbLock:
                 case ParameterNamesDevice.SecurityCamerasEnabled:
-                case ParameterNamesDevice.DTS:
+                case ParameterNamesDevice.DeviceTokenString:
                 case ParameterNamesDevice.HasLockerHub:
                 case ParameterNamesDevice.MacAddresses:
                 case ParameterNamesDevice.ForceWindowsPiNetworkSetup:

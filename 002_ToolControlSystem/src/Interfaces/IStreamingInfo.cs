@@ -4,6 +4,15 @@ using ToolControlSystem.Wcf;
 
 namespace ToolControlSystem.Interfaces
 {
+    /// <summary>
+    /// The file streaming service proxy and the token that authorizes its use.
+    /// </summary>
+    public interface IStreamingInfo
+    {
+        IFileStreamService StreamInterface { get; }
+        string StreamToken { get; }
+    }
+
     public static class IStreamingInfoExtensions
     {
         /// <summary>

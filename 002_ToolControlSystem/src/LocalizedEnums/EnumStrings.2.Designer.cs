@@ -1,6 +1,66 @@
 namespace ToolControlSystem.LocalizedEnums {
     public partial class EnumStrings {
         
+        public static string HotLinkTargetTypes_EmployeesTab {
+            get {
+                return ResourceManager.GetString("HotLinkTargetTypes_EmployeesTab", resourceCulture);
+            }
+        }
+        
+        public static string HotLinkTargetTypes_LocationsTab {
+            get {
+                return ResourceManager.GetString("HotLinkTargetTypes_LocationsTab", resourceCulture);
+            }
+        }
+        
+        public static string HotLinkTargetTypes_ToolsTab {
+            get {
+                return ResourceManager.GetString("HotLinkTargetTypes_ToolsTab", resourceCulture);
+            }
+        }
+        
+        public static string LogActions_ConfirmToolInfoDeclined {
+            get {
+                return ResourceManager.GetString("LogActions_ConfirmToolInfoDeclined", resourceCulture);
+            }
+        }
+        
+        public static string LogActions_ConfirmToolScanDeclined {
+            get {
+                return ResourceManager.GetString("LogActions_ConfirmToolScanDeclined", resourceCulture);
+            }
+        }
+        
+        public static string LogActions_OtherUserToolReturnDeclined {
+            get {
+                return ResourceManager.GetString("LogActions_OtherUserToolReturnDeclined", resourceCulture);
+            }
+        }
+        
+        public static string ScheduledReportDateTypes_DayOfMonth {
+            get {
+                return ResourceManager.GetString("ScheduledReportDateTypes_DayOfMonth", resourceCulture);
+            }
+        }
+        
+        public static string ScheduledReportDateTypes_LastDayOfMonth {
+            get {
+                return ResourceManager.GetString("ScheduledReportDateTypes_LastDayOfMonth", resourceCulture);
+            }
+        }
+        
+        public static string SoundFiles_AccessDenied {
+            get {
+                return ResourceManager.GetString("SoundFiles_AccessDenied", resourceCulture);
+            }
+        }
+        
+        public static string SoundFiles_ScanBadgeOfPrimaryAuditor {
+            get {
+                return ResourceManager.GetString("SoundFiles_ScanBadgeOfPrimaryAuditor", resourceCulture);
+            }
+        }
+        
         public static string ToolStatuses_NotIssued {
             get {
                 return ResourceManager.GetString("ToolStatuses_NotIssued", resourceCulture);

@@ -6,6 +6,8 @@ namespace ToolControlSystem.Wcf
     [DataContract]
     public class ServiceConnectionParameters
     {
+        public const string LocalhostStr = "localhost";
+
         public ServiceConnectionParameters(string computerName, int port, bool useHttps, string httpsServicePath, string httpsStreamingPath)
         {
             ComputerName = computerName;

@@ -14,7 +14,7 @@ namespace ToolControlSystem.Wcf
         /// The order of these members fixes their integer values; Validate rejects any other
         /// number, so members should not be reordered.
         /// </summary>
-        public enum ObjectTypes { MasterTool, Employee, Tool, Location, Group }
+        public enum ObjectTypes { MasterTool, Employee, Tool, Location, Group, Certification, Device, Transaction, CarouselLocation, Master = MasterTool }
 
         /// <summary>
         /// With no file name given, the request points at the attachment list of the object rather

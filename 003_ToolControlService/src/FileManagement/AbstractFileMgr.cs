@@ -49,7 +49,7 @@ namespace ToolControlService.FileManagement
             WcfDeviceGetter deviceGetter = new WcfDeviceGetter(mDbConnection);
             // Looks up the device's serial number, because the files are located by serial number
             // and not by location id.
-            WcfInventoryLocationBasic deviceInventoryLocation = deviceGetter.GetByInventoryLocationId(deviceLocationId);
+            WcfDevice deviceInventoryLocation = deviceGetter.GetByInventoryLocationId(deviceLocationId);
             var fileProcessInfo = GetListOfFiles(deviceLocationId, deviceInventoryLocation.SerialNumber);
             foreach (WcfFileTransferRequest ftRequest in fileProcessInfo)
             {

@@ -20,7 +20,7 @@ namespace Database.Getters
     /// Every selected column is emitted as Alias_Column, and the Read* helpers depend on that
     /// naming.
     /// </summary>
-    public abstract class AbstractGetter<T_GET, T_PK> : ToolControlSystem.Interfaces.IQueryBuilder, ToolControlSystem.Interfaces.IGetter<T_GET, T_PK> 
+    public abstract class AbstractGetter<T_GET, T_PK> : IQueryBuilder, IGetter<T_GET, T_PK> 
         where T_GET : class
     {
 
@@ -103,11 +103,11 @@ namespace Database.Getters
 
         #region Query Joins
 
-        protected List<ToolControlSystem.Interfaces.IQueryBuilder> JoinedGetters { get; }
+        protected List<IQueryBuilder> JoinedGetters { get; }
 
-        protected virtual List<ToolControlSystem.Interfaces.IQueryBuilder> GetJoinedGetters()
+        protected virtual List<IQueryBuilder> GetJoinedGetters()
         {
-            return new List<ToolControlSystem.Interfaces.IQueryBuilder>(0);
+            return new List<IQueryBuilder>(0);
         }
 
 
@@ -117,7 +117,7 @@ namespace Database.Getters
         /// Columns of this table come first, then each joined getter's own (recursive) select list.
         /// Null getters and null select lists are skipped.
         /// </summary>
-        protected internal string SelectsGet(List<ToolControlSystem.Interfaces.IQueryBuilder> joinedGetters)
+        protected internal string SelectsGet(List<IQueryBuilder> joinedGetters)
         {
             IEnumerable<string> joinedSelects = joinedGetters?.Select(je => je?.Selects)
                 .Where(sel => sel != null) ?? new List<string>(0);
@@ -131,7 +131,7 @@ namespace Database.Getters
         /// The direct children's JOIN lines come first and their nested joins after. This order
         /// lets a grandchild's ON clause refer to its parent's alias.
         /// </summary>
-        protected string JoinsGet(List<ToolControlSystem.Interfaces.IQueryBuilder> joinedGetters)
+        protected string JoinsGet(List<IQueryBuilder> joinedGetters)
         {
             if (joinedGetters == null)
                 return string.Empty;

@@ -1,4 +1,3 @@
-using Common.ServerLogger;
 using System;
 using System.Collections.Generic;
 using System.Data;

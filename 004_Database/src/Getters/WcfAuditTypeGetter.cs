@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
-using Common.ServerLogger;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Data.Common;
-using Common.ServerLogger;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using ToolControlSystem.Wcf;
-using Common.ServerLogger;
 using Newtonsoft.Json.Linq;
 using ToolControlSystem.ControlUnitApi.ContractResolvers;
 

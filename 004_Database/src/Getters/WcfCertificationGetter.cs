@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
-using Common.ServerLogger;
 using ToolControlSystem.Wcf;
 
 namespace Database.Getters

@@ -576,7 +576,7 @@ INSERT INTO EventLog
         {
             // DELETE TOP and @@ROWCOUNT are SQL Server syntax, so other engines are rejected
             // before any SQL runs.
-            if (DalFactory.SQLEngine != SQLEngine.SqlServer)
+            if (DalFactory.SQLEngine != DalFactory.SQLEngineType.SQLServer)
             {
                 throw new NotSupportedException("SQL ONLY!");
             }

@@ -69,7 +69,7 @@ namespace Database.UpdateManagers
                 if (issuedTool.EmployeeId != mUpdate.TransferringEmployeeId)
                 {
                     issuedTool.EmployeeId = mUpdate.TransferringEmployeeId;
-                    changeUpdates.Add(new WcfToolChangeUpdate(loggingToolId, issuedToolUpdate: new WcfIssuedToolUpdate(issuedTool, logInfo.EmployeeId, quantity, 0, false)));
+                    changeUpdates.Add(new WcfToolChangeUpdate(loggingToolId, issue: new WcfIssuedToolUpdate(issuedTool, logInfo.EmployeeId, quantity, 0, false)));
                 }
             }
             var toolChangeUpdater = new ToolChangeUpdater(changeUpdates, new EventLogInfo { CurrentEmployeeId = logInfo.EmployeeId, DeviceLocationId = mTargetDeviceLocationId }, mUdfCache);

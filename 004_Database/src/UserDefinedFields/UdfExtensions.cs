@@ -141,7 +141,7 @@ namespace Database.UserDefinedFields
         /// Dropping is skipped when the column is already gone, so calling this twice for the same
         /// field does nothing the second time.
         /// </summary>
-        public static void DropColumn(WcfUserDefinedField item, DbConnection dbConnection)
+        public static void DropColumn(this WcfUserDefinedField item, DbConnection dbConnection)
         {
             var columnName = item.GetUserDefinedColumnName();
             DropColumn(item.TargetTable, columnName, dbConnection);
@@ -250,7 +250,7 @@ namespace Database.UserDefinedFields
         /// Adding is skipped when the column already exists, so repeated calls for the same field
         /// make no change.
         /// </summary>
-        public static void AddColumn(WcfUserDefinedField item, DbConnection dbConnection)
+        public static void AddColumn(this WcfUserDefinedField item, DbConnection dbConnection)
         {
             var tableName = item.TargetTable.GetTableName();
             var columnName = item.GetUserDefinedColumnName();

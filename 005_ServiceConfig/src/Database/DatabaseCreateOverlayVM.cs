@@ -56,7 +56,7 @@ namespace Service_Config.Database
 	    protected override void ExecuteDatabaseProcess(string userName, SecureString password, bool useIntegratedSecurity)
 	    {
 		    // Sets a process-wide engine choice on DalFactory before any connection is made here.
-		    DalFactory.SQLEngine = DalFactory.SQLEngineType.SQL2000;
+		    DalFactory.SQLEngine = DalFactory.SQLEngineType.SQLServer;
 
 	        if (useIntegratedSecurity)
 		    {

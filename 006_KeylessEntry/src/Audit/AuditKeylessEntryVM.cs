@@ -6,6 +6,7 @@ using GuiShared.Device.Login;
 using GuiShared.ViewModels;
 using ToolControlSystem.Enums;
 using ToolControlSystem.EventLog.Events;
+using Device = ToolControlSystem.EventLog.Events.Device;
 using ToolControlSystem.LocalizedEnums;
 using ToolControlSystem.LocalizedText;
 using GuiShared;

@@ -1,5 +1,6 @@
 using System;
 using Common.Timers;
+using PeriodicTimer = Common.Timers.PeriodicTimer; // System.Threading has a PeriodicTimer on .NET 6+
 using GuiShared;
 using GuiShared.Events;
 using GuiShared.ViewModels;

@@ -6,8 +6,6 @@ using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 using GuiShared.ViewModels;
-using Common.DbConnections;
-using Common.DbConnections.ReConnCounters;
 using ToolControlSystem.Images;
 
 namespace GuiShared.Device

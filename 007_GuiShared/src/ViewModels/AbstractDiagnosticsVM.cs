@@ -3,7 +3,6 @@ using Common;
 using System.Windows.Input;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
-using ToolControlSystem.EventAggregator;
 using GuiShared.Diagnostics;
 
 namespace GuiShared.ViewModels

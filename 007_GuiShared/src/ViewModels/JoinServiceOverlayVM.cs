@@ -15,7 +15,6 @@ using GuiShared.Diagnostics;
 using Database.Getters;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
-using ToolControlSystem.EventAggregator;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem.SettingsManagement;
 using UserManagement;

@@ -5,7 +5,7 @@ using ToolControlSystem.Enums;
 using GuiShared.Device.Hardware.EmbeddedDisplay;
 using GuiShared.Device.Login;
 using GuiShared.Device.Employees;
-using Events;
+using GuiShared.Events;
 using ToolControlSystem.EventLog.Events.Device;
 
 namespace GuiShared.ViewModels

@@ -70,6 +70,7 @@ internal class LockBoardPiMediatorAUI : Mediator
     }
 
     protected override ushort BootloaderVersionId => FirmwareConsts.KeylessEntryPiVersion;
+    protected override ICommandHandler CreateSoftwareUpdateHandler() => null;
     #region GpioInterface
 
     private GpioController mGpio;

@@ -4,7 +4,7 @@ using System.Linq;
 using Common;
 using Common.EventAggregator.Events;
 using GuiShared.Device.Employees;
-using GuiShared.Device.Events;
+using GuiShared.Events;
 using ToolControlSystem.EventLog.Events.Device;
 using ToolControlSystem.Wcf;
 using UserScanSource = ToolControlSystem.Enums.UserScanSources;

@@ -1,5 +1,5 @@
 using GuiShared.Device.Employees;
-using GuiShared.Device.Events;
+using GuiShared.Events;
 using ToolControlSystem;
 using ToolControlSystem.EventLog.Events.Device;
 

@@ -38,7 +38,38 @@ namespace ToolControlHardware.Communication.Commands
             /// <summary>
             /// 0xF000 covers bits 12 to 15, the four PowerNotGood flags.
             /// </summary>
-            PowerNotGoodMask = 0xF000
+            PowerNotGoodMask = 0xF000,
+
+            // The names the power system manager and the PC side use for the same bits.
+            BatCharge1_1 = BatteryCharging01,
+            BatCharge1_2 = BatteryCharging02,
+            BatCharge2_1 = BatteryCharging03,
+            BatCharge2_2 = BatteryCharging04,
+            BatCharge3_1 = BatteryCharging05,
+            BatCharge3_2 = BatteryCharging06,
+            BatChargeL_1 = BatteryChargingUPS01,
+            BatChargeL_2 = BatteryChargingUPS02,
+            BatChargerPow = AC_PowerPresent,
+            BatChargerStop_1 = ChargerDisabled01,
+            BatChargerStop_2 = ChargerDisabled02,
+            BatChargerStop_3 = ChargerDisabled03,
+            BatPowNGood1 = PowerNotGood01,
+            BatPowNGood2 = PowerNotGood02,
+            BatPowNGood3 = PowerNotGood03,
+            BatPowNGoodL = PowerNotGoodUPS,
+            SlotOneBatteryPresent = BatteryCharging01,
+            SlotTwoBatteryPresent = BatteryCharging02,
+            SlotThreeBatteryPresent = BatteryCharging03,
+            SlotFourBatteryPresent = BatteryCharging04,
+            SlotFiveBatteryPresent = BatteryCharging05,
+            SlotSixBatteryPresent = BatteryCharging06,
+            HealthButtonStatus = BatteryChargingUPS01,
+            KISHealthButtonStatus = BatteryChargingUPS02,
+            BacklightPlugInDetected = AC_PowerPresent,
+            Batt1PowerNotGood = PowerNotGoodUPS,
+            Batt2PowerNotGood = PowerNotGood01,
+            Batt3PowerNotGood = PowerNotGood02,
+            Batt4PowerNotGood = PowerNotGood03
         }
 
         [Flags]
@@ -61,6 +92,24 @@ namespace ToolControlHardware.Communication.Commands
             BatteryDischarge06 = 1 << 13,
             BatteryDischargeUPS01 = 1 << 14,
             BatteryDischargeUPS02 = 1 << 15,
+
+            // The names the power system manager uses for the same bits.
+            Bat1_1Status = BatteryPresent01,
+            Bat1_2Status = BatteryPresent02,
+            Bat2_1Status = BatteryPresent03,
+            Bat2_2Status = BatteryPresent04,
+            Bat3_1Status = BatteryPresent05,
+            Bat3_2Status = BatteryPresent06,
+            BatL_1Status = BatteryPresentUPS01,
+            BatL_2Status = BatteryPresentUPS02,
+            BatBySealed1_1BatPower = BatteryDischarge01,
+            BatBySealed1_2BatPower = BatteryDischarge02,
+            BatBySealed2_1BatPower = BatteryDischarge03,
+            BatBySealed2_2BatPower = BatteryDischarge04,
+            BatBySealed3_1BatPower = BatteryDischarge05,
+            BatBySealed3_2BatPower = BatteryDischarge06,
+            BatLBySealed_1BatPower = BatteryDischargeUPS01,
+            BatLBySealed_2BatPower = BatteryDischargeUPS02,
         }
 
         /// <summary>

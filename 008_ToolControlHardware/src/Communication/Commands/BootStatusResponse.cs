@@ -12,7 +12,8 @@ namespace ToolControlHardware.Communication.Commands
         public enum BootModeStatusValues
         {
             ApplicationMode,
-            BootMode
+            BootMode,
+            BootModeActive = BootMode
         }
 
         public BootModeStatusValues BootModeStatus { get; }

@@ -1,5 +1,4 @@
 using ToolControlHardware.Communication.Commands;
-using ToolControlHardware.Communication.Port.Operation;
 using ToolControlHardware.LockBoardPi.BoardHardware;
 using ToolControlHardware.LockBoardPi.PC_Communication;
 using ToolControlHardware.LockBoardPi.PowerSystem;

@@ -10,10 +10,10 @@ namespace ToolControlHardware.LockBoardPi.PC_Communication
         public HardwareInterface()
         {
             AtSocketCreated(new HardwareSocket(
-                  nickName: "PC",
-                  ipAddress: "0.0.0.0",
-                  ipPort: 50000,
-                  bufferSize: 65536,
+                  identity: "PC",
+                  IpAddress: "0.0.0.0",
+                  port: 50000,
+                  receiveBufferSize: 65536,
                   isServer: true));
         }
 

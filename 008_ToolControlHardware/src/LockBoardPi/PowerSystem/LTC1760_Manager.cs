@@ -186,7 +186,7 @@ namespace ToolControlHardware.LockBoardPi.PowerSystem
         public int ReadWord(byte command)
         {
             mRequestCommunication();
-            return mDevice.ReadWord(command, DeviceRetries: 2);
+            return mDevice.ReadWord(command, nRetries: 2);
         }
 
         int ReadWord(LTC1760.Commands command)

@@ -1,4 +1,5 @@
 using System;
+using Common;
 using ToolControlHardware.Batteries;
 using ToolControlSystem;
 using ToolControlSystem.Enums;

@@ -6,7 +6,7 @@ using System.Text;
 using System.Windows.Input;
 using ToolControlSystem;
 using ToolControlSystem.Interfaces;
-using IEmbeddedDisplayController = ToolControlSystem.Interfaces.IEmbeddedDisplayController;
+using IEmbeddedDisplayController = GuiShared.Device.Hardware.EmbeddedDisplay.IEmbeddedDisplayController;
 
 namespace GuiShared.Device.Hardware.EmbeddedDisplay
 {
@@ -15,7 +15,7 @@ namespace GuiShared.Device.Hardware.EmbeddedDisplay
 	/// and the rest scroll through mTextLines. A right-hand two-column cap shows X on line 0 and
 	/// the up and down arrows on lines 1 and 2.
 	/// </summary>
-	public class EmbeddedDisplayController : ToolControlSystem.Interfaces.IEmbeddedDisplayController, IDisposable
+	public class EmbeddedDisplayController : IEmbeddedDisplayController, IDisposable
 	{
 		#region Member Vars
 

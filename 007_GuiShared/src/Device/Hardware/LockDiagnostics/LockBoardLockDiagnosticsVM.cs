@@ -4,6 +4,7 @@ using System.Threading;
 using System.Windows.Input;
 using Common;
 using Common.Timers;
+using PeriodicTimer = Common.Timers.PeriodicTimer; // System.Threading has a PeriodicTimer on .NET 6+
 using Database;
 using Database.Update;
 using GuiShared.Device.Hardware.Commands;

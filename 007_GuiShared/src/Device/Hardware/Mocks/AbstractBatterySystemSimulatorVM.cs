@@ -1,5 +1,6 @@
 using Common;
 using Common.Timers;
+using PeriodicTimer = Common.Timers.PeriodicTimer; // System.Threading has a PeriodicTimer on .NET 6+
 using Database;
 using Database.Getters;
 using Database.Validators;

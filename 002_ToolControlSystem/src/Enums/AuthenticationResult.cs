@@ -1,0 +1,12 @@
+namespace ToolControlSystem.Enums
+{
+    public enum AuthenticationResult
+    {
+        Success,
+        BlankPassword,
+        ForcePasswordChange,
+        InDefaultRoleProgramDefined,
+        TheSamePasswordAsPrevious,
+        UnknownError
+    }
+}

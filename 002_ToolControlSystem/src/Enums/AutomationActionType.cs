@@ -1,0 +1,11 @@
+namespace ToolControlSystem.Enums
+{
+    public enum AutomationActionType
+    {
+        AdditionalStatusAddition,
+        AssignEmployee,
+        ImmediateMaintenance,
+        StatusClear,
+        UnassignEmployees
+    }
+}

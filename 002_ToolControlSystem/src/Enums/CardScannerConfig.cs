@@ -1,0 +1,7 @@
+namespace ToolControlSystem.Enums
+{
+    public enum CardScannerConfig
+    {
+        USB
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace ToolControlSystem.Enums
+{
+    [Flags]
+    public enum DeviceDataToServicePendingValues
+    {
+        None = 0,
+        EventLog = 1,
+        PendingUpdates = 2,
+        AutomationPending = 4,
+        FileTransferPending = 8,
+        PendingUpdatesAndLogsPending = EventLog | PendingUpdates,
+
+        FileTransferRequests = FileTransferPending
+    }
+}

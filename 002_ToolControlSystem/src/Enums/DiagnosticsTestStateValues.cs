@@ -1,0 +1,14 @@
+namespace ToolControlSystem.Enums
+{
+    public enum DiagnosticsTestStateValues
+    {
+        Idle,
+        Running,
+        Success,
+        Warning,
+        Failed,
+        InfoOnly,
+
+        Fail = Failed
+    }
+}

@@ -1,0 +1,14 @@
+namespace ToolControlSystem.Enums
+{
+    public enum FxModuleItemTypes
+    {
+        BagTagDrawer,
+        ChuteDropOffDoor,
+        ChutePickupDoor,
+        ControlModule,
+        Door,
+        Drawer,
+        EmptySpace,
+        Frame
+    }
+}

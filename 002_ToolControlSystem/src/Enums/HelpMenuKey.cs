@@ -1,0 +1,11 @@
+namespace ToolControlSystem.Enums
+{
+    public enum HelpMenuKey
+    {
+        None,
+        HowToTemplate,
+
+        Off = None,
+        Unknown = None
+    }
+}

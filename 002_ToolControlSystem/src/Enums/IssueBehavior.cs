@@ -1,0 +1,17 @@
+namespace ToolControlSystem.Enums
+{
+    public enum IssueBehavior
+    {
+        Durable,
+        Kit,
+        Device,
+        Consumable,
+        ReturnableConsumable,
+
+        Fixed = Durable,
+        KitTemplate = Kit,
+        PhantomKit = Kit,
+        ShortageBased = Device,
+        PhantomConsume = Consumable
+    }
+}

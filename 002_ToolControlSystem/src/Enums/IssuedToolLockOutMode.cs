@@ -1,0 +1,9 @@
+using System.ComponentModel;
+
+namespace ToolControlSystem.Enums
+{
+    [TypeConverter(typeof(IssuedToolLockOutModeLocalizedEnumConverter))]
+    public enum IssuedToolLockOutMode
+    {
+    }
+}

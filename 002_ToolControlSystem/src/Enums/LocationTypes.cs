@@ -1,0 +1,45 @@
+namespace ToolControlSystem.Enums
+{
+    public enum LocationTypes
+    {
+        OrgLocation,
+        WorkLocation,
+        OpticalToolBox,
+        RfidCabinet,
+        ToolCrib,
+        ToolCribSub,
+        LockerHub,
+        Portal,
+        KeylessEntry,
+        RotaryTambour,
+
+        Administration = OrgLocation,
+        Company = OrgLocation,
+        Group = OrgLocation,
+        Internal_Site = OrgLocation,
+        Root = OrgLocation,
+        GroupTemplate = WorkLocation,
+        OperatorStation = WorkLocation,
+        Setting = WorkLocation,
+        Site = WorkLocation,
+        Pocket = OpticalToolBox,
+        SmartCabinet = OpticalToolBox,
+        Rfid = RfidCabinet,
+        SmartLocker = RfidCabinet,
+        Device = ToolCrib,
+        ToolControl = ToolCrib,
+        StorageArea = ToolCribSub,
+        SubLocation = ToolCribSub,
+        DropOffDevice = LockerHub,
+        Set = LockerHub,
+        Cart = Portal,
+        LoanBox = Portal,
+        PortableLoanCart = Portal,
+        ReportsTemplate = Portal,
+        KeylessAccess = KeylessEntry,
+        StorageAreaTemplate = KeylessEntry,
+        CalibrationStation = RotaryTambour,
+        Kiosk = RotaryTambour,
+        MAGAZINE = RotaryTambour
+    }
+}

@@ -1,0 +1,10 @@
+namespace ToolControlSystem.Enums
+{
+    public enum NotificationTextCarriers
+    {
+        Att,
+        Sprint,
+        TMobile,
+        VZW
+    }
+}

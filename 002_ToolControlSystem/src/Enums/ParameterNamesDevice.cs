@@ -1,0 +1,34 @@
+namespace ToolControlSystem.Enums
+{
+    public enum ParameterNamesDevice
+    {
+        Locked,
+        ProperShutdown,
+        ServiceConnectionComputerName,
+        ServiceConnectionHttpsServicePath,
+        ServiceConnectionHttpsStreamingPath,
+        LockDelayCount,
+        RechargeableHardwareConfig,
+        SerialNumber,
+        UnlockDelayCount,
+        FileSyncTimeStamp,
+        HardwareConfig,
+        RFIDDiagnosticTag,
+        ServiceLockoutFailedAttempts,
+        LastEmployeeAccessName,
+        ResumeJoinServiceCredentialType,
+        ResumeJoinServiceToken2,
+        RFIDReadTimeMilliSecs,
+        SecondaryBadgeReaderDeviceID,
+        RFIDReaderConfig,
+        InitialServiceConnectionCompleted,
+        CameraRgbLock,
+        SecurityCamerasEnabled,
+        DeviceTokenString,
+        HasLockerHub,
+        MacAddresses,
+        ForceWindowsPiNetworkSetup,
+        PrinterLabel,
+        PrinterReceipt
+    }
+}

@@ -1,0 +1,11 @@
+namespace ToolControlSystem.Enums
+{
+    public enum ReportAttachmentTypes
+    {
+        Inline,
+        Html,
+        Tiff,
+        Txt,
+        Xlsx
+    }
+}

@@ -1,0 +1,47 @@
+namespace ToolControlSystem.Enums
+{
+    public enum ShutdownTypes
+    {
+        Standard,
+        AutoShutdown,
+        AutoShutdownIdle,
+        SpontaneousShutdown,
+        LowBattery,
+        FailedEmergencyBattery,
+        DeviceOffline,
+        SessionEndShutdown,
+        EmergencyShutdown,
+        UpdatePending,
+        NoCommunicationPowerOff,
+        ReinitializationRestart,
+        WebIdleShutdown,
+        Application,
+        Cancel,
+        ClearMemory,
+        Desktop,
+        DeviceInstabilityStop,
+        HardRestart,
+        NamedPipeServiceEnd,
+        Reboot,
+        SetNewIPAddress,
+        ShutdownApp,
+        ToDisplayManager,
+        Update,
+
+        GracefulShutdown = Standard,
+        Shutdown = Standard,
+        Scheduled = AutoShutdown,
+        BatteryChargeLow = LowBattery,
+        BatteryLowFaultAverted = LowBattery,
+        BatteryCriticalFault = FailedEmergencyBattery,
+        EmergencyShutdownWithNoLogout = FailedEmergencyBattery,
+        Deactivated = DeviceOffline,
+        Deactivation = DeviceOffline,
+        SoftwareUpdate = UpdatePending,
+        UpdateFromSoftwareUpdates = UpdatePending,
+        PowerOff = NoCommunicationPowerOff,
+        RestartApplication = ReinitializationRestart,
+        SoftRestart = ReinitializationRestart,
+        NoAction = WebIdleShutdown
+    }
+}

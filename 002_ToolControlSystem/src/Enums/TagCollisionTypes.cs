@@ -1,0 +1,6 @@
+namespace ToolControlSystem.Enums
+{
+    public enum TagCollisionTypes
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace ToolControlSystem.Enums
+{
+    public enum TouchScreenKeyboardKeySets
+    {
+        FullKeyboard,
+        TenKey,
+        SerialNumberEntry,
+
+        English = FullKeyboard
+    }
+}

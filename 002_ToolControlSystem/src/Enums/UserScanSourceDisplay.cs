@@ -1,0 +1,11 @@
+namespace ToolControlSystem.Enums
+{
+    public enum UserScanSourceDisplay
+    {
+        ExternalLzatm,
+        InternalLzatm,
+        Lzatm,
+        MagStripe,
+        OnScreenKeypad
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace ToolControlSystem.Enums
+{
+    [Flags]
+    public enum VerificationOptions
+    {
+        ImageCapture = 1
+    }
+}

@@ -1,0 +1,14 @@
+using System.ComponentModel;
+
+namespace ToolControlSystem.Enums
+{
+    [TypeConverter(typeof(LocalizedEnumConverter))]
+    public enum WorkLocationPromptOptions
+    {
+        AlwaysPrompt,
+        AlwaysPromptLocalOnly,
+        NeverPrompt,
+        WhenAssigned,
+        WhenAssignedLocalOnly
+    }
+}

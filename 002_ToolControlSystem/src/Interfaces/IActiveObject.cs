@@ -1,0 +1,7 @@
+namespace ToolControlSystem.Interfaces
+{
+    public interface IActiveObject
+    {
+        bool Deactivated { get; }
+    }
+}

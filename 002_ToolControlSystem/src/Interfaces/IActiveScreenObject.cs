@@ -1,0 +1,6 @@
+namespace ToolControlSystem.Interfaces
+{
+    public interface IActiveScreenObject : IScreenObject, IActiveObject
+    {
+    }
+}

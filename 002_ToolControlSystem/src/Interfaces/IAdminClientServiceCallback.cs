@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using System.ServiceModel;
+using ToolControlSystem.Wcf;
+
+namespace ToolControlSystem.Interfaces
+{
+    /// <summary>
+    /// Updates the service sends to the connected admin clients. The client answers each call and
+    /// reports a failure as a CustomFault.
+    /// </summary>
+    public interface IAdminClientServiceCallback
+    {
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnAuditTypeUpdated(WcfAuditTypeUpdate update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnAutomationUpdated(WcfAutomation update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnCategoryUpdated(WcfCategoryUpdate update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnCertificationUpdated(WcfCertification update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnCompartmentUpdated(List<WcfCompartmentUpdate> update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnDefaultToolsUpdated(List<WcfDefaultTool> updateList);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnDeviceDrawerSyncUpdated(WcfDeviceDrawerSyncInfo update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnDeviceUpdated(WcfDeviceUpdate update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnEmployeeUpdated(WcfEmployeeUpdate update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnEventLogsUpdated(WcfEventLog[] updates);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnGroupUpdated(WcfGroupUpdate update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnIssueRuleUpdated(WcfIssueRule update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnLocalFileServerUpdated(WcfLocalFileServer update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnPocketUpdated(WcfPocket update);
+    }
+}

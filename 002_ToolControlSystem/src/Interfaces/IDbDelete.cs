@@ -1,0 +1,7 @@
+namespace ToolControlSystem.Interfaces
+{
+    public interface IDbDelete<T>
+    {
+        void Delete(T item);
+    }
+}

@@ -1,0 +1,7 @@
+namespace ToolControlSystem.Interfaces
+{
+    public interface IDbDeleteById
+    {
+        void Delete(int id);
+    }
+}

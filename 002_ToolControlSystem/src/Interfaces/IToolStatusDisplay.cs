@@ -1,0 +1,9 @@
+using ToolControlSystem.Wcf;
+
+namespace ToolControlSystem.DisplayClasses
+{
+    public interface IToolStatusDisplay
+    {
+        WcfStatusType StatusType { get; }
+    }
+}

@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Linq;
+using System.Text;
+using Common;
+using Database.TableFillers;
+using Database.Update;
+using ToolControlSystem.Enums;
+using ToolControlSystem.Wcf;
+
+namespace Database
+{
+    /// <summary>
+    /// Creates the tables described in DatabaseSchema on the open connection, in the engine's
+    /// dialect, and writes the rows the code expects to find in a new database.
+    /// </summary>
+    public class TableCreation
+    {
+        public enum DatabaseTargets
+        {
+            /// <summary>
+            /// Every table of the service or device database.
+            /// </summary>
+            ToolControlSystem,
+
+            /// <summary>
+            /// Only the Parameters table, which holds a new device's serial number.
+            /// </summary>
+            ParametersOnly
+        }
+
+        private readonly DbConnection mDbConnection;
+        private readonly DatabaseTargets mTarget;
+
+        public TableCreation(DbConnection dbConnection, DatabaseTargets target)
+        {
+            mDbConnection = dbConnection;
+            mTarget = target;
+        }
+
+        private IEnumerable<DatabaseSchema.Table> TargetTables =>
+            DatabaseSchema.Tables().Where(t => mTarget == DatabaseTargets.ToolControlSystem || t.Name == DatabaseSchema.ParametersTable);
+
+        /// <summary>
+        /// For a blank database: creates every table of the target, and throws if one already
+        /// exists.
+        /// </summary>
+        public void CreateDatabaseTablesFromScratch()
+        {
+            foreach (var table in TargetTables)
+            {
+                DbModificationHelper.ExecuteSqlString(table.CreateTableDdl(), mDbConnection);
+            }
+        }
+
+        /// <summary>
+        /// Creates the tables of the target that do not exist, and adds the columns an existing
+        /// table lacks. Key columns are only made with their table. Returns the number of changes.
+        /// </summary>
+        internal int CreateMissingTablesAndColumns()
+        {
+            var changes = 0;
+            foreach (var table in TargetTables)
+            {
+                if (!DbModificationHelper.DbTableExists(table.Name, mDbConnection))
+                {
+                    Log.Write("Creating table " + table.Name);
+                    DbModificationHelper.ExecuteSqlString(table.CreateTableDdl(), mDbConnection);
+                    changes++;
+                    continue;
+                }
+
+                foreach (var column in table.Columns.Where(c => !DatabaseSchema.Table.IsConstraint(c) && !c.Contains("PRIMARY KEY") && c.Split(' ')[1] != "id"))
+                {
+                    var columnName = DatabaseSchema.Table.ColumnName(column);
+                    if (!DbModificationHelper.DbColumnExists(table.Name, columnName, mDbConnection))
+                    {
+                        Log.Write("Adding column " + table.Name + "." + columnName);
+                        DbModificationHelper.ExecuteSqlString($"ALTER TABLE {table.Name} ADD {DatabaseSchema.Table.ColumnDdl(column)}", mDbConnection);
+                        changes++;
+                    }
+                }
+            }
+            return changes;
+        }
+
+        /// <summary>
+        /// Fills the rows every database needs: event-log action texts, one Profiles column per
+        /// permission and the default status types. The service database also gets the root
+        /// location and the protected profiles.
+        /// </summary>
+        public void DefaultTableInitialization(bool isServiceDb)
+        {
+            var logs = new StringBuilder();
+            try
+            {
+                EventLogActionsTableFiller.FillInEventLogActions(mDbConnection);
+                ProfilesTableFiller.FillProfilesTableWithMissingTasks(mDbConnection, isServiceDb, logs);
+                if (isServiceDb)
+                {
+                    CreateRootLocation(logs);
+                }
+                StatusTypesTableFiller.CreateDefaultStatusTypes(mDbConnection, isServiceDb, logs);
+                if (isServiceDb)
+                {
+                    ProfilesTableFiller.InitializeDefaultProfiles(mDbConnection, true, logs);
+                }
+            }
+            finally
+            {
+                if (logs.Length > 0)
+                {
+                    Log.Write(logs.ToString());
+                }
+            }
+        }
+
+        /// <summary>
+        /// Makes the parameters table if it is missing and stores the serial number in the
+        /// SerialNumber parameter, where the device reads it at start.
+        /// </summary>
+        public void NewDeviceTableSetup(string serialNumber)
+        {
+            CreateMissingTablesAndColumns();
+            new DeviceParametersDb(mDbConnection).Add(new List<WcfParameter> { new WcfParameter(ParameterNamesDevice.SerialNumber, serialNumber) });
+        }
+
+        /// <summary>
+        /// The location tree hangs from the root location, which a new service database gets
+        /// together with its depth 0 closure row.
+        /// </summary>
+        private void CreateRootLocation(StringBuilder logs)
+        {
+            const int rootId = ToolControlSystem.EventLog.EventLog.ROOT_LOCATION_ID;
+            using (var cmd = DalFactory.GetDbCommand("SELECT COUNT(*) FROM Locations WHERE ID = @id", mDbConnection))
+            {
+                cmd.Parameters.Add(DalFactory.GetDbParameter("@id", SqlDbType.Int, rootId));
+                if (Convert.ToInt32(cmd.ExecuteScalar()) > 0)
+                {
+                    return;
+                }
+            }
+
+            logs.AppendLine("Adding root location " + rootId);
+            // An identity column on SQL Server takes an explicit value only while IDENTITY_INSERT
+            // is on.
+            var sql = DalFactory.IfSqlServer("SET IDENTITY_INSERT Locations ON;\r\n")
+                      + "INSERT INTO Locations (ID, LocationType, Deactivated, Name) VALUES (@id, @type, 0, @name);\r\n"
+                      + DalFactory.IfSqlServer("SET IDENTITY_INSERT Locations OFF;\r\n")
+                      + "INSERT INTO LocationsClosure (Ancestor, Descendant, Depth) VALUES (@id, @id, 0);";
+            using (var cmd = DalFactory.GetDbCommand(sql, mDbConnection))
+            {
+                cmd.Parameters.Add(DalFactory.GetDbParameter("@id", SqlDbType.Int, rootId));
+                cmd.Parameters.Add(DalFactory.GetDbParameter("@type", SqlDbType.Int, (int)LocationTypes.Root));
+                cmd.Parameters.Add(DalFactory.GetDbParameter("@name", SqlDbType.NVarChar, "Root"));
+                cmd.ExecuteNonQuery();
+            }
+        }
+    }
+}

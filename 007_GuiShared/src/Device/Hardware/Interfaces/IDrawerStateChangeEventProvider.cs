@@ -1,0 +1,6 @@
+namespace GuiShared.Device.Hardware.Interfaces
+{
+    public interface IDrawerStateChangeEventProvider
+    {
+    }
+}

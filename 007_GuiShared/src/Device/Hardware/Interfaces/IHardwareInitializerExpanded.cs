@@ -1,0 +1,8 @@
+using GuiShared.ViewModels;
+
+namespace GuiShared.Device.Hardware.Interfaces
+{
+    public interface IHardwareInitializerExpanded : IHardwareInitializer
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using ToolControlHardware.Communication.Commands;
+
+namespace GuiShared.Device.Hardware.Interfaces
+{
+    public interface IHardwareInterface : IHwCommInterface<HardwareCommands>
+    {
+    }
+}

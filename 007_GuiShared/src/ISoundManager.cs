@@ -1,0 +1,9 @@
+using System;
+
+namespace GuiShared
+{
+    public interface ISoundManager : IDisposable
+    {
+        void ChangeNagSetting(bool nagEnabled);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace GuiShared.ViewModels
+{
+    public interface IDeviceIdCard : IDisposable
+    {
+        void ChangeSelectionId(int locationId);
+    }
+}
