@@ -377,7 +377,7 @@ namespace ToolControlService
                 var item = getter.GetByPrimaryKey((int) request.DataKey);
                 if (item == null)
                 {
-                    throw new ToolControlException(new ConditionInfo(ConditionCodes.GetNoRecord), null);
+                    throw new ToolControlException(new ConditionInfo(ConditionCodes.GetNoRecord, ConditionLocations.DbStream), null);
                 }
                 return item;
             }

@@ -4,7 +4,7 @@ using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 using Common.EventAggregator;
-using ToolControlService.ServiceEvents;
+using static ToolControlService.ServiceEvents;
 
 namespace ToolControlService
 {

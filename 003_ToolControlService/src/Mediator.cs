@@ -18,7 +18,7 @@ using ToolControlService.ToolCribSeatManagement;
 using ToolControlService.UpdateManagers;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
-using ToolControlSystem.Events;
+using static ToolControlSystem.Events;
 using ToolControlSystem.FileTransfer;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
@@ -87,7 +87,7 @@ namespace ToolControlService
                 {
                     conn.Open();
                     ServiceParametersDb dbLib = new ServiceParametersDb(conn);
-                    var authParam = dbLib.Get(ParameterNamesService.AuthenticationType);
+                    var authParam = dbLib.Get(ParameterNamesService.AUTHENTICATION_MODE);
                     // A missing or unreadable setting leaves the mode as None instead of failing
                     // the request.
                     authType = (AuthenticationMode)authParam.ValueLong.Value;
@@ -269,7 +269,7 @@ namespace ToolControlService
                 conn.Open();
 
                 // Mark all device tool statuses as offline
-                new ToolStatusDb(conn).AddForActiveDevices(new WcfToolStatus(-1, 17, DateTime.UtcNow, null, null, null));
+                new ToolStatusDb(conn).AddForActiveDevices(new WcfToolStatus(-1, 17, DateTime.UtcNow, (int?)null, null, null));
 
                 var serialNumbers = new WcfDeviceGetter(conn)
                     .FilterByToolNotDeactivated()
@@ -481,7 +481,7 @@ namespace ToolControlService
                     // A user forced to change password may still do so; the change clears the
                     // force flag, and the call then reports plain Success.
                     case AuthenticationResult.ForcePasswordChange:
-                        var employee = new EmployeeDb(conn).GetById(employeeId);
+                        var employee = new EmployeeDb(conn, true).GetById(employeeId);
                         var updater = new EmployeeServiceUpdater(new WcfEmployeeUpdate()
                         {
                             Employee = employee,
@@ -712,7 +712,7 @@ namespace ToolControlService
                         using (var conn = DalFactory.GetDbConnection(DbConnectionString))
                         {
                             conn.Open();
-                            var eventLogDb = new EventLogDb(conn);
+                            var eventLogDb = new EventLogDb(conn, true);
                             var nowUtc = DateTime.UtcNow;
                             // One event log per extracted sound file, all with the same timestamp;
                             // the same list is then sent to admins.

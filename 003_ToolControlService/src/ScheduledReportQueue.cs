@@ -251,7 +251,7 @@ namespace ToolControlService {
                 using (DbConnection connection = DalFactory.GetDbConnection(mInfo.DbConnectionString)) {
                     connection.Open();
                     if (scheduledReport.ReportStandardId.HasValue) {
-                        reportStandardId = scheduledReport.ReportStandardId.Value;
+                        reportStandardId = (ReportTypes)scheduledReport.ReportStandardId.Value;
                         customReportXml = null;
                         reportId = (int) scheduledReport.ReportStandardId.Value;
                     }

@@ -1987,7 +1987,7 @@ namespace ToolControlService
                 DateTime statusTime = eventTime ?? DateTime.UtcNow;
                 WcfToolStatusUpdate createStatusUpdate(ToolStatuses statusType, int toolId, bool clearing)
                 {
-                    return new WcfToolStatusUpdate(new WcfToolStatus(toolId, (int)statusType, statusTime, null, respEmpId, null), respEmpId, StatusLogReasons.None, clearing);
+                    return new WcfToolStatusUpdate(new WcfToolStatus(toolId, (int)statusType, statusTime, (int?)null, respEmpId, null), respEmpId, StatusLogReasons.None, clearing);
                 }
                 return updates?.Where(u => u.ToolId.HasValue).SelectMany(u =>
                 {

@@ -8,7 +8,6 @@ using Database.Update;
 using GuiShared.Events;
 using GuiShared;
 using GuiShared.Device;
-using GuiShared.Enums;
 using GuiShared.ViewModels;
 using ToolControlSystem;
 using ToolControlSystem.Enums;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using GuiShared.Device;
-using GuiShared.ServiceInterface;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 
@@ -21,7 +20,6 @@ namespace GuiShared
         IReadOnlyList<bool> CurrentEmployeePermissionsAtDevice { get; }
         WcfEmployee SessionEmployee { get; }
         bool SupportsDbAccess { get; }
-        ServiceOperationWrapper ServiceWrapper { get; }
         new string StreamToken { get; set; }
 
         WcfEventLog SaveEventLogToDatabase(WcfEventLog log);

@@ -1,6 +1,7 @@
 using System.Data.Common;
 using Common.EventAggregator;
 using GuiShared.Device.Hardware.EmbeddedDisplay;
+using GuiShared.ServiceInterface;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;
@@ -28,6 +29,8 @@ namespace GuiShared
         EventLogInfo EventInfo { get; }
         UserDefinedFieldCacheManager UserDefinedFieldCache { get; }
         IEmbeddedDisplayManager EmbeddedDisplay { get; }
+        ServiceOperationWrapper ServiceWrapper { get; }
+        bool CanDisplayQrCodes { get; }
 
         object GetResource(string resourceName);
     }

@@ -52,6 +52,10 @@ namespace ToolControlSystem.Interfaces
 
         [OperationContract]
         [FaultContract(typeof(CustomFault))]
+        void OnFileTransferComplete(WcfFileTransferRequest update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
         void OnGroupUpdated(WcfGroupUpdate update);
 
         [OperationContract]
@@ -64,6 +68,82 @@ namespace ToolControlSystem.Interfaces
 
         [OperationContract]
         [FaultContract(typeof(CustomFault))]
+        void OnLocationGenericUpdated(WcfLocationGeneric update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnLocationTemplateUpdated(WcfTemplateUpdate update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnLocationUpdated(WcfLocationUpdate update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnMaintenanceTypeUpdated(WcfMaintenanceType update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnMasterToolsUpdated(List<WcfMasterToolUpdate> updateList);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnNotificationsUpdated(WcfNotificationUpdate update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
         void OnPocketUpdated(WcfPocket update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnProfileUpdated(WcfProfile update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnProfilesGrantingUpdated(WcfProfilesGrantingUpdate update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnReportUpdated(WcfReport update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnScheduledReportUpdated(WcfScheduledReport update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnServiceParametersUpdated(WcfServiceParameters update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnShiftUpdated(WcfShift update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnStatusTypeUpdated(WcfStatusType update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnToolResponsibilityUpdateComplete(int toolId, int locationId);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnToolUpdated(WcfToolUpdate update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnUnitUpdated(WcfUnit update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnUserDefinedFieldUpdated(WcfUserDefinedField update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnVerificationUpdated(WcfVerificationUpdate update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnWorkOrderWhiteListUpdated(WcfWorkOrderWhiteListUpdate update);
     }
 }

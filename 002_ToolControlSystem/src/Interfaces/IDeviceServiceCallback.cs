@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ServiceModel;
 using ToolControlSystem.Wcf;
 
@@ -24,10 +25,46 @@ namespace ToolControlSystem.Interfaces
 
         [OperationContract]
         [FaultContract(typeof(CustomFault))]
+        void OnLocationContactUpdated(WcfIdRelation update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnLocationTreeUpdated(WcfIdRelation[] update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
         void OnPocketChangeUpdate(WcfPocket update, int respEmpId);
 
         [OperationContract]
         [FaultContract(typeof(CustomFault))]
         void OnSeatAttendantLoginRequest(int respEmpId);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnSeatAttendantLogoutRequest(int respEmpId);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnSeatSessionCompleteRequest(EventLogInfo eventInfo, int sessionEmpId);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnSeatSessionStartRequest(EventLogInfo eventInfo, int sessionEmpId);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnToolChangeUpdate(List<WcfToolChangeUpdate> updates, int respEmpId, EventLogInfo eventInfo);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnToolInstanceMasterUpdate(int toolId, int newMasterToolId, int respEmpId);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnToolQuantityMonitorUpdated(WcfToolQuantityMonitor update);
+
+        [OperationContract]
+        [FaultContract(typeof(CustomFault))]
+        void OnToolResponsibilityUpdate(WcfToolResponsibilityUpdate update, int respEmpId);
     }
 }

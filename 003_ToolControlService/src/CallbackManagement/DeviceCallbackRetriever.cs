@@ -1035,7 +1035,7 @@ namespace ToolControlService.CallbackManagement
                                 newStatus: new WcfToolStatusUpdate[]
                                 {
                                     new WcfToolStatusUpdate(
-                                        new WcfToolStatus(pendingUpdate.ToolId, pendingUpdate.UpdateId, pendingUpdate.TimeUpdated, null, toolChangeId, null),
+                                        new WcfToolStatus(pendingUpdate.ToolId, pendingUpdate.UpdateId, pendingUpdate.TimeUpdated, (int?)null, toolChangeId, null),
                                         toolChangeId,
                                         default,
                                         pendingUpdate.UpdateType == (PendingUpdateTypes.IssuedTool | PendingUpdateTypes.IssuedVerification | PendingUpdateTypes.IssuedMaintenance))

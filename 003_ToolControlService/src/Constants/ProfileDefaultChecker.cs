@@ -5,7 +5,6 @@ using Database.ChangeLogging;
 using Database.Getters;
 using Database.TableFillers;
 using Database.Update;
-using ToolControlOperations.EmployeeOperations;
 using ToolControlService.UpdateManagers;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;

@@ -65,7 +65,7 @@ namespace ToolControlService.FileManagement
 						using (var connection = DalFactory.GetDbConnection(mDbConnectionString))
 						{
 							connection.Open();
-							EventLogDb updater = new EventLogDb(connection);
+							EventLogDb updater = new EventLogDb(connection, true);
 							// The count arrives through a callback. It stays 0 if the callback is
 							// never invoked.
 							updater.DeleteByMaxDate(maxDate, nDeleted => numDeleted = nDeleted);

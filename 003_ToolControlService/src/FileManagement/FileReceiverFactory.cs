@@ -13,6 +13,7 @@ using System.IO;
 using System.Threading;
 using ToolControlSystem.FileInterchange;
 using Log = Common.Log;
+using ToolControlService.FileManagement.Attachments;
 
 namespace ToolControlService.FileManagement
 {
@@ -23,6 +24,54 @@ namespace ToolControlService.FileManagement
         /// one release.
         /// </summary>
         private static readonly Semaphore mImageSemaphore = new Semaphore(4, 4);
+
+        /// <summary>
+        /// Builds the receiver that saves an upload where FileTypesLocator places its type, with the
+        /// checks that type needs around the save.
+        /// </summary>
+        public static FileReceiver FileReceiverCreate(WcfFileTransferRequest request, ServicePreferences servicePreferences)
+        {
+            request.Validate();
+
+            var path = new FileTypesLocator(request, null, false);
+
+            switch (request.Type)
+            {
+                case FileTypes.EmployeeImage:
+                case FileTypes.EmployeeImageJpg:
+                case FileTypes.ToolImages:
+                case FileTypes.ProfileImages:
+                    return new FileReceiver(new FileTransferInfo(path.FileName, path.Directory), AcquireImageSemaphore,
+                        (fileInfo, data) =>
+                        {
+                            try
+                            {
+                                ValidateImageSize(request, fileInfo, data);
+                            }
+                            finally
+                            {
+                                ReleaseImageSemaphore(fileInfo, data);
+                            }
+                        });
+                case FileTypes.JobFoamOrder:
+                case FileTypes.JobMappingFoam:
+                case FileTypes.JobSettingsFoam:
+                    return new FileReceiver(new FileTransferInfo(path.FileName, path.Directory), BackupExistingFoamFile);
+                case FileTypes.UploadCustomSound:
+                    return new FileReceiver(new FileTransferInfo(path.FileName, path.Directory, true), zipValidateHook: SoundFileCustomZipValidate);
+                case FileTypes.UploadAttachment:
+                    if (servicePreferences?.DisableAttachments == true)
+                    {
+                        throw new ToolControlException(new ConditionInfo(ConditionCodes.AttachmentsDisabled,
+                            ConditionLocations.PocketSilhouetteViewModels));
+                    }
+                    // The request must be a WcfAttachmentPushRequest; an existing file is refused.
+                    var pushRequest = (WcfAttachmentPushRequest)request;
+                    return new FileReceiver(new FileTransferInfo(path.FileName, path.Directory), pushRequest.ReceiverPrehook);
+                default:
+                    return new FileReceiver(new FileTransferInfo(path.FileName, path.Directory));
+            }
+        }
 
         private static void ValidateImageSize(WcfFileTransferRequest request, FileTransferInfo fileInfo, Stream data)
         {

@@ -315,12 +315,12 @@ namespace ToolControlService.LegacyWebService
                     DalFactory.GetDbParameter(
                     "@calType",
                     SqlDbType.NVarChar,
-                    ParameterNamesService.CalibrationType.ToString()));
+                    ParameterNamesService.WEB_SERVICE_CALIBRATION_MAP_ID.ToString()));
                 command.Parameters.Add(
                     DalFactory.GetDbParameter(
                     "@inpsectType",
                     SqlDbType.NVarChar,
-                    ParameterNamesService.InspectionType.ToString()));
+                    ParameterNamesService.WEB_SERVICE_INSPECTION_MAP_ID.ToString()));
 
                 using (DbDataReader dr = command.ExecuteReader())
                 {
@@ -402,12 +402,12 @@ namespace ToolControlService.LegacyWebService
                     DalFactory.GetDbParameter(
                         "@user01",
                         SqlDbType.NVarChar,
-                        ParameterNamesService.ToolUdf01Title.ToString()));
+                        ParameterNamesService.USER_DEFINED_FIELD_TITLE_TOOL_01.ToString()));
                 command.Parameters.Add(
                     DalFactory.GetDbParameter(
                         "@user02",
                         SqlDbType.NVarChar,
-                        ParameterNamesService.ToolUdf02Title.ToString()));
+                        ParameterNamesService.USER_DEFINED_FIELD_TITLE_TOOL_02.ToString()));
                 command.Parameters.Add(
                     DalFactory.GetDbParameter(
                         "@calType",
@@ -614,12 +614,12 @@ namespace ToolControlService.LegacyWebService
                     DalFactory.GetDbParameter(
                         "@user01",
                         SqlDbType.NVarChar,
-                        ParameterNamesService.ToolUdf01Title.ToString()));
+                        ParameterNamesService.USER_DEFINED_FIELD_TITLE_TOOL_01.ToString()));
                 command.Parameters.Add(
                     DalFactory.GetDbParameter(
                         "@user02",
                         SqlDbType.NVarChar,
-                        ParameterNamesService.ToolUdf02Title.ToString()));
+                        ParameterNamesService.USER_DEFINED_FIELD_TITLE_TOOL_02.ToString()));
                 command.Parameters.Add(
                     DalFactory.GetDbParameter(
                         "@calType",
@@ -790,12 +790,12 @@ namespace ToolControlService.LegacyWebService
                     DalFactory.GetDbParameter(
                         "@user01",
                         SqlDbType.NVarChar,
-                        ParameterNamesService.ToolUdf01Title.ToString()));
+                        ParameterNamesService.USER_DEFINED_FIELD_TITLE_TOOL_01.ToString()));
                 command.Parameters.Add(
                     DalFactory.GetDbParameter(
                         "@user02",
                         SqlDbType.NVarChar,
-                        ParameterNamesService.ToolUdf02Title.ToString()));
+                        ParameterNamesService.USER_DEFINED_FIELD_TITLE_TOOL_02.ToString()));
                 command.Parameters.Add(
                     DalFactory.GetDbParameter(
                         "@calType",
@@ -939,12 +939,12 @@ namespace ToolControlService.LegacyWebService
                     DalFactory.GetDbParameter(
                         "@user01",
                         SqlDbType.NVarChar,
-                        ParameterNamesService.ToolUdf01Title.ToString()));
+                        ParameterNamesService.USER_DEFINED_FIELD_TITLE_TOOL_01.ToString()));
                 command.Parameters.Add(
                     DalFactory.GetDbParameter(
                         "@user02",
                         SqlDbType.NVarChar,
-                        ParameterNamesService.ToolUdf02Title.ToString()));
+                        ParameterNamesService.USER_DEFINED_FIELD_TITLE_TOOL_02.ToString()));
 
                 List<string> toReturn = new List<string>();
                 using (DbDataReader dr = command.ExecuteReader())

@@ -1,3 +1,4 @@
+using System;
 using System.Security.Claims;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
@@ -17,6 +18,8 @@ namespace ToolControlService.Tokens
         }
 
         public DeviceJwtManager(BaseWcfToken wcfToken) : base(wcfToken) {}
+
+        public DeviceJwtManager(string subject, DateTime expires, DateTime issuedAt, DateTime? notBefore) : base(subject, expires, issuedAt, notBefore) {}
 
         protected override string Audience { get { return "TCS-DEV"; } }
     }

@@ -12,7 +12,7 @@ using ToolControlSystem.Wcf;
 namespace ToolControlReports
 {
     /// <summary>
-    /// The event log of the request's location (and the locations under it), newest first, one
+    /// The event log of the request's location (and the locations under it), one
     /// column per WcfEventLog field named by the layout.
     /// </summary>
     public class EventLogReport : AbstractReport

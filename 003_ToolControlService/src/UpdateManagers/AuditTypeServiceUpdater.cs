@@ -15,7 +15,7 @@ namespace ToolControlService.UpdateManagers
     private readonly WcfAuditTypeUpdate mUpdate;
 
     public AuditTypeServiceUpdater(WcfAuditTypeUpdate update)
-      : base(new AuditTypeUpdater(update))
+      : base(new AuditTypeUpdater(update, true))
     {
       mUpdate = update;
     }

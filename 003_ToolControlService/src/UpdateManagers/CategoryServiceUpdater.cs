@@ -14,7 +14,7 @@ namespace ToolControlService.UpdateManagers
     private readonly WcfCategoryUpdate mUpdate;
 
     public CategoryServiceUpdater(WcfCategoryUpdate update)
-      : base(new CategoryUpdater(update))
+      : base(new CategoryUpdater(update, true))
     {
       mUpdate = update;
     }

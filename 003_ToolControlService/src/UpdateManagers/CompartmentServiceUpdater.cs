@@ -13,7 +13,7 @@ namespace ToolControlService.UpdateManagers
   {
     private readonly List<WcfCompartmentUpdate> mUpdate;
 
-    public CompartmentServiceUpdater(List<WcfCompartmentUpdate> update) : base(new CompartmentUpdater(update))
+    public CompartmentServiceUpdater(List<WcfCompartmentUpdate> update) : base(new CompartmentUpdater(update, true))
     {
       mUpdate = update;
     }

@@ -14,7 +14,7 @@ namespace ToolControlService.UpdateManagers
   {
     private readonly List< WcfDefaultTool > mUpdateList;
 
-    public DefaultToolServiceUpdater( List< WcfDefaultTool> updateList ) : base(new DefaultToolUpdater(updateList))
+    public DefaultToolServiceUpdater( List< WcfDefaultTool> updateList ) : base(new DefaultToolUpdater(updateList, true))
     {
       mUpdateList = updateList;
     }

@@ -18,7 +18,7 @@ namespace ToolControlService.UpdateManagers
     private readonly string mSerialNumber;
 
     public DeviceDrawerSyncServiceUpdater( WcfDeviceDrawerSyncInfo update, string serialNumber) 
-        : base(new DeviceDrawerSyncUpdater(update))
+        : base(new DeviceDrawerSyncUpdater(update, true))
     {
         mUpdate = update;
         mSerialNumber = serialNumber;

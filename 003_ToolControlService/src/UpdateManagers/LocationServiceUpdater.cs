@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Database;
+using Database.ChangeLogging;
 using Database.Update;
 using Database.UpdateManagers;
 using ToolControlService.CallbackUpdates;

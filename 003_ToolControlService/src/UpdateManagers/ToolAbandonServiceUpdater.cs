@@ -140,7 +140,7 @@ namespace ToolControlService.UpdateManagers
                         },
                         getParentLocation,
                         logInfo,
-                        eventInfo));
+                        eventInfo, mUdfCache));
 
                     Callbacks.Add(new ToolUpdateCallback(toolUpdate));
                 }

@@ -127,6 +127,8 @@ namespace Database.Update
         /// </summary>
         public static void BulkInsert<T>(DbConnection dbConnection, string table, IEnumerable<T> items, (string column, Type type)[] columns, Func<T, object[]> row)
         {
+            if (!items.Any())
+                return;
             using (var dataTable = new DataTable())
             {
                 foreach (var column in columns)

@@ -444,7 +444,7 @@ namespace Database.Update
                             DestEmployeeId = Convert.IsDBNull(dr["DestEmp"]) ? (int?) null : Convert.ToInt32(dr["DestEmp"]),
                             DestGroupId = Convert.IsDBNull(dr["DestGroup"]) ? (int?) null : Convert.ToInt32(dr["DestGroup"]),
                             EmailAddress = Convert.IsDBNull(dr["Email"]) ? null : Convert.ToString(dr["Email"]),
-                            Carrier = Convert.IsDBNull(dr["Carrier"]) ? 0 : Convert.ToInt32(dr["Carrier"]),
+                            Carrier = (NotificationTextCarriers)(Convert.IsDBNull(dr["Carrier"]) ? 0 : Convert.ToInt32(dr["Carrier"])),
                             CellPhone = Convert.IsDBNull(dr["CellPhone"]) ? null : Convert.ToString(dr["CellPhone"]),
                             SendEmail = Convert.ToBoolean(dr["SendEmail"])
                         });

@@ -16,6 +16,7 @@ using GuiShared.Device.LogoutMonitor;
 using Database;
 using Database.Update;
 using GuiShared.Device.Login;
+using GuiShared.Events;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem.EventLog.Events.Device;
 
@@ -68,7 +69,7 @@ namespace GuiShared.Device
             mDeviceInfoBase.EventManager.GetEvent<SoftwareUpdatePendingEvent>().Subscribe(OnSoftwareUpdatePending);
             mDeviceInfoBase.EventManager.GetEvent<ToolUpdateEvent>().Subscribe(OnToolUpdated, ThreadOption.UIThread, true);
             MenuCommand = mDeviceInfoBase.CommandFactory.Create(MenuCommandExecute, ConditionLocations.MenuButton, HandlerType.DisplayOverlay_Background);
-            LogOutCommand = mDeviceInfoBase.CommandFactory.Create(x => LogOutCommandExecute(), this, x => x.SupportsLogout);
+            LogOutCommand = mDeviceInfoBase.CommandFactory.Create(x => LogOutCommandExecute(), this, x => x.SupportsLogout, x => x, ConditionLocations.All);
             RefreshIsConnectedToService();
             HardwareInterface = CreateHwInterface(mDeviceInfoBase, isTestMode);
             mDeviceInfoBase.EventManager.GetEvent<BatteryStatusUpdatedEvent>().Subscribe(OnBatteryStatusUpdated, ThreadOption.UIThread, true);
@@ -856,7 +857,7 @@ namespace GuiShared.Device
         protected abstract SoundFiles DeviceOpenNagSound { get; }
         private void OnDeviceOpenTimeout()
         {
-            mDeviceInfoBase.EventManager.GetEvent<SoundRequestEvent>().Publish(new SoundInfo(DeviceOpenNagSound, nagging: SoundInfo.PlayOptions.ForceNag));
+            mDeviceInfoBase.EventManager.GetEvent<SoundRequestEvent>().Publish(new SoundInfo(DeviceOpenNagSound, playOption: SoundInfo.PlayOptions.ForceNag));
         }
 
         private void OnAutoLogoutTimeoutConditionCleared()

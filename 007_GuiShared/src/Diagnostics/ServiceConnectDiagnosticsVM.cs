@@ -114,7 +114,7 @@ namespace GuiShared.Diagnostics
 
         private void OnStatusUpdated(DiagnosticTestMonitor update)
         {
-            Info.ErrorHandlerFactory(() =>
+            Info.ErrorHandlerFactory.Invoke(() =>
             {
                 if (update != null)
                 {

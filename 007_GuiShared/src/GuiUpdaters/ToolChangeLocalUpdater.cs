@@ -12,6 +12,7 @@ namespace GuiShared.GuiUpdaters
     using System.Linq;
     using System;
     using ToolControlSystem.Interfaces;
+    using Events = GuiShared.Events;
 
     /// <summary>
     /// Applies a batch of tool changes to the local database only, then tells the screens about

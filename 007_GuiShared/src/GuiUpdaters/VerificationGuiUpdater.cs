@@ -47,7 +47,7 @@ namespace GuiShared.GuiUpdaters
             // an overlay rather than undoing the saved record.
             if (isNew && !string.IsNullOrWhiteSpace(mNewImageFilePath))
             {
-                info.ErrorHandlerFactory(() => new GuiShared.FileManagement.ImagePusher(Update.Verification, mNewImageFilePath, info).Push(), ConditionLocations.VerificationImageUpdate, HandlerType.DisplayOverlay);
+                info.ErrorHandlerFactory.Invoke(() => new GuiShared.FileManagement.ImagePusher(Update.Verification, mNewImageFilePath, info).Push(), ConditionLocations.VerificationImageUpdate, HandlerType.DisplayOverlay);
             }
         }
     }

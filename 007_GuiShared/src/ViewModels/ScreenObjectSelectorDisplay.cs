@@ -84,7 +84,7 @@ namespace GuiShared.ViewModels
         {
             // A null action gives a command that cannot execute, so the item shows but cannot be
             // selected.
-            return info.CommandFactory.Create(x => theAction((IScreenObject)x), ConditionLocations.ScreenObjectSelectorDisplay_ConvertActionToCommand, HandlerType.DisplayOverlay_Background, executable : theAction != null);
+            return info.CommandFactory.Create(x => theAction((IScreenObject)x), ConditionLocations.ScreenObjectSelectorDisplay_ConvertActionToCommand, HandlerType.DisplayOverlay_Background, canExecute : theAction != null);
         }
 
         private static ICommand ConvertActionToCommand(Action theAction, IDisplayManagerBase info)

@@ -5,6 +5,7 @@ using ToolControlSystem.EventLog;
 using ToolControlSystem.EventLog.FileChange;
 using ToolControlSystem.FileTransfer;
 using ToolControlSystem.Wcf;
+using Enums = ToolControlSystem.Enums;
 
 namespace ToolControlService.FileManagement.Attachments
 {

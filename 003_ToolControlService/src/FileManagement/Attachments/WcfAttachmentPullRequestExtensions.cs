@@ -6,6 +6,7 @@ using ToolControlOperations.Attachments;
 using ToolControlSystem;
 using ToolControlSystem.FileTransfer;
 using ToolControlSystem.Wcf;
+using Enums = ToolControlSystem.Enums;
 
 namespace ToolControlService.FileManagement.Attachments
 {

@@ -6,6 +6,7 @@ using ToolControlSystem;
 using ToolControlSystem.FileTransfer;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
+using Enums = ToolControlSystem.Enums;
 
 namespace ToolControlService.FileManagement.Attachments
 {

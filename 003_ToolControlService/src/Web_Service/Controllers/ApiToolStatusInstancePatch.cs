@@ -1,11 +1,9 @@
 using Newtonsoft.Json;
 
-using ToolControlService.Web_Service.DataTypes;
 using ToolControlService.Web_Service.Models;
 
 using ToolControlSystem.Wcf;
 
-using SystemService;
 
 namespace ToolControlService.Web_Service.Controllers
 {

@@ -60,7 +60,7 @@ namespace ToolControlService.Web_Service.Controllers
                     EventLogGetter eventLogGetter = new WcfEventLogGetter_LoggingToolId(dbConnection);
                     // Uses the paging values handed to the delegate, not the raw query values, so
                     // the helper's adjusted offset and limit apply.
-                    return eventLogGetter.FilterBy(offset: off, limit: lim, count: out count, actions: acts, startid: startid, endid: endid, startdate: startdate, enddate: enddate, locationId: locationId, employeeId: employeeId, workOrderFilter: workOrder_search, extraFilter: parameters).Select(e => new ApiEventlog(e)).ToList();
+                    return eventLogGetter.FilterBy(offset: off, limit: lim, count: out count, actions: acts, startId: startid, endId: endid, startDate: startdate, endDate: enddate, locationId: locationId, employeeId: employeeId, workOrder_search: workOrder_search, extendedFiltering: parameters).Select(e => new ApiEventlog(e)).ToList();
 
                 }, locationId, includes);
         }
@@ -82,7 +82,7 @@ namespace ToolControlService.Web_Service.Controllers
                 delegate (DbConnection dbConnection, int off, int lim, out int count)
                 {
                     WcfGroupUpdateGetter groupGetter = new WcfGroupUpdateGetter(dbConnection);
-                    return groupGetter.FilterBy(offset: off, limit: lim, count: out count, deactivated: deactivated, locationId: locationId).Select(e => new ApiGroup(e)).ToList();
+                    return groupGetter.FilterBy(offset: off, limit: lim, count: out count, deactivated: deactivated, homeLocationId: locationId).Select(e => new ApiGroup(e)).ToList();
                 }, locationId, includes);
         }
 

@@ -74,7 +74,7 @@ namespace ToolControlService.Web_Service.Controllers
 					// already loaded and marked deactivated in memory, so a protected type is
 					// rejected before any updater runs.
 					ApiValidatePostPatchOrDelete(locationWithRelationshipInfo, "delete");
-					var updater = new LocationServiceUpdater(update);
+					var updater = new LocationServiceUpdater(update, SystemService.mMediator.UserDefinedFieldCache);
 					SystemService.mMediator.ExecuteUpdater(updater, requesterId);
 					return new ApiLocation(locationWithRelationshipInfo);
 				});
@@ -110,7 +110,7 @@ namespace ToolControlService.Web_Service.Controllers
 				(WcfLocationUpdate update, int locationId, int requesterId) =>
 				{
 					ApiValidatePostPatchOrDelete(locationWithRelationshipInfo, "post");
-					var updater = new LocationServiceUpdater(update);
+					var updater = new LocationServiceUpdater(update, SystemService.mMediator.UserDefinedFieldCache);
 					SystemService.mMediator.ExecuteUpdater(updater, requesterId);
 					// The update carries the same Location object that was sent, and this line
 					// copies its id, assigned by the updater, into the response.
@@ -191,7 +191,7 @@ namespace ToolControlService.Web_Service.Controllers
 					ApiValidatePostPatchOrDelete(update, "patch");
 					// The patched object's ParentId is passed on as given, so an unchanged parent
 					// is sent back as the same value.
-					var updater = new LocationServiceUpdater(new WcfLocationUpdate { Location = update.Location, ParentId = update.ParentId});
+					var updater = new LocationServiceUpdater(new WcfLocationUpdate { Location = update.Location, ParentId = update.ParentId}, SystemService.mMediator.UserDefinedFieldCache);
 					SystemService.mMediator.ExecuteUpdater(updater, requesterId);
 					return new ApiLocation(update);
 				});

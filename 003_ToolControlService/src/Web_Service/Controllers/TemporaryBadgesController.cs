@@ -7,12 +7,11 @@ using System.Data.Common;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
+using EventLog = ToolControlSystem.EventLog;
 
 using ToolControlService.Web_Service;
 using ToolControlService.Web_Service.Models;
-using ToolControlService.Web_Service.Models.Validation;
 using ToolControlService.UpdateManagers;
-using ToolControlService.Web_Service.Models.Patches;
 
 using Database.Getters;
 

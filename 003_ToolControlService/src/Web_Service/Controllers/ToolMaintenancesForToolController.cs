@@ -6,6 +6,7 @@ using System.Data.Common;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
+using EventLog = ToolControlSystem.EventLog;
 
 using ToolControlService.Web_Service;
 using ToolControlService.Web_Service.Models;
@@ -13,8 +14,6 @@ using ToolControlService.CallbackUpdates;
 
 using Database.Getters;
 using Database.Update;
-using ToolControlService.Web_Service.Models.Validation;
-using ToolControlService.Web_Service.Models.Patches;
 
 namespace ToolControlService.Web_Service.Controllers
 {

@@ -14,9 +14,7 @@ using ToolControlSystem.Wcf;
 
 using ToolControlOperations;
 
-using SystemService;
 
-using WcfService;
 
 namespace ToolControlService.Web_Service.Controllers
 {

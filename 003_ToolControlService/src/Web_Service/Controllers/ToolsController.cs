@@ -14,8 +14,6 @@ using Database.DataObjects;
 
 using ToolControlService.CallbackUpdates;
 using ToolControlService.Web_Service.Models;
-using ToolControlService.Web_Service.Models.Patches;
-using ToolControlService.Web_Service.Models.Validation;
 using Database.Update;
 
 

@@ -10,7 +10,6 @@ using Database.Getters;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 
-using SystemService;
 
 namespace ToolControlService.Web_Service.Controllers
 {

@@ -266,7 +266,7 @@ namespace ToolControlService.Web_Service.Models
         /// The placeholder tool uses ID -1 with all three flags false, so incoming values are
         /// written onto an object that matches no stored tool.
         /// </summary>
-        protected override void CreateNewUpdateObject() => UpdateObject = new ToolWithRelationshipInfo(new WcfTool(-1), false, false, false);
+        protected override void CreateNewUpdateObject() => UpdateObject = new ToolWithRelationshipInfo(new WcfTool(-1), false, false, false, null, null);
 
         protected override ConditionLocations AttributeErrorCondition => ConditionLocations.ApiToolAttribute;
         protected override ConditionLocations RelationshipErrorCondition => ConditionLocations.ApiToolRelationship;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Common;
 using ToolControlHardware.Communication.Commands;
 using GuiShared.Device.Hardware.Interfaces;
-using ToolControlSystem.Loggers;
 
 namespace GuiShared.Device.Hardware
 {

@@ -5,7 +5,6 @@ using Common;
 using ToolControlHardware.Communication.Commands;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
-using ToolControlSystem.Loggers;
 
 namespace GuiShared.Device.Hardware
 {

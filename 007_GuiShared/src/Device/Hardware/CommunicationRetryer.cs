@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Common;
 using Common.Timers;
 using ToolControlSystem;
-using ToolControlSystem.Loggers;
 
 namespace GuiShared.Device.Hardware
 {

@@ -14,12 +14,12 @@ namespace GuiShared.Device.Login
         public string Description { get; }
 
         public LogInScanRouteRequest(bool isSubscribing, string id,
-            string description, Action<UserScanData> callback)
+            string description, Action<UserScanData> onScanCallback = null)
         {
             IsSubscribing = isSubscribing;
             SubscriberId = id;
             Description = description;
-            Callback = callback;
+            Callback = onScanCallback;
         }
 
         public override bool Equals(object obj)

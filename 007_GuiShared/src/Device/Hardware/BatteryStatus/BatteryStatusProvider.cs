@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using ToolControlHardware.Batteries;
-using ToolControlHardware.Batteries.Official.Specification.Versions;
 using ToolControlHardware.Communication.Commands;
 using ToolControlSystem.Enums;
 using Common;

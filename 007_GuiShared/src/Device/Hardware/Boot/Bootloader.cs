@@ -6,7 +6,6 @@ using GuiShared.Device.Hardware.Interfaces;
 using GuiShared.ViewModels;
 using ToolControlHardware.Communication.Commands;
 using Common;
-using ToolControlHardware.Driver;
 using ToolControlSystem.Enums;
 
 namespace GuiShared.Device.Hardware.Boot

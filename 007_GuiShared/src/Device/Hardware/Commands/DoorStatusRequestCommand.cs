@@ -10,7 +10,7 @@ namespace GuiShared.Device.Hardware.Commands
     public class DoorStatusRequestCommand : AbstractCommandProvider
     {
         public DoorStatusRequestCommand(Action<CommandResults> callback = null)
-            : base(HardwareCommands.GET_DOOR_STATUS_COMMAND, callback, requiresResponse: true, timeoutMillisecs: 2000)
+            : base(HardwareCommands.GET_DOOR_STATUS_COMMAND, callback, logSuccessResponse: true, timeoutMillisecs: 2000)
         {
             mPayload = new byte[0];
         }

@@ -10,7 +10,7 @@ namespace GuiShared.Device.Hardware.Commands
     public class RebootCommand : AbstractCommandProvider
     {
         public RebootCommand(Action<CommandResults> callback)
-            : base(HardwareCommands.BOOT_REBOOT_COMMAND, callback, requiresResponse: false, timeoutMillisecs: 2000)
+            : base(HardwareCommands.BOOT_REBOOT_COMMAND, callback, logSuccessResponse: false, timeoutMillisecs: 2000)
         {
             mPayload = new byte[] {(byte)RebootPowerConfirm.Reboot};
         }

@@ -22,7 +22,7 @@ namespace GuiShared.Device.Hardware.EmbeddedDisplay
 		public EDC_LockBoardLockDiagnosticsVM(IDisplayManagerBase info, LockBoardLockDiagnosticsVM lockDiagnosticsVM) :
 			base(info, "Lock Test".PadRight(info.EmbeddedDisplay.DisplayColumns) + "Status", new List<IMenuButtonProvider>()
 			{
-				new MainMenuItem("Move lock", info.CommandFactory.Create((_) => { })),
+				new MainMenuItem("Move lock", info.CommandFactory.Create((_) => { }, ConditionLocations.All)),
 				new TimeAdjustMenuItem("U Time", lockDiagnosticsVM.UnlockDelayTime, info),
 				new TimeAdjustMenuItem("L Time", lockDiagnosticsVM.LockDelayTime, info)
 			},

@@ -9,7 +9,6 @@ using GuiShared.Device.Hardware.Interfaces;
 using GuiShared.ViewModels;
 using ToolControlHardware.Communication.Commands;
 using ToolControlSystem;
-using ToolControlSystem.DeviceSupport.Enums;
 using ToolControlSystem.Enums;
 
 namespace GuiShared.Device.Hardware.EmbeddedDisplay
@@ -187,7 +186,7 @@ namespace GuiShared.Device.Hardware.EmbeddedDisplay
             {
                 // With no items, line 1 is overwritten with the message, even when the title took
                 // two lines.
-                mDisplayStrings[1] = "   " + LocalizedText.GUIStrings.NoneAvailable;
+                mDisplayStrings[1] = "   " + ToolControlSystem.LocalizedText.GUIStrings.NoneAvailable;
             }
 
             mDisplayRegistration?.SetTextRequest(mDisplayStrings);

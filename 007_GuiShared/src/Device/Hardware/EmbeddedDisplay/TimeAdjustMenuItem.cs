@@ -21,7 +21,7 @@ namespace GuiShared.Device.Hardware.EmbeddedDisplay
 			mBaseName = displayName;
 			mDisplayName = s;
 			mShortDisplayName = s;
-			SelectCommand = info.CommandFactory.Create((_) => { });
+			SelectCommand = info.CommandFactory.Create((_) => { }, ToolControlSystem.Enums.ConditionLocations.All);
 		}
 
 		public string DisplayName

@@ -25,7 +25,7 @@ namespace GuiShared.Device.Hardware.LockBoard_PI
             // incoming board messages to them.
             DrawerStateChangeEventProvider = CreateMessageHandler(() => new DrawerStateChangeEventProvider());
             LockStatusProvider = CreateMessageHandler(() => new LockStatusProvider());
-            BatteryStatusProvider = CreateMessageHandler(() => new BatteryStatusProvider(this, batteryConfig));
+            BatteryStatusProvider = CreateMessageHandler(() => new BatteryStatusProvider(this, batteryConfig, false));
             mUpdateHandler = new BatteryStatusUpdateHandler(BatteryStatusProvider);
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using GuiShared.Device.Hardware.EmbeddedDisplay;
 using GuiShared.ViewModels;
-using ToolControlSystem.Device;
 using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedText;
 

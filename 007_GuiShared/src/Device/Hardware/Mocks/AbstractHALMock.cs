@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Common;
+using ToolControlSystem;
 using GuiShared.Device.Hardware.Interfaces;
 using ToolControlSystem.Enums;
 using System.Linq;

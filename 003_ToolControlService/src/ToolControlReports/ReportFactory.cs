@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using ToolControlReports.Nodes;
+using ToolControlSystem.Enums;
+using ToolControlSystem.Wcf;
+
+namespace ToolControlReports
+{
+    public static class ReportFactory
+    {
+        public static AbstractReport CreateReport(WcfReportRequestData request, ReportTreeNode layout)
+        {
+            return new EventLogReport(request, layout);
+        }
+
+        /// <summary>
+        /// Rows of the requested report; a null layout is read from the request's XML and null
+        /// headers are the report's visible columns.
+        /// </summary>
+        public static List<string[]> GetReportData(WcfReportRequestData request, ReportTreeNode layout, List<ReportHeader> headers)
+        {
+            var report = CreateReport(request, layout ?? AbstractReport.DataContractDeserializeReportNodes(request.ReportXmlString));
+            return report.GetReportData(headers ?? report.GetReportHeaders(request.SupportHotLinks, false, out _), request);
+        }
+
+        public static ReportExporter ExporterFactory(ReportAttachmentTypes type, string title, List<string> subTitles,
+            List<(string Name, string LocalizedName)> headers, List<string[]> rows, IProgress<int> progress)
+        {
+            if (type == ReportAttachmentTypes.Tiff)
+            {
+                throw new NotSupportedException("TIFF report attachments are not supported");
+            }
+            return new ReportExporter(type, title, subTitles, headers, rows, progress);
+        }
+    }
+}
