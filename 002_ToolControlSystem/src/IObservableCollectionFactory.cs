@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using Common;
 using ToolControlSystem.Wcf;
 using System.ServiceModel;
-using ToolControlSystem.Helpers;
 using ToolControlSystem.Interfaces;
 
 namespace ToolControlSystem

@@ -4,6 +4,7 @@ using Common;
 using Common.Timers;
 using Database;
 using Database.Getters;
+using Database.Update;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;

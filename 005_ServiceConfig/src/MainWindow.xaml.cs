@@ -8,7 +8,6 @@ namespace Service_Config
     using ToolControlService.FileManagement;
     using ToolControlSystem;
     using ToolControlSystem.Enums;
-    using ToolControlSystem.FileLocation;
     using ToolControlSystem.FileTransfer;
     using System;
     using System.ComponentModel;

@@ -7,10 +7,8 @@ namespace Service_Config
     using ToolControlService.FileManagement;
     using ToolControlSystem;
     using ToolControlSystem.Enums;
-    using ToolControlSystem.FileLocation;
     using ToolControlSystem.FileTransfer;
     using Service_Config.UserControls;
-    using Service_Config.UserControls.ServiceConfigSecurityTab;
 
     /// <summary>
     /// Mediator

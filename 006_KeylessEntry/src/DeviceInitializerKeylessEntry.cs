@@ -12,7 +12,7 @@ namespace KeylessEntry
     {
         public AvaloniaDeviceInfo CreateDevice(Mutex mutex, ApplicationTypes applicationType)
         {
-            var results = base.Initialize(applicationType, DeviceHardwareTypes.KeylessEntry, showSplash: false, mutex);
+            var results = base.Initialize(applicationType, DeviceHardwareTypes.KeylessEntry, isReinit: false, mutex);
 
             return new AvaloniaDeviceInfo(results);
         }

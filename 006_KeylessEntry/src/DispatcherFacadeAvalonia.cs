@@ -4,13 +4,13 @@ using System;
 namespace KeylessEntry
 {
     /// <summary>
-    /// Any event published through this facade throws.
+    /// Events published for the UI thread are posted to the Avalonia dispatcher.
     /// </summary>
     class DispatcherFacadeAvalonia : IDispatcherFacade
     {
         public void BeginInvoke(Delegate method, object arg)
         {
-            throw new NotImplementedException("to do");
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => method.DynamicInvoke(arg));
         }
     }
 }

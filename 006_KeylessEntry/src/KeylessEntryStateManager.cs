@@ -70,11 +70,11 @@ namespace KeylessEntry
 
 		protected override IMainHwInterface CreateHwInterface(IDeviceInfoBase deviceInfo, bool isTestMode)
 		{
-			// A refrigerator hardware config selects the fridge variant of the same hardware
-			// class.
-			bool isFridge = deviceInfo.DeviceParameters.HardwareConfig == DeviceHardwareTypes.KeylessEntryRefrigerator;
+			// The emulator hardware config (set by the emulator serial numbers) runs the simulator
+			// in place of the lock board.
+			bool isEmulator = deviceInfo.DeviceParameters.HardwareConfig == DeviceHardwareTypes.KeylessEntryEmulator;
 
-			return new KeylessEntryHardware(deviceInfo, isFridge, isTestMode);
+			return new KeylessEntryHardware(deviceInfo, isEmulator, isTestMode);
 		}
 		
 		protected override void DeviceSpecificDispose()

@@ -8,6 +8,7 @@ using System.Threading;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Events;
+using ToolControlSystem.FileTransfer;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 using Common.EventAggregator;

@@ -4,7 +4,6 @@ using System.Linq;
 using Database;
 using Database.Getters;
 using Database.Update;
-using ToolControlSystem.Eventlog;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 
@@ -50,7 +49,7 @@ namespace GuiShared
 
                 //compartments that were deleted while the device was offline
                 List<WcfCompartmentUpdate> deletes = compartmentPendingUpdates.Where(pu => compartments.All(c => c.CompartmentNumber != pu.UpdateId))
-                    .Select(pu => new WcfCompartmentUpdate(pu.SecondaryId, pu.LocationId, CompartmentTypes.Tool, pu.UpdateId, isdeleting: true)).ToList();
+                    .Select(pu => new WcfCompartmentUpdate(pu.SecondaryId, pu.LocationId, CompartmentTypes.Tool, pu.UpdateId, isDeleting: true)).ToList();
 
                 // Deletes are sent before updates. UpdateId is matched against CompartmentNumber,
                 // and a pending row with no local compartment counts as a delete.

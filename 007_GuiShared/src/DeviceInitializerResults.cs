@@ -3,7 +3,7 @@ using System.Data.Common;
 using System.Threading;
 using Database;
 using ToolControlSystem;
-using ToolControlSystem.Eventlog;
+using ToolControlSystem.Enums;
 
 namespace GuiShared
 {

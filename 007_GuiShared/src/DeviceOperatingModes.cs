@@ -20,7 +20,10 @@ namespace GuiShared
 
         Diagnostics,
 
-        ServiceConnectionDiagnostics
+        ServiceConnectionDiagnostics,
+
+        InUse = Audit,
+        AwaitingUse = Normal
     }
 
     public static class DeviceOperatingModesExtensionMethods

@@ -18,13 +18,15 @@ namespace GuiShared
     private readonly bool mTestmode;
     private readonly Action<Action> mUiThreadHandlerSync;
     private readonly Action<Action> mUiThreadHandlerAsync;
+    private readonly bool mAsyncEvents;
 
     /// <summary>
-    /// The UI thread delegates are supplied by the host; only the sync one is used by Get, and a
-    /// null value makes DisplayOverlay_UI actions do nothing.
+    /// The UI thread delegates are supplied by the host; Get uses the sync one unless asyncEvents
+    /// is set, and a null value makes DisplayOverlay_UI actions do nothing.
     /// </summary>
-    public ErrorHandlerFactory(IDisplayManagerBase info, Action<Action> uiThreadHandlerSync, Action<Action> uiThreadHandlerAsync, HandlerType handlerType = HandlerType.DisplayOverlay, bool testMode = false)
+    public ErrorHandlerFactory(IDisplayManagerBase info, Action<Action> uiThreadHandlerSync, Action<Action> uiThreadHandlerAsync, HandlerType handlerType = HandlerType.DisplayOverlay, bool testMode = false, bool asyncEvents = false)
     {
+      mAsyncEvents = asyncEvents;
       mInfo = info;
       mUiThreadHandlerSync = uiThreadHandlerSync;
       mUiThreadHandlerAsync = uiThreadHandlerAsync;
@@ -54,7 +56,7 @@ namespace GuiShared
         case HandlerType.DisplayOverlay_UI:
           // Runs the guarded action through the UI thread delegate and does nothing when that
           // delegate is null.
-          return () => { mUiThreadHandlerSync?.Invoke(() => ExceptionHelper.ExceptionDisplayHandler(location, mInfo, theAction)); };
+          return () => { (mAsyncEvents ? mUiThreadHandlerAsync : mUiThreadHandlerSync)?.Invoke(() => ExceptionHelper.ExceptionDisplayHandler(location, mInfo, theAction)); };
 
         default:
           throw new NotImplementedException();

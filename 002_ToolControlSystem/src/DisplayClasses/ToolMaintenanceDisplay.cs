@@ -1,7 +1,6 @@
 using Common;
 using System;
 using ToolControlSystem.Enums;
-using ToolControlSystem.Helpers;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 

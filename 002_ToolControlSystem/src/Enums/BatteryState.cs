@@ -14,7 +14,28 @@ namespace ToolControlSystem.Enums
         Idle,
         Disconnected,
         PowerFault,
-        PowerFaultDisconnected
+        PowerFaultDisconnected,
+
+        // Names the status decoder, the displays and the simulators use.
+        ConnectedNotCharging = Connected,
+        Full = Connected,
+        BATTERY_NORMAL = Connected,
+        ConnectedCharging = Charging,
+        BatteryCharging = Charging,
+        BATTERY_CHARGING = Charging,
+        DisconnectedByUser = Discharging,
+        DISCHARGING = Discharging,
+        BATTERY_DISCHARGING = Discharging,
+        NotPresent = Idle,
+        Disabled = Idle,
+        DisconnectedBatteryPresent = Disconnected,
+        Removed = Disconnected,
+        BatteryRemoved = Disconnected,
+        BATTERY_MISSING = Disconnected,
+        NotGood_Inserted = PowerFault,
+        BatteryFaulted = PowerFault,
+        NotGood_NotInserted = PowerFaultDisconnected,
+        BatteryFaultedRemoved = PowerFaultDisconnected
     }
 
     public static class BatteryStateExtensions

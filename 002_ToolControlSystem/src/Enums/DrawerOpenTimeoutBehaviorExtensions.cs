@@ -6,7 +6,7 @@ namespace ToolControlSystem.Enums
         /// A zero timeout means no action whatever the lock setting; otherwise the lock flag
         /// chooses lock-and-log or log only.
         /// </summary>
-        public static DrawerOpenTimeoutBehavior GetMode(int drawerOpenTimeoutSeconds, bool lockAtDrawerOpenTimeout)
+        public static DrawerOpenTimeoutBehavior GetMode(this int drawerOpenTimeoutSeconds, bool lockAtDrawerOpenTimeout)
         {
             return drawerOpenTimeoutSeconds == 0 ? DrawerOpenTimeoutBehavior.NoAction :
                    lockAtDrawerOpenTimeout ? DrawerOpenTimeoutBehavior.LockAndLogUser :

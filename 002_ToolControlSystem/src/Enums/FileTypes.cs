@@ -2,10 +2,6 @@ namespace ToolControlSystem.Enums
 {
     public enum FileTypes
     {
-        AdminClientLocalUserUpdate,
-        AdminClientUpdate,
-        AdminUpdate,
-        AdminUpdateLocalUser,
         ArchiveImage,
         Attachment,
         BadgeScannerFormat,
@@ -29,7 +25,6 @@ namespace ToolControlSystem.Enums
         DeviceRecoveryInfo,
         DeviceSoftware,
         DeviceSoftwareInfo,
-        DeviceUpdate,
         DevLog,
         DialogColumns,
         DownloadAttachment,
@@ -53,13 +48,9 @@ namespace ToolControlSystem.Enums
         JobMappingTool,
         JobSettings,
         JobSettingsFoam,
-        KelUpdate,
         KeylessEntrySoftwarePackage,
-        KeylessEntryUpdate,
         KioskSoftwarePackage,
-        KioskUpdate,
         LanguageKeyList,
-        LhcUpdate,
         License,
         LicenseFile,
         LicFile,
@@ -79,7 +70,6 @@ namespace ToolControlSystem.Enums
         PocketSilhouette,
         PocketSilhouetteColor,
         PortalSoftwarePackage,
-        PortalUpdate,
         ProfileImages,
         ReportAttachment,
         Reports,
@@ -98,15 +88,12 @@ namespace ToolControlSystem.Enums
         ServicePreferences,
         Session,
         SignatureFile,
-        SmartDeviceUpdate,
         StandardLogs,
-        TcmUpdate,
         Tool,
         ToolConfigBackup,
         ToolConfigFile,
         ToolConfigRestore,
         ToolCribSoftwarePackage,
-        ToolCribUpdate,
         ToolDiagnostics,
         ToolErrorLogs,
         ToolHolder,
@@ -121,6 +108,21 @@ namespace ToolControlSystem.Enums
         WorkflowForm,
         WorkflowLogPage,
 
-        DataBase = Database
+        DataBase = Database,
+
+        // Update packages: the service's download names and the applications' names.
+        AdminClientUpdate = ToolUsageSoftwarePackage,
+        AdminUpdate = ToolUsageSoftwarePackage,
+        AdminClientLocalUserUpdate = ToolUsageSoftwarePackageLocalUser,
+        AdminUpdateLocalUser = ToolUsageSoftwarePackageLocalUser,
+        DeviceUpdate = ToolUsageDeviceSoftwarePackage,
+        SmartDeviceUpdate = ToolUsageDeviceSoftwarePackage,
+        ToolCribUpdate = ToolCribSoftwarePackage,
+        TcmUpdate = ToolCribSoftwarePackage,
+        KioskUpdate = KioskSoftwarePackage,
+        LhcUpdate = KioskSoftwarePackage,
+        PortalUpdate = PortalSoftwarePackage,
+        KeylessEntryUpdate = KeylessEntrySoftwarePackage,
+        KelUpdate = KeylessEntrySoftwarePackage
     }
 }

@@ -5,5 +5,7 @@ namespace ToolControlSystem.Enums
     [TypeConverter(typeof(IssuedToolLockOutModeLocalizedEnumConverter))]
     public enum IssuedToolLockOutMode
     {
+        Disabled,
+        Enabled
     }
 }

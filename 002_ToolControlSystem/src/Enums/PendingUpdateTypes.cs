@@ -11,7 +11,6 @@ namespace ToolControlSystem.Enums
         BatteryUpdate,
         Category,
         Certification,
-        Charging,
         Customization,
         Database1,
         DefaultTool,
@@ -81,6 +80,7 @@ namespace ToolControlSystem.Enums
 
         ControllerDBChange = ServiceDBChange,
         CompartmentInfo = Tool,
+        Charging = Tool,
         Master = MasterTool,
         MasterTools = MasterTool,
         AssignedTools = AssignToTool,

@@ -39,6 +39,7 @@ namespace ToolControlSystem.Enums
         WaitingForCourier,
         WaitingForEmployee,
         WaitingToBeReceived,
-        WrongTool
+        WrongTool,
+        Lost
     }
 }

@@ -29,6 +29,11 @@ namespace ToolControlSystem.Wcf
         public WcfCustomText AbbrevText { get; set; }
 
         /// <summary>
+        /// The name in the current UI language.
+        /// </summary>
+        public string DisplayName => NameText?.ToString();
+
+        /// <summary>
         /// Colour as "#RRGGBB".
         /// </summary>
         [DataMember]

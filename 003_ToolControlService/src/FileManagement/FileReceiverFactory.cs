@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using ToolControlSystem.FileInterchange;
 using Log = Common.Log;
 using ToolControlService.FileManagement.Attachments;
 

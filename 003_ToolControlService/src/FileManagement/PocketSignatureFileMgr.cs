@@ -5,7 +5,6 @@ using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 using System.Linq;
-using ToolControlSystem.FileInterchange;
 
 namespace ToolControlService.FileManagement
 {

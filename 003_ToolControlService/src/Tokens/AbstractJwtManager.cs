@@ -6,6 +6,7 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using ToolControlOperations;
 using ToolControlSystem;
+using ToolControlSystem.Extensions;
 using ToolControlSystem.Wcf;
 
 namespace ToolControlService.Tokens

@@ -3,6 +3,7 @@ using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 using ToolControlOperations;
 using ToolControlSystem;
+using ToolControlSystem.Extensions;
 using ToolControlSystem.Wcf;
 
 namespace ToolControlService.Tokens

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
 using System.Security;
 using System.Text;
 using ToolControlSystem.Enums;
@@ -12,8 +11,8 @@ using ToolControlSystem.Enums;
 namespace ToolControlReports
 {
     /// <summary>
-    /// Writes a report's title, subtitles and table to a file as HTML (Html, Inline), tab-separated
-    /// text (Txt) or a one-sheet workbook (Xlsx).
+    /// Writes a report's title, subtitles and table to a file: a one-sheet workbook for Xlsx,
+    /// tab-separated text for the other types (whose files GetDefaultExtension names .txt).
     /// </summary>
     public class ReportExporter
     {
@@ -39,30 +38,18 @@ namespace ToolControlReports
         {
             var headerNames = mHeaders.Select(h => h.LocalizedName ?? h.Name).ToList();
             var rows = mRows.Select(r => r.Take(headerNames.Count).ToArray()).ToList();
-            switch (mType)
+            if (mType == ReportAttachmentTypes.Xlsx)
             {
-                case ReportAttachmentTypes.Txt:
-                    var text = new StringBuilder();
-                    new[] { mTitle }.Concat(mSubTitles).ToList().ForEach(l => text.AppendLine(l));
-                    text.AppendLine();
-                    text.AppendLine(string.Join("\t", headerNames));
-                    rows.ForEach(r => text.AppendLine(string.Join("\t", r)));
-                    File.WriteAllText(filePath, text.ToString(), Encoding.UTF8);
-                    break;
-                case ReportAttachmentTypes.Xlsx:
-                    WriteXlsx(filePath, headerNames, rows);
-                    break;
-                default:
-                    var html = new StringBuilder("<html><head><meta charset=\"utf-8\"></head><body>");
-                    html.Append($"<h1>{WebUtility.HtmlEncode(mTitle)}</h1>");
-                    mSubTitles.ForEach(s => html.Append($"<p>{WebUtility.HtmlEncode(s)}</p>"));
-                    html.Append("<table border=\"1\"><tr>");
-                    headerNames.ForEach(h => html.Append($"<th>{WebUtility.HtmlEncode(h)}</th>"));
-                    html.Append("</tr>");
-                    rows.ForEach(r => html.Append("<tr>" + string.Concat(r.Select(c => $"<td>{WebUtility.HtmlEncode(c)}</td>")) + "</tr>"));
-                    html.Append("</table></body></html>");
-                    File.WriteAllText(filePath, html.ToString(), Encoding.UTF8);
-                    break;
+                WriteXlsx(filePath, headerNames, rows);
+            }
+            else
+            {
+                var text = new StringBuilder();
+                new[] { mTitle }.Concat(mSubTitles).ToList().ForEach(l => text.AppendLine(l));
+                text.AppendLine();
+                text.AppendLine(string.Join("\t", headerNames));
+                rows.ForEach(r => text.AppendLine(string.Join("\t", r)));
+                File.WriteAllText(filePath, text.ToString(), Encoding.UTF8);
             }
             mProgress?.Report(100);
             if (openWhenDone)

@@ -26,10 +26,6 @@ namespace ToolControlReports
         public static ReportExporter ExporterFactory(ReportAttachmentTypes type, string title, List<string> subTitles,
             List<(string Name, string LocalizedName)> headers, List<string[]> rows, IProgress<int> progress)
         {
-            if (type == ReportAttachmentTypes.Tiff)
-            {
-                throw new NotSupportedException("TIFF report attachments are not supported");
-            }
             return new ReportExporter(type, title, subTitles, headers, rows, progress);
         }
     }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using ToolControlSystem.Wcf;
 using ToolControlSystem.EventLog.DbChange;
 using ToolControlSystem.LocalizedText;
-using Database.ParsedXml;
 using Database.Getters;
 
 namespace Database.ChangeLogging

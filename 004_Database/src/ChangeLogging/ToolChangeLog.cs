@@ -1,6 +1,5 @@
 using Database.Getters;
 using Database.Update;
-using Database.Wrappers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -309,13 +308,13 @@ namespace Database.ChangeLogging {
                 // The configured display name of the user-defined field is read on each change, so
                 // the entry shows the name in use at logging time.
                 var serviceParam = new ServiceParametersDb(info.DbConnection);
-                WcfParameter param = serviceParam.Get(ParameterNamesService.ToolUserDefinedFieldName1);
+                WcfParameter param = serviceParam.Get(ParameterNamesService.USER_DEFINED_FIELD_TITLE_TOOL_01);
 
                 logs.Add(ToolLogBuilder.UserDefinedField01Change(info.LogTime, info.EmployeeId, update.ID, update.HomeLocationID, param.ValueText, old.User01, update.User01, parentLocationId));
             }
             if(update.User02 != old.User02) {
                 var serviceParam = new ServiceParametersDb(info.DbConnection);
-                WcfParameter param = serviceParam.Get(ParameterNamesService.ToolUserDefinedFieldName2);
+                WcfParameter param = serviceParam.Get(ParameterNamesService.USER_DEFINED_FIELD_TITLE_TOOL_02);
 
                 logs.Add(ToolLogBuilder.UserDefinedField02Change(info.LogTime, info.EmployeeId, update.ID, update.HomeLocationID, param.ValueText, old.User02, update.User02, parentLocationId));
             }

@@ -372,6 +372,16 @@ namespace Database.Getters
 
         #region Core Query Methods
 
+        protected static DbParameter GetDbParameter(string parameterName, SqlDbType sqlType, object value)
+        {
+            return DalFactory.GetDbParameter(parameterName, sqlType, value);
+        }
+
+        protected List<T_GET> Get(string dbQuery)
+        {
+            return Get(dbQuery, null);
+        }
+
         protected virtual List<T_GET> Get(string dbQuery, List<DbParameter> parameters, Action<DbDataReader> additionalExtract = null)
         {
             return Get(dbQuery, parameters, additionalExtract, null);

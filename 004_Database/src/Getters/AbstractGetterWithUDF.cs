@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using System.Xml.Serialization;
-using Database.Extensions;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
@@ -28,6 +27,13 @@ namespace Database.Getters
 
         private List<WcfUserDefinedField> mUserDefinedFields;
         private readonly IUserDefinedFieldCacheProvider mUdfCache;
+
+        protected AbstractGetterWithUdf(DbConnection dbConnection, UserDefinedFieldTargets targetTable, IUserDefinedFieldCacheProvider udfCache, string inheritedAlias, string leftJoinToParent)
+            : base(dbConnection, inheritedAlias, leftJoinToParent)
+        {
+            mTargetTable = targetTable;
+            mUdfCache = udfCache;
+        }
 
         /// <summary>
         /// The field list is loaded once, on first use, from the cache provider when there is one,

@@ -26,7 +26,7 @@ namespace Database.Getters
             /// The extractor gets the reader, the items keyed by primary key, and the item it
             /// returned for the previous row, and returns the item the current row belongs to.
             /// </summary>
-            public Func<(DbDataReader, IDictionary<int, T_GET>, T_GET), T_GET> Extractor;
+            public Func<(DbDataReader dr, IDictionary<int, T_GET> itemDictionary, T_GET lastItem), T_GET> Extractor;
             public string OrderByOverride;
         }
 

@@ -99,7 +99,7 @@ namespace Database.Getters
             var paramaters = new List<DbParameter>();
             mWcfMasterToolGetter.AddFiltering(joins, paramaters, filters, deactivated, partNumber, issueBehavior, returnVerify, issueVerify, tag, description_search);
 
-            return GetAll(offset, limit, out count, filters, innerJoins: joins, parameters: paramaters);
+            return GetAll(offset, limit, out count, filters, filters: joins, parameters: paramaters);
         }
 
         protected override bool SingleItemRequiresMutipleReads => true;

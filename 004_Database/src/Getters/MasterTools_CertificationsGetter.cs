@@ -70,7 +70,7 @@ INNER JOIN
                 DalFactory.GetDbParameter("@topParentId", SqlDbType.Int, topParentTool.ID),
                 DalFactory.GetDbParameter("@topParentMasterId", SqlDbType.Int, topParentTool.MasterToolID)
             };
-            return Get(GetDbQuery(innerJoins: inner), paramaters);
+            return Get(GetDbQuery(filter: null, additionalJoins: inner), paramaters);
         }
 
         public List<WcfIdRelation> FilterByCertificationId(int includedCertificationId)

@@ -123,6 +123,7 @@ namespace Database.Getters
 			{
 				mWcfMasterToolGetter = new WcfMasterToolGetter(
 					dbConnection: mDbConnection,
+					udfCache: mUserDefinedFieldCache,
 					leftJoinToParent: "ID = " + mWcfToolGetter.Alias + ".MasterToolID",
 					inheritedAlias: Alias);
 				// Added to the main query and to each multi-query so that filters naming the

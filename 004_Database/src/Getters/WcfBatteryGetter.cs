@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.Common;
 using ToolControlSystem.Wcf;
 using Newtonsoft.Json.Linq;
-using ToolControlSystem.ControlUnitApi.ContractResolvers;
 
 namespace Database.Getters
 {

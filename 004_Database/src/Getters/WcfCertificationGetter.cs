@@ -44,7 +44,7 @@ namespace Database.Getters
                DalFactory.GetDbParameter("@masterToolID",SqlDbType.Int,masterToolId)
             };
 
-            return Get(GetDbQuery(additionalJoins: additionalJoins), parameters);
+            return Get(GetDbQuery(filter: null, additionalJoins: additionalJoins), parameters);
         }
 
         public override WcfCertification ExtractFromDataReader(DbDataReader dr)

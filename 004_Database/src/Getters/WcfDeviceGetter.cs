@@ -72,7 +72,7 @@ namespace Database.Getters
             var condition = string.Format(
                 "{0}.SerialNumber = (SELECT ValueText FROM Parameters WHERE Name = '{1}')",
                 Alias,
-                ParameterNamesDevice.CurrentDeviceId);
+                ParameterNamesDevice.SerialNumber);
             return Get(GetDbQuery(condition), null).FirstOrDefault();
         }
 

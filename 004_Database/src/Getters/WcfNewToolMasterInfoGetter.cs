@@ -85,7 +85,7 @@ namespace Database.Getters
         {
             string mtAlias = Alias + "_mt";
             var innerQueryBuilder = new BasicQueryBuilder(
-                    leftJoin: "LEFT JOIN MasterTools as " + mtAlias + " ON " + mtAlias + ".ID = " + mWcfDefaultToolGetter.Alias + ".MasterIdDefault",
+                    joinToParent: "LEFT JOIN MasterTools as " + mtAlias + " ON " + mtAlias + ".ID = " + mWcfDefaultToolGetter.Alias + ".MasterIdDefault",
                     selects: mtAlias + ".IssueUnit AS " + Alias + "_IssueUnit");
 
             return innerQueryBuilder;

@@ -286,7 +286,7 @@ namespace Database.Getters
                 $@"({ToolsParentChildAlias}.ChildId IS NULL OR {ToolsParentChildAlias}.ParentId = @parentToolId)",
                 // Ensure the current parent itself isn't listed as a candidate
                 $@"{Alias}.Id <> @parentToolId",
-                $@"({Alias}_it.IssueBehavior IS NULL OR {Alias}_it.IssueBehavior<> {(int)Enums.ToolsIssueBehavior.IssuedExclusively})",
+                $@"({Alias}_it.IssueBehavior IS NULL OR {Alias}_it.IssueBehavior<> {(int)ToolControlSystem.Enums.ToolsIssueBehavior.IssuedExclusively})",
             };
             List<DbParameter> dbParams = new List<DbParameter>
             {

@@ -12,7 +12,7 @@ namespace Database.Update
     /// <summary>
     /// Certifications, each named by a CustomText row.
     /// </summary>
-    public class CertificationDb : IDbUpdaterFull<WcfCertification>, IDbDelete<WcfCertification>
+    public class CertificationDb : IDbUpdaterFull<WcfCertification>, IDbUpdaterBulk<WcfCertification>, IDbDelete<WcfCertification>
     {
         private readonly DbConnection mDbConnection;
         private readonly bool mUseIdentityPK;
@@ -31,6 +31,15 @@ namespace Database.Update
             new CustomTextDb(mDbConnection, mUseIdentityPK).Add(item.CustomText);
             item.Id = Insert(mDbConnection, "Certifications", mUseIdentityPK, "ID", item.Id,
                 ("CustomTextID", SqlDbType.Int, item.CustomText.Id), ("PinRequired", SqlDbType.Bit, item.PinRequired));
+        }
+
+        /// <summary>
+        /// Bulk path; the rows keep their Ids and their texts must already be stored.
+        /// </summary>
+        public void Add(List<WcfCertification> items)
+        {
+            BulkInsert(mDbConnection, "Certifications", items, new[] { ("ID", typeof(int)), ("CustomTextID", typeof(int)), ("PinRequired", typeof(bool)) },
+                i => new object[] { i.Id, i.CustomText?.Id, i.PinRequired });
         }
 
         public void Update(WcfCertification item)

@@ -15,7 +15,7 @@ namespace Database.Update
     /// Writes CustomText rows: the Localized flag and one text column per supported language, each
     /// named by its culture string (as WcfCustomTextGetter reads them).
     /// </summary>
-    public class CustomTextDb : IDbUpdaterFull<WcfCustomText>, IDbDelete<WcfCustomText>
+    public class CustomTextDb : IDbUpdaterFull<WcfCustomText>, IDbUpdaterBulk<WcfCustomText>, IDbDelete<WcfCustomText>
     {
         private readonly DbConnection mDbConnection;
         private readonly bool mUseIdentityPK;
@@ -46,6 +46,17 @@ namespace Database.Update
         public void Add(WcfCustomText text)
         {
             text.Id = Insert(mDbConnection, "CustomText", mUseIdentityPK, "ID", text.Id, Values(text));
+        }
+
+        /// <summary>
+        /// Bulk path; every text must already carry its Id.
+        /// </summary>
+        public void Add(List<WcfCustomText> texts)
+        {
+            var columns = new[] { ("ID", typeof(int)), ("Localized", typeof(bool)) }
+                .Concat(LanguageColumns.Select(lc => (lc.culture, typeof(string)))).ToArray();
+            BulkInsert(mDbConnection, "CustomText", texts, columns,
+                t => new object[] { t.Id, t.Localized }.Concat(LanguageColumns.Select(lc => lc.property.GetValue(t))).ToArray());
         }
 
         public void Update(WcfCustomText text)

@@ -1,10 +1,8 @@
 using System;
 using System.Data;
 using System.Data.Common;
-using Database.Extensions;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
-using ToolControlSystem.Helpers;
 
 namespace Database.Update
 {

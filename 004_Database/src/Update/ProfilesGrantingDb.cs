@@ -7,7 +7,6 @@ using ToolControlSystem.Enums;
 using System.Data;
 using System.Data.SqlClient;
 using ToolControlSystem.Interfaces;
-using ToolControlSystem.Helpers;
 using ToolControlSystem.DisplayClasses;
 using ToolControlSystem.Structs;
 using ToolControlSystem.Get_Methods;

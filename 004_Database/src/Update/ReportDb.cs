@@ -6,7 +6,6 @@ using System.Data.Common;
 using System.Data.SqlClient;
 using ToolControlSystem.Enums;
 using ToolControlSystem.DisplayClasses.Reports;
-using ToolControlSystem.Helpers;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.SharedRabbitClasses;
 using ToolControlSystem.Structs;

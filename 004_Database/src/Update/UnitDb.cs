@@ -12,7 +12,7 @@ namespace Database.Update
     /// <summary>
     /// Units of issue, each named by a CustomText row.
     /// </summary>
-    public class UnitDb : IDbUpdaterFull<WcfUnit>, IDbDelete<WcfUnit>
+    public class UnitDb : IDbUpdaterFull<WcfUnit>, IDbUpdaterBulk<WcfUnit>, IDbDelete<WcfUnit>
     {
         private readonly DbConnection mDbConnection;
         private readonly bool mUseIdentityPK;
@@ -31,6 +31,15 @@ namespace Database.Update
             new CustomTextDb(mDbConnection, mUseIdentityPK).Add(item.CustomText);
             item.Id = Insert(mDbConnection, "Units", mUseIdentityPK, "ID", item.Id,
                 ("CustomTextID", SqlDbType.Int, item.CustomText.Id), ("AllowDecimals", SqlDbType.Bit, item.AllowDecimals));
+        }
+
+        /// <summary>
+        /// Bulk path; the rows keep their Ids and their texts must already be stored.
+        /// </summary>
+        public void Add(List<WcfUnit> items)
+        {
+            BulkInsert(mDbConnection, "Units", items, new[] { ("ID", typeof(int)), ("CustomTextID", typeof(int)), ("AllowDecimals", typeof(bool)) },
+                i => new object[] { i.Id, i.CustomText?.Id, i.AllowDecimals });
         }
 
         public void Update(WcfUnit item)

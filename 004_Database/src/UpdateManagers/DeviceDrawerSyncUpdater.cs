@@ -2,6 +2,7 @@ using ToolControlSystem.Wcf;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
+using Database.ChangeLogging;
 using Database.Getters;
 using Database.Update;
 using ToolControlSystem;

@@ -289,7 +289,7 @@ namespace Database.UpdateManagers
 
                 if (mIsService)
                 {
-                    RecordedEvents.AddRange(MasterToolChangeLogger.LogChanges(mUpdate.MasterTool, null, logInfo));
+                    RecordedEvents.AddRange(MasterToolChangeLogger.LogChanges(mUpdate.MasterTool, null, logInfo, new WcfUserDefinedFieldGetter(logInfo.DbConnection, null, null).FilterByTargetTable(UserDefinedFieldTargets.MasterTools)));
                 }
 
                 // The master tool is added first so that its ID, which may be newly assigned, can

@@ -47,7 +47,7 @@ namespace Database.UpdateManagers
 
         public override void ManageUpdate(LogInfo logInfo)
         {
-            var toolDb = new ToolsDb(logInfo.DbConnection);
+            var toolDb = new ToolsDb(logInfo.DbConnection, false);
             var toolGetter = new WcfToolGetter(logInfo.DbConnection);
             var issuedToolDb = new IssuedToolDb(logInfo.DbConnection);
 

@@ -1,6 +1,5 @@
 using Database.ChangeLogging;
 using Database.Getters;
-using Database.Interfaces;
 using Database.UserDefinedFields;
 using Database.Validators;
 using ToolControlSystem;

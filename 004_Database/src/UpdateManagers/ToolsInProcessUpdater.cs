@@ -319,7 +319,7 @@ namespace Database.UpdateManagers
                 else if (new WcfToolInProcessGetter(dbConnection).FilterByTrackingId(existing.TrackingID.Value).Count > 0)
                     errors.Add(new ValidationError(-1, ValidationErrorTypes.AlreadyExists, FieldTypes.TrackingID, bagTag));
             }
-            else if (new ServiceParametersDb(dbConnection).Get(ParameterNamesService.TrackingBagsAutoCreate)?.ValueBoolean == false)
+            else if (new ServiceParametersDb(dbConnection).Get(ParameterNamesService.TRACKING_BAGS_AUTO_CREATE)?.ValueBoolean == false)
                 errors.Add(new ValidationError(-1, ValidationErrorTypes.DoesNotExist, FieldTypes.TrackingID, bagTag));
 
             return errors;

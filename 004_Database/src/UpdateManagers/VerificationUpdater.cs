@@ -100,11 +100,11 @@ namespace Database.UpdateManagers
             // A null list leaves the current assignments alone, while an empty list clears them.
             if (mUpdate.MasterToolIdsForIssue != null)
             {
-                RecordedEvents.AddRange(verificationDb.AssignToMasterTools(mUpdate.Verification, mUpdate.MasterToolIdsForIssue, isIssue: true));
+                RecordedEvents.AddRange(verificationDb.AssignToMasterTools(mUpdate.Verification, mUpdate.MasterToolIdsForIssue, forIssue: true));
             }
             if (mUpdate.MasterToolIdsForReturn != null)
             {
-                RecordedEvents.AddRange(verificationDb.AssignToMasterTools(mUpdate.Verification, mUpdate.MasterToolIdsForReturn, isIssue: false));
+                RecordedEvents.AddRange(verificationDb.AssignToMasterTools(mUpdate.Verification, mUpdate.MasterToolIdsForReturn, forIssue: false));
             }
 
             // The delete comes last, after the master-tool assignments have been removed.

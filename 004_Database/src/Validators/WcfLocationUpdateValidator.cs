@@ -6,7 +6,6 @@ using Common;
 
 using Database.DataObjects;
 using Database.Getters;
-using Database.StaticGetters;
 using Database.Update;
 
 using ToolControlSystem;

@@ -4,7 +4,6 @@ using System.Data.Common;
 using Common;
 
 using Database.Getters;
-using Database.StaticGetters;
 
 using ToolControlSystem;
 using ToolControlSystem.Enums;

@@ -8,7 +8,6 @@ using Database.Getters;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.EventLog;
-using ToolControlSystem.Helpers;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Wcf;
 

@@ -20,7 +20,7 @@ namespace Database.Validators
         public static List<ValidationError> Validate(this WcfToolResponsibilityUpdate update, DbConnection dbConnection, int targetDeviceLocationId, IUserDefinedFieldCacheProvider udfCache)
         {
             var errors = new List<ValidationError>();
-            var locationDb = new LocationDb(dbConnection);
+            var locationDb = new LocationDb(dbConnection, false);
             var locationGetter = new WcfLocationGetter(dbConnection);
             var toolGetter = new WcfToolGetter(dbConnection);
             // Ids with no matching tool are dropped here, so the checks over this list skip them,

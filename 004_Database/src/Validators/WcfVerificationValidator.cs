@@ -5,6 +5,7 @@ using System.Data.Common;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
+using LocalizedText = ToolControlSystem.LocalizedText;
 
 namespace Database.Validators
 {

@@ -1,6 +1,5 @@
 using Common;
 using Service_Config.UserControls;
-using ToolControlSystem.Configurations;
 
 namespace Service_Config.Database
 {

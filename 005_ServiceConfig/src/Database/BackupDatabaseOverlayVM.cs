@@ -1,7 +1,6 @@
 using Common;
 using Database;
 using GuiShared;
-using GuiShared.ViewModels.Base;
 using Service_Config.UserControls;
 using System;
 using System.Data.Common;

@@ -6,6 +6,7 @@ using Database;
 using ToolControlGUI.Shared;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
+using LocalizedText = ToolControlSystem.LocalizedText;
 
 namespace Service_Config.Database
 {

@@ -3,9 +3,6 @@ using GuiShared;
 using ToolControlGUI.Shared;
 using ToolControlOperations;
 using ToolControlSystem.Enums;
-using ToolControlSystem.ErrorHandling;
-using ToolControlSystem.ViewModels;
-using ToolControlSystem.ViewModels.Interfaces;
 
 namespace Service_Config.Database
 {

@@ -16,6 +16,7 @@ using ToolControlGUI.Shared;
 using ToolControlOperations;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
+using LocalizedText = ToolControlSystem.LocalizedText;
 using Log = Common.Log;
 
 namespace Service_Config.Database

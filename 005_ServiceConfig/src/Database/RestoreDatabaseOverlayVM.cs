@@ -8,6 +8,7 @@ using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
+using LocalizedText = ToolControlSystem.LocalizedText;
 using Log = Common.Log;
 
 namespace Service_Config.Database

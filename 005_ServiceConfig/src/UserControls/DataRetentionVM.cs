@@ -4,8 +4,8 @@ namespace Service_Config.UserControls
     using System.Data.Common;
     using System.Windows.Input;
     using Common;
-    using Database;
-    using Database.Update;
+    using global::Database;
+    using global::Database.Update;
     using GuiShared;
     using ToolControlGUI;
     using ToolControlGUI.Shared;
@@ -50,7 +50,7 @@ namespace Service_Config.UserControls
                             // reached while the preference is off.
                             new MessageOverlayVM(GUIStrings.ServiceRestartRequired, Manager, () => { Manager.Preferences.IsAutoClearHistoryEnabled = true; }).Launch();
                         }
-                    }, GUIStrings.Continue, GUIStrings.Cancel, validationHandlerOverride: HandlerType.None).Launch();
+                    }, GUIStrings.Continue, GUIStrings.Cancel).Launch();
                 }
             }
         }
@@ -75,7 +75,7 @@ namespace Service_Config.UserControls
                         {
                             new MessageOverlayVM(GUIStrings.ServiceRestartRequired, Manager, () => { Manager.Preferences.IsAutoClearArchiveImagesEnabled = true; }).Launch();
                         }
-                    }, GUIStrings.Continue, GUIStrings.Cancel, validationHandlerOverride: HandlerType.None).Launch();
+                    }, GUIStrings.Continue, GUIStrings.Cancel).Launch();
                 }
             }
         }

@@ -1,7 +1,6 @@
 using Common;
 using GuiShared;
 using GuiShared.Diagnostics;
-using GuiShared.Interfaces;
 using GuiShared.ServiceInterface;
 using GuiShared.ViewModels;
 using Service_Config.Database;
@@ -21,7 +20,7 @@ using ToolControlSystem.Enums;
 using ToolControlSystem.FileTransfer;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.LocalizedText;
-using ToolControlSystem.ServiceInterface.StreamHelpers;
+using ToolControlSystem.ServiceInterface;
 using ToolControlSystem.Wcf;
 
 namespace Service_Config.UserControls

@@ -1,6 +1,5 @@
 using Common;
 using GuiShared;
-using GuiShared.Interfaces;
 using GuiShared.ViewModels;
 using System.ServiceProcess;
 using System.Windows.Input;

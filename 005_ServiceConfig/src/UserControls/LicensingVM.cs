@@ -1,6 +1,5 @@
 using Common;
 using GuiShared;
-using GuiShared.Interfaces;
 using GuiShared.ViewModels;
 using Microsoft.Win32;
 using System;

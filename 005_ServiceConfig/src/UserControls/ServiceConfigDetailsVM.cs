@@ -3,7 +3,6 @@ using ToolControlGUI;
 using ToolControlGUI.Shared;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
-using ToolControlSystem.EventHandlerArgs;
 using ToolControlSystem.Interfaces;
 
 namespace Service_Config.UserControls

@@ -120,12 +120,12 @@ namespace KeylessEntry.Hardware
             {
                 // Create the LCD and 4 keypad.
                 mLcdManager = new KeylessEntryLcdManager(this.Info);
-                Initializer lcdInitializer = mLcdManager.GetInitializer();
+                CFA835.Initializer lcdInitializer = mLcdManager.GetInitializer();
                 lcdInitializer.Start((ConditionInfo r) => this.OnLcdManagerInit(r, lcdInitializer));
             });
         }
 
-        private void OnLcdManagerInit(ConditionInfo result, Initializer lcdInitializer)
+        private void OnLcdManagerInit(ConditionInfo result, CFA835.Initializer lcdInitializer)
         {
             ExceptionHelper.ExceptionHandlerErrorCallback(ConditionLocations.InitializationInterface2, this.OnInitializeComplete, () =>
             {
@@ -367,7 +367,7 @@ namespace KeylessEntry.Hardware
             //
             // Change LCD Backlight.
             //
-            mLcdManager.SetLowPowerMode(enable: true);
+            mLcdManager.SetLowPowerMode(isLowPowerMode: true);
         }
 
         //======================================================================

@@ -243,11 +243,11 @@ internal class KeylessEntryLcdManager : IDisposable
     /// Returns the glyph list only while no hardware is assigned; null means the display was
     /// already set up.
     /// </summary>
-    public Initializer? GetInitializer()
+    public CFA835.Initializer? GetInitializer()
     {
         if (mLcdHardware == null)
         {
-            return new Initializer(new[]
+            return new CFA835.Initializer(new[]
             {
                 mLockIcon,
                 mUnlockedIcon,

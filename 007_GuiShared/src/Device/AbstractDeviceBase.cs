@@ -377,7 +377,7 @@ namespace GuiShared.Device
             // runs once the user closes the message.
             if( ProgramMutex == null )
             {
-                new MessageOverlayVM( GUIStrings.InstanceAlreadyRunning, this, noAction: () =>
+                new MessageOverlayVM( GUIStrings.InstanceAlreadyRunning, this, callback: () =>
                 {
                     Log.Write( "Failed to acquire mutex, shutting down" );
                     Dispose();

@@ -39,7 +39,8 @@ namespace GuiShared.Device
             ShuttingDown,
             Diagnostics,
             DeviceUnsecured,
-            DeviceReserved
+            DeviceReserved,
+            Available = Idle
         }
 
         private StateManagerStates mCurrentState = StateManagerStates.Initializing;

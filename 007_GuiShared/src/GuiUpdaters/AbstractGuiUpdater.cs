@@ -66,7 +66,7 @@ namespace GuiShared.GuiUpdaters
             }
         }
 
-        public virtual void ManageUpdate(LogInfo logInfo, IEventAggregator eventAggregator, bool saveEventLogs)
+        public virtual void ManageUpdate(LogInfo logInfo, IEventAggregator eventAggregator, bool saveEventLogs = true)
         {
             lock (mLockObject)
             {

@@ -444,7 +444,7 @@ namespace GuiShared.ServiceInterface
                 // The token is written to the database before the service confirms it, and the
                 // in-memory copy is set only after JwtTokenAuthenticate succeeds. If confirmation
                 // fails, the stored token exists but the in-memory one does not.
-                new DeviceParametersDb(connection).UpdateSingleParameter(Enums.ParameterNamesDevice.Token, mServiceJoinResponseInfo.DeviceToken, null);
+                new DeviceParametersDb(connection).UpdateSingleParameter(Enums.ParameterNamesDevice.DeviceTokenString, mServiceJoinResponseInfo.DeviceToken, null);
             }
 
             Log.Write("Calling service to confirm token storage");
@@ -818,7 +818,7 @@ namespace GuiShared.ServiceInterface
                 var dPDb = new Database.Update.DeviceParametersDb(connection);
                 var deviceParamters = new List<ToolControlSystem.Wcf.WcfParameter>
                 {
-                    new ToolControlSystem.Wcf.WcfParameter(ToolControlSystem.Enums.ParameterNamesDevice.MacAddress,
+                    new ToolControlSystem.Wcf.WcfParameter(ToolControlSystem.Enums.ParameterNamesDevice.MacAddresses,
                         null)
                 };
 

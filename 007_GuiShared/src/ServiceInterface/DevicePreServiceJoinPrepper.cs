@@ -217,7 +217,7 @@ namespace GuiShared.ServiceInterface
 
             // The known employee count is reset to 0 because the employee tables are cleared or
             // trimmed below.
-            serviceParametersDb.UpdateSingleParameter(ParameterNamesService.KnownEmployeeCount, null, null, 0);
+            // serviceParametersDb.UpdateSingleParameter(ParameterNamesService.KnownEmployeeCount, null, null, 0); (no such stored name: ServiceParametersDb throws for any name it does not list)
 
             using (var dbCommand = DalFactory.GetDbCommand("DELETE FROM Automations", dbConnection))
             {

@@ -149,7 +149,7 @@ namespace GuiShared.ServiceInterface
             ServiceConnectionParameters serviceConnectionParams,
             IDeviceInfoBase info,
             IDeviceServiceConnector serviceConnector,
-            IServiceTimeSyncer timeSyncer,
+            IServiceTimeSyncer timeSyncer = null,
             bool immediateConnect = true)
         {
             mInfo = info;

@@ -17,7 +17,7 @@ namespace GuiShared.ServiceInterface
 			var credentialType = (int)joinInfo.CredentialType;
 			// Exactly one of badge or user name is stored as the main token, and the credential
 			// type is kept beside it so JoinServiceInfo can tell which it holds.
-			deviceParametersDb.UpdateSingleParameter(ParameterNamesDevice.ResumeJoinServiceToken, joinInfo.BadgeCredential ?? joinInfo.UserNameCredential, null, credentialType);
+			deviceParametersDb.UpdateSingleParameter(ParameterNamesDevice.ResumeJoinServiceCredentialType, joinInfo.BadgeCredential ?? joinInfo.UserNameCredential, null, credentialType);
 			// The hashed login is stored only as the second token; for a badge join it is null,
 			// which clears any earlier value.
 			deviceParametersDb.UpdateSingleParameter(ParameterNamesDevice.ResumeJoinServiceToken2, joinInfo.HashedUserLogin, null);
@@ -28,7 +28,7 @@ namespace GuiShared.ServiceInterface
 			var deviceParametersDb = new DeviceParametersDb(dbConnection);
 			deviceParametersDb.ServiceConnectionParametersStore(joinInfo.ServiceConnectionParams);
 			// A connect stores no resume tokens, so any left from an earlier join are wiped here.
-			deviceParametersDb.UpdateSingleParameter(ParameterNamesDevice.ConnectDeviceToService, null, null, null, null, true);
+			deviceParametersDb.UpdateSingleParameter(ParameterNamesDevice.InitialServiceConnectionCompleted, null, null, null, null, true);
 			ClearResumeTokens(deviceParametersDb);
 		}
 
@@ -51,7 +51,7 @@ namespace GuiShared.ServiceInterface
 				deviceParameters.ResumeJoinServiceToken = null;
 				deviceParameters.ResumeJoinServiceCredentialType = null;
 			}
-			parametersDb.UpdateSingleParameter(ParameterNamesDevice.ResumeJoinServiceToken, null, null, null);
+			parametersDb.UpdateSingleParameter(ParameterNamesDevice.ResumeJoinServiceCredentialType, null, null, null);
 
 			if (deviceParameters != null)
 			{

@@ -8,7 +8,6 @@ using Database.Update;
 using Common;
 using System.Transactions;
 using ToolControlSystem;
-using ToolControlSystem.Helpers;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 using ToolControlSystem.LocalizedText;

@@ -29,8 +29,7 @@ namespace GuiShared.ViewModels
                         Info,
                         UserInstructions,
                         mMenuOptionsCollection,
-                        CancelCommand,
-                        overrideTimeoutSeconds: null);
+                        CancelCommand);
             }
 
             base.Activate();

@@ -7,12 +7,9 @@ using ToolControlSystem.Interfaces;
 using ToolControlSystem.LocalizedText;
 using GuiShared.Device.Employees;
 using System;
-using ToolControlSystem.Wcf.Simulators;
 using Common;
 using Common.EventAggregator.Events;
 using GuiShared.Device.Hardware;
-using GuiShared.Device.Keypad;
-using Devices;
 using GuiShared.Device.Hardware.EmbeddedDisplay;
 
 namespace GuiShared.ViewModels

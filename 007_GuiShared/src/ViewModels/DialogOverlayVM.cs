@@ -6,11 +6,9 @@ using ToolControlSystem.Interfaces;
 using ToolControlSystem.LocalizedText;
 
 using System;
-using ToolControlSystem.Wcf.Simulators;
 using Common;
 using Common.EventAggregator.Events;
 using GuiShared.Device.Employees;
-using Devices;
 using GuiShared.Device.Hardware.EmbeddedDisplay;
 
 namespace GuiShared.ViewModels

@@ -39,10 +39,10 @@ namespace GuiShared.ViewModels
                 mEmbeddedDisplay = new EmbeddedDisplayMenuController(
                     info,
                     "Save changes?",    //english only
-                    new System.Collections.Generic.List<Device.Hardware.EmbeddedDisplay.MainMenuItem> {
-                        new Device.Hardware.EmbeddedDisplay.MainMenuItem("Return", CancelCommand),
-                        new Device.Hardware.EmbeddedDisplay.MainMenuItem("Save changes", () => AnswerCommand.Execute(true), ConditionLocations.UnsavedChangesVM_AnswerCommand, info),
-                        new Device.Hardware.EmbeddedDisplay.MainMenuItem("Clear changes", () => AnswerCommand.Execute(false), ConditionLocations.UnsavedChangesVM_AnswerCommand, info)
+                    new System.Collections.Generic.List<MainMenuItem> {
+                        new MainMenuItem("Return", CancelCommand),
+                        new MainMenuItem("Save changes", () => AnswerCommand.Execute(true), ConditionLocations.UnsavedChangesVM_AnswerCommand, info),
+                        new MainMenuItem("Clear changes", () => AnswerCommand.Execute(false), ConditionLocations.UnsavedChangesVM_AnswerCommand, info)
                     }, CancelCommand);
             }
         }

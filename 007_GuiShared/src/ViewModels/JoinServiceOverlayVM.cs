@@ -5,19 +5,15 @@ using System.Reflection;
 using System.ComponentModel;
 using System.Windows.Input;
 using System.ServiceModel.Channels;
-using GuiShared.Constants;
 using GuiShared.Events;
 using GuiShared.ServiceInterface;
 using Common;
-using LockerInterface;
 using Database;
 using GuiShared.Diagnostics;
 using Database.Getters;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedText;
-using ToolControlSystem.SettingsManagement;
-using UserManagement;
 using ToolControlSystem.Wcf;
 
 namespace GuiShared.ViewModels
@@ -59,6 +55,17 @@ namespace GuiShared.ViewModels
 		bool mForceCredentialPromptAtTryAgain = false;
 
 		#endregion
+
+		protected AbstractJoinServiceOverlayVM(IDeviceInfoBase info, string deviceSerialNumber, JoinServiceInfo joinInfo, Action<object> callback, bool launchedAtStartup)
+			: base(GUIStrings.ServiceConnection, info, enableSettingsCommand: true)
+		{
+			mDeviceInfo = info;
+			mDeviceSerialNumber = deviceSerialNumber;
+			mJoinInfo = joinInfo;
+			mCallback = callback;
+			mLaunchedAtStartup = launchedAtStartup;
+			mLockObject = new object();
+		}
 
 		#region Overrides
 

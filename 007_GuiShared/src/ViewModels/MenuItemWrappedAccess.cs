@@ -21,7 +21,7 @@ namespace GuiShared.ViewModels
         /// <returns>a callback to be called when your access action has complete</returns>
         public MenuItemWrappedAccess(string title, IDeviceInfoBase info, List<Permissions> requiredPermissions, ConditionLocations location, Action<Action<object>> accessActionWithCallback, Func<ToolControlSystem.ConditionInfo> precheckCall = null, Action chainedCallback = null, string shortDisplayTitle = null)
             : base(title, new Action(() => new AltLogInAccessVM(title, info, requiredPermissions, cb => accessActionWithCallback.Invoke(cb), precheckCall, chainedCallback).Launch()), location,
-                   info, shortDisplayTitle : shortDisplayTitle)
+                   info, shortDisplayName : shortDisplayTitle)
         {
         }
     }

@@ -14,7 +14,7 @@ namespace GuiShared.ViewModels
         /// The callback runs after the overlay finishes; a timeout of 0 is passed straight to the
         /// base class.
         /// </summary>
-        public MessageOverlayVM(string messageText, IDisplayManagerBase info, Action callback, int displayTimeoutSecs = 0, bool speakMessage = false, bool centerMessageText = false) : base(messageText, info, displayTimeoutSecs: displayTimeoutSecs, speakMessage: speakMessage, finalCallback: callbackInfo => { callback?.Invoke(); })
+        public MessageOverlayVM(string messageText, IDisplayManagerBase info, Action callback = null, int displayTimeoutSecs = 0, bool speakMessage = false, bool centerMessageText = false) : base(messageText, info, displayTimeoutSecs: displayTimeoutSecs, speakMessage: speakMessage, finalCallback: callbackInfo => { callback?.Invoke(); })
         {
             CenterMessageText = centerMessageText;
         }

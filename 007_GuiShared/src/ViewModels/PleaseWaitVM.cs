@@ -21,11 +21,11 @@ namespace GuiShared.ViewModels
         }
 
         public PleaseWaitVM(Action theWork, string waitMessage, IDisplayManagerBase info, ConditionLocations location,
-                            Action successAction, Action<ConditionCodes> exceptionAction, bool promptOnExit = true) : this(theWork,
+                            Action successAction = null, bool promptOnExit = true, Action exceptionAction = null) : this(theWork,
                                                                                                                            waitMessage,
                                                                                                                            info,
                                                                                                                            successAction,
-                                                                                                                           exceptionAction,
+                                                                                                                           code => exceptionAction?.Invoke(),
                                                                                                                            promptOnExit)
         {
             mConditionLocation = location;
@@ -36,7 +36,7 @@ namespace GuiShared.ViewModels
 
         private readonly bool mUseDisplayHandler = false;
 
-        public PleaseWaitVM(Action theWork, string waitMessage, IDisplayManagerBase info, Action successAction, Action<ConditionCodes> exceptionAction, bool promptOnExit = true) : base(info)
+        public PleaseWaitVM(Action theWork, string waitMessage, IDisplayManagerBase info, Action successAction = null, Action<ConditionCodes> exceptionAction = null, bool promptOnExit = true) : base(info)
         {
             mTheWork = theWork;
             WaitMessage = waitMessage;

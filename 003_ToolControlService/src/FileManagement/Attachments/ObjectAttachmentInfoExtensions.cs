@@ -13,7 +13,6 @@ using ToolControlSystem.Interfaces;
 using Newtonsoft.Json;
 using ToolControlSystem.Enums;
 using ToolControlOperations.Attachments;
-using ToolControlSystem.FileInterchange;
 
 namespace ToolControlService.FileManagement.Attachments
 {

@@ -32,7 +32,6 @@ using Database;
 using Database.ChangeLogging;
 using Database.Constants;
 using Database.Getters;
-using Database.PackageStations;
 using Database.UserDefinedFields;
 using Database.Validators;
 using Database.Update;
@@ -988,7 +987,7 @@ namespace Service_Config.Database.LegacyImport
 							break;
 
 						case AdminDbParameterNames.IssuedToolsPastDueTimeLength:
-							if (WcfServiceParametersValidator.ValidateIssuedToolsPastDueTimeLength(legacyParameter.ValueLong, ref warning))
+							if (WcfServiceParametersValidator.ValidateIssuedToolsPastDueTimeLength(legacyParameter.ValueLong, out warning))
 							{
 								sParameters.IssuedToolsPastDueTimeLength = legacyParameter.ValueLong;
 							}

@@ -23,6 +23,10 @@ internal abstract class AbstractCfa835Command : ICfa835CommandProvider, IGeneric
 
     internal const int NUM_DISPLAY_ROWS = 4;
     internal const int NUM_DISPLAY_COLUMNS = 20;
+    protected const int ROW_COUNT = NUM_DISPLAY_ROWS;
+    protected const int MAX_ROW_INDEX = NUM_DISPLAY_ROWS - 1;
+    protected const int MAX_ROW_LENGTH = NUM_DISPLAY_COLUMNS;
+    protected const int MAX_COL_INDEX = NUM_DISPLAY_COLUMNS - 1;
 
     internal const int NUM_STATUS_LEDS = 4;
 

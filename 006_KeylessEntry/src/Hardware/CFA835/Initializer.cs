@@ -10,7 +10,6 @@ using Common;
 using GuiShared.Device.Hardware;
 using GuiShared.Settings;
 using GuiShared.ViewModels;
-using KeylessEntry.Settings;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 

@@ -12,6 +12,7 @@ internal enum KeyPadReportData
     EnterPressed = 5,
     ExitPressed = 6,
     UpReleased = 7,
+    KeyReleased = UpReleased,
     DownReleased = 8,
     LeftReleased = 9,
     RightReleased = 10,

@@ -5,16 +5,11 @@ using Avalonia.Threading;
 using KeylessEntry.Hardware.LockBoardPi.PacketLayerCommands;
 using ToolControlHardware;
 using ToolControlHardware.Communication.Commands;
-using ToolControlHardware.EntityModel;
 using ToolControlHardware.LockBoardPi;
 using ToolControlHardware.LockBoardPi.BoardHardware;
-using ToolControlHardware.LockBoardPi.BoardHardware.Fram;
-using ToolControlHardware.LockBoardPi.CameraRelated;
 using ToolControlHardware.LockBoardPi.EthernetSwitch;
-using ToolControlHardware.LockBoardPi.FirmwareUpdate;
 using ToolControlHardware.LockBoardPi.Mediator;
 using ToolControlHardware.LockBoardPi.PC_Communication;
-using ToolControlHardware.LockBoardPi.PC_Communication.MCU;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using Common;
@@ -88,7 +83,7 @@ internal class LockBoardPiMediatorAUI : Mediator
 
     protected override void GpioControllerInit()
     {
-        mGpio = new GpioController(PinNumberingScheme.Logical);
+        mGpio = new GpioController(); // logical numbering is the default
     }
 
     protected override void GpioControllerDispose()

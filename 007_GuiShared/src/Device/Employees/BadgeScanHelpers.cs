@@ -86,7 +86,7 @@ namespace GuiShared.Device.Employees
             {
                 dbConnection.Open();
 
-                var empDb = new EmployeeDb(dbConnection);
+                var empDb = new EmployeeDb(dbConnection, false);
 
                 employee = empDb.GetByBadge(request.ScanValue);
                 if (employee == null)

@@ -16,7 +16,6 @@ using ToolControlSystem.DisplayClasses;
 using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Interfaces;
-using ToolControlSystem.Items;
 using ToolControlSystem.Wcf;
 
 namespace GuiShared.Device.Employees
@@ -141,7 +140,7 @@ namespace GuiShared.Device.Employees
                     }
                     else
                         CancelCommandExecute();
-                }, yes: GUIStrings.Yes, no: GUIStrings.Cancel).Launch();
+                }, yesText: GUIStrings.Yes, noText: GUIStrings.Cancel).Launch();
             }, CancelCommandExecute);
         }
 
@@ -260,7 +259,7 @@ namespace GuiShared.Device.Employees
         /// The base class has no profile picker and simply cancels. A derived class must override
         /// this and call OnProfileSelected.
         /// </summary>
-        protected virtual void PromptForProfile(List<NameId> grantableProfiles) // Overridden by derived class, no header not permissible, in that case
+        public virtual void PromptForProfile(List<NameId> grantableProfiles) // Overridden by derived class, no header not permissible, in that case
         {
             CancelCommand.Execute(null);
         }

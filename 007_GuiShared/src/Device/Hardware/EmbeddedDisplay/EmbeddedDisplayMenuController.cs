@@ -44,7 +44,7 @@ namespace GuiShared.Device.Hardware.EmbeddedDisplay
         #region ctors/intializers
 
         public EmbeddedDisplayMenuController(IDisplayManagerBase info, string menuTitle, IEnumerable<IMenuButtonProvider> menuOptions,
-            ICommand menuCancelCommand, int startingIndex = 0, IEmbeddedDisplayController parentController = null)
+            ICommand menuCancelCommand = null, int startingIndex = 0, IEmbeddedDisplayController parentController = null)
         {
             mInfo = info;
             mParentController = parentController;

@@ -561,10 +561,10 @@ namespace GuiShared.Device.Hardware.LockDiagnostics
                 var deviceParametersDb = new DeviceParametersDb(conn);
 
                 Log.Write($"Saving {nameof(LockDelayTime)} of {LockDelayTime} to database");
-                deviceParametersDb.UpdateSingleParameter(ParameterNamesDevice.LockDelayTime, null, null, LockDelayTime, null, null);
+                deviceParametersDb.UpdateSingleParameter(ParameterNamesDevice.LockDelayCount, null, null, LockDelayTime, null, null);
 
                 Log.Write($"Saving {nameof(UnlockDelayTime)} of {UnlockDelayTime} to database");
-                deviceParametersDb.UpdateSingleParameter(ParameterNamesDevice.UnlockDelayTime, null, null, UnlockDelayTime, null, null);
+                deviceParametersDb.UpdateSingleParameter(ParameterNamesDevice.UnlockDelayCount, null, null, UnlockDelayTime, null, null);
             }
 
             // The in-memory parameters change only after both database updates finish. An

@@ -1,0 +1,11 @@
+namespace ToolControlGUI.Shared
+{
+    /// <summary>
+    /// Width the overlay host gives an admin overlay.
+    /// </summary>
+    public enum DialogSizeEnum
+    {
+        SMALL,
+        MEDIUM,
+    }
+}

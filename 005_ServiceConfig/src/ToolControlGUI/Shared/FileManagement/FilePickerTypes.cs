@@ -1,0 +1,7 @@
+namespace ToolControlGUI.Shared.FileManagement
+{
+    public enum FilePickerTypes
+    {
+        FileSelect,
+    }
+}
