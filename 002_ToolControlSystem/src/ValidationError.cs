@@ -32,7 +32,7 @@ namespace ToolControlSystem
         /// <param name="field">The <see cref="FieldTypes"/> that was encountered.</param>
         /// <param name="violationValue">The value in the violated field.</param>
         /// <param name="details"> Additional details for the error. Null if none passed in.</param>
-        public ValidationError(int itemId, ValidationErrorTypes type, FieldTypes field, string violationValue, string details = null)
+        public ValidationError(int itemId, ValidationErrorTypes type, FieldTypes field = FieldTypes.None, string violationValue = null, string details = null)
         {
             // UniqueOwnerId is not set here, so it stays 0 rather than the -1 described on the
             // property.

@@ -18,7 +18,7 @@ namespace Database
     /// <summary>
     /// Database independent SQL methods, only includes functions called from DAL
     /// </summary>
-    public class DalFactory
+    public static class DalFactory
     {
         /// <summary>
         /// Holds one open connection to the shared in-memory database, because SQLite discards a
@@ -399,7 +399,7 @@ namespace Database
         /// </summary>
         /// <param name="connectionString"></param>
         /// <returns>Database connection</returns>
-        public static DbConnection GetDbConnection(DbConnectionStringBuilder connectionString)
+        public static DbConnection GetDbConnection(this DbConnectionStringBuilder connectionString)
         {
             switch (SQLEngine)
             {

@@ -6,7 +6,6 @@ using KeylessEntry.ServiceInterface;
 using System;
 using GuiShared.Device;
 using GuiShared.Device.Hardware.EmbeddedDisplay;
-using GuiShared.SupportedHardware;
 using GuiShared.ServiceInterface;
 using GuiShared.ViewModels;
 using KeylessEntry.Hardware;

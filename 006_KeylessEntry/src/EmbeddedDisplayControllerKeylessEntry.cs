@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using GuiShared;
 using GuiShared.Device;
 using GuiShared.Device.Hardware.BatteryStatus;
-using GuiShared.Device.Hardware.Dispensers;
 using GuiShared.Events;
 using ToolControlSystem.Enums;
 using Common;
@@ -11,7 +10,6 @@ using GuiShared.Device.Hardware.EmbeddedDisplay;
 using ToolControlSystem.Wcf;
 using Common.Timers;
 using PeriodicTimer = Common.Timers.PeriodicTimer; // System.Threading has a PeriodicTimer on .NET 6+
-using Hardware.Interfaces;
 using System.Windows.Input;
 using Common.EventAggregator.Events;
 using KeylessEntry.Menus;

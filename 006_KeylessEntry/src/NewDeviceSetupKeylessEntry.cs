@@ -1,6 +1,5 @@
 using GuiShared;
 using GuiShared.Device.NewDeviceSetup;
-using GuiShared.NewDeviceSetup;
 using GuiShared.ServiceInterface;
 
 namespace KeylessEntry

@@ -1,7 +1,6 @@
 using System;
 using GuiShared;
 using GuiShared.Device.NewDeviceSetup;
-using GuiShared.NewDeviceSetup;
 using GuiShared.ServiceInterface;
 using GuiShared.ViewModels;
 using KeylessEntry.Menus;

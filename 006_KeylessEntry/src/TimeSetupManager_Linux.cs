@@ -15,7 +15,7 @@ internal class TimeSetupManager_Linux : BaseEmbeddedInfoDisplayVM
     private const string TIME_SYNC_FILE = "/etc/systemd/timesyncd.conf";
     private const string NTP_SERVER_LABEL = "NTP=";
 
-    public TimeSetupManager_Linux(IDeviceInfoBase info, Action<object>? finishedCallback) : base(GUIStrings.TimeSetup, GUIStrings.PleaseWait, info, finishedCallback)
+    public TimeSetupManager_Linux(IDeviceInfoBase info, Action<object>? finishedCallback = null) : base(GUIStrings.TimeSetup, GUIStrings.PleaseWait, info, finishedCallback)
     {
         // Every action here shells out to timedatectl, sed and systemctl, so any other OS is
         // refused up front; the callback fires first so the caller isn't left waiting on a view

@@ -10,7 +10,6 @@ using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.FileTransfer;
 using ToolControlSystem.Wcf;
-using ToolControlSystem.ApplicationSettings;
 
 namespace GuiShared
 {

@@ -7,7 +7,7 @@ using System.Text;
 using System.Threading;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
-using ToolControlSystem.Events;
+using static ToolControlSystem.Events;
 using ToolControlSystem.FileTransfer;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
@@ -17,7 +17,6 @@ using GuiShared.Events;
 using GuiShared.Printers;
 using GuiShared.ViewModels;
 using GuiShared.ServiceInterface;
-using ToolControlSystem.ApplicationSettings;
 using Exception = System.Exception;
 using String = System.String;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Database;
 using GuiShared;
-using GuiShared.Enums;
 using GuiShared.GuiUpdaters;
 using ToolControlSystem;
 using ToolControlSystem.Enums;

@@ -10,7 +10,7 @@ using GuiShared.Events;
 using GuiShared.GuiUpdaters;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
-using ToolControlSystem.Events;
+using static ToolControlSystem.Events;
 using ToolControlSystem.Wcf;
 
 namespace GuiShared
@@ -173,7 +173,7 @@ namespace GuiShared
                         // The -1 and forceDbWrite arguments are passed the same way in every call
                         // in this class.
                         new ToolChangeLocalUpdater(changesUncommitted, mInfo.DeviceLocation.Id, mInfo.UserDefinedFieldCache)
-                            .Execute(-1, mInfo.EventManager, mInfo.DbConnectionString, forceDbWrite: true);
+                            .Execute(-1, mInfo.EventManager, mInfo.DbConnectionString, saveEventLogs: true);
                     }
 
                     if (changesToc.Count > 0)
@@ -182,7 +182,7 @@ namespace GuiShared
                         try
                         {
                             new ToolChangeLocalUpdater(changesToc, mInfo.DeviceLocation.Id, mInfo.UserDefinedFieldCache)
-                                .Execute(-1, mInfo.EventManager, mInfo.DbConnectionString, forceDbWrite: true);
+                                .Execute(-1, mInfo.EventManager, mInfo.DbConnectionString, saveEventLogs: true);
                         }
                         catch (ToolControlValidationException validationException)
                         {
@@ -267,7 +267,7 @@ namespace GuiShared
                         try
                         {
                             new ToolChangeLocalUpdater(changes, mInfo.DeviceLocation.Id, mInfo.UserDefinedFieldCache)
-                                .Execute(-1, mInfo.EventManager, mInfo.DbConnectionString, forceDbWrite: true);
+                                .Execute(-1, mInfo.EventManager, mInfo.DbConnectionString, saveEventLogs: true);
                         }
                         catch (ToolControlValidationException ve)
                         {
@@ -286,7 +286,7 @@ namespace GuiShared
         private WcfToolStatusUpdate CreateToolStatusUpdate(int toolId, ToolStatuses statusType, bool isClearing, DateTime timeUTC)
         {
             return new WcfToolStatusUpdate(
-                             new WcfToolStatus(toolId, (int)statusType, timeUTC, null, null, null),
+                             new WcfToolStatus(toolId, (int)statusType, timeUTC, (int?)null, null, null),
                              null,
                              StatusLogReasons.MaintenanceWarned,
                              isClearing

@@ -1,7 +1,5 @@
 using System;
 using ToolControlSystem.Enums;
-using UserManagement;
-using ToolControlHardware.ExternalHardware;
 using Common;
 
 namespace GuiShared

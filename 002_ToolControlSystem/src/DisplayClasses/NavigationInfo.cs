@@ -78,7 +78,7 @@ namespace ToolControlSystem.DisplayClasses
         public HotLinkObjectTypes ObjectType { get; }
 
         public HotLinkOption(HotLinkMenuGroupTypes groupType,
-            HotLinkObjectTypes objectType, int id, int homeLocationId)
+            HotLinkObjectTypes objectType, int id, int homeLocationId = -1)
             : base(id, homeLocationId)
         {
             GroupMenuType = groupType;

@@ -40,8 +40,8 @@ namespace ToolControlSystem.Wcf
 			, int statusId
 			, DateTime dateApplied
 			, ToolStatusData data
-			, int? info = null
-			, int? employeeId = null)
+			, int? info
+			, int? employeeId)
 			: this(toolId, statusId, dateApplied, info, employeeId, SerializeToolStatusData(data))
 		{
 		}

@@ -26,7 +26,7 @@ namespace ToolControlSystem.Wcf
 		/// <summary>
 		/// The enum is stored as int in LogReason and cast back for logging.
 		/// </summary>
-		public WcfToolStatusUpdate(WcfToolStatus toolStatus, int? employeeId, StatusLogReasons reason = StatusLogReasons.Normal, bool clearing = false)
+		public WcfToolStatusUpdate(WcfToolStatus toolStatus, int? employeeId = null, StatusLogReasons reason = StatusLogReasons.Normal, bool clearing = false)
 		{
 			ToolStatus = toolStatus;
 			EmployeeId = employeeId;

@@ -872,11 +872,11 @@ CROSS JOIN ( VALUES (@addActionId, @toLocationId), (@delActionId, @fromLocationI
                 // is reached only when logs are not suppressed.
                 _addLogs.Parameters.Add(DalFactory.GetDbParameter("@time", SqlDbType.DateTime, mLogTime));
                 _addLogs.Parameters.Add(DalFactory.GetDbParameter("@employeeId", SqlDbType.Int, mResponsibleEmployeeId));
-                _addLogs.Parameters.Add(DalFactory.GetDbParameter("@addActionId", SqlDbType.Int, (int)ActionLog.AddTransferEmployee));
-                _addLogs.Parameters.Add(DalFactory.GetDbParameter("@delActionId", SqlDbType.Int, (int)ActionLog.RemoveTransferEmployee));
+                _addLogs.Parameters.Add(DalFactory.GetDbParameter("@addActionId", SqlDbType.Int, (int)LogActions.EmployeeHomeLocationAdded));
+                _addLogs.Parameters.Add(DalFactory.GetDbParameter("@delActionId", SqlDbType.Int, (int)LogActions.EmployeeHomeLocationRemoved));
                 _addLogs.Parameters.Add(DalFactory.GetDbParameter("@toLocationId", SqlDbType.Int, toLocId));
                 _addLogs.Parameters.Add(DalFactory.GetDbParameter("@fromLocationId", SqlDbType.Int, fromLocId));
-                _addLogs.Parameters.Add(DalFactory.GetDbParameter("@dataType", SqlDbType.Int, (int)EventDataType.Employee));
+                _addLogs.Parameters.Add(DalFactory.GetDbParameter("@dataType", SqlDbType.Int, (int)EventLogDataTypes.Employees));
 
                 using (DbDataReader dr = _addLogs.ExecuteReader())
                 {

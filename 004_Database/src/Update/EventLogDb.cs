@@ -63,7 +63,7 @@ namespace Database.Update
 
         public const int WORK_ORDER_MAX_LENGTH = 50;
 
-        public EventLogDb(DbConnection dbConnection, bool isServiceDb)
+        public EventLogDb(DbConnection dbConnection, bool isServiceDb = false)
         {
             mDbConnection = dbConnection;
             mIsServiceDb = isServiceDb;

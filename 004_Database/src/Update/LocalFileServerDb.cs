@@ -200,7 +200,7 @@ LEFT JOIN LocationsClosure tree ON tree.Descendant = loc.Id AND tree.Depth = 1",
                 )
                 {
                     resolveHistory.Parameters.Add(DalFactory.GetDbParameter("@time", SqlDbType.DateTime, mLogTime));
-                    resolveHistory.Parameters.Add(DalFactory.GetDbParameter("@logActionId", SqlDbType.Int, (int)EventLogActions.SwitchConfigTool));
+                    resolveHistory.Parameters.Add(DalFactory.GetDbParameter("@logActionId", SqlDbType.Int, (int)LogActions.DeviceLocalFileServerChange));
                     resolveHistory.Parameters.Add(DalFactory.GetDbParameter("@employeeId", SqlDbType.Int, mResponsibleEmployeeId));
                     resolveHistory.Parameters.Add(DalFactory.GetDbParameter("@dataType", SqlDbType.Int, EventLogDataTypes.String));
                     resolveHistory.Parameters.Add(DalFactory.GetDbParameter("@oldLFSId", SqlDbType.Int, oldLocalFileServerId));

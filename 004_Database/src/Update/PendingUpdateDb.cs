@@ -14,7 +14,7 @@ namespace Database.Update
     /// The PendingUpdates queue: changes waiting to be sent to a device (on the service) or to the
     /// service (on a device). Rows are read back in the order they were queued, lowest ID first.
     /// </summary>
-    public class PendingUpdateDb : IDbUpdater<WcfPendingUpdate>, IDbDelete<WcfPendingUpdate>
+    public class PendingUpdateDb : IDbUpdater<WcfPendingUpdate>
     {
         private const string SelectColumns = "ID, UpdateType, UpdateId, SecondaryId, ToolId, LocationId, TimeUpdated";
         private const string OrderByPriority = " ORDER BY ID";
@@ -110,9 +110,12 @@ INNER JOIN Locations l ON l.ID = d.InventoryLocationID WHERE l.Deactivated = 0")
             }
         }
 
-        public void Delete(WcfPendingUpdate update)
+        /// <summary>
+        /// False when the update was no longer queued.
+        /// </summary>
+        public bool Delete(WcfPendingUpdate update)
         {
-            DbCommandHelper.Delete(mDbConnection, "PendingUpdates", "ID", update.ID);
+            return DbCommandHelper.Delete(mDbConnection, "PendingUpdates", "ID", update.ID) > 0;
         }
 
         public void DeleteAllForToolId(int toolId)

@@ -8,8 +8,6 @@ using System.Data;
 using System.Data.SqlClient;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.DisplayClasses;
-using ToolControlSystem.Structs;
-using ToolControlSystem.Get_Methods;
 using ToolControlSystem.LocalizedText;
 
 namespace Database.Update

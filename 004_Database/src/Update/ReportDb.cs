@@ -5,10 +5,7 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
 using ToolControlSystem.Enums;
-using ToolControlSystem.DisplayClasses.Reports;
 using ToolControlSystem.Interfaces;
-using ToolControlSystem.SharedRabbitClasses;
-using ToolControlSystem.Structs;
 using ToolControlSystem.Wcf;
 
 namespace Database.Update

@@ -8,7 +8,6 @@ using System.Linq;
 using ToolControlSystem.DisplayClasses;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
-using ToolControlSystem.SharedRabbitClasses;
 
 namespace Database.Update
 {

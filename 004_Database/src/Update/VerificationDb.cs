@@ -286,10 +286,9 @@ LEFT JOIN Verifications AS vIS ON temp.VerificationIdIs = vIS.ID", mDbConnection
                     {
                         comm.Parameters.Add(DalFactory.GetDbParameter("@time", SqlDbType.DateTime, mLogTime));
                         comm.Parameters.Add(DalFactory.GetDbParameter("@employeeId", SqlDbType.Int, mResponsibleEmployeeId));
-                        comm.Parameters.Add(DalFactory.GetDbParameter("@parentSourceId", SqlDbType.Int, (int)EventLogSources.Tools));
-                        // The action id is the sum of the sub-action and the issue or return
-                        // action value.
-                        comm.Parameters.Add(DalFactory.GetDbParameter("@actionId", SqlDbType.Int, forIssue ? ((int)EventLogSubActions.MasterToolVerification + (int)EventLogActions.Issue) : ((int)EventLogSubActions.MasterToolVerification + (int)EventLogActions.Return)));
+                        comm.Parameters.Add(DalFactory.GetDbParameter("@parentSourceId", SqlDbType.Int, EventLog.ROOT_LOCATION_ID));
+                        // Issue and return verification each have their own action.
+                        comm.Parameters.Add(DalFactory.GetDbParameter("@actionId", SqlDbType.Int, forIssue ? (int)LogActions.MasterToolIssueVerifyChanged : (int)LogActions.MasterToolReturnVerifyChanged));
                         comm.Parameters.Add(DalFactory.GetDbParameter("@dataType", SqlDbType.Int, (int)EventLogDataTypes.MasterTool));
                         comm.Parameters.Add(DalFactory.GetDbParameter("@changeSymbol", SqlDbType.NVarChar, EventLog.CHANGE_SYMBOL));
 

@@ -23,7 +23,7 @@ namespace Database.UpdateManagers
         public ConditionLocations ConditionLocation { get; } = ConditionLocations.QueryServer;
         public List<WcfEventLog> RecordedEvents { get; } = new List<WcfEventLog>();
 
-        public AuditTypeUpdater(WcfAuditTypeUpdate update, bool isServiceDb)
+        public AuditTypeUpdater(WcfAuditTypeUpdate update, bool isServiceDb = false)
         {
             mUpdate = update;
             mIsServiceDb = isServiceDb;

@@ -26,7 +26,7 @@ namespace Database.UpdateManagers
         private WcfCategory mPreviousItem;
         private readonly bool mIsServiceDb;
 
-        public CategoryUpdater(WcfCategoryUpdate update, bool isServiceDb)
+        public CategoryUpdater(WcfCategoryUpdate update, bool isServiceDb = false)
         {
             mUpdate = update;
             mIsServiceDb = isServiceDb;

@@ -48,7 +48,7 @@ namespace Database.UpdateManagers
             return mLocationParentId.Value;
         }
 
-        public CompartmentUpdater(List<WcfCompartmentUpdate> update, bool isServiceDb)
+        public CompartmentUpdater(List<WcfCompartmentUpdate> update, bool isServiceDb = false)
         {
             mUpdate = update;
             mIsServiceDb = isServiceDb;

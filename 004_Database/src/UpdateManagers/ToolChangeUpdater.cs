@@ -584,7 +584,7 @@ namespace Database.UpdateManagers
                                                                                  ValidationErrorTypes
                                                                                      .UpdateError,
                                                                                  FieldTypes.Default,
-                                                                                 message:
+                                                                                 details:
                                                                                  $"Maximum new id > {100000}")
                                                          });
             }
@@ -686,7 +686,7 @@ namespace Database.UpdateManagers
                                                                                  ValidationErrorTypes
                                                                                      .UpdateError,
                                                                                  FieldTypes.Default,
-                                                                                 message:
+                                                                                 details:
                                                                                  $"maximum new toolId > {100000}")
                                                          });
             }
@@ -1167,7 +1167,7 @@ namespace Database.UpdateManagers
                         }
 
                         compartment.ToolID = u.Id;
-                        return new WcfCompartmentUpdate(compartment, addToolOnUpdate: false);
+                        return new WcfCompartmentUpdate(compartment);
                     })
                         .ToList(), mEventLogInfo);
             compartmentUpdater.ManageUpdate(logInfo);

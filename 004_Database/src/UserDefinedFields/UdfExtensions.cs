@@ -306,7 +306,7 @@ namespace Database.UserDefinedFields
         /// Two nulls are equal and one null is unequal. Otherwise the values are unboxed to the CLR
         /// type named by dataType, so values boxed as any other type throw InvalidCastException.
         /// </summary>
-        public static bool EqualityCheck(object a, object b, UserDefinedFieldDataTypes dataType)
+        public static bool EqualityCheck(this object a, object b, UserDefinedFieldDataTypes dataType)
         {
             if (a == null && b == null)
             {

@@ -154,12 +154,12 @@ namespace Database.Validators
 				// column 5, so a real bin overlapping those rows there is reported.
 				column = XL_COLUMN_BACK_SIDE_ADDRESS;
 
-				bins.Add(new WcfCompartment(id: -1, fridgeId: -1, type: CompartmentTypes.IxmevanMedium, compartmentNumber: WcfCompartment.EncodeTambourAddress(stack, column, row, height, false, port), capacity: null));
+				bins.Add(new WcfCompartment(id: -1, locationId: -1, type: CompartmentTypes.IxmevanMedium, compartmentNumber: WcfCompartment.EncodeTambourAddress(stack, column, row, height, false, port)));
 			}
 
 			// Rows 0 to 3 of stack 0 column 3 are always marked occupied, so any real bin starting
 			// below row 4 there is flagged.
-			bins.Add(new WcfCompartment(id: -1, fridgeId: -1, type: CompartmentTypes.IxmevanLarge, compartmentNumber: WcfCompartment.EncodeTambourAddress(0, 3, 0, 4, false, towerIndex), capacity: null));
+			bins.Add(new WcfCompartment(id: -1, locationId: -1, type: CompartmentTypes.IxmevanLarge, compartmentNumber: WcfCompartment.EncodeTambourAddress(0, 3, 0, 4, false, towerIndex)));
 
 			// Each distinct stack/column pair is checked once; the port is ignored because the
 			// list already holds one tower.

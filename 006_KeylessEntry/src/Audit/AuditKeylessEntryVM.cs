@@ -7,6 +7,7 @@ using GuiShared.ViewModels;
 using ToolControlSystem.Enums;
 using ToolControlSystem.EventLog.Events;
 using Device = ToolControlSystem.EventLog.Events.Device;
+using Events = GuiShared.Events;
 using ToolControlSystem.LocalizedEnums;
 using ToolControlSystem.LocalizedText;
 using GuiShared;

@@ -7,7 +7,6 @@ using GuiShared.Device.Hardware.LockStatus;
 using GuiShared.Device.Hardware.BatteryStatus;
 using ToolControlSystem.Enums;
 using GuiShared.Device.Hardware.Commands;
-using GuiShared.Device.Hardware.LockStatus.LockBoardPi;
 using GuiShared.Device.Hardware.LockBoard_PI;
 using ToolControlSystem.Wcf;
 

@@ -290,7 +290,7 @@ namespace KeylessEntry.Hardware
             // handling.
             if (this.InitializeResult.Condition == ConditionCodes.SUCCESS)
             {
-                new KeylessEntryDeviceStateChanger(isLogout: false, this.Info, resultCallback)
+                new KeylessEntryDeviceStateChanger(isLocking: false, this.Info, resultCallback)
                     .ChangeState(this);
             }
             else
@@ -316,7 +316,7 @@ namespace KeylessEntry.Hardware
             {
                 // The lambda calls resultCallback without a null check. On this path the caller
                 // must supply a callback.
-                new KeylessEntryDeviceStateChanger(isLogout: true, this.Info,
+                new KeylessEntryDeviceStateChanger(isLocking: true, this.Info,
                     c => resultCallback(c, null)).ChangeState(this);
             }
         }

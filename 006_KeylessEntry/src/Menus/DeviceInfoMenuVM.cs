@@ -11,7 +11,7 @@ namespace KeylessEntry.Menus;
 
 internal class DeviceInfoMenuVM : AbstractDeviceMenuVM<IDeviceInfoBase>
 {
-    public DeviceInfoMenuVM(IDeviceInfoBase info, IEmbeddedDisplayController parentController, bool canExpandEncryption)
+    public DeviceInfoMenuVM(IDeviceInfoBase info, IEmbeddedDisplayController parentController = null, bool canExpandEncryption = false)
         : base(info, title: GUIStrings.DeviceInformation, parentController: parentController)
     {
         // Device status needs a configured device, so it is offered only when one exists.

@@ -4,7 +4,6 @@ using GuiShared;
 using KeylessEntry.Hardware;
 using GuiShared.Device.Hardware.LockStatus;
 using GuiShared.ViewModels;
-using ToolControlHardware.Hardware.Firearm;
 using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedText;
 

@@ -39,7 +39,7 @@ namespace KeylessEntry.ServiceInterface
 
         protected override void SettingsMenuExecute()
         {
-            new NetworkSetupMenuKeylessEntryVM(mDeviceInfo, launchNetworkConnections: true).Launch();
+            new NetworkSetupMenuKeylessEntryVM(mDeviceInfo, launchedAtStartup: true).Launch();
         }
 
         protected override bool SupportsTimeSync()

@@ -19,7 +19,7 @@ namespace KeylessEntry.ViewModels;
 /// </summary>
 public class BaseEmbeddedInfoDisplayVM : MessageOverlayVM
 {
-	public BaseEmbeddedInfoDisplayVM(string title, string infoText, IDeviceInfoBase info, Action<object> finishedCallback)
+	public BaseEmbeddedInfoDisplayVM(string title, string infoText, IDeviceInfoBase info, Action<object> finishedCallback = null)
 		: base($"{title}{Environment.NewLine}{infoText}", info, () => finishedCallback?.Invoke(null), 0, false, false)
 	{
 		mTitle = title;

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Database;
 using Avalonia.Threading;
-using GuiShared.Translations;
 using GuiShared.Diagnostics;
 using GuiShared;
 using ReactiveUI;

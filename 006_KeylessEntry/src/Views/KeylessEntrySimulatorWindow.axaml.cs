@@ -9,7 +9,6 @@ using Common.EventAggregator.Events;
 using GuiShared;
 using GuiShared.Device.Hardware.Mocks;
 using GuiShared.Events;
-using GuiShared.Windows;
 
 using KeylessEntry.Hardware;
 

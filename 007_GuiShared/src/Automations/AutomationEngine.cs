@@ -6,7 +6,6 @@ using GuiShared.Events;
 using GuiShared.GuiUpdaters;
 using System;
 using Database;
-using ToolControlHardware.Misc;
 using ToolControlSystem.Wcf;
 using Database.Getters;
 using ToolControlSystem.Enums;
@@ -556,7 +555,7 @@ namespace GuiShared.Automations
 
                     case AutomationActionType.StatusClear:
                         // The trailing true marks each update as a clear of that status.
-                        IEnumerable<WcfToolStatusUpdate> statusUpdates = values.Select(sid => new WcfToolStatusUpdate(new WcfToolStatus(eventLog.ToolId.GetValueOrDefault(-1), sid, DateTime.UtcNow, null, null, null), null, StatusLogReasons.NoReason, true));
+                        IEnumerable<WcfToolStatusUpdate> statusUpdates = values.Select(sid => new WcfToolStatusUpdate(new WcfToolStatus(eventLog.ToolId.GetValueOrDefault(-1), sid, DateTime.UtcNow, (int?)null, null, null), null, StatusLogReasons.NoReason, true));
                         //Add the status change back to the update.
                         if (toolChangeUpdate.ToolStatusChanges != null)
                         {

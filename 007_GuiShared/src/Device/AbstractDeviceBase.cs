@@ -18,7 +18,6 @@ using ToolControlSystem.EventLog.Events.Device;
 using ToolControlSystem.FileTransfer;
 using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Wcf;
-using ToolControlSystem.Wcf.BaseGenerated;
 
 namespace GuiShared.Device
 {

@@ -6,7 +6,6 @@ using ToolControlSystem.LocalizedText;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 using GuiShared.ViewModels;
-using ToolControlSystem.Images;
 
 namespace GuiShared.Device
 {

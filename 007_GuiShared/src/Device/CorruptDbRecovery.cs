@@ -4,7 +4,6 @@ using System.IO;
 using Common;
 using GuiShared.ServiceInterface;
 using GuiShared.ViewModels;
-using Localization.LocalizationSettings;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedText;

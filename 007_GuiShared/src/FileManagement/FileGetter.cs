@@ -73,7 +73,7 @@ namespace GuiShared.FileManagement
             // StreamInterface is required either way.
             if (getter.StreamInfo?.StreamInterface != null)
             {
-                var svcWrapper = new ServiceInterface.ServiceOperationWrapper();
+                var svcWrapper = new ServiceInterface.ServiceOperationWrapper(getter.StreamInfo as IDisplayManagerBase);
                 svcWrapper.TryServiceOp_Exception(ConditionLocations.UNK_LOC, () =>
                 {
                     using (var stream = getter.GetStream() ?? getter.StreamInfo.PullFileFromService(getter.FileInfo))
@@ -117,7 +117,7 @@ namespace GuiShared.FileManagement
                             inMemoryStream.Close();
                         }
                     }
-                });
+                }, throwIfNoInterface: false);
 
                 return true;
             }

@@ -1,6 +1,5 @@
 using Database.UpdateManagers;
 using ToolControlSystem;
-using ToolControlSystem.Adapters;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;

@@ -5,7 +5,6 @@ using Common.EventAggregator;
 using Database.UpdateManagers;
 using GuiShared.Events;
 using ToolControlSystem;
-using ToolControlSystem.Adapters;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Wcf;
 

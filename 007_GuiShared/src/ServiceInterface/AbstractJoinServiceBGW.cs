@@ -601,7 +601,7 @@ namespace GuiShared.ServiceInterface
                                                                 () =>
                                                                 {
                                                                     new UpdateFileGetter(mInfo.ApplicationType.GetUpdateFileType(),
-                                                                                         new StreamingInfoBasic(mStreamService))
+                                                                                         new StreamingInfoBasic(mStreamService, mInfo.StreamToken))
                                                                         .Execute();
                                                                     downloadResult = new ConditionInfo(Enums.ConditionCodes.NoError, Enums.ConditionLocations.FileTransferClient, null);
                                                                 });

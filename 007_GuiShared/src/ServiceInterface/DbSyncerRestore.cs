@@ -1,5 +1,4 @@
 using Database;
-using Database.Get;
 using Database.Update;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;

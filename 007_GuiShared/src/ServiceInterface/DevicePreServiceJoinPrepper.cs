@@ -6,7 +6,6 @@ using Database;
 using Database.Getters;
 using Database.Update;
 using Database.UserDefinedFields;
-using ToolControlHardware.Factories;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;

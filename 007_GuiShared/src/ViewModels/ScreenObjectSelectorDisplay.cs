@@ -2,9 +2,7 @@ using Common;
 using System;
 using System.Drawing;
 using System.Windows.Input;
-using ToolControlHardware.Interfaces;
 using ToolControlSystem.DisplayClasses;
-using GuiShared.DataModels;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Enums;
 

@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using Common;
 using GuiShared.Device.Hardware;
-using GuiShared.Settings;
 using GuiShared.ViewModels;
 using ToolControlSystem;
 using ToolControlSystem.Enums;

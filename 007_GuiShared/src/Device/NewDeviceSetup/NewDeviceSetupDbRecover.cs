@@ -1,7 +1,6 @@
 using System;
 using System.Data.Common;
 using Common;
-using GuiShared.LocationSettings;
 using GuiShared.ServiceInterface;
 using GuiShared.ViewModels;
 using Database.Update;

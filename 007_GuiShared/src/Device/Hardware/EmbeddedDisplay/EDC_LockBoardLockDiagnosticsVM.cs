@@ -52,7 +52,7 @@ namespace GuiShared.Device.Hardware.EmbeddedDisplay
 
 						// A non-OK condition takes priority over the plain status text, so faults
 						// stay visible in place of "Status: ...".
-						if (mLockBoardDiagnosticsVM.StatusInfo != null && mLockBoardDiagnosticsVM.StatusInfo.Condition != EventConditions.EC_Ok)
+						if (mLockBoardDiagnosticsVM.StatusInfo != null && mLockBoardDiagnosticsVM.StatusInfo.Condition != ConditionCodes.Ok)
 						{
 							newStatus = mLockBoardDiagnosticsVM.StatusInfo.ShortDisplay;
 						}

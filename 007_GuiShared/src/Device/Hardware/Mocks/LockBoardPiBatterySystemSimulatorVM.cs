@@ -1,5 +1,4 @@
 using System.Linq;
-using GuiCommon.Main;
 using ToolControlHardware.Batteries;
 using ToolControlSystem.Enums;
 using ToolControlHardware.LockBoardPi;
