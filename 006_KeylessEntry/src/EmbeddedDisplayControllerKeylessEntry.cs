@@ -152,7 +152,7 @@ namespace KeylessEntry
 
 		private void BuildBaseDisplayAboutScreen()
 		{
-			mAboutStrings[0] = mInfo.EmbeddedDisplay.TrimLineToFit("ABOUT", mInfo.EmbeddedDisplay.LeftArrow + mInfo.EmbeddedDisplay.RightArrow);
+			mAboutStrings[0] = mInfo.EmbeddedDisplay.TrimLineToFit("ABOUT", $"{mInfo.EmbeddedDisplay.LeftArrow}{mInfo.EmbeddedDisplay.RightArrow}");
 			mAboutStrings[1] = mInfo.EmbeddedDisplay.TrimLineToFit("SN " + (mInfo.Device?.SerialNumber ?? "NONE"));
 			mAboutStrings[2] = mInfo.EmbeddedDisplay.TrimLineToFit("SW 9.18.1.0403");
 		}

@@ -76,7 +76,7 @@ namespace ToolControlServiceHost
             return $@"<?xml version=""1.0"" encoding=""utf-8""?>
     <extensions>
       <behaviorExtensions>
-        <add name=""ServiceCredentialsFromFile"" type=""{typeof(System.ServiceModel.Configuration.ServiceCredentialsFromFileElement).FullName}, '{Assembly.GetExecutingAssembly().GetName().Name}'"" />
+        <add name=""ServiceCredentialsFromFile"" type=""{typeof(System.ServiceModel.Configuration.ServiceCredentialsFromFileElement).FullName}, {Assembly.GetExecutingAssembly().GetName().Name}"" />
       </behaviorExtensions>
     </extensions>";
         }
@@ -169,7 +169,7 @@ namespace ToolControlServiceHost
         </security>
     </binding>
     </netTcpBinding>
-	<netHttpBinding>
+{(!preferences.IsHttpsServiceEnabled ? string.Empty : $@"	<netHttpBinding>
         <!--DORTATRO INTERNAL API-Non-streaming-->
         <binding name=""HttpsBindingConfig"" maxReceivedMessageSize=""2097152"" receiveTimeout=""24.20:31:23.6470000"">
             <security mode=""Transport"" >
@@ -212,7 +212,7 @@ namespace ToolControlServiceHost
             <security mode=""Transport"">
             </security>
         </binding>")}
-    </netHttpBinding>
+    </netHttpBinding>")}
 </bindings>";
         }
 

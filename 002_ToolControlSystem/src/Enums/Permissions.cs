@@ -68,7 +68,6 @@ namespace ToolControlSystem.Enums
         ReportsShare,
         ScheduleReport,
         AccessFunctions,
-        Add,
         AddToolStatuses_Driver,
         AddUser,
         AddWifi,

@@ -325,9 +325,9 @@ namespace Database.UpdateManagers
                         //Parent/Child relationships
                         //When deleting a parent tool, allow SQL to delete the child rows and replace the ParentToolID with the child tool ID.
                         toolUpdate.KitTools = null;
-                        // A child row with segment -1 and no tray or position takes the tool out
-                        // of any kit while the kit itself stays intact.
-                        AddToToolsParentChild(new Update.ToolsParentChildDb(dbConnection), new WcfToolsParentChild(toolUpdate.Tool.ID, PocketGridSegment: -1, KitTrayID: null, PositionOnKit: null));  //Remove from Kits while leaving Kit intact
+                        // A row with the tool as parent and no child takes it out of any kit
+                        // while the kit itself stays intact.
+                        AddToToolsParentChild(new Update.ToolsParentChildDb(dbConnection), new WcfToolsParentChild(toolUpdate.Tool.ID, childId: null, locationGenericsId: null));  //Remove from Kits while leaving Kit intact
 
                         //IssuedKits
                         //Do not touch issued kits when the tool is pending deletion
@@ -463,7 +463,7 @@ namespace Database.UpdateManagers
                         //Stored procedure already set the ParentToolID to -1 and PocketIdUpdate = null for the previous children when the update was generated in the InventoryManager
                         //When a child tool is deleted or if the child ParentToolID is explicitly set to -1 due to a change, SQL removes the pocket assignment.
                         //We determine which children are new by the existance of a previous entry
-                        AddToToolsParentChild(toolsParentChildDb, new WcfToolsParentChild(toolId, PocketGridSegment: -1, KitTrayID: null, PositionOnKit: null));
+                        AddToToolsParentChild(toolsParentChildDb, new WcfToolsParentChild(toolId, childId: null, locationGenericsId: null));
 
                         foreach (var tpc in toolUpdate.KitTools)
                         {

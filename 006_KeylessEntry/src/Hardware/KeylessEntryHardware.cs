@@ -149,7 +149,7 @@ namespace KeylessEntry.Hardware
                         // The simulator window is opened only outside test mode, where a person
                         // drives the simulator. The mock receives the same flag through its second
                         // argument.
-                        this.Info.ErrorHandlerFactory(() =>
+                        this.Info.ErrorHandlerFactory.Invoke(() =>
                         {
                             mHwSimulatorWindow = new KeylessEntrySimulatorWindow((KeylessEntryHALMock)this.HardwareLayer, this.Info);
                             mHwSimulatorWindow.Show();
@@ -255,7 +255,7 @@ namespace KeylessEntry.Hardware
             // The field is cleared only inside that delegate.
             if (mHwSimulatorWindow != null)
             {
-                this.Info.ErrorHandlerFactory(() =>
+                this.Info.ErrorHandlerFactory.Invoke(() =>
                 {
                     mHwSimulatorWindow.Dispose();
                     mHwSimulatorWindow.Close();
@@ -410,12 +410,12 @@ namespace KeylessEntry.Hardware
                 if (mCurrentOperatingMode.BlockLoginRequests() && !newMode.BlockLoginRequests())
                 {
                     ((CompositePresentationEvent<LogInScanRouteRequest>)Info.EventManager.GetEvent<LogInScanRouteRequestEvent>())
-                        .Publish(new LogInScanRouteRequest(releaseLock: false, "special mode block", nameof(KeylessEntryHardware), null));
+                        .Publish(new LogInScanRouteRequest(isSubscribing: false, "special mode block", nameof(KeylessEntryHardware), null));
                 }
                 else if (!mCurrentOperatingMode.BlockLoginRequests() && newMode.BlockLoginRequests())
                 {
                     ((CompositePresentationEvent<LogInScanRouteRequest>)Info.EventManager.GetEvent<LogInScanRouteRequestEvent>())
-                        .Publish(new LogInScanRouteRequest(releaseLock: true, "special mode block", nameof(KeylessEntryHardware), null));
+                        .Publish(new LogInScanRouteRequest(isSubscribing: true, "special mode block", nameof(KeylessEntryHardware), null));
                 }
 
                 // The new mode is stored only after the block test, because the test compares the

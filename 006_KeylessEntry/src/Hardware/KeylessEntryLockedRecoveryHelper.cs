@@ -50,7 +50,7 @@ internal class KeylessEntryLockedRecoveryHelper : KeylessEntryDeviceStateChanger
             , "Locked! Check key", "Try Unlock", this
             , GetDiagnosticsLaunchCallback(), true
             ,false, false, InvokeCancelOnDiagnosticsLaunch
-            , restartingFromScratch: true);
+            , enableDiagnostics: true);
     }
 
     /// <summary>

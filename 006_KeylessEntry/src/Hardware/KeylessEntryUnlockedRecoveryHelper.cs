@@ -50,7 +50,7 @@ internal class KeylessEntryUnlockedRecoveryHelper : KeylessEntryDeviceStateChang
             , "Unlocked! Check key", "Try lock", this
             , GetDiagnosticsLaunchCallback(), false
             ,true, false, InvokeCancelOnDiagnosticsLaunch
-            , restartingFromScratch: true);
+            , enableDiagnostics: true);
     }
 
     /// <summary>

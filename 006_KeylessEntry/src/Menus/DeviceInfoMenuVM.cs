@@ -12,19 +12,19 @@ namespace KeylessEntry.Menus;
 internal class DeviceInfoMenuVM : AbstractDeviceMenuVM<IDeviceInfoBase>
 {
     public DeviceInfoMenuVM(IDeviceInfoBase info, IEmbeddedDisplayController parentController = null, bool canExpandEncryption = false)
-        : base(info, title: GUIStrings.DeviceInformation, parentController: parentController)
+        : base(info, title: GUIStrings.DeviceInformation)
     {
         // Device status needs a configured device, so it is offered only when one exists.
         if (info.Device != null)
         {
             mMenuOptionsCollection.Add(new MainMenuItem(GUIStrings.DeviceStatusTitle, ToolControlSystem.Enums.Permissions.None, info,
-                () => new DeviceStatusKeylessEntryVM(mDeviceInfo, mEmbeddedDisplayController).Launch()));
+                () => new DeviceStatusKeylessEntryVM(mDeviceInfo, mEmbeddedDisplayController).Launch(), ToolControlSystem.Enums.ConditionLocations.DeviceInfoMainMenuPressed));
         }
 
         mMenuOptionsCollection.Add(new MainMenuItem(GUIStrings.BatteryInfo, ToolControlSystem.Enums.Permissions.None, info,
-            () => new BatteryDetailsOverlayVM((info.HardwareLayerBase as AbstractDeviceStateManagerBase)?.BatteryMonitor, info).Launch()));
+            () => new BatteryDetailsOverlayVM((info.HardwareLayerBase as AbstractDeviceStateManagerBase)?.BatteryMonitor, info).Launch(), ToolControlSystem.Enums.ConditionLocations.DeviceInfoMainMenuPressed));
         mMenuOptionsCollection.Add(new MenuItemWrappedAccess(GUIStrings.ServiceId, info, ToolControlSystem.Enums.Permissions.None, ToolControlSystem.Enums.ConditionLocations.DeviceInfoMenuVM_LaunchServiceScanCode,
-            () => new ServiceInfoVM(mDeviceInfo).Launch()));
+            _ => new ServiceInfoVM(mDeviceInfo).Launch()));
 
         mMenuOptionsCollection.Add(new MenuItemWrappedAccess(GUIStrings.WirelessInfo, info, ToolControlSystem.Enums.Permissions.None, ToolControlSystem.Enums.ConditionLocations.DeviceInfoMenuVM_WirelessInfoLaunch,
             (cb) => new WirelessInfoKeylessEntryVM(mDeviceInfo, cb).Launch(), () => NetworkHelper.GetWirelessConfigOutput(updateCache: true).StringBuilderToConditionInfo()));

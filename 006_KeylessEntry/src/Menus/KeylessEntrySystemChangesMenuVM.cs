@@ -38,6 +38,6 @@ internal class KeylessEntrySystemChangesMenuVM : AbstractDeviceMenuVM<IDeviceInf
             (cb) => new TimeSetupManager_Linux(mDeviceInfo, cb).Launch()));
         
         mMenuOptionsCollection.Add(new MenuItemWrappedAccess(GUIStrings.Change + ": " + GUIStrings.ServiceConnection, info, Permissions.AddWifi, ConditionLocations.ServiceSettingsMenuVM_RestartChangeConnNameClick,
-            (cb) => new JoinServiceOverlayNetVM(info, info.Device.SerialNumber, null, cb, false).Launch(), shortDisplayString: "Service Conn"));
+            (cb) => new JoinServiceOverlayNetVM(info, info.Device.SerialNumber, null, cb, false).Launch(), shortDisplayTitle: "Service Conn"));
     }
 }

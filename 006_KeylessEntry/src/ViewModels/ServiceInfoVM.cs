@@ -51,7 +51,7 @@ internal class ServiceInfoVM : MessageOverlayVM
                     index += columns;
                 }
             }
-            mEmbeddedDisplay = new GuiShared.Device.Hardware.EmbeddedDisplay.EmbeddedDisplayController(mDeviceInfoBase, CancelCommand, string.Empty, numLines: 1, infoLines: allLines.ToArray());
+            mEmbeddedDisplay = new GuiShared.Device.Hardware.EmbeddedDisplay.EmbeddedDisplayController(mDeviceInfoBase, CancelCommand, string.Empty, lockedDisplayLines: 1, preFormattedText: allLines.ToArray());
         }
 
         base.Activate();

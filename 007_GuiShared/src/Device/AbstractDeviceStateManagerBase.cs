@@ -889,7 +889,7 @@ namespace GuiShared.Device
                 {
                     mDeviceInfoBase.DeviceParameters.Locked = false;
                     DeviceParametersDb deviceParams = new DeviceParametersDb(dbConnection);
-                    deviceParams.UpdateSingleParameter(ParameterNamesDevice.Locked, locked:false);
+                    deviceParams.UpdateSingleParameter(ParameterNamesDevice.Locked, valueBoolean: false);
                 }
             }
             else
@@ -912,7 +912,7 @@ namespace GuiShared.Device
                 dbConnection.Open();
                 mDeviceInfoBase.DeviceParameters.Locked = true;
                 DeviceParametersDb deviceParams = new DeviceParametersDb(dbConnection);
-                deviceParams.UpdateSingleParameter(ParameterNamesDevice.Locked, locked: true);
+                deviceParams.UpdateSingleParameter(ParameterNamesDevice.Locked, valueBoolean: true);
             }
 
             mDeviceInfoBase.EndSession(timeStamp, false);
@@ -1177,7 +1177,7 @@ namespace GuiShared.Device
                 dbConnection.Open();
                 mDeviceInfoBase.DeviceParameters.Locked = !isUnsecured;
                 DeviceParametersDb deviceParams = new DeviceParametersDb(dbConnection);
-                deviceParams.UpdateSingleParameter(ParameterNamesDevice.Locked, locked: !isUnsecured);
+                deviceParams.UpdateSingleParameter(ParameterNamesDevice.Locked, valueBoolean: !isUnsecured);
             }
             // Here true means the device is unsecured, which sets the missing-home-lock status and
             // marks the device unlocked in the database; false clears both.

@@ -113,7 +113,7 @@ namespace GuiShared.Device.Employees
                         // is skipped here. The Add check per location happens later while the
                         // location list is built.
                         if (!mDeviceInfo.DeviceLocation.LocationType.IsValidGeneralHomeLocation() &&
-                            !new LocationTreeDb(conn).PermissionCheck(mDeviceInfo.CurrentEmployee.Id, mDeviceInfo.EventInfo.DeviceParentLocationId, Permissions.Add))
+                            !new LocationTreeDb(conn).PermissionCheck(mDeviceInfo.CurrentEmployee.Id, mDeviceInfo.EventInfo.DeviceParentLocationId, Permissions.EmployeeAddRemove))
                         {
                             new MessageOverlayVM("You don't have permission to add a new user",
                                 mDeviceInfo, CancelCommandExecute).Launch();
@@ -192,7 +192,7 @@ namespace GuiShared.Device.Employees
                 while (currentNode != null && currentNode.GrantableProfiles.Any(gp => gp.Id > 0)) // Loop will exit if parent has no grantable profiles
                 {
                     //does this location have add permission? If not, we should stop regardless
-                    if (isNewEmployee && !updateLocationTreeDb.PermissionCheck(mDeviceInfo.CurrentEmployee.Id, currentNode.Id, Permissions.Add))
+                    if (isNewEmployee && !updateLocationTreeDb.PermissionCheck(mDeviceInfo.CurrentEmployee.Id, currentNode.Id, Permissions.EmployeeAddRemove))
                         break;
                     // we should not allow an employee to grant profiles they don't have access to
                     if (!updateLocationTreeDb.PermissionCheck(mDeviceInfo.CurrentEmployee.Id, currentNode.Id, Permissions.GrantProfiles))

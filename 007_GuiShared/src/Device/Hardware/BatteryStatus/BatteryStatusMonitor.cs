@@ -843,7 +843,8 @@ namespace GuiShared.Device.Hardware.BatteryStatus
         {
             Ok,
             Low,
-            Critical
+            Critical,
+            Warning = Low
         }
         #endregion
         #region UPS Stuff
