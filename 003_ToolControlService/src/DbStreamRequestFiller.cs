@@ -4,7 +4,6 @@ using System.Data.Common;
 using Common;
 using Database.Getters;
 using Database.Update;
-using Database.Update.Entity;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.EventLog;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using ToolControlSystem.Wcf;
-using Database.Circles;
 using Database.Getters;
 using ToolControlSystem.LocalizedText;
 using Common;

@@ -2,7 +2,6 @@ using Database;
 using Database.ChangeLogging;
 using Database.Getters;
 using Database.Update;
-using Database.Update.Notifications;
 using Database.UpdateManagers;
 using System;
 using System.Collections.Generic;

@@ -410,6 +410,11 @@ namespace GuiShared
     public class BuzzerRequestEvent : CompositePresentationEvent<int>
     {
       public BuzzerRequestEvent() : base() { }
+
+      public static class BuzzerParameter
+      {
+        public const int AccessDenied = 1;
+      }
     }
 
     public class SpontaneousLockStateChangeEvent : CompositePresentationEvent<bool>

@@ -14,6 +14,15 @@ namespace Common
         }
 
         /// <summary>
+        /// The text as the details of a ConditionInfo without a condition (Unknown), which a
+        /// pre-check counts as passed.
+        /// </summary>
+        public static ToolControlSystem.ConditionInfo StringBuilderToConditionInfo(this string text)
+        {
+            return new ToolControlSystem.ConditionInfo { Details = text };
+        }
+
+        /// <summary>
         /// Cleans every public readable and writable string property of item in place; nested
         /// objects are left alone.
         /// </summary>

@@ -34,6 +34,7 @@ namespace ToolControlSystem.Enums
         BATTERY_MISSING = Disconnected,
         NotGood_Inserted = PowerFault,
         BatteryFaulted = PowerFault,
+        ChargeError = PowerFault,
         NotGood_NotInserted = PowerFaultDisconnected,
         BatteryFaultedRemoved = PowerFaultDisconnected
     }

@@ -1,5 +1,4 @@
 using Database.ChangeLogging;
-using Database.EventLogging;
 using Database.Update;
 using ToolControlSystem.Interfaces;
 using System.Collections.Generic;

@@ -231,7 +231,7 @@ namespace Service_Config.UserControls
                 var serviceConnector =
                     new ServiceConnectorFramework().MakeAdminProxyConnection(useHttps ? preferences.GetHttpsServiceConnectionParameters()
                         : new ServiceConnectionParameters("localHost", preferences.ServicePort, useHttps, string.Empty, string.Empty),
-                        new ServiceCallbacks());
+                        new ToolControlGUI.ServiceInterface.ServiceCallbacks());
                 // A successful admin connect is the test; any exception is turned into the
                 // returned condition by TryServiceOp.
                 serviceConnector.AdminConnect("test", "9.18.1.0403");

@@ -121,7 +121,7 @@ internal class DeviceStatusKeylessEntryVM : AbstractStandardDeviceOverlayBaseVM
                     {
                         // SingleOrDefault throws if two employees share an ID; a missing employee
                         // leaves Employee null.
-                        item.Employee = employees.SingleOrDefault(e => e.EmployeeID == status.EmployeeID);
+                        item.Employee = employees.SingleOrDefault(e => e.Id == status.EmployeeID);
                     }
                     DeviceStatuses.Add(item);
                 }

@@ -1,4 +1,4 @@
-namespace ToolControlSystem.Enums
+namespace GuiShared.Diagnostics
 {
     public enum DiagnosticsTestStateValues
     {
