@@ -5,14 +5,15 @@ namespace ToolControlSystem.Enums
     [TypeConverter(typeof(LocalizedEnumConverter))]
     public enum UserScanSources
     {
-        Employee,
         ExternalReader,
         InternalReader,
         MagStripeReader,
         NFC_SCAN,
         OnScreenKeypad,
-        PRIMARY_SCANNER,
-        SECONDARY_SCANNER,
-        VirtualKeyboardBarcode
+        VirtualKeyboardBarcode,
+        // The badge reader's own names and the simulator's badge for the two readers.
+        PRIMARY_SCANNER = InternalReader,
+        SECONDARY_SCANNER = ExternalReader,
+        Employee = InternalReader
     }
 }

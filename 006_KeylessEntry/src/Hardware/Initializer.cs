@@ -59,6 +59,17 @@ namespace KeylessEntry.Hardware
             // missed.
             mPcSideHwInterface.ConnectionChangedEvent += PcSideHwInterface_ConnectionChangedEvent;
             mPcSideHwInterface.StartConnecting();
+
+            // Where no board answers (none fitted, or its start failed) the init ends with an error.
+            Avalonia.Threading.DispatcherTimer.RunOnce(() =>
+            {
+                if (mPcSide == null && mFinishedCallback != null)
+                {
+                    var callback = mFinishedCallback;
+                    mFinishedCallback = null;
+                    callback(new ConditionInfo(ConditionCodes.LockBoardTimeout, ConditionLocations.HardwareInitializer));
+                }
+            }, TimeSpan.FromSeconds(30));
         }
 
         private void PcSideHwInterface_ConnectionChangedEvent(ToolControlHardware.Communication.Commands.ICommandExchanger hw, bool isConnected)
