@@ -125,6 +125,30 @@ namespace Database
         {
             CreateMissingTablesAndColumns();
             new DeviceParametersDb(mDbConnection).Add(new List<WcfParameter> { new WcfParameter(ParameterNamesDevice.SerialNumber, serialNumber) });
+            AddNewDeviceRows(serialNumber);
+        }
+
+        /// <summary>
+        /// Until the service join brings its rows, the device (SQLite) is its own location and tool
+        /// (id 1), which the start reads through Devices: location, location tree, tool.
+        /// </summary>
+        private void AddNewDeviceRows(string serialNumber)
+        {
+            var info = ToolControlSystem.SerialNumberValidator.GetDeviceInfoFromSerialNumber(serialNumber);
+            const string sql = "INSERT OR REPLACE INTO Locations (ID, LocationType, Deactivated, Name) VALUES (1, @type, 0, @serialNumber);\r\n"
+                      + "INSERT OR REPLACE INTO LocationsClosure (Ancestor, Descendant, Depth) VALUES (1, 1, 0);\r\n"
+                      + "INSERT OR REPLACE INTO MasterTools (ID, PartNumber, Description, IssueBehavior) VALUES (1, @partNumber, @description, @issueBehavior);\r\n"
+                      + "INSERT OR REPLACE INTO Tools (ID, MasterToolID, HomeLocationID, DeviceLocationID) VALUES (1, 1, 1, 1);\r\n"
+                      + "INSERT OR REPLACE INTO Devices (SerialNumber, InventoryLocationID, ToolID, DetectionTolerance) VALUES (@serialNumber, 1, 1, 0);";
+            using (var cmd = DalFactory.GetDbCommand(sql, mDbConnection))
+            {
+                cmd.Parameters.Add(DalFactory.GetDbParameter("@type", SqlDbType.Int, (int)info.Type));
+                cmd.Parameters.Add(DalFactory.GetDbParameter("@serialNumber", SqlDbType.NVarChar, serialNumber));
+                cmd.Parameters.Add(DalFactory.GetDbParameter("@partNumber", SqlDbType.NVarChar, info.DefaultPartNumber));
+                cmd.Parameters.Add(DalFactory.GetDbParameter("@description", SqlDbType.NVarChar, info.DefaultDescription));
+                cmd.Parameters.Add(DalFactory.GetDbParameter("@issueBehavior", SqlDbType.Int, (int)IssueBehavior.Device));
+                cmd.ExecuteNonQuery();
+            }
         }
 
         /// <summary>

@@ -69,12 +69,12 @@ namespace UnitTests.Database
         {
             using (var conn = mDb.Open())
             {
-                new TableCreation(conn, TableCreation.DatabaseTargets.ParametersOnly).NewDeviceTableSetup("EA0001234");
+                new TableCreation(conn, TableCreation.DatabaseTargets.ParametersOnly).NewDeviceTableSetup("ZEAAV123");
 
                 // As AbstractDeviceInitializer loads the device parameters at start.
                 var deviceParamsDal = new DeviceParametersDb(conn);
                 deviceParamsDal.ValidateDeviceParameters();
-                Assert.Equal("EA0001234", deviceParamsDal.GetDeviceParameters().SerialNumber);
+                Assert.Equal("ZEAAV123", deviceParamsDal.GetDeviceParameters().SerialNumber);
             }
         }
 
