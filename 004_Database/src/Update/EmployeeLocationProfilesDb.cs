@@ -7,7 +7,6 @@ using Database.ChangeLogging;
 using Database.DisplayClasses;
 using ToolControlSystem.DisplayClasses;
 using ToolControlSystem.Enums;
-using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 using static Database.Update.DbCommandHelper;
 
@@ -17,62 +16,19 @@ namespace Database.Update
     /// The profiles employees hold at locations (Employees_Locations_Profiles). A profile held at
     /// a location applies there and below it.
     /// </summary>
-    public class EmployeeLocationProfilesDb : IDbUpdater<WcfProfileToLocation>, IDbUpdaterBulk<WcfProfileToLocation>
+    public class EmployeeLocationProfilesDb : AbstractLocationProfilesDb
     {
-        private readonly DbConnection mDbConnection;
-
-        /// <summary>
-        /// For the service database. Profile assignments have no event type of their own, so the
-        /// Update methods return no events either way.
-        /// </summary>
         public EmployeeLocationProfilesDb(LogInfo logInfo) : this(logInfo.DbConnection)
         {
         }
 
-        public EmployeeLocationProfilesDb(DbConnection dbConnection)
+        public EmployeeLocationProfilesDb(DbConnection dbConnection) : base(dbConnection, "Employees_Locations_Profiles", "EmployeeId")
         {
-            mDbConnection = dbConnection;
         }
 
-        public void Add(WcfProfileToLocation item)
-        {
-            Insert(mDbConnection, "Employees_Locations_Profiles",
-                ("EmployeeId", SqlDbType.Int, item.OwnerID), ("LocationId", SqlDbType.Int, item.LocationID), ("ProfileId", SqlDbType.Int, item.ProfileID));
-        }
+        public List<WcfEventLog> UpdateLocationProfilesForEmployee(int employeeId, IEnumerable<WcfProfileRelation> locationProfiles) => ReplaceForOwner(employeeId, locationProfiles);
 
-        public void Add(List<WcfProfileToLocation> items)
-        {
-            BulkInsert(mDbConnection, "Employees_Locations_Profiles", items,
-                new[] { ("EmployeeId", typeof(int)), ("LocationId", typeof(int)), ("ProfileId", typeof(int)) },
-                i => new object[] { i.OwnerID, i.LocationID, i.ProfileID });
-        }
-
-        public List<WcfProfileToLocation> GetListOfAll()
-        {
-            return Read(mDbConnection, "SELECT EmployeeId, LocationId, ProfileId FROM Employees_Locations_Profiles",
-                r => new WcfProfileToLocation { OwnerID = Convert.ToInt32(r["EmployeeId"]), LocationID = Convert.ToInt32(r["LocationId"]), ProfileID = Convert.ToInt32(r["ProfileId"]) });
-        }
-
-        /// <summary>
-        /// Replaces the employee's profiles; each relation gives the location as TargetID.
-        /// </summary>
-        public List<WcfEventLog> UpdateLocationProfilesForEmployee(int employeeId, IEnumerable<WcfProfileRelation> locationProfiles)
-        {
-            DbCommandHelper.Delete(mDbConnection, "Employees_Locations_Profiles", "EmployeeId", employeeId);
-            Add(locationProfiles.Distinct().Select(lp => new WcfProfileToLocation { OwnerID = employeeId, LocationID = lp.TargetID, ProfileID = lp.ProfileID }).ToList());
-            return new List<WcfEventLog>();
-        }
-
-        /// <summary>
-        /// Replaces the profiles held at the location; each relation gives the employee as
-        /// TargetID.
-        /// </summary>
-        public List<WcfEventLog> UpdateEmployeeProfilesForLocation(int locationId, IEnumerable<WcfProfileRelation> employeeProfiles)
-        {
-            DbCommandHelper.Delete(mDbConnection, "Employees_Locations_Profiles", "LocationId", locationId);
-            Add(employeeProfiles.Distinct().Select(ep => new WcfProfileToLocation { OwnerID = ep.TargetID, LocationID = locationId, ProfileID = ep.ProfileID }).ToList());
-            return new List<WcfEventLog>();
-        }
+        public List<WcfEventLog> UpdateEmployeeProfilesForLocation(int locationId, IEnumerable<WcfProfileRelation> employeeProfiles) => ReplaceForLocation(locationId, employeeProfiles);
 
         /// <summary>
         /// The active locations as a tree for choosing the employee's profiles: each node has the
