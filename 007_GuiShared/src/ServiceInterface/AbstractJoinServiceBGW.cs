@@ -78,7 +78,7 @@ namespace GuiShared.ServiceInterface
 
         protected override void OnDoWork(DoWorkEventArgs e)
         {
-            var condInfo = mInfo.ServiceWrapper.TryServiceOp(Enums.ConditionLocations.JoinServerServiceTask, JoinService, out var tce);
+            var condInfo = mInfo.ServiceWrapper.TryServiceOp(Enums.ConditionLocations.JoinServerServiceTask, JoinService, out var tce, throwIfNoInterface: false);
             // A MethodCancelled condition, raised by the cancel paths in JoinService, is reported
             // as e.Cancel instead of as an error.
             if (condInfo.Condition == Enums.ConditionCodes.MethodCancelled)

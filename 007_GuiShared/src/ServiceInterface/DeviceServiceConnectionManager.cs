@@ -726,7 +726,7 @@ namespace GuiShared.ServiceInterface
                 ConditionLocations.ServiceConnection,
                 ConnectToService,
                 out validationException,
-                mLastConnectionAttemptResultCode).Condition;
+                mLastConnectionAttemptResultCode, throwIfNoInterface: false).Condition;
 
             if(mLastConnectionAttemptResultCode != ConditionCodes.Success)
             {
