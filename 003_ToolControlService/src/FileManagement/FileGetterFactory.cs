@@ -62,6 +62,7 @@ namespace ToolControlService.FileManagement
                 case FileTypes.CustomLabel:
                 case FileTypes.ScheduledReport:
                 case FileTypes.CutData:
+                case FileTypes.DEVICE_PARAMETERS:
                     // Read sharing lets several clients download the same file at once, while
                     // writers are kept out until the stream is closed.
                     return File.Open(path.FullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -112,6 +113,7 @@ namespace ToolControlService.FileManagement
                     return StreamSaving.ZipFilesIntoStream(new[] { path.FullPath });
 
                 case FileTypes.EncryptedPublicKey:
+                case FileTypes.SAVED_REGISTRATION_INFO:
                     return ServiceKeyManager.LoadEncryptedFile(path.FullPath);
 
                 case FileTypes.ServicePreferences:
