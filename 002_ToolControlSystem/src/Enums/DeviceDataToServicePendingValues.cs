@@ -10,7 +10,7 @@ namespace ToolControlSystem.Enums
         PendingUpdates = 2,
         AutomationPending = 4,
         FileTransferPending = 8,
-        PendingUpdatesAndLogsPending = EventLog | PendingUpdates,
+        PendingUpdatesAndLogsPending = PendingUpdates,
 
         FileTransferRequests = FileTransferPending
     }
