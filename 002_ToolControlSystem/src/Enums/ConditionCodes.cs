@@ -68,7 +68,6 @@ namespace ToolControlSystem.Enums
         HardErrorRecoveryRequired,
         HardwareErrorAtLogin,
         ILLEGAL_OPERATION,
-        InitiateRequiredAppRestart,
         InsufficientFilePrivileges,
         InterlockFault,
         INVALID_SEQUENCE,
@@ -188,6 +187,7 @@ namespace ToolControlSystem.Enums
         GeneralExceptionCaught = Exception_General,
         FileDoesNotExist = FileNotFound,
         FileMissing = FileNotFound,
-        INVALID_PARAMETERS = InvalidParameters
+        INVALID_PARAMETERS = InvalidParameters,
+        InitiateRequiredAppRestart = OperationRequested
     }
 }
