@@ -200,7 +200,7 @@ namespace Service_Config.Database
             else
             {
                 AddStatusMessage(GUIStrings.CreatingDatabaseLogin);
-                CreateLogin(mManager.Preferences.DatabaseUser, mManager.Preferences.DatabasePassword_V9_0_6_X, dbConnectionMaster);
+                CreateLogin(mManager.Preferences.DatabaseUser, ToolControlService.ServiceKeyManager.DecryptKey(mManager.Preferences.DatabasePassword_V9_0_6_X), dbConnectionMaster);
             }
         }
 
