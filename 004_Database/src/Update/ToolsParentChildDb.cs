@@ -16,14 +16,27 @@ namespace Database.Update
     public class ToolsParentChildDb : IDbUpdater<WcfToolsParentChild>, IDbUpdaterBulk<WcfToolsParentChild>, IDbDelete<WcfToolsParentChild>
     {
         private readonly DbConnection mDbConnection;
+        private readonly bool mLeaveKits;
 
-        public ToolsParentChildDb(DbConnection dbConnection)
+        /// <param name="leaveKits">A row without a child also takes its tool out of every kit (a deleted tool).</param>
+        public ToolsParentChildDb(DbConnection dbConnection, bool leaveKits = false)
         {
             mDbConnection = dbConnection;
+            mLeaveKits = leaveKits;
         }
 
+        /// <summary>
+        /// A row without a child is not stored: it clears the parent's previous children (the
+        /// kits it sits in stay intact), and with leaveKits the tool leaves every kit as well.
+        /// </summary>
         public void Add(WcfToolsParentChild item)
         {
+            if (item.ChildId == null)
+            {
+                Execute(mDbConnection, "DELETE FROM ToolsParentChild WHERE ParentId = @toolId" + (mLeaveKits ? " OR ChildId = @toolId" : ""),
+                    Param("@toolId", SqlDbType.Int, item.ParentId));
+                return;
+            }
             Insert(mDbConnection, "ToolsParentChild",
                 ("ParentId", SqlDbType.Int, item.ParentId),
                 ("ChildId", SqlDbType.Int, item.ChildId),

@@ -325,9 +325,9 @@ namespace Database.UpdateManagers
                         //Parent/Child relationships
                         //When deleting a parent tool, allow SQL to delete the child rows and replace the ParentToolID with the child tool ID.
                         toolUpdate.KitTools = null;
-                        // A row with the tool as parent and no child takes it out of any kit
-                        // while the kit itself stays intact.
-                        AddToToolsParentChild(new Update.ToolsParentChildDb(dbConnection), new WcfToolsParentChild(toolUpdate.Tool.ID, childId: null, locationGenericsId: null));  //Remove from Kits while leaving Kit intact
+                        // A child row with segment -1 and no tray or position takes the tool out
+                        // of any kit while the kit itself stays intact.
+                        AddToToolsParentChild(new Update.ToolsParentChildDb(dbConnection, leaveKits: true), new WcfToolsParentChild(toolUpdate.Tool.ID, childId: null, locationGenericsId: null));  //Remove from Kits while leaving Kit intact
 
                         //IssuedKits
                         //Do not touch issued kits when the tool is pending deletion

@@ -91,9 +91,33 @@ namespace UnitTests.Database
             }
         }
 
-        private static void Apply(System.Data.Common.DbConnection conn, UdfCacheManager udfCache, WcfTool tool)
+        [Fact]
+        public void KitUpdateReplacesItsChildrenAndADeletedToolLeavesItsKit()
         {
-            var updater = new ToolUpdater(new WcfToolUpdate { ToolID = tool.ID, Tool = tool }, udfCache, false, false);
+            using (var conn = mDb.Open())
+            using (var udfCache = new UdfCacheManager(mDb.ConnectionString))
+            {
+                new MasterToolDb(conn, false, udfCache).Add(new WcfMasterTool { Id = 6, PartNumber = "KIT-1", Description = "Kit", IssueBehavior = IssueBehavior.Kit });
+                new MasterToolDb(conn, false, udfCache).Add(new WcfMasterTool { Id = 7, PartNumber = "SD-1", Description = "Driver", IssueBehavior = IssueBehavior.Durable });
+                WcfTool Tool(int id, int masterId, bool deactivated = false) => new WcfTool(id, deactivated, masterId, 0, 11, 11, null, null, "C-" + id, null, null, null, 1, null, null, null);
+                foreach (var id in new[] { 201, 202, 203 })
+                    Apply(conn, udfCache, Tool(id, 7));
+                WcfToolsParentChild[] Children(params int[] ids) => ids.Select(id => new WcfToolsParentChild(200, id, null)).ToArray();
+                List<object[]> Rows() => mDb.Rows(conn, "SELECT ParentId, ChildId FROM ToolsParentChild ORDER BY ChildId");
+
+                Apply(conn, udfCache, Tool(200, 6), Children(201, 202));
+                Apply(conn, udfCache, Tool(200, 6), Children(202, 203));
+                Assert.Equal(new[] { "200:202", "200:203" }, Rows().Select(r => $"{r[0]}:{r[1]}"));
+
+                // Deleting a child takes it out of the kit; the kit keeps its other child.
+                Apply(conn, udfCache, Tool(203, 7, deactivated: true));
+                Assert.Equal(new[] { "200:202" }, Rows().Select(r => $"{r[0]}:{r[1]}"));
+            }
+        }
+
+        private static void Apply(System.Data.Common.DbConnection conn, UdfCacheManager udfCache, WcfTool tool, WcfToolsParentChild[] kitTools = null)
+        {
+            var updater = new ToolUpdater(new WcfToolUpdate { ToolID = tool.ID, Tool = tool, KitTools = kitTools }, udfCache, false, false);
             var logInfo = new LogInfo(conn, -1, DateTime.UtcNow);
             Assert.Empty(updater.Validate(logInfo));
             updater.ManageUpdate(logInfo);
