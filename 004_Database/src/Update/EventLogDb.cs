@@ -63,10 +63,19 @@ namespace Database.Update
 
         public const int WORK_ORDER_MAX_LENGTH = 50;
 
-        public EventLogDb(DbConnection dbConnection, bool isServiceDb = false)
+        /// <summary>
+        /// Rows older than this are outdated: the service's history retention (its default
+        /// AutoClearHistoryDays) would already have cleared them.
+        /// </summary>
+        public const int OUTDATED_ENTRY_DAYS = 365;
+        private readonly bool mPurgeOutdatedEntries;
+
+        /// <param name="purgeOutdatedEntries">GetNextBatch first deletes the outdated rows (older than OUTDATED_ENTRY_DAYS).</param>
+        public EventLogDb(DbConnection dbConnection, bool isServiceDb = false, bool purgeOutdatedEntries = false)
         {
             mDbConnection = dbConnection;
             mIsServiceDb = isServiceDb;
+            mPurgeOutdatedEntries = purgeOutdatedEntries;
         }
 
         public void AddEventLog(WcfEventLog eventLog)
@@ -464,6 +473,14 @@ INSERT INTO EventLog
         /// </summary>
         public List<WcfEventLog> GetNextBatch(bool completedAutomationsOnly = false)
         {
+            if (mPurgeOutdatedEntries)
+            {
+                using (var purge = DalFactory.GetDbCommand("DELETE FROM EventLog WHERE EventTime < @outdated", mDbConnection))
+                {
+                    purge.Parameters.Add(DalFactory.GetDbParameter("@outdated", SqlDbType.DateTime, DateTime.UtcNow.AddDays(-OUTDATED_ENTRY_DAYS)));
+                    purge.ExecuteNonQuery();
+                }
+            }
             string selectTop = "* FROM EventLog";
 
             if (completedAutomationsOnly)

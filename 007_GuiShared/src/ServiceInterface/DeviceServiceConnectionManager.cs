@@ -1665,7 +1665,7 @@ namespace GuiShared.ServiceInterface
             {
                 // The batch is read before pending updates are flushed. If those updates remap
                 // ids, the batch is discarded and read again.
-                EventLogDb eventDb = new EventLogDb(dbConnection);
+                EventLogDb eventDb = new EventLogDb(dbConnection, purgeOutdatedEntries: true);
 
                 while (true)
                 {
