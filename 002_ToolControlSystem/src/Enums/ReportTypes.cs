@@ -5,6 +5,6 @@ namespace ToolControlSystem.Enums
     /// </summary>
     public enum ReportTypes
     {
-        EventLog
+        ToolActivity
     }
 }

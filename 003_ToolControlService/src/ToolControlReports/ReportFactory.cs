@@ -10,7 +10,13 @@ namespace ToolControlReports
     {
         public static AbstractReport CreateReport(WcfReportRequestData request, ReportTreeNode layout)
         {
-            return new EventLogReport(request, layout);
+            switch (request.ReportType)
+            {
+                case ReportTypes.ToolActivity:
+                    return new ToolActivityReport(request, layout);
+                default:
+                    throw new NotSupportedException($"{nameof(ReportTypes)}.{request.ReportType}");
+            }
         }
 
         /// <summary>

@@ -221,6 +221,23 @@ namespace Database.Getters
             return result.Item1;
         }
 
+        /// <summary>
+        /// The events of the given actions at the location or under it (any location column, as in
+        /// FilterBy), newest first. Not paged, so both engines run it.
+        /// </summary>
+        public List<WcfEventLog> FilterByActionsAtLocation(List<int> actions, int locationId)
+        {
+            var filters = new List<string> { Alias + ".ActionId IN (" + string.Join(", ", actions) + ")" };
+            var parameters = new List<DbParameter>();
+            if (locationId != EventLog.ROOT_LOCATION_ID)
+            {
+                var columns = new[] { "LocationSourceID", "ParentAffEmpID", "ParentSourceID", "ParentDestID", "ParentGroupID", "LocationDestID" }.Select(c => Alias + "." + c);
+                filters.Add("EXISTS (SELECT 1 FROM LocationsClosure tree WHERE tree.Ancestor = @locationId AND tree.Descendant IN (" + string.Join(", ", columns) + "))");
+                parameters.Add(DalFactory.GetDbParameter("@locationId", SqlDbType.Int, locationId));
+            }
+            return Get(GetDbQuery(filters, null, "ORDER BY " + Alias + ".EventTime DESC"), parameters);
+        }
+
         public override WcfEventLog ExtractFromDataReader(DbDataReader dr)
         {
             var id = ReadNullableInt(dr, "ID");

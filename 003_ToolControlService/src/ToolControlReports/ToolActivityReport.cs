@@ -6,16 +6,18 @@ using System.Reflection;
 using Database;
 using Database.Getters;
 using ToolControlReports.Nodes;
+using ToolControlSystem.Enums;
 using ToolControlSystem.LocalizedEnums;
 using ToolControlSystem.Wcf;
 
 namespace ToolControlReports
 {
     /// <summary>
-    /// The event log of the request's location (and the locations under it), one
-    /// column per WcfEventLog field named by the layout.
+    /// Tool activity at the request's location (and the locations under it): tools going out and
+    /// returning, newest first, times in the request's time zone; one column per WcfEventLog field
+    /// named by the layout.
     /// </summary>
-    public class EventLogReport : AbstractReport
+    public class ToolActivityReport : AbstractReport
     {
         public const int MAX_ROWS = 100000;
 
@@ -26,11 +28,13 @@ namespace ToolControlReports
             nameof(WcfEventLog.LocationDestID), nameof(WcfEventLog.WorkOrder), nameof(WcfEventLog.Quantity)
         };
 
-        public EventLogReport(WcfReportRequestData request, ReportTreeNode layout) : base(request, layout)
+        private static readonly List<int> mActivityActions = new List<int> { (int)LogActions.ToolRemovedFromInventory, (int)LogActions.ToolReturned };
+
+        public ToolActivityReport(WcfReportRequestData request, ReportTreeNode layout) : base(request, layout)
         {
         }
 
-        public override string Name => string.IsNullOrEmpty(Layout?.Name) ? "Event log" : Layout.Name;
+        public override string Name => string.IsNullOrEmpty(Layout?.Name) ? "Tool activity" : Layout.Name;
 
         public override List<ReportHeader> GetReportHeaders(bool supportHotLinks, bool includeHiddenColumns, out int hiddenColumnCount)
         {
@@ -57,7 +61,7 @@ namespace ToolControlReports
             using (var connection = DalFactory.GetDbConnection(request.DbConnectionString))
             {
                 connection.Open();
-                events = new WcfEventLogGetter(connection).FilterBy(0, MAX_ROWS, out _, locationId: request.CurrentLocationId);
+                events = new WcfEventLogGetter(connection).FilterByActionsAtLocation(mActivityActions, request.CurrentLocationId).Take(MAX_ROWS).ToList();
             }
 
             return events.Select(e => properties.Select(p => Format(p?.GetValue(e), culture, timeZone)).ToArray()).ToList();
