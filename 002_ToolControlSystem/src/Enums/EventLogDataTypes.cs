@@ -41,6 +41,7 @@ namespace ToolControlSystem.Enums
         CertificationAttachment,
         String,
         ToolTray,
+        Automations,
 
         EmployeeId = Employees,
         GroupId = Groups,

@@ -19,6 +19,8 @@ namespace Database.Update
         private readonly string mTable;
         private readonly string mColumn1;
         private readonly string mColumn2;
+        private Func<int, int, WcfEventLog> mLinkAdded;
+        private Func<int, int, WcfEventLog> mLinkRemoved;
 
         protected AbstractIdRelationDb(DbConnection dbConnection, string table, string column1, string column2)
         {
@@ -56,24 +58,53 @@ namespace Database.Update
         }
 
         /// <summary>
-        /// Replaces the ids linked to id1. Link changes have no event type of their own, so no
-        /// events are returned.
+        /// Set by the forms built with a LogInfo: the events of a link (id1, id2) added and removed.
         /// </summary>
-        protected List<WcfEventLog> ReplaceId2s(int id1, IEnumerable<int> id2s)
+        protected void LogLinks(Func<int, int, WcfEventLog> added, Func<int, int, WcfEventLog> removed)
         {
-            DbCommandHelper.Delete(mDbConnection, mTable, mColumn1, id1);
-            Add(id2s.Distinct().Select(id => new WcfIdRelation { Id1 = id1, Id2 = id }).ToList());
-            return new List<WcfEventLog>();
+            mLinkAdded = added;
+            mLinkRemoved = removed;
         }
 
         /// <summary>
-        /// Replaces the ids linked to id2; no events, as above.
+        /// Replaces the ids linked to id1. With LogLinks set, the links added and removed are
+        /// written to the event log and returned; otherwise no events.
+        /// </summary>
+        protected List<WcfEventLog> ReplaceId2s(int id1, IEnumerable<int> id2s)
+        {
+            var before = mLinkAdded == null ? null : GetId2s(id1);
+            DbCommandHelper.Delete(mDbConnection, mTable, mColumn1, id1);
+            var after = id2s.Distinct().ToList();
+            Add(after.Select(id => new WcfIdRelation { Id1 = id1, Id2 = id }).ToList());
+            return LogChanges(before, after, (id, added) => (added ? mLinkAdded : mLinkRemoved)(id1, id));
+        }
+
+        /// <summary>
+        /// Replaces the ids linked to id2, logged as above.
         /// </summary>
         protected List<WcfEventLog> ReplaceId1s(int id2, IEnumerable<int> id1s)
         {
+            var before = mLinkAdded == null ? null : GetId1s(id2);
             DbCommandHelper.Delete(mDbConnection, mTable, mColumn2, id2);
-            Add(id1s.Distinct().Select(id => new WcfIdRelation { Id1 = id, Id2 = id2 }).ToList());
-            return new List<WcfEventLog>();
+            var after = id1s.Distinct().ToList();
+            Add(after.Select(id => new WcfIdRelation { Id1 = id, Id2 = id2 }).ToList());
+            return LogChanges(before, after, (id, added) => (added ? mLinkAdded : mLinkRemoved)(id, id2));
         }
+
+        /// <summary>
+        /// One event per item added (in after only) or removed (in before only), written to the
+        /// event log; none when before is null (no logging).
+        /// </summary>
+        internal static List<WcfEventLog> LogChanges<T>(List<T> before, List<T> after, Func<T, bool, WcfEventLog> build, DbConnection dbConnection)
+        {
+            if (before == null)
+                return new List<WcfEventLog>();
+            var logs = after.Except(before).Select(item => build(item, true)).Concat(before.Except(after).Select(item => build(item, false))).ToList();
+            var eventLogDb = new EventLogDb(dbConnection, true);
+            logs.ForEach(eventLogDb.AddEventLog);
+            return logs;
+        }
+
+        private List<WcfEventLog> LogChanges(List<int> before, List<int> after, Func<int, bool, WcfEventLog> build) => LogChanges(before, after, build, mDbConnection);
     }
 }

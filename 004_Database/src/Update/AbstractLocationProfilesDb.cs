@@ -18,6 +18,8 @@ namespace Database.Update
         protected readonly DbConnection mDbConnection;
         private readonly string mTable;
         private readonly string mOwnerColumn;
+        private Func<int, int, int, WcfEventLog> mProfileAdded;
+        private Func<int, int, int, WcfEventLog> mProfileRemoved;
 
         protected AbstractLocationProfilesDb(DbConnection dbConnection, string table, string ownerColumn)
         {
@@ -46,24 +48,50 @@ namespace Database.Update
         }
 
         /// <summary>
-        /// Replaces the owner's profiles; each relation gives the location as TargetID. Profile
-        /// assignments have no event type of their own, so no events are returned.
+        /// Set by the forms built with a LogInfo: the events of a profile (owner, location,
+        /// profile) added and removed.
+        /// </summary>
+        protected void LogProfiles(Func<int, int, int, WcfEventLog> added, Func<int, int, int, WcfEventLog> removed)
+        {
+            mProfileAdded = added;
+            mProfileRemoved = removed;
+        }
+
+        /// <summary>
+        /// Replaces the owner's profiles; each relation gives the location as TargetID. With
+        /// LogProfiles set, the profiles added and removed are written to the event log and
+        /// returned; otherwise no events.
         /// </summary>
         protected List<WcfEventLog> ReplaceForOwner(int ownerId, IEnumerable<WcfProfileRelation> locationProfiles)
         {
+            var before = Held(mOwnerColumn, ownerId);
             DbCommandHelper.Delete(mDbConnection, mTable, mOwnerColumn, ownerId);
             Add(locationProfiles.Distinct().Select(lp => new WcfProfileToLocation { OwnerID = ownerId, LocationID = lp.TargetID, ProfileID = lp.ProfileID }).ToList());
-            return new List<WcfEventLog>();
+            return Logged(before, locationProfiles.Select(lp => (ownerId, lp.TargetID, lp.ProfileID)));
         }
 
         /// <summary>
         /// Replaces the profiles held at the location; each relation gives the owner as TargetID.
+        /// Logged as above.
         /// </summary>
         protected List<WcfEventLog> ReplaceForLocation(int locationId, IEnumerable<WcfProfileRelation> ownerProfiles)
         {
+            var before = Held("LocationId", locationId);
             DbCommandHelper.Delete(mDbConnection, mTable, "LocationId", locationId);
             Add(ownerProfiles.Distinct().Select(op => new WcfProfileToLocation { OwnerID = op.TargetID, LocationID = locationId, ProfileID = op.ProfileID }).ToList());
-            return new List<WcfEventLog>();
+            return Logged(before, ownerProfiles.Select(op => (op.TargetID, locationId, op.ProfileID)));
+        }
+
+        private List<(int owner, int location, int profile)> Held(string column, int id)
+        {
+            return mProfileAdded == null ? null : Read(mDbConnection, $"SELECT {mOwnerColumn}, LocationId, ProfileId FROM {mTable} WHERE {column} = @id",
+                r => (Convert.ToInt32(r[mOwnerColumn]), Convert.ToInt32(r["LocationId"]), Convert.ToInt32(r["ProfileId"])), Param("@id", SqlDbType.Int, id));
+        }
+
+        private List<WcfEventLog> Logged(List<(int owner, int location, int profile)> before, IEnumerable<(int owner, int location, int profile)> after)
+        {
+            return AbstractIdRelationDb.LogChanges(before, after.Distinct().ToList(),
+                (p, added) => (added ? mProfileAdded : mProfileRemoved)(p.owner, p.location, p.profile), mDbConnection);
         }
     }
 }

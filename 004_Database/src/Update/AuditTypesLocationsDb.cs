@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using Database.ChangeLogging;
+using ToolControlSystem.EventLog.DbChange;
 using ToolControlSystem.Wcf;
 
 namespace Database.Update
@@ -13,6 +14,8 @@ namespace Database.Update
     {
         public AuditTypesLocationsDb(LogInfo logInfo) : this(logInfo.DbConnection)
         {
+            LogLinks((auditType, location) => AuditTypeLogBuilder.LocationAdded(logInfo.LogTime, logInfo.EmployeeId, auditType, location),
+                (auditType, location) => AuditTypeLogBuilder.LocationRemoved(logInfo.LogTime, logInfo.EmployeeId, auditType, location));
         }
 
         public AuditTypesLocationsDb(DbConnection dbConnection) : base(dbConnection, "AuditTypes_Locations", "AuditTypeID", "LocationID")

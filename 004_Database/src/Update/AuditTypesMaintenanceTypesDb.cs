@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using Database.ChangeLogging;
+using ToolControlSystem.EventLog.DbChange;
 using ToolControlSystem.Wcf;
 
 namespace Database.Update
@@ -13,6 +14,8 @@ namespace Database.Update
     {
         public AuditTypesMaintenanceTypesDb(LogInfo logInfo) : this(logInfo.DbConnection)
         {
+            LogLinks((auditType, maintenanceType) => AuditTypeLogBuilder.MaintenanceTypeAdded(logInfo.LogTime, logInfo.EmployeeId, auditType, maintenanceType),
+                (auditType, maintenanceType) => AuditTypeLogBuilder.MaintenanceTypeRemoved(logInfo.LogTime, logInfo.EmployeeId, auditType, maintenanceType));
         }
 
         public AuditTypesMaintenanceTypesDb(DbConnection dbConnection) : base(dbConnection, "AuditTypes_MaintenanceTypes", "AuditTypeID", "MaintenanceTypeID")

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using Database.ChangeLogging;
+using ToolControlSystem.EventLog.DbChange;
 using ToolControlSystem.Wcf;
 
 namespace Database.Update
@@ -13,6 +14,8 @@ namespace Database.Update
     {
         public AuditTypesStatusTypesDb(LogInfo logInfo) : this(logInfo.DbConnection)
         {
+            LogLinks((auditType, statusType) => AuditTypeLogBuilder.StatusTypeAdded(logInfo.LogTime, logInfo.EmployeeId, auditType, statusType),
+                (auditType, statusType) => AuditTypeLogBuilder.StatusTypeRemoved(logInfo.LogTime, logInfo.EmployeeId, auditType, statusType));
         }
 
         public AuditTypesStatusTypesDb(DbConnection dbConnection) : base(dbConnection, "AuditTypes_StatusTypes", "AuditTypeID", "StatusTypeID")

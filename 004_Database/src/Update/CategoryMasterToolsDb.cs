@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using Database.ChangeLogging;
+using ToolControlSystem.EventLog.DbChange;
 using ToolControlSystem.Wcf;
 
 namespace Database.Update
@@ -13,6 +14,8 @@ namespace Database.Update
     {
         public CategoryMasterToolsDb(LogInfo logInfo) : this(logInfo.DbConnection)
         {
+            LogLinks((category, masterTool) => CategoryLogBuilder.MasterToolAdded(logInfo.LogTime, logInfo.EmployeeId, category, masterTool),
+                (category, masterTool) => CategoryLogBuilder.MasterToolRemoved(logInfo.LogTime, logInfo.EmployeeId, category, masterTool));
         }
 
         public CategoryMasterToolsDb(DbConnection dbConnection) : base(dbConnection, "Categories_MasterTools", "CategoryId", "MasterToolId")

@@ -25,6 +25,14 @@ namespace Database.Update
             return command;
         }
 
+        /// <summary>
+        /// The HomeLocationID of the row with the id in the table (Employees, Groups).
+        /// </summary>
+        public static int HomeLocationId(DbConnection dbConnection, string table, int id)
+        {
+            return Convert.ToInt32(Scalar(dbConnection, $"SELECT HomeLocationID FROM {table} WHERE ID = @id", Param("@id", SqlDbType.Int, id)));
+        }
+
         public static int Execute(DbConnection dbConnection, string sql, params DbParameter[] parameters)
         {
             using (var command = Command(dbConnection, sql, parameters))

@@ -7,6 +7,7 @@ using Database.ChangeLogging;
 using Database.DisplayClasses;
 using ToolControlSystem.DisplayClasses;
 using ToolControlSystem.Enums;
+using ToolControlSystem.EventLog.DbChange;
 using ToolControlSystem.Wcf;
 using static Database.Update.DbCommandHelper;
 
@@ -20,6 +21,8 @@ namespace Database.Update
     {
         public EmployeeLocationProfilesDb(LogInfo logInfo) : this(logInfo.DbConnection)
         {
+            LogProfiles((employee, location, profile) => EmployeeLogBuilder.LocationProfileAdded(logInfo.LogTime, logInfo.EmployeeId, employee, HomeLocationId(logInfo.DbConnection, "Employees", employee), location, profile),
+                (employee, location, profile) => EmployeeLogBuilder.LocationProfileRemoved(logInfo.LogTime, logInfo.EmployeeId, employee, HomeLocationId(logInfo.DbConnection, "Employees", employee), location, profile));
         }
 
         public EmployeeLocationProfilesDb(DbConnection dbConnection) : base(dbConnection, "Employees_Locations_Profiles", "EmployeeId")

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using Database.ChangeLogging;
+using ToolControlSystem.EventLog.DbChange;
 using ToolControlSystem.Wcf;
 using static Database.Update.DbCommandHelper;
 
@@ -15,6 +16,8 @@ namespace Database.Update
     {
         public EmployeesGroupsDb(LogInfo logInfo) : this(logInfo.DbConnection)
         {
+            LogLinks((employee, group) => EmployeeLogBuilder.GroupAdded(logInfo.LogTime, logInfo.EmployeeId, employee, HomeLocationId(logInfo.DbConnection, "Employees", employee), group),
+                (employee, group) => EmployeeLogBuilder.GroupRemoved(logInfo.LogTime, logInfo.EmployeeId, employee, HomeLocationId(logInfo.DbConnection, "Employees", employee), group));
         }
 
         public EmployeesGroupsDb(DbConnection dbConnection) : base(dbConnection, "Employees_Groups", "EmployeeId", "GroupId")

@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.Data.Common;
 using Database.ChangeLogging;
+using ToolControlSystem.EventLog.DbChange;
 using ToolControlSystem.Wcf;
+using static Database.Update.DbCommandHelper;
 
 namespace Database.Update
 {
@@ -13,6 +15,8 @@ namespace Database.Update
     {
         public GroupsLocationsProfilesDb(LogInfo logInfo) : this(logInfo.DbConnection)
         {
+            LogProfiles((group, location, profile) => GroupLogBuilder.LocationProfileAdded(logInfo.LogTime, logInfo.EmployeeId, group, HomeLocationId(logInfo.DbConnection, "Groups", group), location, profile),
+                (group, location, profile) => GroupLogBuilder.LocationProfileRemoved(logInfo.LogTime, logInfo.EmployeeId, group, HomeLocationId(logInfo.DbConnection, "Groups", group), location, profile));
         }
 
         public GroupsLocationsProfilesDb(DbConnection dbConnection) : base(dbConnection, "Groups_Locations_Profiles", "GroupId")

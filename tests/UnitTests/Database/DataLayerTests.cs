@@ -124,6 +124,37 @@ namespace UnitTests.Database
         }
     }
 
+    public class EmployeeGroupTests : IClassFixture<DeviceDatabaseFixture>
+    {
+        private readonly DeviceDatabaseFixture mDb;
+
+        public EmployeeGroupTests(DeviceDatabaseFixture db)
+        {
+            mDb = db;
+        }
+
+        [Fact]
+        public void GroupChangeOnTheServiceLeavesItsEvents()
+        {
+            using (var conn = mDb.Open())
+            {
+                new EmployeeDb(conn, false).Add(new WcfEmployee { Id = 8, FirstName = "Bo", LastName = "Ng", HomeLocationId = 10 });
+                new GroupDb(conn).Add(new WcfGroup { Id = 1, Name = "Day", HomeLocationId = 10 });
+                new GroupDb(conn).Add(new WcfGroup { Id = 2, Name = "Night", HomeLocationId = 10 });
+                new EmployeesGroupsDb(conn).Add(new WcfIdRelation { Id1 = 8, Id2 = 1 });
+
+                // As the service's EmployeeUpdater applies the employee's groups: leaves 1, joins 2.
+                var employee = new EmployeeDb(conn, false).GetById(8);
+                var updater = new EmployeeUpdater(new WcfEmployeeUpdate { Employee = employee, Groups = new List<int> { 2 } }, true);
+                updater.ManageUpdate(new LogInfo(conn, 3, DateTime.UtcNow));
+
+                var expected = new[] { (LogActions.EmployeeGroupAdded, 2, 8, 10), (LogActions.EmployeeGroupRemoved, 1, 8, 10) };
+                Assert.Equal(expected, updater.RecordedEvents.Select(e => (e.Action, e.GroupID.Value, e.AffectedEmployeeId.Value, e.ParentAffEmpID.Value)));
+                Assert.Equal(expected, new EventLogDb(conn).GetNextBatch().Select(e => (e.Action, e.GroupID.Value, e.AffectedEmployeeId.Value, e.ParentAffEmpID.Value)));
+            }
+        }
+    }
+
     public class PendingUpdateTests : IClassFixture<DeviceDatabaseFixture>
     {
         private readonly DeviceDatabaseFixture mDb;

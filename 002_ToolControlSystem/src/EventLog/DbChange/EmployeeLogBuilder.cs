@@ -65,6 +65,31 @@ namespace ToolControlSystem.EventLog.DbChange
 
         #endregion HomeLocation
 
+        #region Groups and profiles
+
+        /// <summary>
+        /// Group membership: the group goes into GroupID.
+        /// </summary>
+        public static WcfEventLog GroupAdded(DateTime? eventTime, int employeeId, int affectedEmployeeId, int homeLocationId, int groupId)
+            => InGroup(Create(LogActions.EmployeeGroupAdded, eventTime, employeeId, affectedEmployeeId, homeLocationId), groupId);
+
+        public static WcfEventLog GroupRemoved(DateTime? eventTime, int employeeId, int affectedEmployeeId, int homeLocationId, int groupId)
+            => InGroup(Create(LogActions.EmployeeGroupRemoved, eventTime, employeeId, affectedEmployeeId, homeLocationId), groupId);
+
+        private static WcfEventLog InGroup(WcfEventLog log, int groupId)
+        {
+            log.GroupID = groupId;
+            return log;
+        }
+
+        public static WcfEventLog LocationProfileAdded(DateTime? eventTime, int employeeId, int affectedEmployeeId, int homeLocationId, int locationId, int profileId)
+            => GroupLogBuilder.AtLocation(Create(LogActions.EmployeeLocationProfileAdded, eventTime, employeeId, affectedEmployeeId, homeLocationId), locationId, profileId);
+
+        public static WcfEventLog LocationProfileRemoved(DateTime? eventTime, int employeeId, int affectedEmployeeId, int homeLocationId, int locationId, int profileId)
+            => GroupLogBuilder.AtLocation(Create(LogActions.EmployeeLocationProfileRemoved, eventTime, employeeId, affectedEmployeeId, homeLocationId), locationId, profileId);
+
+        #endregion Groups and profiles
+
         /// <summary>
         /// Carrier and cell phone are contact details, so only the fact of a change is recorded.
         /// </summary>

@@ -49,5 +49,24 @@ namespace ToolControlSystem.EventLog.DbChange
             log.ParentDestID = homeLocationId;
             return log;
         }
+
+        public static WcfEventLog LocationProfileAdded(DateTime? eventTime, int employeeId, int groupId, int homeLocationId, int locationId, int profileId)
+            => AtLocation(Create(LogActions.GroupLocationProfileAdded, eventTime, employeeId, groupId, homeLocationId), locationId, profileId);
+
+        public static WcfEventLog LocationProfileRemoved(DateTime? eventTime, int employeeId, int groupId, int homeLocationId, int locationId, int profileId)
+            => AtLocation(Create(LogActions.GroupLocationProfileRemoved, eventTime, employeeId, groupId, homeLocationId), locationId, profileId);
+
+        /// <summary>
+        /// A profile held at a location: the location is the destination and the profile id goes
+        /// into DataIDIs.
+        /// </summary>
+        internal static WcfEventLog AtLocation(WcfEventLog log, int locationId, int profileId)
+        {
+            log.LocationDestID = locationId;
+            log.ParentDestID = locationId;
+            log.DataType = EventLogDataTypes.Profiles;
+            log.DataIDIs = profileId;
+            return log;
+        }
     }
 }

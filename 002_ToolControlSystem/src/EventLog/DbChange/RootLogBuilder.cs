@@ -24,5 +24,12 @@ namespace ToolControlSystem.EventLog.DbChange
                 Data = data
             };
         }
+
+        /// <summary>
+        /// A link of the item to another one added or removed; the other is named in Data as
+        /// "type = id".
+        /// </summary>
+        internal static WcfEventLog CreateLink(LogActions action, DateTime? eventTime, int? employeeId, EventLogDataTypes dataType, int dataId, EventLogDataTypes linkType, int linkId)
+            => Create(action, eventTime, employeeId, dataType, dataId, EventLog.FormatDataFieldForNameWithLabel(linkType.ToString(), linkId.ToString()));
     }
 }
