@@ -50,7 +50,7 @@ namespace Service_Config.UserControls
                             // reached while the preference is off.
                             new MessageOverlayVM(GUIStrings.ServiceRestartRequired, Manager, () => { Manager.Preferences.IsAutoClearHistoryEnabled = true; }).Launch();
                         }
-                    }, GUIStrings.Continue, GUIStrings.Cancel).Launch();
+                    }, GUIStrings.Continue, GUIStrings.Cancel, validationHandlerOverride: HandlerType.None).Launch();
                 }
             }
         }
@@ -75,7 +75,7 @@ namespace Service_Config.UserControls
                         {
                             new MessageOverlayVM(GUIStrings.ServiceRestartRequired, Manager, () => { Manager.Preferences.IsAutoClearArchiveImagesEnabled = true; }).Launch();
                         }
-                    }, GUIStrings.Continue, GUIStrings.Cancel).Launch();
+                    }, GUIStrings.Continue, GUIStrings.Cancel, validationHandlerOverride: HandlerType.None).Launch();
                 }
             }
         }

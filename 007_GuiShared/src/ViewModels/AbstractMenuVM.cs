@@ -29,7 +29,8 @@ namespace GuiShared.ViewModels
                         Info,
                         UserInstructions,
                         mMenuOptionsCollection,
-                        CancelCommand);
+                        CancelCommand,
+                        overrideTimeoutSeconds: null);
             }
 
             base.Activate();

@@ -19,7 +19,7 @@ namespace GuiShared.ViewModels
     public class DialogOverlayVM : AbstractStandardDeviceOverlayBaseVM
     {
         private GuiShared.Device.Hardware.EmbeddedDisplay.EmbeddedDisplayMenuController mDisplayController;
-        public DialogOverlayVM(string question, IDisplayManagerBase info, Action<bool> callback, string yesText, string noText, int timeoutSeconds = 0, bool speakUserInstructions = false, bool displayIdInfo = false, double messageFontSize = 28) 
+        public DialogOverlayVM(string question, IDisplayManagerBase info, Action<bool> callback, string yesText, string noText, int timeoutSeconds = 0, bool speakUserInstructions = false, bool displayIdInfo = false, double messageFontSize = 28, HandlerType validationHandlerOverride = HandlerType.DisplayOverlay_Background) 
             : base(question, info, HelpMenuKey.None, false, timeoutSeconds, speakUserInstructions, false, true, false, false, false)
         {
             YesText = yesText;
@@ -27,7 +27,7 @@ namespace GuiShared.ViewModels
             MessageFontSize = messageFontSize;
             mCallback = callback;
             // The command parameter must be a boxed bool.
-            AnswerCommand = info.CommandFactory.Create(x => Answered((bool)x), ConditionLocations.DialogOverlayVM_AnswerCommand, HandlerType.DisplayOverlay_Background, false);
+            AnswerCommand = info.CommandFactory.Create(x => Answered((bool)x), ConditionLocations.DialogOverlayVM_AnswerCommand, validationHandlerOverride, false);
             DisplayIdInfo = displayIdInfo;
             if(DisplayIdInfo)
             {

@@ -32,7 +32,7 @@ namespace GuiShared.ViewModels
         /// <param name="accessActionWithCallback">the first argment in this signature is a callback, the second argument is an object which can be passed into the call back.</param>
         /// <returns>a callback to be called when your access action has complete</returns>
         public MenuOnlyAccessVM(string title, IDeviceInfoBase deviceInfo, Permissions scanInPermission, Permissions loggedInPermission, Action<Action<object>> accessActionWithCallback)
-            : base(title, deviceInfo, HelpMenuKey.Unknown)
+            : base(title, deviceInfo, allowScanToLogInToDevice: false, scanHelpID: HelpMenuKey.Unknown, allowScanToLogInAsSpecialMode: false, allowEmbeddedDisplay: false, allowScanToUnlockDevice: true)
         {
             mRequiredPermissionToScanIn = scanInPermission;
             mRequiredPermissionWhenLoggedIn = loggedInPermission;

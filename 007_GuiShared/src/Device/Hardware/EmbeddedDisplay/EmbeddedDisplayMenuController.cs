@@ -39,12 +39,14 @@ namespace GuiShared.Device.Hardware.EmbeddedDisplay
 
         protected readonly string[] mDisplayStrings;
 
+        private readonly Common.Timers.OneShotTimer mTimeoutTimer;
+
         #endregion
 
         #region ctors/intializers
 
         public EmbeddedDisplayMenuController(IDisplayManagerBase info, string menuTitle, IEnumerable<IMenuButtonProvider> menuOptions,
-            ICommand menuCancelCommand = null, int startingIndex = 0, IEmbeddedDisplayController parentController = null)
+            ICommand menuCancelCommand = null, int startingIndex = 0, IEmbeddedDisplayController parentController = null, int? overrideTimeoutSeconds = null)
         {
             mInfo = info;
             mParentController = parentController;
@@ -60,6 +62,14 @@ namespace GuiShared.Device.Hardware.EmbeddedDisplay
             }
 
             mMenuCancelCommand = menuCancelCommand;
+
+            // With overrideTimeoutSeconds the menu cancels itself after that many seconds without
+            // a button press; null leaves it without a timeout of its own.
+            if (overrideTimeoutSeconds > 0)
+            {
+                mTimeoutTimer = new Common.Timers.OneShotTimer(() => mMenuCancelCommand?.Execute(null), overrideTimeoutSeconds.Value * 1000);
+                mTimeoutTimer.Start();
+            }
 
             // With no display, or fewer than 2 lines, nothing is registered and mDisplayStrings
             // stays null, so UpdateTopLine would fail.
@@ -125,6 +135,7 @@ namespace GuiShared.Device.Hardware.EmbeddedDisplay
 
         public virtual void Dispose()
         {
+            mTimeoutTimer?.Dispose();
             mInfo.EventManager.GetEvent<Events.LogInCompleteEvent>().Unsubscribe(OnLogInComplete);
 
             if (mDisplayRegistration != null)
@@ -227,6 +238,7 @@ namespace GuiShared.Device.Hardware.EmbeddedDisplay
         public virtual bool OnButtonPressed(EmbeddedDisplayButtons button)
         {
             bool consumed = false;
+            mTimeoutTimer?.Reset();
             // A parent that overrides button presses gets the first chance at every press, and a
             // press it consumes never reaches this menu.
             if (mParentController?.OverridesButtonPress ?? false)
