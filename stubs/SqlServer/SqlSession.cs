@@ -35,7 +35,7 @@ namespace SqlServerStandIn
             public readonly Dictionary<string, object> Variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             public readonly HashSet<string> StringVariables = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             public readonly HashSet<string> TableVariables = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            public TSqlTranslator.Context Context;
+            public TSqlTranslator.Context Context = new TSqlTranslator.Context();
         }
 
         public SqlSession(string folder, string database)
@@ -132,6 +132,8 @@ namespace SqlServerStandIn
             }
             catch (Exception ex)
             {
+                if (Environment.GetEnvironmentVariable("SQLSERVER_STANDIN_TRACE") == "1")
+                    Console.Error.WriteLine("error> " + ex);
                 results.Add(new StatementResult { Error = ToSqlServerError(ex) });
             }
             finally
@@ -582,7 +584,8 @@ namespace SqlServerStandIn
                     targetTypes = TableInfo(targetTable).ToDictionary(c => c.name, c => c.type, StringComparer.OrdinalIgnoreCase);
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    var name = reader.GetName(i);
+                    // SQL Server names only columns and aliases; SQLite names an expression by its text
+                    var name = Regex.IsMatch(reader.GetName(i), @"^[A-Za-z_][\w$#]*$") ? reader.GetName(i) : string.Empty;
                     var type = declared[i];
                     if (string.IsNullOrEmpty(type) && targetTypes != null)
                         targetTypes.TryGetValue(name, out type);

@@ -366,6 +366,7 @@ namespace SqlServerStandIn
 
             RewriteTop(t);
             RewriteOffsetFetch(t);
+            RewriteValuesTable(t);
             RewriteConcatenation(t, context);
             if (t.Count > 0 && (t[0].Is("CREATE") || t[0].Is("ALTER") || t[0].Is("DECLARE")))
                 RewriteDdl(t);
@@ -488,6 +489,27 @@ namespace SqlServerStandIn
                 replacement.Add(Raw("OFFSET"));
                 replacement.AddRange(offset);
                 t.InsertRange(i, replacement);
+            }
+        }
+
+        /// <summary>(VALUES (a, b), ...) y (c1, c2)  ->  (SELECT column1 AS c1, column2 AS c2 FROM (VALUES (a, b), ...)) y</summary>
+        private static void RewriteValuesTable(List<TSqlToken> t)
+        {
+            for (int i = 0; i + 1 < t.Count; i++)
+            {
+                if (!t[i].IsSymbol("(") || !t[i + 1].Is("VALUES")) continue;
+                int close = Matching(t, i);
+                int alias = close + 1;
+                if (alias < t.Count && t[alias].Is("AS")) alias++;
+                if (alias + 1 >= t.Count || t[alias].Kind != TSqlTokenKind.Word || !t[alias + 1].IsSymbol("(")) continue;
+                int namesClose = Matching(t, alias + 1);
+                var names = t.GetRange(alias + 2, namesClose - alias - 2).Where(x => !x.IsSymbol(",")).ToList();
+                var select = "(SELECT " + string.Join(", ", names.Select((n, k) => "column" + (k + 1) + " AS " + n.Render())) + " FROM";
+                var aliasToken = t[alias];
+                t.RemoveRange(close + 1, namesClose - close);
+                t.Insert(close + 1, Raw(")"));
+                t.Insert(close + 2, aliasToken);
+                t.Insert(i, Raw(select));
             }
         }
 
