@@ -107,7 +107,9 @@ namespace SqlServerStandIn
             foreach (var column in resultSet.Columns)
             {
                 WriteInt32(0); // user type
-                WriteUInt16(column.Nullable ? 0x9 : 0x8); // nullable, updatable unknown
+                // nullable, updatable unknown; the client reads the values of a column not nullable as the fixed-length
+                // type (INT4 for INTN...), so those sent as INTN/BITN/FLTN/MONEYN/DATETIMN are always marked nullable
+                WriteUInt16(column.Nullable || FixedWhenNotNull(column.Type) ? 0x9 : 0x8);
                 WriteTypeInfo(column);
                 WriteBVarChar(column.Name ?? string.Empty);
             }
@@ -121,6 +123,10 @@ namespace SqlServerStandIn
                 WriteValue(resultSet.Columns[i], row[i]);
             }
         }
+
+        private static bool FixedWhenNotNull(SqlColumnType type) => type == SqlColumnType.Int || type == SqlColumnType.BigInt
+            || type == SqlColumnType.SmallInt || type == SqlColumnType.TinyInt || type == SqlColumnType.Bit || type == SqlColumnType.Float
+            || type == SqlColumnType.Real || type == SqlColumnType.Money || type == SqlColumnType.DateTime;
 
         private static bool IsMax(ResultColumn column, int limit) => column.Size <= 0 || column.Size > limit;
 
