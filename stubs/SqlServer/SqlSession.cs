@@ -28,6 +28,8 @@ namespace SqlServerStandIn
         private int mTranCount;
         private int mRowCount;
         private bool mFormatOnly;
+        /// <summary>The schema version each system view's temp table was filled at.</summary>
+        private readonly Dictionary<string, long> mViewVersions = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>What one batch holds while it runs.</summary>
         private class BatchState
@@ -683,6 +685,19 @@ namespace SqlServerStandIn
         private void MaterializeSystemViews(BatchState state)
         {
             if (state.Context.SystemViews.Count == 0) return;
+            long version;
+            using (var command = new SQLiteCommand("PRAGMA main.schema_version", mConnection))
+                version = Convert.ToInt64(command.ExecuteScalar());
+            foreach (var view in state.Context.SystemViews.ToList())
+            {
+                using (var command = new SQLiteCommand("SELECT COUNT(*) FROM temp.sqlite_master WHERE name = @n", mConnection))
+                {
+                    command.Parameters.Add(new SQLiteParameter("@n", TSqlTranslator.SystemViewTable(view)));
+                    if (mViewVersions.TryGetValue(view, out var filled) && filled == version && Convert.ToInt64(command.ExecuteScalar()) > 0)
+                        state.Context.SystemViews.Remove(view);
+                }
+            }
+            if (state.Context.SystemViews.Count == 0) return;
             var tables = new List<(string name, string sql)>();
             using (var command = new SQLiteCommand("SELECT name, sql FROM main.sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%'", mConnection))
             using (var reader = command.ExecuteReader())
@@ -726,6 +741,7 @@ namespace SqlServerStandIn
                         throw Error(208, $"Invalid object name '{view}'.");
                 }
                 InsertRows(TSqlTranslator.SystemViewTable(view), null, rows);
+                mViewVersions[view] = version;
             }
             state.Context.SystemViews.Clear();
         }
