@@ -87,7 +87,7 @@ namespace SqlServerStandIn
 
         public void BeginTransaction()
         {
-            if (mTranCount == 0)
+            if (mTranCount == 0 && mConnection.AutoCommit)
                 NonQuery("BEGIN IMMEDIATE");
             mTranCount++;
         }
@@ -96,7 +96,8 @@ namespace SqlServerStandIn
         {
             if (mTranCount == 0)
                 throw Error(3902, "The COMMIT TRANSACTION request has no corresponding BEGIN TRANSACTION.");
-            if (--mTranCount == 0)
+            // SQLite may already have ended the transaction after a failure
+            if (--mTranCount == 0 && !mConnection.AutoCommit)
                 NonQuery("COMMIT");
         }
 
@@ -105,7 +106,8 @@ namespace SqlServerStandIn
             if (mTranCount == 0)
                 throw Error(3903, "The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.");
             mTranCount = 0;
-            NonQuery("ROLLBACK");
+            if (!mConnection.AutoCommit)
+                NonQuery("ROLLBACK");
         }
 
         #endregion
