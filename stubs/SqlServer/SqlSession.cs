@@ -182,6 +182,10 @@ namespace SqlServerStandIn
                 Exec(t, state, results);
             else if (first.Is("PRINT"))
                 return;
+            else if (first.Is("USE") && t.Count > 1)
+                ChangeDatabase(t[1].Text);
+            else if (first.Is("TRUNCATE") && t.Count > 2)
+                Plain(TSqlToken.Tokenize("DELETE FROM " + t[2].Render()), state, new List<StatementResult>());
             else if (first.Is("SELECT") && t.Count > 2 && t[1].Kind == TSqlTokenKind.Variable && t[2].IsSymbol("=")
                      && !state.TableVariables.Contains(t[1].Text))
                 SelectAssign(t, state);

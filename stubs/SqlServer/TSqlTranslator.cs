@@ -19,7 +19,7 @@ namespace SqlServerStandIn
         private static readonly HashSet<string> StatementWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "IF", "ELSE", "BEGIN", "END", "COMMIT", "ROLLBACK",
-            "CREATE", "DROP", "ALTER", "MERGE", "WITH", "EXEC", "EXECUTE", "TRUNCATE", "PRINT", "RETURN"
+            "CREATE", "DROP", "ALTER", "MERGE", "WITH", "EXEC", "EXECUTE", "TRUNCATE", "PRINT", "RETURN", "USE"
         };
 
         private static readonly HashSet<string> StringTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
