@@ -83,6 +83,19 @@ namespace SqlServerStandIn
             mConnection = null;
         }
 
+        /// <summary>What sp_reset_connection does to a pooled connection's #temp tables: drops them.</summary>
+        public void DropTempTables()
+        {
+            var names = new List<string>();
+            using (var command = new SQLiteCommand("SELECT name FROM temp.sqlite_master WHERE type = 'table'", mConnection))
+            using (var reader = command.ExecuteReader())
+                while (reader.Read())
+                    names.Add(reader.GetString(0));
+            foreach (var name in names)
+                TryNonQuery("DROP TABLE IF EXISTS temp.\"" + name.Replace("\"", "\"\"") + "\"");
+            mViewVersions.Clear();
+        }
+
         #region Transactions
 
         public void BeginTransaction()
