@@ -93,7 +93,8 @@ namespace SqlServerStandIn
             var list = new List<TSqlToken> { first };
             pos++;
             int parens = 0, cases = 0;
-            bool mainSeen = false;
+            var main = first;
+            bool insertSource = false, updateSet = false;
             while (pos < tokens.Count)
             {
                 var t = tokens[pos];
@@ -102,7 +103,7 @@ namespace SqlServerStandIn
                     if (t.IsSymbol(";")) { pos++; break; }
                     if (t.Is("ELSE") || t.Is("END")) break;
                     if (t.Kind == TSqlTokenKind.Word && !t.Quoted && StatementWords.Contains(t.Text)
-                        && !ContinuesStatement(first, t, list[list.Count - 1], ref mainSeen))
+                        && !ContinuesStatement(list, t, ref main, ref insertSource, ref updateSet))
                         break;
                 }
                 if (t.IsSymbol("(")) parens++;
@@ -115,27 +116,38 @@ namespace SqlServerStandIn
             return new TSqlStatement { Tokens = list };
         }
 
-        private static bool ContinuesStatement(TSqlToken first, TSqlToken word, TSqlToken previous, ref bool mainSeen)
+        /// <summary>
+        /// Whether a statement keyword met at depth 0 still belongs to the statement begun by the list's first word
+        /// (INSERT ... SELECT, UPDATE ... SET, WITH cte AS (...) SELECT, MERGE ... THEN UPDATE, ...).
+        /// <paramref name="main"/> is the statement's main keyword: its first word, or for WITH the word after the CTEs.
+        /// </summary>
+        private static bool ContinuesStatement(List<TSqlToken> list, TSqlToken word, ref TSqlToken main, ref bool insertSource, ref bool updateSet)
         {
+            var previous = list[list.Count - 1];
             if (previous.Is("UNION") || previous.Is("ALL") || previous.Is("EXCEPT") || previous.Is("INTERSECT") || previous.Is("THEN"))
                 return true;
-            if (first.Is("WITH") && !mainSeen && (word.Is("SELECT") || word.Is("INSERT") || word.Is("UPDATE") || word.Is("DELETE") || word.Is("MERGE")))
+            if (main.Is("WITH"))
             {
-                mainSeen = true;
+                if (!(word.Is("SELECT") || word.Is("INSERT") || word.Is("UPDATE") || word.Is("DELETE") || word.Is("MERGE")))
+                    return false;
+                main = word;
                 return true;
             }
-            if (first.Is("INSERT") && !mainSeen && (word.Is("SELECT") || word.Is("WITH")))
+            if (main.Is("INSERT") && !insertSource && (word.Is("SELECT") || word.Is("WITH")) && !list.Any(x => x.Is("VALUES")))
             {
-                mainSeen = true;
+                insertSource = true;
                 return true;
             }
-            if (word.Is("SET") && (first.Is("UPDATE") || first.Is("MERGE") || (first.Is("WITH") && mainSeen)))
+            if (word.Is("SET") && main.Is("UPDATE") && !updateSet)
+            {
+                updateSet = true;
                 return true;
+            }
             if ((word.Is("UPDATE") || word.Is("DELETE")) && previous.Is("ON"))
                 return true;
-            if (first.Is("MERGE") && (word.Is("UPDATE") || word.Is("DELETE") || word.Is("INSERT")))
+            if (main.Is("MERGE") && (word.Is("UPDATE") || word.Is("DELETE") || word.Is("INSERT") || word.Is("SET")))
                 return true;
-            if (first.Is("ALTER") && (word.Is("DROP") || word.Is("SET")))
+            if (main.Is("ALTER") && (word.Is("DROP") || word.Is("SET")))
                 return true;
             return false;
         }
