@@ -131,6 +131,8 @@ namespace SqlServerStandIn
         {
             var results = new List<StatementResult>();
             var state = new BatchState();
+            // FMTONLY lasts one batch here, so a batch that fails before SET FMTONLY OFF leaves no trace
+            mFormatOnly = false;
             state.Context = new TSqlTranslator.Context
             {
                 IsTableVariable = state.TableVariables.Contains,
