@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Builds ToolControl.sln and runs both test projects: the net10.0 tests with dotnet test,
-# the net48 (service side) tests with xunit.runner.console under Mono.
+# the net48 (service side) tests with xunit.runner.console under Mono, on the SQL Server stand-in.
 set -euo pipefail
 cd "$(dirname "$0")"
 if ! command -v mono >/dev/null 2>&1; then
@@ -11,5 +11,13 @@ fi
 dotnet build ToolControl.sln -c Release -nologo
 dotnet test tests/UnitTests/UnitTests.csproj -c Release --no-build -nologo
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
+# The service tests run on the SQL Server stand-in (stubs/SqlServer), started here on a fresh folder and stopped after.
+port=${TOOLCONTROL_SQL_PORT:-1433}
+standin_data=$(mktemp -d)
+dotnet stubs/SqlServer/bin/Release/net10.0/SqlServerStandIn.dll "$port" "$standin_data" > "$standin_data/stand-in.log" 2>&1 &
+standin=$!
+trap 'kill $standin 2>/dev/null || true; rm -rf "$standin_data"' EXIT
+for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/"$port") 2>/dev/null && break; sleep 0.2; done
+export TOOLCONTROL_SQL_SERVER="127.0.0.1,$port"
 mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
     tests/ServiceTests/bin/Release/net48/ServiceTests.dll -noshadow

@@ -23,8 +23,8 @@ namespace ToolControlService {
             // OperationContext.Current and the remote endpoint message property.
             RemoteEndpointMessageProperty endpoint = OperationContext.Current.IncomingMessageProperties[RemoteEndpointMessageProperty.Name]
                     as RemoteEndpointMessageProperty;
-            // This returns the address only. The port is in endpoint.Port.
-            return endpoint.Address;
+            // This returns the address only. The port is in endpoint.Port. Mono's WCF sets no such property: null there.
+            return endpoint?.Address;
         }
     }
 }

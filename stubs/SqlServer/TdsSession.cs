@@ -179,7 +179,8 @@ namespace SqlServerStandIn
                 {
                     Console.Error.WriteLine($"session {Id}: {e.GetType().Name}: {e.Message}");
                     writer = new TdsWriter();
-                    writer.WriteError(new SqlServerError { Number = 50000, Message = e.Message }, TdsConnection.ServerName);
+                    var number = e.Data["Number"] is int n ? n : 50000;
+                    writer.WriteError(new SqlServerError { Number = number, Message = e.Message }, TdsConnection.ServerName);
                     writer.WriteDone(Done, TdsWriter.DoneError, 0, 0);
                 }
             }
