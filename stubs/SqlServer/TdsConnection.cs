@@ -305,6 +305,7 @@ namespace SqlServerStandIn
             {
                 Engine.Rollback();
             }
+            Engine.DropTempTables();
             if (!string.Equals(Engine.Database, LoginDatabase, StringComparison.OrdinalIgnoreCase))
             {
                 Engine.ChangeDatabase(LoginDatabase);
