@@ -568,10 +568,11 @@ namespace SqlServerStandIn
 
         private static bool IsStringCall(List<TSqlToken> t, int name, int open, int close, Context context)
         {
-            if (name >= 0 && (t[name].Is("CAST") || t[name].Kind == TSqlTokenKind.Symbol))
-                return Enumerable.Range(open, close - open).Any(k => IsStringToken(t[k], context));
-            if (name >= 0 && (t[name].Is("COUNT") || t[name].Is("SUM") || t[name].Is("LENGTH") || t[name].Is("LEN")))
+            var function = name >= 0 ? t[name].Text.ToUpperInvariant() : string.Empty;
+            if (function == "COUNT" || function == "SUM" || function == "AVG" || function == "LENGTH" || function == "LEN" || function == "INSTR")
                 return false;
+            if (function == "CAST" || function == "IFNULL")
+                return Enumerable.Range(open, close - open).Any(k => IsStringToken(t[k], context));
             for (int k = open + 1; k < close; k++)
             {
                 if (IsStringToken(t[k], context) && (t[k - 1].IsSymbol("(") || t[k - 1].IsSymbol(",") || t[k - 1].IsSymbol("+") || t[k - 1].IsSymbol("||"))
