@@ -412,6 +412,9 @@ namespace SqlServerStandIn
             Run(TSqlTranslator.Rewrite(Tokens("CREATE TEMP TABLE " + src + " AS", source), state.Context), state, false);
             var outputRows = new List<object[]>();
             int changed = 0;
+            // one statement on SQL Server: all of it or none
+            bool own = mConnection.AutoCommit;
+            NonQuery(own ? "BEGIN IMMEDIATE" : "SAVEPOINT merge_statement");
             var targetTokens = new List<TSqlToken> { new TSqlToken(TSqlTokenKind.Word, target) };
             var targetAs = Tokens(target + " AS " + targetAlias);
             var sourceAs = Tokens(src + " AS " + sourceAlias);
@@ -459,14 +462,21 @@ namespace SqlServerStandIn
                     changed++;
                     AddOutput(output, null, RowById(target, Scalar(Tokens("SELECT last_insert_rowid()"), state)), outputRows, state);
                 }
+                if (output?.Into != null)
+                    InsertRows(output.Into.Text, output.IntoColumns, outputRows);
+                NonQuery(own ? "COMMIT" : "RELEASE merge_statement");
+            }
+            catch
+            {
+                TryNonQuery(own ? "ROLLBACK" : "ROLLBACK TO merge_statement");
+                if (!own) TryNonQuery("RELEASE merge_statement");
+                throw;
             }
             finally
             {
                 TryNonQuery("DROP TABLE IF EXISTS temp." + src);
             }
             mRowCount = changed;
-            if (output?.Into != null)
-                InsertRows(output.Into.Text, output.IntoColumns, outputRows);
             results.Add(new StatementResult { RowsAffected = changed });
         }
 
