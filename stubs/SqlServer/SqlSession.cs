@@ -326,8 +326,8 @@ namespace SqlServerStandIn
                     results.Add(new StatementResult { ResultSet = set, RowsAffected = set.Rows.Count });
                     return;
                 }
-                var into = output.Into.Kind == TSqlTokenKind.Variable ? output.Into.Text : output.Into.Text;
-                InsertRows(into, output.IntoColumns, set.Rows);
+                // a table variable's or #temp table's name is its table's name
+                InsertRows(output.Into.Text, output.IntoColumns, set.Rows);
                 results.Add(new StatementResult { RowsAffected = set.Rows.Count });
                 return;
             }

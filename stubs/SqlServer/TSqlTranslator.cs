@@ -202,11 +202,6 @@ namespace SqlServerStandIn
             return new TSqlToken(TSqlTokenKind.Symbol, text);
         }
 
-        public static string TableName(TSqlToken token)
-        {
-            return token.Text;
-        }
-
         #endregion
 
         #region Rewriting
