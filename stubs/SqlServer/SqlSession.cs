@@ -826,10 +826,12 @@ namespace SqlServerStandIn
                 InsertRows(name, columns, rows);
                 if (own) NonQuery("COMMIT");
             }
-            catch
+            catch (Exception ex)
             {
                 if (own) TryNonQuery("ROLLBACK");
-                throw;
+                // as SQL Server numbers it (547 for a foreign key the bulk copy checks, 2627 for a duplicate key)
+                var error = ToSqlServerError(ex);
+                throw Error(error.Number, error.Message);
             }
             return rows.Count;
         }
