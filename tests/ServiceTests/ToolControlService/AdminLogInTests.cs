@@ -48,6 +48,7 @@ namespace ServiceTests
         {
             var preferences = StandInDatabase.Preferences("AdminLogIn");
             var mediator = StandInDatabase.StartMediator(preferences);
+            Assert.True(mediator.Initialized);
             SystemService.mMediator = mediator;
             using (var conn = DalFactory.GetDbConnection(mediator.DbConnectionString))
             {

@@ -19,9 +19,9 @@ namespace ServiceTests
             var logFolder = Path.Combine(ProgramDataFixture.Folder, "MediatorLogs");
             Log.SelfHost(logFolder, "Mediator");
             var mediator = StandInDatabase.StartMediator(StandInDatabase.Preferences("MediatorInit"));
+            Assert.True(mediator.Initialized);
             try
             {
-                Assert.True(mediator.Initialized);
                 new DbUpdater(mediator.DbConnectionString).DbUpdate();
                 Log.Flush();
 
