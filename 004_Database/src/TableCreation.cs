@@ -130,7 +130,7 @@ namespace Database
 
         /// <summary>
         /// Until the service join brings its rows, the device (SQLite) is its own location and tool
-        /// (id 1), which the start reads through Devices: location, location tree, tool.
+        /// (id 1), which the start reads through Devices: location, location tree, tool and its default tool.
         /// </summary>
         private void AddNewDeviceRows(string serialNumber)
         {
@@ -138,7 +138,8 @@ namespace Database
             const string sql = "INSERT OR REPLACE INTO Locations (ID, LocationType, Deactivated, Name) VALUES (1, @type, 0, @serialNumber);\r\n"
                       + "INSERT OR REPLACE INTO LocationsClosure (Ancestor, Descendant, Depth) VALUES (1, 1, 0);\r\n"
                       + "INSERT OR REPLACE INTO MasterTools (ID, PartNumber, Description, IssueBehavior) VALUES (1, @partNumber, @description, @issueBehavior);\r\n"
-                      + "INSERT OR REPLACE INTO Tools (ID, MasterToolID, HomeLocationID, DeviceLocationID) VALUES (1, 1, 1, 1);\r\n"
+                      + "INSERT OR REPLACE INTO DefaultTools (ID, PartNumber, Description, MasterIdDefault, IssueBehavior) VALUES (1, @partNumber, @description, 1, @issueBehavior);\r\n"
+                      + "INSERT OR REPLACE INTO Tools (ID, MasterToolID, DefaultToolID, HomeLocationID, DeviceLocationID, Quantity) VALUES (1, 1, 1, 1, 1, 1);\r\n"
                       + "INSERT OR REPLACE INTO Devices (SerialNumber, InventoryLocationID, ToolID, DetectionTolerance) VALUES (@serialNumber, 1, 1, 0);";
             using (var cmd = DalFactory.GetDbCommand(sql, mDbConnection))
             {

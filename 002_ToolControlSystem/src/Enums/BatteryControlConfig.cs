@@ -8,7 +8,6 @@ namespace ToolControlSystem.Enums
         ExternalBatteriesOnly,
         Double_UPS_Only,
         UpsWithSingleOccBatt,
-        ReadBatteryStatusViaFirearm,
         Unknown,
 
         None = NoBatteriesOrUPS,
@@ -18,6 +17,7 @@ namespace ToolControlSystem.Enums
         Redundant_external_and_UPS_batteries = ExternalBatteriesAndUPS,
         Redundant_internal_batteries = ExternalBatteriesOnly,
         DoubleUPS = Double_UPS_Only,
-        Redundant_internal_UPS = Double_UPS_Only
+        Redundant_internal_UPS = Double_UPS_Only,
+        ReadBatteryStatusViaFirearm = Double_UPS_Only
     }
 }

@@ -3,7 +3,7 @@ namespace ToolControlSystem.Enums
     public enum ConditionCodes
     {
         Success = 0,
-        Unknown,
+        UnknownError,
         ABORTED,
         AccessToServiceDenied,
         AddressNotFound,
@@ -175,8 +175,8 @@ namespace ToolControlSystem.Enums
         Ok = Success,
         SUCCESS = Success,
         UNCATEGORIZED__SUCCESS = Success,
-        UnknownError = Unknown,
-        UnknownGenericError = Unknown,
+        Unknown = Success,
+        UnknownGenericError = UnknownError,
         CANCEL_PRESSED = Cancelled,
         USER_CANCELED = Cancelled,
         UserCancelledProcess = Cancelled,

@@ -15,17 +15,11 @@ namespace ToolControlSystem.Enums
         NoCommunicationPowerOff,
         ReinitializationRestart,
         WebIdleShutdown,
-        Application,
         Cancel,
         ClearMemory,
         Desktop,
-        DeviceInstabilityStop,
-        HardRestart,
         NamedPipeServiceEnd,
-        Reboot,
         SetNewIPAddress,
-        ShutdownApp,
-        ToDisplayManager,
         Update,
 
         GracefulShutdown = Standard,
@@ -42,6 +36,12 @@ namespace ToolControlSystem.Enums
         PowerOff = NoCommunicationPowerOff,
         RestartApplication = ReinitializationRestart,
         SoftRestart = ReinitializationRestart,
-        NoAction = WebIdleShutdown
+        NoAction = WebIdleShutdown,
+        Application = Standard,
+        DeviceInstabilityStop = Standard,
+        ShutdownApp = Standard,
+        Reboot = AutoShutdown,
+        HardRestart = ReinitializationRestart,
+        ToDisplayManager = SessionEndShutdown
     }
 }

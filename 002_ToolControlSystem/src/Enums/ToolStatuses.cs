@@ -14,7 +14,6 @@ namespace ToolControlSystem.Enums
         DroppedOff,
         InTransit,
         KeylessEntry,
-        Locked,
         MaintenanceOverdue,
         MaintenanceWarningDue,
         MissingDevice,
@@ -40,6 +39,8 @@ namespace ToolControlSystem.Enums
         WaitingForEmployee,
         WaitingToBeReceived,
         WrongTool,
-        Lost
+        Lost,
+
+        Locked = MissingDevice
     }
 }

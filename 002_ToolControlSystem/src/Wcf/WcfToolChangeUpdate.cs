@@ -8,7 +8,7 @@ namespace ToolControlSystem.Wcf
     /// <summary>
     /// A set of changes to one tool: the tool itself, its issue, statuses, maintenances, kit
     /// links, pocket, quantity, compartment and assigned employees, plus event logs to write with
-    /// it. Null parts are left as they are.
+    /// it. Null parts are left as they are; no maintenances is an empty list, which the updater reads.
     /// </summary>
     [Serializable]
     [DataContract]
@@ -31,7 +31,7 @@ namespace ToolControlSystem.Wcf
             ToolChange = tool;
             IssuedToolChange = issue;
             ToolStatusChanges = newStatus;
-            ToolMaintenanceChanges = maintenance;
+            ToolMaintenanceChanges = maintenance ?? new WcfToolMaintenance[0];
             NewToolMasterInfo = newToolMasterInfo;
             IncludedEventLogs = eventLog;
             KitTools = toolsParentChild;

@@ -42,7 +42,9 @@ namespace KeylessEntry.Hardware
             LockBoardPiInterface = null;
             BoardControlHardware?.Dispose();
             BoardControlHardware = null;
-            callback?.Invoke(ConditionCodes.NoError);
+            // Answered off the calling thread, as the mock does: the shutdown handler waits in
+            // this callback for work that needs the UI thread that asked for the shutdown.
+            Common.BaseExceptionHelper.BackgroundTaskWithExceptionLoggingAsync(() => callback?.Invoke(ConditionCodes.NoError));
         }
     }
 }

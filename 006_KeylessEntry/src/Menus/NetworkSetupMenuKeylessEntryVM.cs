@@ -18,5 +18,12 @@ namespace KeylessEntry.Menus
             mMenuOptionsCollection.Add(new MainMenuItem(GUIStrings.TimeInfo, () => new BaseEmbeddedInfoDisplayVM(GUIStrings.TimeInfo, NetworkHelper.GetTimeInfoOutput(), mDeviceInfo).Launch(), ConditionLocations.TimeInfoPressed, info));
             mMenuOptionsCollection.Add(new MainMenuItem(GUIStrings.TimeSetup, () => new TimeSetupManager_Linux(mDeviceInfo).Launch(), ConditionLocations.TimeSetupPressed, info));
         }
+
+        // The menu is left with the on-screen arrow or X, or the LCD's X; leaving it runs the
+        // finished callback (at startup, the service join).
+        protected override System.Windows.Input.ICommand CancelCommandCreate(ConditionLocations defaultLocation, bool defaultWriteToFile, Action defaultExecute, bool defaultCanExecute) =>
+            base.CancelCommandCreate(defaultLocation, defaultWriteToFile, defaultExecute, true);
+
+        protected override void AdvanceCommandExecute() => OnFinished();
     }
 }

@@ -23,9 +23,9 @@ internal class DeviceStatusKeylessEntryVM : AbstractStandardDeviceOverlayBaseVM
         mDeviceInfo = deviceInfo;
         SystemInfo = deviceInfo.IdAndTimeStamp();
 
-        // The first load runs through the throttler as well, so DeviceStatuses may still be null
-        // when the paged list controller below is built.
-        UpdateDisplay();
+        // The first load runs here, so the paged list controller below is built on the loaded
+        // statuses; later reloads go through the throttler.
+        UpdateDisplayInner();
 
         if (mDeviceInfo.EmbeddedDisplay != null)
         {
