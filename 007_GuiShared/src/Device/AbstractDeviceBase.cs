@@ -613,6 +613,8 @@ namespace GuiShared.Device
                 conn.Open();
                 WcfDevice device = new WcfDeviceGetter( conn ).GetByPrimaryKey( DeviceParameters.SerialNumber );
                 Device = device;
+                // Screens look status types up by id in this cache, without the database.
+                WcfCache.WcfStatusTypes = new WcfStatusTypeGetter( conn ).GetAll();
 
                 CurrentLocation =
                 new WcfLocationGetter( conn ).GetByPrimaryKey( device.InventoryLocationId );
