@@ -65,8 +65,8 @@ namespace KeylessEntry.Hardware
 
         public void SendCommandToDevice(IGenericCommandProvider<HardwareCommands> provider)
         {
-            // Responses are two bytes, an error code followed by a result byte; ProcessResponse
-            // must come before Finished.
+            // Responses are an ack byte and a response code, the lock state query's followed by
+            // the lock state; ProcessResponse must come before Finished.
             if (provider is GetLockStateCommand)
             {
                 Common.BaseExceptionHelper.BackgroundTaskWithExceptionLoggingAsync(() =>
@@ -75,6 +75,7 @@ namespace KeylessEntry.Hardware
                     // The lock is reported closed only if it is closed and not key-opened.
                     bool isClosed = LockIsClosed && !UnlockedWithKey;
                     provider.ProcessResponse(new byte[] {
+                    0, // Ack
                     0, // No error
                     (byte)(isClosed ? 0 : 1),
                 });
