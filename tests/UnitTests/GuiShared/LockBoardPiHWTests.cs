@@ -93,8 +93,11 @@ namespace UnitTests.GuiShared
             new[] { (byte)peripheral }.Concat(records.SelectMany(r => new[] { (byte)r.code, (byte)r.value, (byte)(r.value >> 8) })).ToArray();
 
         // The battery control board's report, as 008's power system manager sends it.
+        // Peripheral status bits: six external slots, then the two UPS slots of the keyless-entry config.
+        const int UpsBattery1Present = 1 << 6;
+
         void BoardSendsControlStatus(HighFlags flags) => BoardSends(HardwareCommands.BatteryControlStatusResponse,
-            Health(PeripheralIds.BatteryControl, (PeripheralHealthCodes.PeripheralStatus, 0), (PeripheralHealthCodes.BatteryControlStatus, (int)flags)));
+            Health(PeripheralIds.BatteryControl, (PeripheralHealthCodes.PeripheralStatus, UpsBattery1Present), (PeripheralHealthCodes.BatteryControlStatus, (int)flags)));
 
         [Fact]
         public void BatteryReportsBecomeBatteryDisplayValuesOnTheControlBoardsReport()
@@ -116,6 +119,18 @@ namespace UnitTests.GuiShared
             Assert.Equal(76.9, status.UPS_Battery.TemperatureDegF, 1);
             Assert.Equal(new DateTime(2022, 1, 1), status.UPS_Battery.ManufacturingDate);
             Assert.Equal("20220101xx00042", status.UPS_Battery.SerialNumber);
+        }
+
+        // The keyless-entry cabinet's two UPS batteries reach the battery screen and the LCD.
+        [Fact]
+        public void BothUpsBatteriesOfTheKeylessEntryConfigShowInTheUserDisplay()
+        {
+            var updates = new List<BatteryControlStatus>();
+            mPcSide.BatteryStatusProvider.BatteryStatusUpdated += updates.Add;
+
+            BoardSendsControlStatus(HighFlags.BatteryChargingUPS01 | HighFlags.AC_PowerPresent);
+
+            Assert.Equal(new[] { 1, 2 }, Assert.Single(updates).BatteryStatuses.Where(b => b.UpsSlot && b.ShowInUserDisplay).Select(b => b.Slot));
         }
 
         [Fact]

@@ -1,10 +1,18 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using Database;
 using Database.Getters;
 using Database.Update;
+using GuiShared;
+using GuiShared.Device.Hardware.Interfaces;
+using GuiShared.Device.Hardware.LockDiagnostics;
+using GuiShared.Device.NewDeviceSetup;
+using GuiShared.Events;
+using GuiShared.ViewModels;
 using KeylessEntry;
 using ToolControlSystem.Enums;
 using ToolControlSystem.FileTransfer;
@@ -82,6 +90,121 @@ namespace UnitTests.KeylessEntry
                     Assert.NotNull(device.ToolId);
                     Assert.Equal(LocationTypes.KeylessEntry, new WcfLocationGetter(conn).GetByPrimaryKey(device.InventoryLocationId).LocationType);
                 }
+            });
+        }
+
+        // The device's own tool as the start reads it (WcfToolGetter, through the status updater).
+        [Fact]
+        public void TheNewDevicesOwnToolReadsBackWhole()
+        {
+            StartAfterSerialNumber(info =>
+            {
+                using (var conn = Open(info))
+                {
+                    var tool = new WcfToolGetter(conn).GetByPrimaryKey(info.Device.ToolId.Value);
+                    Assert.Equal(1, tool.DefaultToolID);
+                }
+            });
+        }
+
+        // DeviceServiceConnectionManager sets its offline status on a device that goes idle without a
+        // service; the home screen (AbstractDeviceStateManagerBase) reads MissingDevice for it.
+        [Fact]
+        public void GoingIdleWithoutAServiceMarksTheDeviceOfflineForTheHomeScreen()
+        {
+            StartAfterSerialNumber(info =>
+            {
+                var toolId = info.Device.ToolId.Value;
+                Assert.True(DeviceStatusHelper.UpdateDeviceStatusState(true, ToolStatuses.Locked, info, toolId, false, null, false));
+                Assert.True(DeviceStatusHelper.HasStatus(info, toolId, ToolStatuses.MissingDevice));
+            });
+        }
+
+        // Device info -> Device status opens on the tool's statuses, the LCD list included.
+        [Fact]
+        public void DeviceStatusScreenOpensOnTheToolsStatuses()
+        {
+            StartAfterSerialNumber(info =>
+            {
+                DeviceStatusHelper.UpdateDeviceStatusState(true, ToolStatuses.MissingDevice, info, info.Device.ToolId.Value, false, null, false);
+                var vm = Activator.CreateInstance(typeof(AvaloniaDeviceInfo).Assembly.GetType("KeylessEntry.ViewModels.DeviceStatusKeylessEntryVM"), info, null);
+                var statuses = (List<WcfToolStatusDisplay>)vm.GetType().GetProperty("DeviceStatuses").GetValue(vm);
+                Assert.Equal((int)ToolStatuses.MissingDevice, Assert.Single(statuses).StatusType.Id);
+            });
+        }
+
+        // New-device setup's network menu (NewDeviceSetupNetBuilder) hands on to the join when it is left.
+        [Fact]
+        public void LeavingTheSetupNetworkMenuGoesOnToTheJoin()
+        {
+            StartAfterSerialNumber(info =>
+            {
+                var overlays = new List<AbstractOverlayBaseVM>();
+                info.EventManager.GetEvent<OverlayRequestEvent>().Subscribe(overlays.Add, true);
+                var builder = (INewDeviceSetupPlatformBuilder)Activator.CreateInstance(typeof(AvaloniaDeviceInfo).Assembly.GetType("KeylessEntry.NewDeviceSetupNetBuilder"), info);
+                using (var joined = new ManualResetEventSlim())
+                {
+                    builder.NetworkSetupMenu("Network setup", joined.Set);
+                    var menu = Assert.IsAssignableFrom<AbstractMenuVM>(Assert.Single(overlays));
+                    Assert.True(menu.CancelCommand.CanExecute(null));
+                    menu.AdvanceCommand.Execute(null);
+                    Assert.True(joined.Wait(TimeSpan.FromSeconds(10)));
+                }
+            });
+        }
+
+        // Troubleshooting -> Lock: the lock board's pre-check answer lets diagnostics start.
+        [Fact]
+        public void LockDiagnosticsPreCheckOnAFittedLockBoardPasses()
+        {
+            StartAfterSerialNumber(info =>
+            {
+                var access = new AltLogInAccessVM("Lock", info, new List<Permissions>(), cb => { },
+                    () => LockBoardLockDiagnosticsVM.PreConditionCheck(UnitTests.GuiShared.StandIn<IHardwareCommandExecuter>.Create()), null);
+                access.Activate();
+                Assert.True(access.PreCheckPassed);
+            });
+        }
+
+        // The re-initialize MainViewModel asks for after Troubleshooting -> Re-initialize.
+        [Fact]
+        public void HardReinitializeShutdownHandsOnToTheRebuild()
+        {
+            StartAfterSerialNumber(info =>
+            {
+                using (var rebuilt = new ManualResetEventSlim())
+                {
+                    var request = new ShutdownRequestInfo(ShutdownTypes.HardRestart, "MainWindow", true, rebuilt.Set);
+                    var handler = (IShutdownHandler)Activator.CreateInstance(typeof(AvaloniaDeviceInfo).Assembly.GetType("KeylessEntry.ShutdownHandlerKeylessEntry"), info, request, null);
+                    handler.Shutdown();
+                    Assert.True(rebuilt.Wait(TimeSpan.FromSeconds(10)));
+                }
+            });
+        }
+
+        // The lock board answers a shutdown off the thread that asked, which the shutdown handler may hold.
+        [Fact]
+        public void LockBoardShutdownAnswersOffTheCallingThread()
+        {
+            var answered = new System.Threading.Tasks.TaskCompletionSource<int>();
+            new global::KeylessEntry.Hardware.KeylessEntryHAL().Shutdown(0, cc => answered.TrySetResult(Environment.CurrentManagedThreadId));
+            Assert.True(answered.Task.Wait(TimeSpan.FromSeconds(10)));
+            Assert.NotEqual(Environment.CurrentManagedThreadId, answered.Task.Result);
+        }
+
+        private static void StartAfterSerialNumber(Action<AvaloniaDeviceInfo> check)
+        {
+            Start(info =>
+            {
+                using (var conn = Open(info))
+                {
+                    new TableCreation(conn, TableCreation.DatabaseTargets.ParametersOnly).NewDeviceTableSetup(EmulatorSerialNumber);
+                }
+            });
+            Start(info =>
+            {
+                info.PostSerialNumberValidateInitLoad();
+                check(info);
             });
         }
 
