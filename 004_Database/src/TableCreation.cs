@@ -130,7 +130,8 @@ namespace Database
 
         /// <summary>
         /// Until the service join brings its rows, the device (SQLite) is its own location and tool
-        /// (id 1), which the start reads through Devices: location, location tree, tool and its default tool.
+        /// (id 1), which the start reads through Devices: location, location tree, tool and its default tool,
+        /// and the tool is offline (it has never reached the service).
         /// </summary>
         private void AddNewDeviceRows(string serialNumber)
         {
@@ -140,7 +141,8 @@ namespace Database
                       + "INSERT OR REPLACE INTO MasterTools (ID, PartNumber, Description, IssueBehavior) VALUES (1, @partNumber, @description, @issueBehavior);\r\n"
                       + "INSERT OR REPLACE INTO DefaultTools (ID, PartNumber, Description, MasterIdDefault, IssueBehavior) VALUES (1, @partNumber, @description, 1, @issueBehavior);\r\n"
                       + "INSERT OR REPLACE INTO Tools (ID, MasterToolID, DefaultToolID, HomeLocationID, DeviceLocationID, Quantity) VALUES (1, 1, 1, 1, 1, 1);\r\n"
-                      + "INSERT OR REPLACE INTO Devices (SerialNumber, InventoryLocationID, ToolID, DetectionTolerance) VALUES (@serialNumber, 1, 1, 0);";
+                      + "INSERT OR REPLACE INTO Devices (SerialNumber, InventoryLocationID, ToolID, DetectionTolerance) VALUES (@serialNumber, 1, 1, 0);\r\n"
+                      + "INSERT INTO ToolStatus (ToolID, StatusID, DateApplied) SELECT 1, @offline, @now WHERE NOT EXISTS (SELECT 1 FROM ToolStatus WHERE ToolID = 1 AND StatusID = @offline);";
             using (var cmd = DalFactory.GetDbCommand(sql, mDbConnection))
             {
                 cmd.Parameters.Add(DalFactory.GetDbParameter("@type", SqlDbType.Int, (int)info.Type));
@@ -148,6 +150,8 @@ namespace Database
                 cmd.Parameters.Add(DalFactory.GetDbParameter("@partNumber", SqlDbType.NVarChar, info.DefaultPartNumber));
                 cmd.Parameters.Add(DalFactory.GetDbParameter("@description", SqlDbType.NVarChar, info.DefaultDescription));
                 cmd.Parameters.Add(DalFactory.GetDbParameter("@issueBehavior", SqlDbType.Int, (int)IssueBehavior.Device));
+                cmd.Parameters.Add(DalFactory.GetDbParameter("@offline", SqlDbType.Int, StatusId.Offline));
+                cmd.Parameters.Add(DalFactory.GetDbParameter("@now", SqlDbType.DateTime, DateTime.UtcNow));
                 cmd.ExecuteNonQuery();
             }
         }

@@ -107,16 +107,17 @@ namespace UnitTests.KeylessEntry
             });
         }
 
-        // DeviceServiceConnectionManager sets its offline status on a device that goes idle without a
-        // service; the home screen (AbstractDeviceStateManagerBase) reads MissingDevice for it.
+        // A new device is offline until DeviceServiceConnectionManager, once connected, clears its
+        // offline status; the home screen (AbstractDeviceStateManagerBase) reads MissingDevice for it.
         [Fact]
-        public void GoingIdleWithoutAServiceMarksTheDeviceOfflineForTheHomeScreen()
+        public void TheHomeScreensServiceStatusFollowsTheConnectionManager()
         {
             StartAfterSerialNumber(info =>
             {
                 var toolId = info.Device.ToolId.Value;
-                Assert.True(DeviceStatusHelper.UpdateDeviceStatusState(true, ToolStatuses.Locked, info, toolId, false, null, false));
                 Assert.True(DeviceStatusHelper.HasStatus(info, toolId, ToolStatuses.MissingDevice));
+                Assert.True(DeviceStatusHelper.UpdateDeviceStatusState(false, ToolStatuses.Locked, info, toolId, false, null, false));
+                Assert.False(DeviceStatusHelper.HasStatus(info, toolId, ToolStatuses.MissingDevice));
             });
         }
 
