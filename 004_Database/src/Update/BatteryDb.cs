@@ -29,10 +29,11 @@ namespace Database.Update
             mDbConnection = dbConnection;
         }
 
+        // WcfBatteryGetter reads the charging and safety status as numbers: an unknown one is stored as 0.
         private static object[] Row(WcfBattery b)
         {
             return new object[] { b.SerialNumber, b.Slot, b.UpsSlot, b.LocationId, b.ChargeLevel, b.ChargeCapacity, (int)b.BatteryState,
-                b.LastUpdatedTime, b.ManufacturingDate, b.TemperatureDegF, b.ChargingStatus, b.SafetyStatus };
+                b.LastUpdatedTime, b.ManufacturingDate, b.TemperatureDegF, b.ChargingStatus ?? 0, b.SafetyStatus ?? 0 };
         }
 
         public void Add(WcfBattery battery)

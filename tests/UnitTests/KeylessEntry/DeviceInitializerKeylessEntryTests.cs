@@ -121,6 +121,22 @@ namespace UnitTests.KeylessEntry
             });
         }
 
+        // A battery whose charging and safety status are not known yet (just inserted), stored and
+        // read back as BatteryUpdater does for each status the battery monitor logs.
+        [Fact]
+        public void BatteryWithUnknownChargingStatusIsStoredAndReadBack()
+        {
+            StartAfterSerialNumber(info =>
+            {
+                using (var conn = Open(info))
+                {
+                    new BatteryDb(conn).Add(new WcfBattery { SerialNumber = "202001119AAV001", Slot = 1, UpsSlot = true, LocationId = 1, ChargeLevel = 4000,
+                        ChargeCapacity = 5000, BatteryState = BatteryState.Charging, LastUpdatedTime = DateTime.UtcNow, ManufacturingDate = new DateTime(2020, 1, 1) });
+                    Assert.Equal(4000, Assert.Single(new WcfBatteryGetter(conn).GetAll()).ChargeLevel);
+                }
+            });
+        }
+
         // Device info -> Device status opens on the tool's statuses, the LCD list included.
         [Fact]
         public void DeviceStatusScreenOpensOnTheToolsStatuses()
