@@ -67,10 +67,12 @@ namespace ServiceTests
             var host = new ServiceHost(typeof(Registration));
             host.AddServiceEndpoint(typeof(IAdminRegistration), binding, address);
             host.Open();
+            // Mono's ServiceHost.Open leaves an ambient transaction on this thread (see ServiceOnStandIn).
+            System.Transactions.Transaction.Current = null;
             try
             {
                 var admin = new AdminClient();
-                var factory = new DuplexChannelFactory<IAdminRegistrationClient>(new InstanceContext(admin), binding, address);
+                var factory = ServiceOnStandIn.Opened(new DuplexChannelFactory<IAdminRegistrationClient>(new InstanceContext(admin), binding, address));
                 factory.CreateChannel().Register();
 
                 Registration.Admins.SendCallbacksToAllAdmins(new[] { new EventLogsUpdateCallback(new[] { new WcfEventLog { ID = 42, WorkOrder = "WO-7" } }) });

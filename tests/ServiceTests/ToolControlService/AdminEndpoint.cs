@@ -29,13 +29,15 @@ namespace ServiceTests
             mHost = new ServiceHost(typeof(SystemService));
             mHost.AddServiceEndpoint(typeof(IAdminClientService), ServiceOnStandIn.Binding(), Address);
             mHost.Open();
+            // Mono's ServiceHost.Open leaves an ambient transaction on this thread (see ServiceOnStandIn).
+            System.Transactions.Transaction.Current = null;
         }
 
         public IAdminClientService Connect(RecordingCallbacks callbacks) =>
-            new DuplexChannelFactory<IAdminClientService>(new InstanceContext(callbacks), ServiceOnStandIn.Binding(), Address).CreateChannel();
+            ServiceOnStandIn.Opened(new DuplexChannelFactory<IAdminClientService>(new InstanceContext(callbacks), ServiceOnStandIn.Binding(), Address)).CreateChannel();
 
         public ChannelFactory<IAdminClientService> Refusals() =>
-            new ChannelFactory<IAdminClientService>(ServiceOnStandIn.Binding(), Address);
+            ServiceOnStandIn.Opened(new ChannelFactory<IAdminClientService>(ServiceOnStandIn.Binding(), Address));
 
         public void Dispose() => mHost.Abort();
     }

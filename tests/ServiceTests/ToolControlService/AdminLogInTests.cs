@@ -69,9 +69,11 @@ namespace ServiceTests
             var host = new ServiceHost(typeof(SystemService));
             host.AddServiceEndpoint(typeof(ToolControlSystem.Interfaces.IAdminClientService), binding, address);
             host.Open();
+            // Mono's ServiceHost.Open leaves an ambient transaction on this thread (see ServiceOnStandIn).
+            System.Transactions.Transaction.Current = null;
             try
             {
-                var factory = new DuplexChannelFactory<IAdminClient>(new InstanceContext(new AdminCallbacks()), binding, address);
+                var factory = ServiceOnStandIn.Opened(new DuplexChannelFactory<IAdminClient>(new InstanceContext(new AdminCallbacks()), binding, address));
                 var admin = factory.CreateChannel();
 
                 var info = admin.AdminConnect("test-admin", "9.18.1.0403");

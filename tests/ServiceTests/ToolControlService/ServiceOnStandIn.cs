@@ -44,6 +44,8 @@ namespace ServiceTests
             mHost.AddServiceEndpoint(typeof(IFileStreamService), StreamingBinding(), StreamingAddress);
             mHost.Open();
             // Mono's ServiceHost.Open leaves an ambient transaction on the opening thread: the test's own connections would enlist in it.
+            // (Mono's NetTcpBinding always holds a TransactionFlowBindingElement, whose listener and channel factory open a
+            // TransactionScope on Open, complete it on Close and never dispose it.)
             System.Transactions.Transaction.Current = null;
         }
 
@@ -56,21 +58,24 @@ namespace ServiceTests
         public DbConnection OpenDatabase()
         {
             var conn = DalFactory.GetDbConnection(Mediator.DbConnectionString);
-            // Mono's WCF leaves an ambient transaction on the thread that opens a host or calls a client channel: the
-            // test's own connection does not enlist in it (its writes would stay uncommitted and hold the database).
-            using (new System.Transactions.TransactionScope(System.Transactions.TransactionScopeOption.Suppress))
-            {
-                conn.Open();
-            }
+            conn.Open();
             return conn;
         }
 
         /// <summary>A client channel of contract T (IAdminClientService, IDeviceService, ...) with its callbacks.</summary>
         public T Connect<T>(RecordingCallbacks callbacks) =>
-            new DuplexChannelFactory<T>(new InstanceContext(callbacks), Binding(), Address).CreateChannel();
+            Opened(new DuplexChannelFactory<T>(new InstanceContext(callbacks), Binding(), Address)).CreateChannel();
 
         public IFileStreamService ConnectStreaming() =>
-            new ChannelFactory<IFileStreamService>(StreamingBinding(), StreamingAddress).CreateChannel();
+            Opened(new ChannelFactory<IFileStreamService>(StreamingBinding(), StreamingAddress)).CreateChannel();
+
+        /// <summary>The factory opened here, without the ambient transaction its opening leaves on this thread (as the host's).</summary>
+        public static TFactory Opened<TFactory>(TFactory factory) where TFactory : ICommunicationObject
+        {
+            factory.Open();
+            System.Transactions.Transaction.Current = null;
+            return factory;
+        }
 
         /// <summary>
         /// An employee with a password (there is no first-admin path in the code: a database tool stores the first

@@ -1,0 +1,51 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ToolControlSystem.Enums;
+using ToolControlSystem.Wcf;
+using Xunit;
+
+namespace ServiceTests
+{
+    /// <summary>
+    /// Job 7 of issue 19: an admin sets the SMTP settings of the service parameters and sends a mail, which arrives at
+    /// the SMTP server that build-and-test.sh starts (Debian's python3-aiosmtpd, Mailbox handler): its port in
+    /// TOOLCONTROL_SMTP_PORT, its maildir in TOOLCONTROL_SMTP_MAILDIR.
+    /// </summary>
+    [Collection(ProgramDataCollection.Name)]
+    public class SendEmailTests
+    {
+        [Fact]
+        public void SendEmailReachesTheSmtpServerOfTheServiceParameters()
+        {
+            var port = int.Parse(Environment.GetEnvironmentVariable("TOOLCONTROL_SMTP_PORT") ?? "2525");
+            var maildir = Path.Combine(Environment.GetEnvironmentVariable("TOOLCONTROL_SMTP_MAILDIR") ?? "", "new");
+            using (var service = new ServiceOnStandIn("SendEmail"))
+            using (var endpoint = new AdminEndpoint())
+            {
+                service.AddEmployee("ada", "Secret#1");
+                var admin = endpoint.Connect(new RecordingCallbacks());
+                Assert.Equal(AuthenticationResult.Success, admin.AdminLogIn("ada", "Secret#1", null));
+                var smtp = new SmtpParameters { HostName = "127.0.0.1", HostPort = port, FromName = "Tool Control", FromAddress = "toolcontrol@crib.example" };
+                admin.ParametersUpdate(new WcfServiceParameters { SmtpParams = smtp }, null, null);
+
+                var subject = "Calibration due " + Guid.NewGuid().ToString("N");
+                admin.SendEmail(subject, "Torque wrench TW-7 is due for calibration.", new[] { "crib@crib.example" });
+
+                var waited = Stopwatch.StartNew();
+                string mail = null;
+                while (mail == null && waited.Elapsed < TimeSpan.FromSeconds(30))
+                {
+                    mail = Directory.Exists(maildir) ? Directory.GetFiles(maildir).Select(File.ReadAllText).FirstOrDefault(m => m.Contains(subject)) : null;
+                    Thread.Sleep(200);
+                }
+                Assert.NotNull(mail);
+                Assert.Contains("From: \"Tool Control\" <toolcontrol@crib.example>", mail);
+                Assert.Contains("To: crib@crib.example", mail);
+                Assert.Contains("Torque wrench TW-7 is due for calibration.", mail);
+            }
+        }
+    }
+}
