@@ -54,13 +54,16 @@ namespace ServiceTests
                 Assert.Equal(("Manual", "https://manuals.example/wrench"), (link.DisplayName, link.FileLink.OriginalString));
 
                 admin.DeleteAttachment(ObjectTypes.Employee, ada.Id, link);
-                Assert.Empty(admin.GetAttachmentInfo(ObjectTypes.Employee, ada.Id));
                 // The deletion is written to the event log and sent to the logged-in admins.
                 // (RecordingCallbacks records the array of logs as the call's arguments.)
                 var logged = callbacks.WaitFor(nameof(RecordingCallbacks.OnEventLogsUpdated), TimeSpan.FromSeconds(30));
                 Assert.NotNull(logged);
                 var deleted = (WcfEventLog)Assert.Single(logged);
                 Assert.Equal(((int?)ada.Id, "https://manuals.example/wrench"), (deleted.AffectedEmployeeId, deleted.Data));
+                // Read on a second admin's channel: after a callback, Mono's duplex channel is not dependable.
+                var reader = endpoint.Connect(new RecordingCallbacks());
+                Assert.Equal(AuthenticationResult.Success, reader.AdminLogIn("ada", "Secret#1", null));
+                Assert.Empty(reader.GetAttachmentInfo(ObjectTypes.Employee, ada.Id));
             }
         }
 
