@@ -66,6 +66,18 @@ namespace ServiceTests
                 Assert.NotNull(received);
                 var command = (WcfFileTransferRequest)received[0];
                 Assert.Equal((FileTypes.DeviceLog, 3), (command.Type, command.TypeIndex));
+
+                // Mono's duplex delivers one callback on a channel: the device connects again with its token, and a
+                // tool change from another admin goes to the newest channel.
+                var againCallbacks = new RecordingCallbacks();
+                service.Connect<ToolControlSystem.Interfaces.IDeviceService>(againCallbacks).TokenConnect(token, SerialNumber, Version);
+                var second = endpoint.Connect(new RecordingCallbacks());
+                Assert.Equal(AuthenticationResult.Success, second.AdminLogIn("ada", "Secret#1", null));
+                Task.Run(() => second.ToolChangeUpdate(new List<WcfToolChangeUpdate> { new WcfToolChangeUpdate(7) }, location.Id));
+                var change = againCallbacks.WaitFor(nameof(RecordingCallbacks.OnToolChangeUpdate), TimeSpan.FromSeconds(30));
+                Assert.NotNull(change);
+                Assert.Equal(7, Assert.Single((List<WcfToolChangeUpdate>)change[0]).Id);
+                Assert.Equal(location.Id, ((EventLogInfo)change[2]).DeviceLocationId);
             }
         }
     }
