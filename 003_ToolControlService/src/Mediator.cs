@@ -544,11 +544,11 @@ namespace ToolControlService
                     devicePendingUpdateGenerated = false;
                     // All managers share one transaction: a validation failure or exception in any
                     // one of them rolls back every earlier update in the batch, because Complete
-                    // is never reached. The connection outlives the scope: Mono's SqlClient fails the
-                    // commit or rollback of a scope whose enlisted connection was already closed.
+                    // is never reached. The connection is closed after the scope has committed (Mono's SqlClient rolls back
+                    // a commit whose connection was closed before it).
                     using (var conn = DalFactory.GetDbConnection(DbConnectionString))
+                    using (var t = new Transactions.TransactionScope())
                     {
-                        using (var t = new Transactions.TransactionScope())
                         {
                             conn.Open();
                             var logInfo = new LogInfo(conn, loggedInEmployeeId, DateTime.UtcNow);
@@ -584,10 +584,10 @@ namespace ToolControlService
                                     throw new ToolControlException(new ConditionInfo(ConditionCodes.General, ConditionLocations.Mediator_Updates));
                                 }
                             }
-                            // Reached only when every manager validated and applied without throwing;
-                            // leaving the scope without this call rolls the whole batch back.
-                            t.Complete();
                         }
+                        // Reached only when every manager validated and applied without throwing;
+                        // leaving the scope without this call rolls the whole batch back.
+                        t.Complete();
                     }
                 }, ConditionLocations.Mediator_Updates);
                 // Callbacks go out only after the transaction has committed, so admins and devices
@@ -629,15 +629,14 @@ namespace ToolControlService
         public void ReportEventLogs(List<WcfEventLog> eventLogs)
         {
             var eventLogsManager = new DeviceEventLogManager(eventLogs);
-            // The connection outlives the scope, as in ExecuteUpdater.
             using (var conn = DalFactory.GetDbConnection(DbConnectionString))
+            using (var t = new Transactions.TransactionScope())
             {
-                using (var t = new Transactions.TransactionScope())
                 {
                     conn.Open();
                     eventLogsManager.ManageUpdate(conn);
-                    t.Complete();
                 }
+                t.Complete();
             }
             SendCallbacksToAllAdmins(eventLogsManager.Callbacks);
 

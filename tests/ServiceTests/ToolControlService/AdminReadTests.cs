@@ -1,9 +1,11 @@
 using System;
 using System.Linq;
 using System.ServiceModel;
+using System.Threading.Tasks;
 using Database.Update;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
+using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 using Xunit;
 using ObjectTypes = ToolControlSystem.Wcf.WcfAttachmentInfoTransferRequest.ObjectTypes;
@@ -21,7 +23,6 @@ namespace ServiceTests
         public void AdminReadsRowsAndAddsAndDeletesAnAttachmentLink()
         {
             using (var service = new ServiceOnStandIn("AdminReads"))
-            using (var endpoint = new AdminEndpoint())
             {
                 var ada = service.AddEmployee("ada", "Secret#1");
                 var roi = new WcfRoi { X = 10, Y = 20, Width = 30, Height = 40 };
@@ -34,7 +35,7 @@ namespace ServiceTests
                     new ToolsInProcessDb(conn).Add(new WcfToolInProcess { PersonalToolID = personalTool.Id, StartTime = DateTime.UtcNow, OriginatorID = ada.Id, RespEmpId = ada.Id, LocationId = 1 });
                 }
                 var callbacks = new RecordingCallbacks();
-                var admin = endpoint.Connect(callbacks);
+                var admin = service.Connect<IAdminClientService>(callbacks);
                 Assert.Equal(AuthenticationResult.Success, admin.AdminLogIn("ada", "Secret#1", null));
 
                 var session = admin.GetSessionInfo(1, 7);
@@ -53,7 +54,8 @@ namespace ServiceTests
                 var link = Assert.Single(admin.GetAttachmentInfo(ObjectTypes.Employee, ada.Id));
                 Assert.Equal(("Manual", "https://manuals.example/wrench"), (link.DisplayName, link.FileLink.OriginalString));
 
-                admin.DeleteAttachment(ObjectTypes.Employee, ada.Id, link);
+                // The deletion's callback to this admin can overtake the reply and leave Mono's client waiting: not awaited.
+                Task.Run(() => admin.DeleteAttachment(ObjectTypes.Employee, ada.Id, link));
                 // The deletion is written to the event log and sent to the logged-in admins.
                 // (RecordingCallbacks records the array of logs as the call's arguments.)
                 var logged = callbacks.WaitFor(nameof(RecordingCallbacks.OnEventLogsUpdated), TimeSpan.FromSeconds(30));
@@ -61,7 +63,7 @@ namespace ServiceTests
                 var deleted = (WcfEventLog)Assert.Single(logged);
                 Assert.Equal(((int?)ada.Id, "https://manuals.example/wrench"), (deleted.AffectedEmployeeId, deleted.Data));
                 // Read on a second admin's channel: after a callback, Mono's duplex channel is not dependable.
-                var reader = endpoint.Connect(new RecordingCallbacks());
+                var reader = service.Connect<IAdminClientService>(new RecordingCallbacks());
                 Assert.Equal(AuthenticationResult.Success, reader.AdminLogIn("ada", "Secret#1", null));
                 Assert.Empty(reader.GetAttachmentInfo(ObjectTypes.Employee, ada.Id));
             }
@@ -71,10 +73,9 @@ namespace ServiceTests
         public void ReadsNeedALoggedInAdminAndALinkNeedsAnActiveObject()
         {
             using (var service = new ServiceOnStandIn("AdminReadRefusals"))
-            using (var endpoint = new AdminEndpoint())
             {
                 var ada = service.AddEmployee("ada", "Secret#1");
-                var factory = endpoint.Refusals();
+                var factory = AdminRefusals.Open(service);
                 var admin = factory.CreateChannel();
                 var link = new WcfAttachmentFileInfo(0, "Manual", null, ada.Id, new Uri("https://manuals.example/wrench"));
 

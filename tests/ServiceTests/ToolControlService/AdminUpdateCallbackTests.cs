@@ -1,5 +1,8 @@
 using System;
+using System.Threading.Tasks;
+using Database.Getters;
 using ToolControlSystem.Enums;
+using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 using Xunit;
 
@@ -16,26 +19,30 @@ namespace ServiceTests
         public void AnUpdateByOneAdminReachesTheOther()
         {
             using (var service = new ServiceOnStandIn("AdminCallbacks"))
-            using (var endpoint = new AdminEndpoint())
             {
                 service.AddEmployee("ada", "Secret#1");
                 service.AddEmployee("bob", "Secret#2");
                 var adaCallbacks = new RecordingCallbacks();
                 var bobCallbacks = new RecordingCallbacks();
-                var ada = endpoint.Connect(adaCallbacks);
-                var bob = endpoint.Connect(bobCallbacks);
+                var ada = service.Connect<IAdminClientService>(adaCallbacks);
+                var bob = service.Connect<IAdminClientService>(bobCallbacks);
                 Assert.Equal(AuthenticationResult.Success, ada.AdminLogIn("ada", "Secret#1", null));
                 Assert.Equal(AuthenticationResult.Success, bob.AdminLogIn("bob", "Secret#2", null));
 
                 var text = new WcfCustomText { Localized = false, en = "mm", de = "mm", es = "mm", fr = "mm", it = "mm", ja = "mm", ko = "mm", pt = "mm", zh = "mm" };
-                var unit = ada.UnitUpdate(new WcfUnit { CustomText = text, AllowDecimals = true });
+                // Ada is sent the same callback, which can overtake her reply and leave Mono's client waiting: her answer is
+                // not awaited.
+                Task.Run(() => ada.UnitUpdate(new WcfUnit { CustomText = text, AllowDecimals = true }));
 
                 var received = bobCallbacks.WaitFor(nameof(RecordingCallbacks.OnUnitUpdated), TimeSpan.FromSeconds(30));
                 Assert.NotNull(received);
                 var update = (WcfUnit)received[0];
-                Assert.True(unit.Id > 0);
-                Assert.Equal(unit.Id, update.Id);
+                Assert.True(update.Id > 0);
                 Assert.Equal(("mm", true), (update.CustomText.en, update.AllowDecimals));
+                using (var conn = service.OpenDatabase())
+                {
+                    Assert.Equal("mm", new WcfUnitGetter(conn).GetByPrimaryKey(update.Id).CustomText.en);
+                }
             }
         }
     }

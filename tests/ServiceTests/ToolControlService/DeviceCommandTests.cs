@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Database.Update;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
+using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 using Xunit;
 
@@ -25,7 +26,6 @@ namespace ServiceTests
         public void ACommandReachesTheConnectedDeviceAndAnOfflineDeviceIsRefused()
         {
             using (var service = new ServiceOnStandIn("DeviceCommands"))
-            using (var endpoint = new AdminEndpoint())
             {
                 service.AddEmployee("ada", "Secret#1");
                 // A joined device (joining is behind the licence): its location, its tool and its Devices row.
@@ -41,7 +41,7 @@ namespace ServiceTests
                 }
                 var request = new WcfFileTransferRequest { Type = FileTypes.DeviceLog, TypeIndex = 3 };
 
-                var refusals = endpoint.Refusals();
+                var refusals = AdminRefusals.Open(service);
                 var offlineAdmin = refusals.CreateChannel();
                 Assert.Equal(AuthenticationResult.Success, offlineAdmin.AdminLogIn("ada", "Secret#1", null));
                 Assert.Equal(ConditionCodes.ToolNotConnected, AdminReadTests.Refusal(() => offlineAdmin.DeviceFileTransferRequest(request, location.Id)));
@@ -51,13 +51,13 @@ namespace ServiceTests
                 refusals.Close();
 
                 var deviceCallbacks = new RecordingCallbacks();
-                var device = service.Connect<ToolControlSystem.Interfaces.IDeviceService>(deviceCallbacks);
+                var device = service.Connect<IDeviceService>(deviceCallbacks);
                 Assert.Equal(Version, device.Connect(SerialNumber, Version).SoftwareVersion);
                 var token = device.JwtTokenRequest(SerialNumber, -1, null, null);
                 Assert.True(device.JwtTokenAuthenticate(token));
                 device.TokenConnect(token, SerialNumber, Version);
 
-                var admin = endpoint.Connect(new RecordingCallbacks());
+                var admin = service.Connect<IAdminClientService>(new RecordingCallbacks());
                 Assert.Equal(AuthenticationResult.Success, admin.AdminLogIn("ada", "Secret#1", null));
                 // The admin's answer waits for the device's reply to the callback, which Mono's duplex does not return.
                 Task.Run(() => admin.DeviceFileTransferRequest(request, location.Id));
@@ -70,8 +70,8 @@ namespace ServiceTests
                 // Mono's duplex delivers one callback on a channel: the device connects again with its token, and a
                 // tool change from another admin goes to the newest channel.
                 var againCallbacks = new RecordingCallbacks();
-                service.Connect<ToolControlSystem.Interfaces.IDeviceService>(againCallbacks).TokenConnect(token, SerialNumber, Version);
-                var second = endpoint.Connect(new RecordingCallbacks());
+                service.Connect<IDeviceService>(againCallbacks).TokenConnect(token, SerialNumber, Version);
+                var second = service.Connect<IAdminClientService>(new RecordingCallbacks());
                 Assert.Equal(AuthenticationResult.Success, second.AdminLogIn("ada", "Secret#1", null));
                 Task.Run(() => second.ToolChangeUpdate(new List<WcfToolChangeUpdate> { new WcfToolChangeUpdate(7) }, location.Id));
                 var change = againCallbacks.WaitFor(nameof(RecordingCallbacks.OnToolChangeUpdate), TimeSpan.FromSeconds(30));

@@ -3,7 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using ToolControlSystem.Enums;
+using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 using Xunit;
 
@@ -12,7 +14,7 @@ namespace ServiceTests
     /// <summary>
     /// Job 7 of issue 19: an admin sets the SMTP settings of the service parameters and sends a mail, which arrives at
     /// the SMTP server that build-and-test.sh starts (Debian's python3-aiosmtpd, Mailbox handler): its port in
-    /// TOOLCONTROL_SMTP_PORT, its maildir in TOOLCONTROL_SMTP_MAILDIR.
+    /// TOOLCONTROL_SMTP_PORT, its maildir in TOOLCONTROL_SMTP_MAILBOX.
     /// </summary>
     [Collection(ProgramDataCollection.Name)]
     public class SendEmailTests
@@ -21,15 +23,21 @@ namespace ServiceTests
         public void SendEmailReachesTheSmtpServerOfTheServiceParameters()
         {
             var port = int.Parse(Environment.GetEnvironmentVariable("TOOLCONTROL_SMTP_PORT") ?? "2525");
-            var maildir = Path.Combine(Environment.GetEnvironmentVariable("TOOLCONTROL_SMTP_MAILDIR") ?? "", "new");
+            var maildir = Path.Combine(Environment.GetEnvironmentVariable("TOOLCONTROL_SMTP_MAILBOX") ?? "", "new");
             using (var service = new ServiceOnStandIn("SendEmail"))
-            using (var endpoint = new AdminEndpoint())
             {
                 service.AddEmployee("ada", "Secret#1");
-                var admin = endpoint.Connect(new RecordingCallbacks());
+                var callbacks = new RecordingCallbacks();
+                var admin = service.Connect<IAdminClientService>(callbacks);
                 Assert.Equal(AuthenticationResult.Success, admin.AdminLogIn("ada", "Secret#1", null));
                 var smtp = new SmtpParameters { HostName = "127.0.0.1", HostPort = port, FromName = "Tool Control", FromAddress = "toolcontrol@crib.example" };
-                admin.ParametersUpdate(new WcfServiceParameters { SmtpParams = smtp }, null, null);
+                // The update's callback to this admin can overtake the reply and leave Mono's client waiting: the update is
+                // seen in the callback, and the mail goes from a second admin's channel.
+                Task.Run(() => admin.ParametersUpdate(new WcfServiceParameters { SmtpParams = smtp }, null, null));
+                var updated = (WcfServiceParameters)callbacks.WaitFor(nameof(RecordingCallbacks.OnServiceParametersUpdated), TimeSpan.FromSeconds(30))?[0];
+                Assert.Equal(port, updated?.SmtpParams.HostPort);
+                admin = service.Connect<IAdminClientService>(new RecordingCallbacks());
+                Assert.Equal(AuthenticationResult.Success, admin.AdminLogIn("ada", "Secret#1", null));
 
                 var subject = "Calibration due " + Guid.NewGuid().ToString("N");
                 admin.SendEmail(subject, "Torque wrench TW-7 is due for calibration.", new[] { "crib@crib.example" });

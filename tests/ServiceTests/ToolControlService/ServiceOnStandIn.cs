@@ -44,8 +44,6 @@ namespace ServiceTests
             mHost.AddServiceEndpoint(typeof(IFileStreamService), StreamingBinding(), StreamingAddress);
             mHost.Open();
             // Mono's ServiceHost.Open leaves an ambient transaction on the opening thread: the test's own connections would enlist in it.
-            // (Mono's NetTcpBinding always holds a TransactionFlowBindingElement, whose listener and channel factory open a
-            // TransactionScope on Open, complete it on Close and never dispose it.)
             System.Transactions.Transaction.Current = null;
         }
 
@@ -58,7 +56,12 @@ namespace ServiceTests
         public DbConnection OpenDatabase()
         {
             var conn = DalFactory.GetDbConnection(Mediator.DbConnectionString);
-            conn.Open();
+            // Mono's WCF leaves an ambient transaction on the thread that opens a host or calls a client channel: the
+            // test's own connection does not enlist in it (its writes would stay uncommitted and hold the database).
+            using (new System.Transactions.TransactionScope(System.Transactions.TransactionScopeOption.Suppress))
+            {
+                conn.Open();
+            }
             return conn;
         }
 
@@ -69,7 +72,11 @@ namespace ServiceTests
         public IFileStreamService ConnectStreaming() =>
             Opened(new ChannelFactory<IFileStreamService>(StreamingBinding(), StreamingAddress)).CreateChannel();
 
-        /// <summary>The factory opened here, without the ambient transaction its opening leaves on this thread (as the host's).</summary>
+        /// <summary>
+        /// The factory opened here, without the ambient transaction its opening leaves on this thread, as the host's: Mono's
+        /// NetTcpBinding always holds a TransactionFlowBindingElement, whose listener and channel factory open a
+        /// TransactionScope on Open, complete it on Close and never dispose it (the thread's next scope then fails).
+        /// </summary>
         public static TFactory Opened<TFactory>(TFactory factory) where TFactory : ICommunicationObject
         {
             factory.Open();

@@ -15,10 +15,9 @@ namespace ServiceTests
         public void SeatsAnswerNoValidLicense()
         {
             using (var service = new ServiceOnStandIn("ToolCribSeats"))
-            using (var endpoint = new AdminEndpoint())
             {
                 var ada = service.AddEmployee("ada", "Secret#1");
-                var factory = endpoint.Refusals();
+                var factory = AdminRefusals.Open(service);
                 var attendant = factory.CreateChannel();
                 Assert.Equal(AuthenticationResult.Success, attendant.AdminLogIn("ada", "Secret#1", null));
 
