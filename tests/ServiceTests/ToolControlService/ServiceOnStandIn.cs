@@ -56,7 +56,12 @@ namespace ServiceTests
         public DbConnection OpenDatabase()
         {
             var conn = DalFactory.GetDbConnection(Mediator.DbConnectionString);
-            conn.Open();
+            // Mono's WCF leaves an ambient transaction on the thread that opens a host or calls a client channel: the
+            // test's own connection does not enlist in it (its writes would stay uncommitted and hold the database).
+            using (new System.Transactions.TransactionScope(System.Transactions.TransactionScopeOption.Suppress))
+            {
+                conn.Open();
+            }
             return conn;
         }
 

@@ -1,0 +1,183 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.ServiceModel;
+using Database.Getters;
+using ToolControlService.UpdateManagers;
+using ToolControlSystem;
+using ToolControlSystem.Enums;
+using ToolControlSystem.Interfaces;
+using ToolControlSystem.Wcf;
+using Xunit;
+
+namespace ServiceTests
+{
+    /// <summary>
+    /// A device's channel over NetTcp against SystemService on the SQL Server stand-in: the calls 007's device code
+    /// makes (DeviceServiceConnectionManager, the join, the GUI updaters and syncers), with the same data.
+    /// </summary>
+    [Collection(ProgramDataCollection.Name)]
+    public class DeviceServiceTests
+    {
+        /// <summary>
+        /// The device's operations on a request channel: Mono's duplex client drops the service's faults (it takes
+        /// only replies whose action it knows), so the refusals are read on this one.
+        /// </summary>
+        [ServiceContract(Name = nameof(IDeviceService))]
+        public interface IDeviceRequests
+        {
+            [OperationContract, FaultContract(typeof(CustomFault))]
+            WcfServiceInfo GetServiceInfo();
+
+            [OperationContract, FaultContract(typeof(CustomFault))]
+            WcfBasicConnectionInfo TokenConnect(string token, string serialNumber, string softwareVersion);
+
+            [OperationContract, FaultContract(typeof(CustomFault))]
+            string JwtTokenRequest(string serialNumber, int credentialType, string credential1, string credential2);
+
+            [OperationContract, FaultContract(typeof(CustomFault))]
+            bool JwtTokenAuthenticate(string token);
+
+            [OperationContract, FaultContract(typeof(CustomFault))]
+            WcfDeviceJoinServiceInfo JoinServiceStart(string serialNumber, string versionNumber, int credentialType, string credential1, string credential2);
+
+            [OperationContract, FaultContract(typeof(CustomFault))]
+            void JoinServiceMerge(bool deactivateTools);
+
+            [OperationContract, FaultContract(typeof(CustomFault))]
+            void ReportEventLog(List<WcfEventLog> eventLogs);
+
+            [OperationContract, FaultContract(typeof(CustomFault))]
+            List<WcfPocketSyncData> SyncDeviceDrawer(WcfDeviceDrawerSyncInfo drawerInfo, int responsibleEmployeeId);
+        }
+
+        private const string Version = "9.18.1.0403";
+        private const string SerialNumber = "ZEAAW001";
+
+        /// <summary>The condition of the CustomFault the call answers, Success when it answers normally.</summary>
+        private static ConditionCodes Refusal(Action call)
+        {
+            try
+            {
+                call();
+            }
+            catch (FaultException<CustomFault> fault)
+            {
+                return fault.Detail.Condition.Condition;
+            }
+            return ConditionCodes.Success;
+        }
+
+        private static IDeviceRequests Requests(ServiceOnStandIn service)
+        {
+            var channel = new ChannelFactory<IDeviceRequests>(ServiceOnStandIn.Binding(), service.Address).CreateChannel();
+            System.Transactions.Transaction.Current = null;
+            return channel;
+        }
+
+        private static T Connect<T>(ServiceOnStandIn service, RecordingCallbacks callbacks)
+        {
+            var channel = service.Connect<T>(callbacks);
+            // Mono's channel factory leaves an ambient transaction on the opening thread, as the host does.
+            System.Transactions.Transaction.Current = null;
+            return channel;
+        }
+
+        /// <summary>
+        /// An admin logged in over NetTcp, with the Administrator profile on a site it adds under the root
+        /// (LocationUpdates), and the device's location, tool and Devices row under that site as JoinServiceStart
+        /// makes them past its licence check.
+        /// </summary>
+        private static IDeviceService AdminWithDevice(ServiceOnStandIn service, RecordingCallbacks callbacks, out WcfLocation site)
+        {
+            var employee = service.AddEmployee("ada", "Secret#1");
+            var admin = Connect<IDeviceService>(service, callbacks);
+            admin.AdminConnect("test-admin", Version);
+            Assert.Equal(AuthenticationResult.Success, admin.AdminLogIn("ada", "Secret#1", null));
+            site = admin.LocationUpdates(new List<WcfLocationUpdate>
+            {
+                new WcfLocationUpdate
+                {
+                    Location = new WcfLocation(LocationTypes.OrgLocation) { Name = "Hangar 1" }, ParentId = 1,
+                    EmployeeProfiles = new List<WcfProfileRelation> { new WcfProfileRelation { ProfileID = 1, TargetID = employee.Id } },
+                },
+            }).Single().Location;
+            var device = new WcfDeviceUpdate { Device = new WcfDevice { SerialNumber = SerialNumber, SoftwareVersion = Version }, ParentLocationId = site.Id };
+            service.Mediator.ExecuteUpdater(new DeviceServiceUpdater(device, service.Mediator.UserDefinedFieldCache, true), employee.Id);
+            return admin;
+        }
+
+        /// <summary>The device's connection as DeviceServiceConnectionManager makes it when its token is new or expired.</summary>
+        private static IDeviceService ConnectDevice(ServiceOnStandIn service, RecordingCallbacks callbacks)
+        {
+            var device = Connect<IDeviceService>(service, callbacks);
+            Assert.Equal(Version, device.Connect(SerialNumber, Version).SoftwareVersion);
+            var token = device.JwtTokenRequest(SerialNumber, -1, null, null);
+            Assert.True(device.JwtTokenAuthenticate(token));
+            device.TokenConnect(token, SerialNumber, Version);
+            return device;
+        }
+
+        [Fact]
+        public void KnownDeviceConnectsWithItsTokenAndAnUnknownOneIsRefused()
+        {
+            using (var service = new ServiceOnStandIn("DeviceConnect"))
+            {
+                AdminWithDevice(service, new RecordingCallbacks(), out _);
+
+                var device = Connect<IDeviceService>(service, new RecordingCallbacks());
+                var info = device.Connect(SerialNumber, Version);
+                Assert.Equal(Version, info.SoftwareVersion);
+                Assert.Equal(service.Preferences.ServiceStreamingPort, info.StreamingPort);
+                var token = device.JwtTokenRequest(SerialNumber, -1, null, null);
+                Assert.False(device.JwtTokenAuthenticate("another token"));
+                Assert.True(device.JwtTokenAuthenticate(token));
+                Assert.Equal(Version, device.TokenConnect(token, SerialNumber, Version).SoftwareVersion);
+                Assert.Equal(service.Preferences.ServicePort, device.GetServiceInfo().Port);
+                using (var conn = service.OpenDatabase())
+                {
+                    var row = new WcfDeviceGetter(conn).GetByPrimaryKey(SerialNumber);
+                    Assert.NotNull(row.LastConnect);
+                    Assert.Equal(Version, row.SoftwareVersion);
+                    Assert.NotNull(row.ToolId);
+                }
+
+                // The stored token lets the device in again; a token request without credentials is then refused.
+                var again = Requests(service);
+                Assert.Equal(ConditionCodes.ValidationRequired, Refusal(() => again.GetServiceInfo()));
+                Assert.Equal(ConditionCodes.InvalidToken, Refusal(() => again.TokenConnect(token, "ZEAAW002", Version)));
+                Assert.Equal(ConditionCodes.TokenAlreadyExists, Refusal(() => again.JwtTokenRequest(SerialNumber, -1, null, null)));
+                var reconnected = Connect<IDeviceService>(service, new RecordingCallbacks());
+                Assert.Equal(Version, reconnected.TokenConnect(token, SerialNumber, Version).SoftwareVersion);
+                Assert.Equal(service.Preferences.ServicePort, reconnected.GetServiceInfo().Port);
+
+                // A device the service does not know gets the version, then no token and no connection.
+                var unknown = Requests(service);
+                Assert.Equal(Version, device.Connect("ZEAAW002", Version).SoftwareVersion);
+                Assert.Equal(ConditionCodes.DeviceNotFound, Refusal(() => unknown.JwtTokenRequest("ZEAAW002", -1, null, null)));
+                Assert.Equal(ConditionCodes.InvalidToken, Refusal(() => unknown.TokenConnect("not a token", "ZEAAW002", Version)));
+                Assert.Equal(ConditionCodes.ValidationRequired, Refusal(() => unknown.GetServiceInfo()));
+            }
+        }
+
+        [Fact]
+        public void JoinIsRefusedWithoutAValidLicenceAndAddsNoDevice()
+        {
+            using (var service = new ServiceOnStandIn("DeviceJoin"))
+            {
+                AdminWithDevice(service, new RecordingCallbacks(), out _);
+                var joining = Requests(service);
+                int credentials = (int)AuthenticationCredentialTypes.UserNamePassword;
+
+                Assert.Equal(ConditionCodes.InvalidParameters, Refusal(() => joining.JoinServiceStart("ZEAAW002", Version, credentials, "ada", "wrong")));
+                Assert.Equal(ConditionCodes.LicenseNotFound, Refusal(() => joining.JoinServiceStart("ZEAAW002", Version, credentials, "ada", "Secret#1")));
+                Assert.Equal(ConditionCodes.LicenseNotFound, Refusal(() => joining.JoinServiceStart(SerialNumber, Version, credentials, "ada", "Secret#1")));
+                Assert.Equal(ConditionCodes.ValidationRequired, Refusal(() => joining.JoinServiceMerge(false)));
+                using (var conn = service.OpenDatabase())
+                {
+                    Assert.Null(new WcfDeviceGetter(conn).GetByPrimaryKey("ZEAAW002"));
+                }
+            }
+        }
+    }
+}
