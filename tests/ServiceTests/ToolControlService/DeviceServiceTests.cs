@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using System.IO;
 using Database.Getters;
+using Database.Update;
 using ToolControlService.UpdateManagers;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
+using ToolControlSystem.FileTransfer;
 using ToolControlSystem.Interfaces;
 using ToolControlSystem.Wcf;
 using Xunit;
@@ -88,7 +91,7 @@ namespace ServiceTests
         /// (LocationUpdates), and the device's location, tool and Devices row under that site as JoinServiceStart
         /// makes them past its licence check.
         /// </summary>
-        private static IDeviceService AdminWithDevice(ServiceOnStandIn service, RecordingCallbacks callbacks, out WcfLocation site)
+        private static IDeviceService AdminWithDevice(ServiceOnStandIn service, RecordingCallbacks callbacks, out WcfLocation site, bool pendDeviceUpdate = false)
         {
             var employee = service.AddEmployee("ada", "Secret#1");
             var admin = Connect<IDeviceService>(service, callbacks);
@@ -103,7 +106,7 @@ namespace ServiceTests
                 },
             }).Single().Location;
             var device = new WcfDeviceUpdate { Device = new WcfDevice { SerialNumber = SerialNumber, SoftwareVersion = Version }, ParentLocationId = site.Id };
-            service.Mediator.ExecuteUpdater(new DeviceServiceUpdater(device, service.Mediator.UserDefinedFieldCache, true), employee.Id);
+            service.Mediator.ExecuteUpdater(new DeviceServiceUpdater(device, service.Mediator.UserDefinedFieldCache, pendDeviceUpdate), employee.Id);
             return admin;
         }
 
@@ -177,6 +180,84 @@ namespace ServiceTests
                 {
                     Assert.Null(new WcfDeviceGetter(conn).GetByPrimaryKey("ZEAAW002"));
                 }
+            }
+        }
+
+        private static object Scalar(ServiceOnStandIn service, string sql)
+        {
+            using (var conn = service.OpenDatabase())
+            using (var command = conn.CreateCommand())
+            {
+                command.CommandText = sql;
+                return command.ExecuteScalar();
+            }
+        }
+
+        [Fact]
+        public void DeviceReportsAndSyncsReachTheServiceDatabase()
+        {
+            using (var service = new ServiceOnStandIn("DeviceSync"))
+            {
+                AdminWithDevice(service, new RecordingCallbacks(), out _);
+                var device = ConnectDevice(service, new RecordingCallbacks());
+                WcfDevice row;
+                using (var conn = service.OpenDatabase())
+                {
+                    row = new WcfDeviceGetter(conn).GetByPrimaryKey(SerialNumber);
+                }
+                int location = row.InventoryLocationId, tool = row.ToolId.Value;
+                var watcherCallbacks = new RecordingCallbacks();
+                var watcher = Connect<IDeviceService>(service, watcherCallbacks);
+                Assert.Equal(AuthenticationResult.Success, watcher.AdminLogIn("ada", "Secret#1", null));
+
+                device.ReportEventLog(new List<WcfEventLog> { new WcfEventLog { EventTime = DateTime.UtcNow, Action = LogActions.AttachmentAdded, ToolId = tool, LocationSourceID = location, EmployeeId = 1, WorkOrder = "WO-7" } });
+                Assert.Equal("WO-7", Scalar(service, "SELECT WorkOrder FROM EventLog WHERE ToolID = " + tool));
+                var sent = watcherCallbacks.WaitFor("OnEventLogsUpdated", TimeSpan.FromSeconds(30));
+                Assert.Equal("WO-7", Assert.IsType<WcfEventLog>(Assert.Single(sent)).WorkOrder);
+
+                device.ReportSession(new WcfSession { LocationID = location, SessionID = 5, SerialNumber = SerialNumber, EndTimeString = "2026-12-14T06:00:00Z" });
+                Assert.Equal(5L, Convert.ToInt64(Scalar(service, "SELECT SessionID FROM Sessions WHERE LocationID = " + location)));
+                device.ReportBatteryStatus(new List<WcfBattery> { new WcfBattery { SerialNumber = "202401150000001", Slot = 1, LocationId = location, ChargeLevel = 80, ChargeCapacity = 100, ManufacturingDate = new DateTime(2024, 1, 15), LastUpdatedTime = DateTime.UtcNow } });
+                Assert.Equal(80L, Convert.ToInt64(Scalar(service, "SELECT ChargeLevel FROM Batteries WHERE LocationId = " + location)));
+                device.DeviceUpdate(new WcfDeviceUpdate { Device = new WcfDevice { SerialNumber = SerialNumber, SoftwareVersion = Version, InventoryLocationId = location, ToolId = tool, OsVersion = "Debian 13" } });
+                Assert.Equal("Debian 13", Scalar(service, "SELECT OsVersion FROM Devices WHERE SerialNumber = '" + SerialNumber + "'"));
+                device.BackupDeviceParameters(new List<WcfParameter> { new WcfParameter("DEVICE_VOLUME", valueLong: 7) });
+                device.UpdateDrawerData(new WcfDrawerData { DrawerNumber = 1, ValidCameraTraining = true, CameraTrainingDateTime = DateTime.UtcNow });
+                var programData = Path.GetDirectoryName(new FileTypesLocator(FileTypes.License, false).FullPath);
+                Assert.True(File.Exists(Path.Combine(programData, "DEVICE_PARAMETERS", SerialNumber, "DEVICE_PARAMETERS.json")));
+                Assert.True(File.Exists(Path.Combine(programData, "DEVICE_DRAWER_CONTENTS", SerialNumber, "1.json")));
+
+                Assert.Equal(tool, device.GetToolUpdate(tool).Tool.ID);
+                Assert.Empty(device.SyncDevicePartNumbers(new List<WcfNewToolMasterInfo>()));
+                Assert.Equal(location, device.SyncSubLocations(new WcfDeviceSubLocationSyncInfo { LocationId = location, SubLocations = new List<WcfDeviceLocationSyncInfo>() }).LocationId);
+                Assert.Empty(device.SyncDeviceDrawer(new WcfDeviceDrawerSyncInfo { DeviceLocationID = location, Drawer = 1, PocketInfo = new List<WcfPocketSyncData>(), PalletInfo = new List<WcfPallet>() }, 1));
+                device.UpdatePocketSignatures(new List<WcfPocketSignature>());
+                Assert.Empty(device.UpdateCompartment(new List<WcfCompartmentUpdate>()));
+                Assert.Empty(device.GetEmployeeIssuedInfo(1));
+                Assert.Empty(device.GetEmployeeAvailableAssignedToolInfo(1));
+                device.FileTransferComplete(new WcfFileTransferRequest { Type = FileTypes.DeviceLog, FileName = "log.zip" });
+                // Last on this channel: the new default tool is sent on to the devices.
+                Assert.Equal("Torque wrench", device.AddDefaultTool(new WcfDefaultTool(0, "PN-1", "Torque wrench", 1, IssueBehavior.Durable)).Description);
+                Assert.Equal("Torque wrench", Scalar(service, "SELECT Description FROM DefaultTools WHERE PartNumber = 'PN-1'"));
+            }
+        }
+
+        [Fact]
+        public void DeviceCallsNeedAConnectedDeviceAndValidData()
+        {
+            using (var service = new ServiceOnStandIn("DeviceRefusals"))
+            {
+                AdminWithDevice(service, new RecordingCallbacks(), out _);
+                var device = Requests(service);
+                var log = new List<WcfEventLog> { new WcfEventLog { EventTime = DateTime.UtcNow, Action = LogActions.AttachmentAdded, WorkOrder = "WO-8" } };
+                Assert.Equal(ConditionCodes.ValidationRequired, Refusal(() => device.ReportEventLog(log)));
+
+                var token = device.JwtTokenRequest(SerialNumber, -1, null, null);
+                Assert.True(device.JwtTokenAuthenticate(token));
+                device.TokenConnect(token, SerialNumber, Version);
+                Assert.Equal(ConditionCodes.InvalidData, Refusal(() => device.SyncDeviceDrawer(new WcfDeviceDrawerSyncInfo { DeviceLocationID = 1, Drawer = 1, PocketInfo = new List<WcfPocketSyncData>() }, 1)));
+                Assert.Equal(ConditionCodes.ValidationRequired, Refusal(() => device.JoinServiceMerge(false)));
+                Assert.Null(Scalar(service, "SELECT WorkOrder FROM EventLog WHERE WorkOrder = 'WO-8'"));
             }
         }
     }
