@@ -54,6 +54,21 @@ namespace ServiceTests
             List<WcfPocketSyncData> SyncDeviceDrawer(WcfDeviceDrawerSyncInfo drawerInfo, int responsibleEmployeeId);
         }
 
+        /// <summary>
+        /// The device's duplex channel with the replies to the callbacks it answers: Mono's duplex client runs a callback
+        /// and sends no reply, and the service's callback then takes the client's next message as its reply. These
+        /// one-way messages are those replies (action and body of the callback's response).
+        /// </summary>
+        [ServiceContract(Name = nameof(IDeviceService), CallbackContract = typeof(IDeviceServiceCallback))]
+        public interface IDeviceReplying : IDeviceService
+        {
+            [OperationContract(IsOneWay = true, Action = "http://tempuri.org/IAdminClientServiceCallback/OnLocationUpdatedResponse")]
+            void OnLocationUpdatedResponse();
+
+            [OperationContract(IsOneWay = true, Action = "http://tempuri.org/IAdminClientServiceCallback/OnToolResponsibilityUpdateCompleteResponse")]
+            void OnToolResponsibilityUpdateCompleteResponse();
+        }
+
         private const string Version = "9.18.1.0403";
         private const string SerialNumber = "ZEAAW001";
 
@@ -258,6 +273,67 @@ namespace ServiceTests
                 Assert.Equal(ConditionCodes.InvalidData, Refusal(() => device.SyncDeviceDrawer(new WcfDeviceDrawerSyncInfo { DeviceLocationID = 1, Drawer = 1, PocketInfo = new List<WcfPocketSyncData>() }, 1)));
                 Assert.Equal(ConditionCodes.ValidationRequired, Refusal(() => device.JoinServiceMerge(false)));
                 Assert.Null(Scalar(service, "SELECT WorkOrder FROM EventLog WHERE WorkOrder = 'WO-8'"));
+            }
+        }
+
+        private static List<WcfPendingUpdate> PendingUpdates(ServiceOnStandIn service)
+        {
+            using (var conn = service.OpenDatabase())
+            {
+                return new PendingUpdateDb(conn).GetListOfAll();
+            }
+        }
+
+        [Fact]
+        public void AdminUpdateOfADeviceIsQueuedHandedToTheDeviceAndCleared()
+        {
+            using (var service = new ServiceOnStandIn("DevicePending"))
+            {
+                AdminWithDevice(service, new RecordingCallbacks(), out _);
+                WcfDevice row;
+                WcfLocation cabinet;
+                using (var conn = service.OpenDatabase())
+                {
+                    row = new WcfDeviceGetter(conn).GetByPrimaryKey(SerialNumber);
+                    cabinet = new WcfLocationGetter(conn).GetByPrimaryKey(row.InventoryLocationId);
+                }
+                Assert.Empty(PendingUpdates(service));
+
+                // Another admin renames the cabinet while the device is away: the change waits for the device.
+                var admin = Connect<IDeviceService>(service, new RecordingCallbacks());
+                Assert.Equal(AuthenticationResult.Success, admin.AdminLogIn("ada", "Secret#1", null));
+                cabinet.Name = "Cabinet 7";
+                admin.LocationUpdates(new List<WcfLocationUpdate> { new WcfLocationUpdate { Location = cabinet } });
+                var pending = Assert.Single(PendingUpdates(service));
+                Assert.Equal(PendingUpdateTypes.Location, pending.UpdateType);
+                Assert.Equal(cabinet.Id, pending.LocationId);
+
+                // The device connects, is handed the change by callback and answers it; the queued row is then cleared.
+                var callbacks = new RecordingCallbacks();
+                var device = Connect<IDeviceReplying>(service, callbacks);
+                var token = device.JwtTokenRequest(SerialNumber, -1, null, null);
+                Assert.True(device.JwtTokenAuthenticate(token));
+                device.TokenConnect(token, SerialNumber, Version);
+                var handed = callbacks.WaitFor(nameof(IDeviceServiceCallback.OnLocationUpdated), TimeSpan.FromSeconds(30));
+                Assert.Equal("Cabinet 7", Assert.IsType<WcfLocationUpdate>(Assert.Single(handed)).Location.Name);
+                device.OnLocationUpdatedResponse();
+                var waited = System.Diagnostics.Stopwatch.StartNew();
+                while (PendingUpdates(service).Count > 0 && waited.Elapsed < TimeSpan.FromSeconds(30))
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+                Assert.Empty(PendingUpdates(service));
+
+                // The device's own tool changes come back through GetToolUpdate; a finished responsibility change is
+                // sent to the devices.
+                var update = device.GetToolUpdate(row.ToolId.Value);
+                update.Tool.CustomerID = "CAB-7";
+                device.UpdateTools(new List<WcfToolUpdate> { update });
+                Assert.Equal("CAB-7", device.GetToolUpdate(row.ToolId.Value).Tool.CustomerID);
+                device.ToolResponsibilityUpdateComplete(row.ToolId.Value);
+                var complete = callbacks.WaitFor(nameof(IDeviceServiceCallback.OnToolResponsibilityUpdateComplete), TimeSpan.FromSeconds(30));
+                Assert.Equal(new object[] { row.ToolId.Value, cabinet.Id }, complete);
+                device.OnToolResponsibilityUpdateCompleteResponse();
             }
         }
     }
