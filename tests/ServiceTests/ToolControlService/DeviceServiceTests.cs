@@ -20,7 +20,7 @@ namespace ServiceTests
     /// makes (DeviceServiceConnectionManager, the join, the GUI updaters and syncers), with the same data.
     /// </summary>
     [Collection(ProgramDataCollection.Name)]
-    public class DeviceServiceTests
+    public class DeviceServiceTests : IDisposable
     {
         /// <summary>
         /// The device's operations on a request channel: Mono's duplex client drops the service's faults (it takes
@@ -68,6 +68,9 @@ namespace ServiceTests
             [OperationContract(IsOneWay = true, Action = "http://tempuri.org/IAdminClientServiceCallback/OnToolResponsibilityUpdateCompleteResponse")]
             void OnToolResponsibilityUpdateCompleteResponse();
         }
+
+        // The test's thread is the next test's: the ambient transaction Mono's WCF left on it goes with this test.
+        public void Dispose() => System.Transactions.Transaction.Current = null;
 
         private const string Version = "9.18.1.0403";
         private const string SerialNumber = "ZEAAW001";
@@ -245,7 +248,15 @@ namespace ServiceTests
                 Assert.Equal(tool, device.GetToolUpdate(tool).Tool.ID);
                 Assert.Empty(device.SyncDevicePartNumbers(new List<WcfNewToolMasterInfo>()));
                 Assert.Equal(location, device.SyncSubLocations(new WcfDeviceSubLocationSyncInfo { LocationId = location, SubLocations = new List<WcfDeviceLocationSyncInfo>() }).LocationId);
-                Assert.Empty(device.SyncDeviceDrawer(new WcfDeviceDrawerSyncInfo { DeviceLocationID = location, Drawer = 1, PocketInfo = new List<WcfPocketSyncData>(), PalletInfo = new List<WcfPallet>() }, 1));
+                var pocketInfo = new WcfPocketSyncData { LocalPocketID = 11, LocalRoiID = 12, Roi = new WcfRoi { X = 1, Y = 2, Width = 30, Height = 40 }, Pocket = new WcfPocket { LocationID = location, Drawer = 1, MasterToolID = 1 } };
+                var pocket = Assert.Single(device.SyncDeviceDrawer(new WcfDeviceDrawerSyncInfo { DeviceLocationID = location, Drawer = 1, PocketInfo = new List<WcfPocketSyncData> { pocketInfo }, PalletInfo = new List<WcfPallet>() }, 1));
+                Assert.Equal(30L, Convert.ToInt64(Scalar(service, "SELECT r.Width FROM Pockets p INNER JOIN Rois r ON r.ID = p.ROIID WHERE p.ID = " + pocket.Pocket.ID)));
+                pocket.Pocket.Tolerance = 5;
+                device.UpdatePocket(pocket.Pocket);
+                Assert.Equal(5L, Convert.ToInt64(Scalar(service, "SELECT Tolerance FROM Pockets WHERE ID = " + pocket.Pocket.ID)));
+                pocket.Roi.Width = 33;
+                device.UpdateDrawerRois(new WcfDeviceDrawerSyncInfo { DeviceLocationID = location, Drawer = 1, PocketInfo = new List<WcfPocketSyncData> { pocket } });
+                Assert.Equal(33L, Convert.ToInt64(Scalar(service, "SELECT Width FROM Rois WHERE ID = " + pocket.Pocket.ROIID)));
                 device.UpdatePocketSignatures(new List<WcfPocketSignature>());
                 Assert.Empty(device.UpdateCompartment(new List<WcfCompartmentUpdate>()));
                 Assert.Empty(device.GetEmployeeIssuedInfo(1));
