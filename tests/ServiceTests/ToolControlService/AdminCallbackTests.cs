@@ -85,7 +85,7 @@ namespace ServiceTests
             }
             finally
             {
-                host.Abort();
+                ServiceOnStandIn.Retire(host);
                 // Mono's WCF leaves an ambient transaction on the thread (host and client opens); xunit's next test on
                 // this thread would write into it and never commit.
                 System.Transactions.Transaction.Current = null;

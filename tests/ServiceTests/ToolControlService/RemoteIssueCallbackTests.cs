@@ -111,7 +111,7 @@ namespace ServiceTests
             }
             finally
             {
-                host.Abort();
+                ServiceOnStandIn.Retire(host);
                 DalFactory.SQLEngine = engine;
                 SQLiteConnection.ClearAllPools();
                 File.Delete(path);

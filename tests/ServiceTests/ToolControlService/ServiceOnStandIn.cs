@@ -102,8 +102,21 @@ namespace ServiceTests
 
         public void Dispose()
         {
-            mHost.Abort();
+            Retire(mHost);
             Mediator.Dispose();
+        }
+
+        private static readonly List<ServiceHost> RetiredHosts = new List<ServiceHost>();
+
+        /// <summary>
+        /// Keeps a test's host open until the test process ends: closing or aborting a ServiceHost under Mono can end the
+        /// process from its listener threads (ListenerLoopManager sets a disposed wait handle; "Not listening" from a
+        /// pending accept).
+        /// </summary>
+        public static void Retire(ServiceHost host)
+        {
+            lock (RetiredHosts)
+                RetiredHosts.Add(host);
         }
 
         private static int FreePort()
