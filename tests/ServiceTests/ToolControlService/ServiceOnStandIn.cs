@@ -43,6 +43,8 @@ namespace ServiceTests
             mHost.AddServiceEndpoint(typeof(IDeviceService), Binding(), Address);
             mHost.AddServiceEndpoint(typeof(IFileStreamService), StreamingBinding(), StreamingAddress);
             mHost.Open();
+            // Mono's ServiceHost.Open leaves an ambient transaction on the opening thread: the test's own connections would enlist in it.
+            System.Transactions.Transaction.Current = null;
         }
 
         public static NetTcpBinding Binding() =>
