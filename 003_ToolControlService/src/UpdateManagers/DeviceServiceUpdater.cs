@@ -15,7 +15,7 @@ namespace ToolControlService.UpdateManagers
     private readonly bool mPendDeviceUpdate;
 
     public DeviceServiceUpdater(WcfDeviceUpdate update, ToolControlSystem.Interfaces.IUserDefinedFieldCacheProvider udfCache, bool pendDeviceUpdates)
-        : base(new DeviceUpdater(update, string.Empty, udfCache))
+        : base(new DeviceUpdater(update, string.Empty, udfCache, true))
     {
       mPendDeviceUpdate = pendDeviceUpdates;
       mUpdate = update;
