@@ -62,6 +62,13 @@ namespace ToolControlService.FileManagement
                 case FileTypes.CustomLabel:
                 case FileTypes.ScheduledReport:
                 case FileTypes.CutData:
+                case FileTypes.AdminUpdate:
+                case FileTypes.AdminUpdateLocalUser:
+                case FileTypes.DeviceUpdate:
+                case FileTypes.ToolCribUpdate:
+                case FileTypes.KioskUpdate:
+                case FileTypes.PortalUpdate:
+                case FileTypes.KeylessEntryUpdate:
                     // Read sharing lets several clients download the same file at once, while
                     // writers are kept out until the stream is closed.
                     return File.Open(path.FullPath, FileMode.Open, FileAccess.Read, FileShare.Read);

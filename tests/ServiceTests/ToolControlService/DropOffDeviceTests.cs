@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using System.Transactions;
 using Database.Update;
 using ToolControlService.UpdateManagers;
 using ToolControlSystem.Enums;
@@ -29,7 +30,9 @@ namespace ServiceTests
         internal static IDeviceService ConnectDevice(ServiceOnStandIn service, out WcfEmployee employee)
         {
             employee = service.AddEmployee("dora", "Secret#1");
-            service.Mediator.ExecuteUpdater(new DeviceServiceUpdater(new WcfDeviceUpdate { Device = new WcfDevice { SerialNumber = SerialNumber, SoftwareVersion = "9.18.1.0403" }, ParentLocationId = 1 }, service.Mediator.UserDefinedFieldCache, false), employee.Id);
+            // Outside the ambient transaction that Mono's WCF leaves on the thread of a client call (as OpenDatabase).
+            using (new TransactionScope(TransactionScopeOption.Suppress))
+                service.Mediator.ExecuteUpdater(new DeviceServiceUpdater(new WcfDeviceUpdate { Device = new WcfDevice { SerialNumber = SerialNumber, SoftwareVersion = "9.18.1.0403" }, ParentLocationId = 1 }, service.Mediator.UserDefinedFieldCache, false), employee.Id);
             using (var conn = service.OpenDatabase())
             {
                 var profile = new WcfProfile { Name = "Courier", Permissions = new[] { new WcfPermission(Permissions.DropOffDeviceLogIn, true) } };

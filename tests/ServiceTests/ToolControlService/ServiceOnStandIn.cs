@@ -43,8 +43,6 @@ namespace ServiceTests
             mHost.AddServiceEndpoint(typeof(IDeviceService), Binding(), Address);
             mHost.AddServiceEndpoint(typeof(IFileStreamService), StreamingBinding(), StreamingAddress);
             mHost.Open();
-            // Mono's ServiceHost.Open leaves an ambient transaction on the opening thread: the test's own connections would enlist in it.
-            System.Transactions.Transaction.Current = null;
         }
 
         public static NetTcpBinding Binding() =>
@@ -56,7 +54,12 @@ namespace ServiceTests
         public DbConnection OpenDatabase()
         {
             var conn = DalFactory.GetDbConnection(Mediator.DbConnectionString);
-            conn.Open();
+            // Mono's WCF leaves an ambient transaction on the thread that opens a host or calls a client channel: the
+            // test's own connection does not enlist in it (its writes would stay uncommitted and hold the database).
+            using (new System.Transactions.TransactionScope(System.Transactions.TransactionScopeOption.Suppress))
+            {
+                conn.Open();
+            }
             return conn;
         }
 
