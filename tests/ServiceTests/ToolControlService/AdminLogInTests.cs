@@ -49,6 +49,8 @@ namespace ServiceTests
             var preferences = StandInDatabase.Preferences("AdminLogIn");
             var mediator = StandInDatabase.StartMediator(preferences);
             SystemService.mMediator = mediator;
+            // Outside the ambient transaction Mono's WCF leaves on the thread of an earlier test's host or client call.
+            using (new System.Transactions.TransactionScope(System.Transactions.TransactionScopeOption.Suppress))
             using (var conn = DalFactory.GetDbConnection(mediator.DbConnectionString))
             {
                 conn.Open();

@@ -88,8 +88,18 @@ namespace ServiceTests
 
         public void Dispose()
         {
-            mHost.Abort();
+            // The host stays open: Mono's NetTcp listener, stopped while an accept is pending, throws "Not listening" on a
+            // thread-pool thread and ends the test run. Each host has ports of its own.
             Mediator.Dispose();
+            // The ambient transaction Mono's WCF left on this thread would take in the next test's connections (one under a
+            // scope already completed cannot be cleared, and takes in none).
+            try
+            {
+                System.Transactions.Transaction.Current = null;
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         private static int FreePort()
