@@ -50,6 +50,8 @@ namespace ServiceTests
             var mediator = StandInDatabase.StartMediator(preferences);
             Assert.True(mediator.Initialized);
             SystemService.mMediator = mediator;
+            // Outside the ambient transaction Mono's WCF leaves on the thread of an earlier test's host or client call.
+            using (new System.Transactions.TransactionScope(System.Transactions.TransactionScopeOption.Suppress))
             using (var conn = DalFactory.GetDbConnection(mediator.DbConnectionString))
             {
                 conn.Open();

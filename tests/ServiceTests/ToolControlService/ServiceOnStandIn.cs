@@ -104,6 +104,15 @@ namespace ServiceTests
         {
             Retire(mHost);
             Mediator.Dispose();
+            // The ambient transaction Mono's WCF left on this thread would take in the next test's connections (one under a
+            // scope already completed cannot be cleared, and takes in none).
+            try
+            {
+                System.Transactions.Transaction.Current = null;
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         private static readonly List<ServiceHost> RetiredHosts = new List<ServiceHost>();
