@@ -544,10 +544,11 @@ namespace ToolControlService
                     devicePendingUpdateGenerated = false;
                     // All managers share one transaction: a validation failure or exception in any
                     // one of them rolls back every earlier update in the batch, because Complete
-                    // is never reached.
+                    // is never reached. The connection is closed after the scope has committed (Mono's SqlClient rolls back
+                    // a commit whose connection was closed before it).
+                    using (var conn = DalFactory.GetDbConnection(DbConnectionString))
                     using (var t = new Transactions.TransactionScope())
                     {
-                        using (var conn = DalFactory.GetDbConnection(DbConnectionString))
                         {
                             conn.Open();
                             var logInfo = new LogInfo(conn, loggedInEmployeeId, DateTime.UtcNow);
@@ -628,9 +629,9 @@ namespace ToolControlService
         public void ReportEventLogs(List<WcfEventLog> eventLogs)
         {
             var eventLogsManager = new DeviceEventLogManager(eventLogs);
+            using (var conn = DalFactory.GetDbConnection(DbConnectionString))
             using (var t = new Transactions.TransactionScope())
             {
-                using (var conn = DalFactory.GetDbConnection(DbConnectionString))
                 {
                     conn.Open();
                     eventLogsManager.ManageUpdate(conn);

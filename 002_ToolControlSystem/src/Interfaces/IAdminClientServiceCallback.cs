@@ -8,6 +8,9 @@ namespace ToolControlSystem.Interfaces
     /// Updates the service sends to the connected admin clients. The client answers each call and
     /// reports a failure as a CustomFault.
     /// </summary>
+    // A contract of its own, so that IDeviceServiceCallback takes in its operations under Mono too (Mono's callback
+    // channel of IDeviceService knows only the operations of inherited interfaces that are service contracts).
+    [ServiceContract]
     public interface IAdminClientServiceCallback
     {
         [OperationContract]

@@ -24,6 +24,8 @@ namespace ServiceTests
     {
         public readonly ServicePreferences Preferences;
         public readonly Mediator Mediator;
+        /// <summary>The faults the service sent (a Mono client cannot read them).</summary>
+        public readonly RecordingFaults Faults = new RecordingFaults();
         public readonly string Address = "net.tcp://localhost:" + FreePort();
         public readonly string StreamingAddress = "net.tcp://localhost:" + FreePort();
         private readonly ServiceHost mHost;
@@ -42,7 +44,11 @@ namespace ServiceTests
             mHost = new ServiceHost(typeof(SystemService));
             mHost.AddServiceEndpoint(typeof(IDeviceService), Binding(), Address);
             mHost.AddServiceEndpoint(typeof(IFileStreamService), StreamingBinding(), StreamingAddress);
+            mHost.Description.Behaviors.Add(Faults);
             mHost.Open();
+            // Mono's ServiceHost.Open leaves an ambient transaction on the opening thread, which the test's own
+            // writes (AddEmployee) would join and never commit.
+            System.Transactions.Transaction.Current = null;
         }
 
         public static NetTcpBinding Binding() =>
@@ -61,6 +67,14 @@ namespace ServiceTests
         /// <summary>A client channel of contract T (IAdminClientService, IDeviceService, ...) with its callbacks.</summary>
         public T Connect<T>(RecordingCallbacks callbacks) =>
             new DuplexChannelFactory<T>(new InstanceContext(callbacks), Binding(), Address).CreateChannel();
+
+        /// <summary>A client channel for a call the service refuses: the Mono client's wait for the fault ends after a few seconds.</summary>
+        public T ConnectForRefusal<T>(RecordingCallbacks callbacks)
+        {
+            var binding = Binding();
+            binding.SendTimeout = TimeSpan.FromSeconds(5);
+            return new DuplexChannelFactory<T>(new InstanceContext(callbacks), binding, Address).CreateChannel();
+        }
 
         public IFileStreamService ConnectStreaming() =>
             new ChannelFactory<IFileStreamService>(StreamingBinding(), StreamingAddress).CreateChannel();
