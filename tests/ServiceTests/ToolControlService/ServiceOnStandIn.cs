@@ -46,9 +46,6 @@ namespace ServiceTests
             mHost.AddServiceEndpoint(typeof(IFileStreamService), StreamingBinding(), StreamingAddress);
             mHost.Description.Behaviors.Add(Faults);
             mHost.Open();
-            // Mono's ServiceHost.Open leaves an ambient transaction on the opening thread, which the test's own
-            // writes (AddEmployee) would join and never commit.
-            System.Transactions.Transaction.Current = null;
         }
 
         public static NetTcpBinding Binding() =>
@@ -59,6 +56,9 @@ namespace ServiceTests
 
         public DbConnection OpenDatabase()
         {
+            // Mono's ServiceHost.Open and client calls leave an ambient transaction on the calling thread, which the
+            // test's own reads and writes would join and never commit (holding the database's write lock).
+            System.Transactions.Transaction.Current = null;
             var conn = DalFactory.GetDbConnection(Mediator.DbConnectionString);
             conn.Open();
             return conn;
