@@ -57,8 +57,8 @@ namespace Database.Validators
                     result.Add(new ToolControlSystem.ValidationError(lfs.Id, ToolControlSystem.Enums.FieldTypes.FolderPath, existingItem.Id, lfs.ServerPath));
                 }
 
-                // This error is added whenever a path is present, so any server with a path always
-                // gets at least one error.
+                // A path with characters no path may hold is invalid.
+                if (lfs.ServerPath.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0)
                 result.Add(new ToolControlSystem.ValidationError(lfs.Id,
                     ToolControlSystem.Enums.ValidationErrorTypes.Invalid,
                     ToolControlSystem.Enums.FieldTypes.FolderPath,

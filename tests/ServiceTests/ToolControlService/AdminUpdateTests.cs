@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Database.Getters;
 using Database.Update;
+using Database.UserDefinedFields;
 using ToolControlSystem;
 using ToolControlSystem.Enums;
 using ToolControlSystem.Interfaces;
@@ -35,11 +36,23 @@ namespace ServiceTests
             return service;
         }
 
-        private static IAdminClientService LogIn(ServiceOnStandIn service, RecordingCallbacks callbacks = null)
+        private static IAdminClientService LogIn(ServiceOnStandIn service, RecordingCallbacks callbacks = null, bool refusal = false)
         {
-            var admin = service.Connect<IAdminClientService>(callbacks ?? new RecordingCallbacks());
+            var admin = refusal ? service.ConnectForRefusal<IAdminClientService>(callbacks ?? new RecordingCallbacks()) : service.Connect<IAdminClientService>(callbacks ?? new RecordingCallbacks());
             Assert.Equal(AuthenticationResult.Success, admin.AdminLogIn("ada", Password, null));
             return admin;
+        }
+
+        /// <summary>
+        /// One update on a newly logged-in channel whose waits end after a few seconds (Mono's client otherwise waits a
+        /// minute on the reply its broken channel never gets), with the callback named, when one is.
+        /// </summary>
+        private static void Update(ServiceOnStandIn service, Action<IAdminClientService> call, string callback = null)
+        {
+            var callbacks = new RecordingCallbacks();
+            call(LogIn(service, callbacks, true));
+            if (callback != null)
+                Assert.NotNull(callbacks.WaitFor(callback, TimeSpan.FromSeconds(10)));
         }
 
         private static List<WcfEventLog> Events(ServiceOnStandIn service)
@@ -104,6 +117,57 @@ namespace ServiceTests
                 Assert.Contains(events, e => e.Action == LogActions.EmployeeAdded);
                 Assert.Contains(events, e => e.Action == LogActions.EmployeeAccessAdded);
                 Assert.Contains(events, e => e.Action == LogActions.BadgeAdded && e.Data == "B-1001");
+            }
+        }
+        private static WcfCustomText Text(string text) => new WcfCustomText { de = text, en = text, es = text, fr = text, it = text, ja = text, ko = text, pt = text, zh = text };
+
+        [Fact]
+        public void ReferenceData()
+        {
+            using (var service = StartService("ReferenceData"))
+            {
+                Update(service, a => a.ProfileUpdate(new WcfProfile { Name = "Crib attendant", Permissions = new WcfPermission[0] }), nameof(RecordingCallbacks.OnProfileUpdated));
+                Update(service, a => a.UnitUpdate(new WcfUnit { CustomText = Text("Box") }));
+                Update(service, a => a.ShiftUpdate(new WcfShift { Name = "Night", StartTime = 1320, EndTime = 360, DayCode = 127 }));
+                Update(service, a => a.CategoryUpdates(new List<WcfCategoryUpdate> { new WcfCategoryUpdate(0, "Wrenches", new List<int>()) }));
+                Update(service, a => a.CertificationUpdate(new WcfCertification { CustomText = Text("Torque") }));
+                Update(service, a => a.MaintenanceTypeUpdate(new WcfMaintenanceType { CustomText = Text("Calibration") }));
+                Update(service, a => a.LocalFileServerUpdate(new WcfLocalFileServer { ServerPath = "/srv/files", Notes = "Shared drawings" }));
+                Update(service, a => a.LocationGenericUpdate(new WcfLocationGeneric(0, "Bay 4", LocationGenericTypes.Join)));
+                Update(service, a => a.WorkOrderWhiteListUpdate(new WcfWorkOrderWhiteListUpdate { WhiteList = new[] { "WO-1", "WO-2" } }));
+                var field = new WcfUserDefinedField { TargetTable = UserDefinedFieldTargets.Tool, DataType = UserDefinedFieldDataTypes.Integer, NameText = Text("Serial") };
+                Update(service, a => a.UserDefinedFieldUpdates(new List<WcfUserDefinedField> { field }));
+
+                using (var conn = service.OpenDatabase())
+                {
+                    Assert.Contains(new WcfProfileGetter(conn).GetAll(), p => p.Name == "Crib attendant");
+                    Assert.Equal("Box", new WcfUnitGetter(conn).GetAll().Single().CustomText.en);
+                    var shift = new WcfShiftGetter(conn).GetAll().Single();
+                    Assert.Equal(("Night", 1320, 360), (shift.Name, shift.StartTime, shift.EndTime));
+                    Assert.Equal("Wrenches", new WcfCategoryGetter(conn).GetAll().Single().Name);
+                    Assert.Equal("Torque", new WcfCertificationGetter(conn).GetAll().Single().CustomText.en);
+                    Assert.Equal("Calibration", new WcfMaintenanceTypeGetter(conn).GetAll().Single().CustomText.en);
+                    Assert.Equal("/srv/files", new WcfLocalFileServerGetter(conn).GetAll().Single().ServerPath);
+                    Assert.Equal(LocationGenericTypes.Join, new WcfLocationGenericGetter(conn).GetAll().Single(g => g.Name == "Bay 4").Types);
+                    var stored = new WcfUserDefinedFieldGetter(conn).GetAll().Single();
+                    Assert.Equal("Serial", stored.NameText.en);
+                    // The new field's column in the tools' field table.
+                    Assert.True(Database.DbModificationHelper.DbColumnExists(UserDefinedFieldTargets.Tool.GetTableName(), stored.GetUserDefinedColumnName(), conn));
+                }
+                var actions = Events(service).Select(e => e.Action).ToList();
+                Assert.Subset(new HashSet<LogActions>(actions), new HashSet<LogActions>
+                {
+                    LogActions.ProfileAdded, LogActions.UnitAdded, LogActions.ShiftAdded, LogActions.MaintenanceTypeAdded,
+                    LogActions.LocalFileServerAdded, LogActions.LocationGenericAdded, LogActions.WorkOrderWhiteListUpdated, LogActions.UserDefinedFieldAdded,
+                });
+
+                // A shift with a blank name: its validator refuses it, and nothing is stored.
+                Assert.ThrowsAny<TimeoutException>(() => LogIn(service, null, true).ShiftUpdate(new WcfShift { Name = " ", StartTime = 0, EndTime = 60, DayCode = 1 }));
+                var refusal = service.Faults.WaitFor(TimeSpan.FromSeconds(5));
+                Assert.Equal(ConditionCodes.ValidationFailure, refusal.Condition.Condition);
+                Assert.Contains(refusal.ValidationErrors, e => e.Type == ValidationErrorTypes.Empty && e.Field == FieldTypes.Name);
+                using (var conn = service.OpenDatabase())
+                    Assert.Single(new WcfShiftGetter(conn).GetAll());
             }
         }
     }
