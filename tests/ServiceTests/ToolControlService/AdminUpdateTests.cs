@@ -170,5 +170,48 @@ namespace ServiceTests
                     Assert.Single(new WcfShiftGetter(conn).GetAll());
             }
         }
+        [Fact]
+        public void ToolAndConfigurationData()
+        {
+            using (var service = StartService("ToolConfig"))
+            {
+                Update(service, a => a.ProfileUpdate(new WcfProfile { Name = "Crib attendant", Permissions = new WcfPermission[0] }));
+                int cribProfile;
+                using (var conn = service.OpenDatabase())
+                    cribProfile = new ProfileDb(conn).GetActiveIdByName("Crib attendant");
+                Update(service, a => a.ProfilesGrantingUpdate(new WcfProfilesGrantingUpdate { ProfileId = cribProfile, ProfilesGranted = new[] { new WcfProfileGranting { GrantingProfileId = cribProfile, TargetProfileId = cribProfile } } }), nameof(RecordingCallbacks.OnProfilesGrantingUpdated));
+                Update(service, a => a.StatusTypeUpdate(new WcfStatusType { NameText = Text("Quarantine"), AbbrevText = Text("QT"), Background = "#FF0000", SupportedDevices = StatusTypeSupportedDevices.Toolbox }));
+                Update(service, a => a.AuditTypeUpdate(new WcfAuditTypeUpdate { AuditType = new WcfAuditType(0, "Shift audit", AuditConfirmationTypes.None, AuditToolTypes.None, false, false, Text("Shift audit"), (string)null), Locations = new int[0], StatusTypes = new int[0], MaintenanceTypes = new int[0] }));
+                Update(service, a => a.VerificationUpdate(new WcfVerificationUpdate { Verification = new WcfVerification { Name = "Torque check", Description = "Click test", CustomText = Text("Torque check") }, MasterToolIdsForIssue = new int[0], MasterToolIdsForReturn = new int[0] }));
+                Update(service, a => a.CertificationUpdate(new WcfCertification { CustomText = Text("Torque") }));
+                Update(service, a => a.MasterToolsUpdate(new List<WcfMasterToolUpdate> { new WcfMasterToolUpdate(new WcfMasterTool { PartNumber = "TW-100", Description = "Torque wrench" }, new int[0]) { Certifications = new[] { 1 }, MasterMaintenances = new WcfMasterMaintenance[0] } }), nameof(RecordingCallbacks.OnMasterToolsUpdated));
+                Update(service, a => a.CategoryUpdates(new List<WcfCategoryUpdate> { new WcfCategoryUpdate(0, "Wrenches", new List<int>()) }));
+                Update(service, a => a.IssueRuleUpdate(new List<WcfIssueRule> { new WcfIssueRule(1, "One at a time", "{}") }));
+                Update(service, a => a.ReportUpdate(new WcfReport(0, "Weekly", "Issued tools", ReportTypes.EventLog, null, "{}", false)));
+
+                using (var conn = service.OpenDatabase())
+                {
+                    Assert.Contains(new ProfilesGrantingDb(conn).GetProfilesGrantingList(), g => g.GrantingProfileId == cribProfile && g.TargetProfileId == cribProfile);
+                    Assert.Contains(new WcfStatusTypeGetter(conn).GetAll(), t => t.NameText.en == "Quarantine" && t.Background == "#FF0000");
+                    Assert.Contains(new WcfAuditTypeGetter(conn).GetAll(), t => t.Name == "Shift audit");
+                    Assert.Equal("Torque check", new WcfVerificationGetter(conn).GetAll().Single().Name);
+                    var masterTool = new WcfMasterToolGetter(conn, service.Mediator.UserDefinedFieldCache).GetAll().Single();
+                    Assert.Equal("TW-100", masterTool.PartNumber);
+                    Assert.Equal(new[] { 1 }, new MasterTools_CertificationsGetter(conn).FilterByMasterToolId(masterTool.Id).Select(r => r.Id2));
+                    Assert.Equal("One at a time", new WcfIssueRuleGetter(conn).GetAll().Single().Name);
+                    Assert.Equal("Weekly", new WcfReportGetter(conn).GetAll().Single().Name);
+                }
+                var actions = new HashSet<LogActions>(Events(service).Select(e => e.Action));
+                Assert.Subset(actions, new HashSet<LogActions>
+                {
+                    LogActions.ProfileGrantingEnabled, LogActions.MasterToolAdded, LogActions.MasterToolCertificationAdded,
+                    LogActions.VerificationAdded, LogActions.IssueRuleAdded,
+                });
+
+                // An API token for an employee is licensed: without a licence the service refuses it.
+                Assert.ThrowsAny<TimeoutException>(() => LogIn(service, null, true).EmployeeTokenUpdate(new WcfEmployeeToken(1, 0, 0, DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds())));
+                Assert.Contains(service.Faults.WaitFor(TimeSpan.FromSeconds(5)).ValidationErrors, e => e.Type == ValidationErrorTypes.TooManyApiUsers);
+            }
+        }
     }
 }
