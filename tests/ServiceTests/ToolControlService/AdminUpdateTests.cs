@@ -213,5 +213,41 @@ namespace ServiceTests
                 Assert.Contains(service.Faults.WaitFor(TimeSpan.FromSeconds(5)).ValidationErrors, e => e.Type == ValidationErrorTypes.TooManyApiUsers);
             }
         }
+        [Fact]
+        public void NotificationsReportsAndConfiguration()
+        {
+            using (var service = StartService("NotifyReports"))
+            {
+                Update(service, a => a.TemplateUpdate(new WcfTemplateUpdate { Name = "Crib template", Generics = new WcfTemplateGenericJunction[0] }), nameof(RecordingCallbacks.OnLocationTemplateUpdated));
+                Update(service, a => a.NotificationUpdate(new WcfNotificationUpdate { SourceLocationId = 1, DestEmployeeId = 1, EmailAlerts = true, TextEvents = new ToolStatuses[0], EmailEvents = new ToolStatuses[0] }));
+                WcfServiceParameters parameters;
+                using (var conn = service.OpenDatabase())
+                    parameters = new ServiceParametersDb(conn).GetServiceParameters();
+                parameters.DeviceBanner = "Return all tools";
+                Update(service, a => a.ParametersUpdate(parameters, null, null), nameof(RecordingCallbacks.OnServiceParametersUpdated));
+                Update(service, a => a.AutomationUpdate(new List<WcfAutomation> { new WcfAutomation("Assign on rule", LogActions.IssueRuleAdded, new AutomationConditional(AutomationConditionalType.CategoryIds, new List<int>()), new AutomationAction(AutomationActionType.AssignEmployee, 1)) }));
+                Update(service, a => a.CustomizationUpdate(new WcfCustomizationUpdate { Customization = new WcfCustomization(0, "Station A", CustomizationTypes.Station, null, "{}") }));
+                Update(service, a => a.ReportUpdate(new WcfReport(0, "Weekly", "Issued tools", ReportTypes.EventLog, null, "{}", false)));
+                Update(service, a => a.ScheduledReportUpdate(new WcfScheduledReport { Description = "Monday", ReportCustomId = 1, LocationId = 1, DestEmployeeId = 1, DayOfWeek = 1, TimeOfDayMinutes = 480, TimeZoneId = "UTC", DateTimeFormat = "yyyy-MM-dd" }));
+                Update(service, a => a.TrackingBagUpdate("BAG-7", false, null));
+
+                using (var conn = service.OpenDatabase())
+                {
+                    Assert.Equal("Crib template", new LocationTemplateDb(conn, true).GetListOfAllTemplatesOnly().Single().Name);
+                    Assert.Contains(new NotificationsDb(conn, true).GetForEmployee(1), n => n.SourceLocationId == 1 && n.EmailAlerts);
+                    Assert.Equal("Return all tools", new ServiceParametersDb(conn).GetServiceParameters().DeviceBanner);
+                    Assert.Equal("Assign on rule", new WcfAutomationGetter(conn).GetAll().Single().Name);
+                    Assert.Equal("Station A", new WcfCustomizationGetter(conn).GetAll().Single().Name);
+                    Assert.Equal("Monday", new WcfScheduledReportGetter(conn).GetAll().Single().Description);
+                    Assert.NotNull(new WcfTrackingBagGetter(conn).GetByTag("BAG-7"));
+                }
+                var actions = new HashSet<LogActions>(Events(service).Select(e => e.Action));
+                Assert.Subset(actions, new HashSet<LogActions>
+                {
+                    LogActions.LocationTemplateAdded, LogActions.NotificationEmailAdded, LogActions.DeviceBannerEnabled,
+                    LogActions.CustomReportAdded, LogActions.ScheduledReportAdded, LogActions.TrackingBagAddedByUser,
+                });
+            }
+        }
     }
 }
