@@ -230,6 +230,9 @@ namespace ServiceTests
                 Update(service, a => a.ReportUpdate(new WcfReport(0, "Weekly", "Issued tools", ReportTypes.EventLog, null, "{}", false)));
                 Update(service, a => a.ScheduledReportUpdate(new WcfScheduledReport { Description = "Monday", ReportCustomId = 1, LocationId = 1, DestEmployeeId = 1, DayOfWeek = 1, TimeOfDayMinutes = 480, TimeZoneId = "UTC", DateTimeFormat = "yyyy-MM-dd" }));
                 Update(service, a => a.TrackingBagUpdate("BAG-7", false, null));
+                Update(service, a => a.MasterToolsUpdate(new List<WcfMasterToolUpdate> { new WcfMasterToolUpdate(new WcfMasterTool { PartNumber = "TW-100", Description = "Torque wrench" }, new int[0]) { Certifications = new int[0], MasterMaintenances = new WcfMasterMaintenance[0] } }));
+                Update(service, a => a.DefaultToolsUpdate(new List<WcfDefaultTool> { new WcfDefaultTool(0, "TW-100-D", "Default wrench", 1, IssueBehavior.Fixed) }), nameof(RecordingCallbacks.OnDefaultToolsUpdated));
+                Update(service, a => a.PersonalToolUpdate(new List<WcfPersonalTool> { new WcfPersonalTool { OwnerId = 1, PartNumber = "PT-1", Description = "Own meter" } }, false, null));
 
                 using (var conn = service.OpenDatabase())
                 {
@@ -240,6 +243,8 @@ namespace ServiceTests
                     Assert.Equal("Station A", new WcfCustomizationGetter(conn).GetAll().Single().Name);
                     Assert.Equal("Monday", new WcfScheduledReportGetter(conn).GetAll().Single().Description);
                     Assert.NotNull(new WcfTrackingBagGetter(conn).GetByTag("BAG-7"));
+                    Assert.Equal("TW-100-D", new WcfDefaultToolGetter(conn).GetAll().Single().PartNumber);
+                    Assert.Equal("PT-1", new WcfPersonalToolGetter(conn).GetAll().Single(t => t.OwnerId == 1).PartNumber);
                 }
                 var actions = new HashSet<LogActions>(Events(service).Select(e => e.Action));
                 Assert.Subset(actions, new HashSet<LogActions>
