@@ -44,13 +44,13 @@ namespace ServiceTests
         }
 
         /// <summary>
-        /// One update on a newly logged-in channel whose waits end after a few seconds (Mono's client otherwise waits a
-        /// minute on the reply its broken channel never gets), with the callback named, when one is.
+        /// One update on a newly logged-in channel, with the callback named, when one is. (Under Mono a log-in can wait
+        /// up to a minute for threads held by callbacks whose replies Mono's duplex channel loses.)
         /// </summary>
         private static void Update(ServiceOnStandIn service, Action<IAdminClientService> call, string callback = null)
         {
             var callbacks = new RecordingCallbacks();
-            call(LogIn(service, callbacks, true));
+            call(LogIn(service, callbacks));
             if (callback != null)
                 Assert.NotNull(callbacks.WaitFor(callback, TimeSpan.FromSeconds(10)));
         }
