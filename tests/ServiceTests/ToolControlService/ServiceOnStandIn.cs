@@ -24,6 +24,8 @@ namespace ServiceTests
     {
         public readonly ServicePreferences Preferences;
         public readonly Mediator Mediator;
+        /// <summary>The faults the service sent (a Mono client cannot read them).</summary>
+        public readonly RecordingFaults Faults = new RecordingFaults();
         public readonly string Address = "net.tcp://localhost:" + FreePort();
         public readonly string StreamingAddress = "net.tcp://localhost:" + FreePort();
         private readonly ServiceHost mHost;
@@ -42,6 +44,7 @@ namespace ServiceTests
             mHost = new ServiceHost(typeof(SystemService));
             mHost.AddServiceEndpoint(typeof(IDeviceService), Binding(), Address);
             mHost.AddServiceEndpoint(typeof(IFileStreamService), StreamingBinding(), StreamingAddress);
+            mHost.Description.Behaviors.Add(Faults);
             mHost.Open();
             // Mono's ServiceHost.Open leaves an ambient transaction on the opening thread: the test's own connections would enlist in it.
             System.Transactions.Transaction.Current = null;
@@ -55,6 +58,9 @@ namespace ServiceTests
 
         public DbConnection OpenDatabase()
         {
+            // Mono's ServiceHost.Open and client calls leave an ambient transaction on the calling thread, which the
+            // test's own reads and writes would join and never commit (holding the database's write lock).
+            System.Transactions.Transaction.Current = null;
             var conn = DalFactory.GetDbConnection(Mediator.DbConnectionString);
             // Mono's WCF leaves an ambient transaction on the thread that opens a host or calls a client channel: the
             // test's own connection does not enlist in it (its writes would stay uncommitted and hold the database).
@@ -68,6 +74,14 @@ namespace ServiceTests
         /// <summary>A client channel of contract T (IAdminClientService, IDeviceService, ...) with its callbacks.</summary>
         public T Connect<T>(RecordingCallbacks callbacks) =>
             Opened(new DuplexChannelFactory<T>(new InstanceContext(callbacks), Binding(), Address)).CreateChannel();
+
+        /// <summary>A client channel for a call the service refuses: the Mono client's wait for the fault ends after a few seconds.</summary>
+        public T ConnectForRefusal<T>(RecordingCallbacks callbacks)
+        {
+            var binding = Binding();
+            binding.SendTimeout = TimeSpan.FromSeconds(5);
+            return new DuplexChannelFactory<T>(new InstanceContext(callbacks), binding, Address).CreateChannel();
+        }
 
         public IFileStreamService ConnectStreaming() =>
             Opened(new ChannelFactory<IFileStreamService>(StreamingBinding(), StreamingAddress)).CreateChannel();
