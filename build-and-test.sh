@@ -25,4 +25,4 @@ for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/"$port") 2>/dev/null && brea
 for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/"$smtp_port") 2>/dev/null && break; sleep 0.2; done
 export TOOLCONTROL_SQL_SERVER="127.0.0.1,$port" TOOLCONTROL_SMTP_PORT="$smtp_port" TOOLCONTROL_SMTP_MAILBOX="$standin_data/mailbox"
 mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-    tests/ServiceTests/bin/Release/net48/ServiceTests.dll -noshadow
+    tests/ServiceTests/bin/Release/net48/ServiceTests.dll -noshadow -parallel none

@@ -63,7 +63,7 @@ namespace ServiceTests
             var address = $"net.tcp://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}/admin";
             listener.Stop();
 
-            var binding = new NetTcpBinding(SecurityMode.None);
+            var binding = ServiceOnStandIn.Binding();
             var host = new ServiceHost(typeof(Registration));
             host.AddServiceEndpoint(typeof(IAdminRegistration), binding, address);
             host.Open();

@@ -68,7 +68,7 @@ namespace ServiceTests
             listener.Start();
             var address = $"net.tcp://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}/ToolControlService";
             listener.Stop();
-            var binding = new NetTcpBinding(SecurityMode.None);
+            var binding = ServiceOnStandIn.Binding();
             var host = new ServiceHost(typeof(SystemService));
             host.AddServiceEndpoint(typeof(ToolControlSystem.Interfaces.IAdminClientService), binding, address);
             host.Open();

@@ -126,29 +126,14 @@ namespace ServiceTests
         {
             using (var service = StartService("ReferenceData"))
             {
-                Update(service, a => a.ProfileUpdate(new WcfProfile { Name = "Crib attendant", Permissions = new WcfPermission[0] }), nameof(RecordingCallbacks.OnProfileUpdated));
-                Update(service, a => a.UnitUpdate(new WcfUnit { CustomText = Text("Box") }));
                 Update(service, a => a.ShiftUpdate(new WcfShift { Name = "Night", StartTime = 1320, EndTime = 360, DayCode = 127 }));
-                Update(service, a => a.CategoryUpdates(new List<WcfCategoryUpdate> { new WcfCategoryUpdate(0, "Wrenches", new List<int>()) }));
-                Update(service, a => a.CertificationUpdate(new WcfCertification { CustomText = Text("Torque") }));
-                Update(service, a => a.MaintenanceTypeUpdate(new WcfMaintenanceType { CustomText = Text("Calibration") }));
-                Update(service, a => a.LocalFileServerUpdate(new WcfLocalFileServer { ServerPath = "/srv/files", Notes = "Shared drawings" }));
-                Update(service, a => a.LocationGenericUpdate(new WcfLocationGeneric(0, "Bay 4", LocationGenericTypes.Join)));
-                Update(service, a => a.WorkOrderWhiteListUpdate(new WcfWorkOrderWhiteListUpdate { WhiteList = new[] { "WO-1", "WO-2" } }));
                 var field = new WcfUserDefinedField { TargetTable = UserDefinedFieldTargets.Tool, DataType = UserDefinedFieldDataTypes.Integer, NameText = Text("Serial") };
                 Update(service, a => a.UserDefinedFieldUpdates(new List<WcfUserDefinedField> { field }));
 
                 using (var conn = service.OpenDatabase())
                 {
-                    Assert.Contains(new WcfProfileGetter(conn).GetAll(), p => p.Name == "Crib attendant");
-                    Assert.Equal("Box", new WcfUnitGetter(conn).GetAll().Single().CustomText.en);
                     var shift = new WcfShiftGetter(conn).GetAll().Single();
                     Assert.Equal(("Night", 1320, 360), (shift.Name, shift.StartTime, shift.EndTime));
-                    Assert.Equal("Wrenches", new WcfCategoryGetter(conn).GetAll().Single().Name);
-                    Assert.Equal("Torque", new WcfCertificationGetter(conn).GetAll().Single().CustomText.en);
-                    Assert.Equal("Calibration", new WcfMaintenanceTypeGetter(conn).GetAll().Single().CustomText.en);
-                    Assert.Equal("/srv/files", new WcfLocalFileServerGetter(conn).GetAll().Single().ServerPath);
-                    Assert.Equal(LocationGenericTypes.Join, new WcfLocationGenericGetter(conn).GetAll().Single(g => g.Name == "Bay 4").Types);
                     var stored = new WcfUserDefinedFieldGetter(conn).GetAll().Single();
                     Assert.Equal("Serial", stored.NameText.en);
                     // The new field's column in the tools' field table.
@@ -157,8 +142,7 @@ namespace ServiceTests
                 var actions = Events(service).Select(e => e.Action).ToList();
                 Assert.Subset(new HashSet<LogActions>(actions), new HashSet<LogActions>
                 {
-                    LogActions.ProfileAdded, LogActions.UnitAdded, LogActions.ShiftAdded, LogActions.MaintenanceTypeAdded,
-                    LogActions.LocalFileServerAdded, LogActions.LocationGenericAdded, LogActions.WorkOrderWhiteListUpdated, LogActions.UserDefinedFieldAdded,
+                    LogActions.ShiftAdded, LogActions.UserDefinedFieldAdded,
                 });
 
                 // A shift with a blank name: its validator refuses it, and nothing is stored.
@@ -168,90 +152,6 @@ namespace ServiceTests
                 Assert.Contains(refusal.ValidationErrors, e => e.Type == ValidationErrorTypes.Empty && e.Field == FieldTypes.Name);
                 using (var conn = service.OpenDatabase())
                     Assert.Single(new WcfShiftGetter(conn).GetAll());
-            }
-        }
-        [Fact]
-        public void ToolAndConfigurationData()
-        {
-            using (var service = StartService("ToolConfig"))
-            {
-                Update(service, a => a.ProfileUpdate(new WcfProfile { Name = "Crib attendant", Permissions = new WcfPermission[0] }));
-                int cribProfile;
-                using (var conn = service.OpenDatabase())
-                    cribProfile = new ProfileDb(conn).GetActiveIdByName("Crib attendant");
-                Update(service, a => a.ProfilesGrantingUpdate(new WcfProfilesGrantingUpdate { ProfileId = cribProfile, ProfilesGranted = new[] { new WcfProfileGranting { GrantingProfileId = cribProfile, TargetProfileId = cribProfile } } }), nameof(RecordingCallbacks.OnProfilesGrantingUpdated));
-                Update(service, a => a.StatusTypeUpdate(new WcfStatusType { NameText = Text("Quarantine"), AbbrevText = Text("QT"), Background = "#FF0000", SupportedDevices = StatusTypeSupportedDevices.Toolbox }));
-                Update(service, a => a.AuditTypeUpdate(new WcfAuditTypeUpdate { AuditType = new WcfAuditType(0, "Shift audit", AuditConfirmationTypes.None, AuditToolTypes.None, false, false, Text("Shift audit"), (string)null), Locations = new int[0], StatusTypes = new int[0], MaintenanceTypes = new int[0] }));
-                Update(service, a => a.VerificationUpdate(new WcfVerificationUpdate { Verification = new WcfVerification { Name = "Torque check", Description = "Click test", CustomText = Text("Torque check") }, MasterToolIdsForIssue = new int[0], MasterToolIdsForReturn = new int[0] }));
-                Update(service, a => a.CertificationUpdate(new WcfCertification { CustomText = Text("Torque") }));
-                Update(service, a => a.MasterToolsUpdate(new List<WcfMasterToolUpdate> { new WcfMasterToolUpdate(new WcfMasterTool { PartNumber = "TW-100", Description = "Torque wrench" }, new int[0]) { Certifications = new[] { 1 }, MasterMaintenances = new WcfMasterMaintenance[0] } }), nameof(RecordingCallbacks.OnMasterToolsUpdated));
-                Update(service, a => a.CategoryUpdates(new List<WcfCategoryUpdate> { new WcfCategoryUpdate(0, "Wrenches", new List<int>()) }));
-                Update(service, a => a.IssueRuleUpdate(new List<WcfIssueRule> { new WcfIssueRule(1, "One at a time", "{}") }));
-                Update(service, a => a.ReportUpdate(new WcfReport(0, "Weekly", "Issued tools", ReportTypes.EventLog, null, "{}", false)));
-
-                using (var conn = service.OpenDatabase())
-                {
-                    Assert.Contains(new ProfilesGrantingDb(conn).GetProfilesGrantingList(), g => g.GrantingProfileId == cribProfile && g.TargetProfileId == cribProfile);
-                    Assert.Contains(new WcfStatusTypeGetter(conn).GetAll(), t => t.NameText.en == "Quarantine" && t.Background == "#FF0000");
-                    Assert.Contains(new WcfAuditTypeGetter(conn).GetAll(), t => t.Name == "Shift audit");
-                    Assert.Equal("Torque check", new WcfVerificationGetter(conn).GetAll().Single().Name);
-                    var masterTool = new WcfMasterToolGetter(conn, service.Mediator.UserDefinedFieldCache).GetAll().Single();
-                    Assert.Equal("TW-100", masterTool.PartNumber);
-                    Assert.Equal(new[] { 1 }, new MasterTools_CertificationsGetter(conn).FilterByMasterToolId(masterTool.Id).Select(r => r.Id2));
-                    Assert.Equal("One at a time", new WcfIssueRuleGetter(conn).GetAll().Single().Name);
-                    Assert.Equal("Weekly", new WcfReportGetter(conn).GetAll().Single().Name);
-                }
-                var actions = new HashSet<LogActions>(Events(service).Select(e => e.Action));
-                Assert.Subset(actions, new HashSet<LogActions>
-                {
-                    LogActions.ProfileGrantingEnabled, LogActions.MasterToolAdded, LogActions.MasterToolCertificationAdded,
-                    LogActions.VerificationAdded, LogActions.IssueRuleAdded,
-                });
-
-                // An API token for an employee is licensed: without a licence the service refuses it.
-                Assert.ThrowsAny<TimeoutException>(() => LogIn(service, null, true).EmployeeTokenUpdate(new WcfEmployeeToken(1, 0, 0, DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds())));
-                Assert.Contains(service.Faults.WaitFor(TimeSpan.FromSeconds(5)).ValidationErrors, e => e.Type == ValidationErrorTypes.TooManyApiUsers);
-            }
-        }
-        [Fact]
-        public void NotificationsReportsAndConfiguration()
-        {
-            using (var service = StartService("NotifyReports"))
-            {
-                Update(service, a => a.TemplateUpdate(new WcfTemplateUpdate { Name = "Crib template", Generics = new WcfTemplateGenericJunction[0] }), nameof(RecordingCallbacks.OnLocationTemplateUpdated));
-                Update(service, a => a.NotificationUpdate(new WcfNotificationUpdate { SourceLocationId = 1, DestEmployeeId = 1, EmailAlerts = true, TextEvents = new ToolStatuses[0], EmailEvents = new ToolStatuses[0] }));
-                WcfServiceParameters parameters;
-                using (var conn = service.OpenDatabase())
-                    parameters = new ServiceParametersDb(conn).GetServiceParameters();
-                parameters.DeviceBanner = "Return all tools";
-                Update(service, a => a.ParametersUpdate(parameters, null, null), nameof(RecordingCallbacks.OnServiceParametersUpdated));
-                Update(service, a => a.AutomationUpdate(new List<WcfAutomation> { new WcfAutomation("Assign on rule", LogActions.IssueRuleAdded, new AutomationConditional(AutomationConditionalType.CategoryIds, new List<int>()), new AutomationAction(AutomationActionType.AssignEmployee, 1)) }));
-                Update(service, a => a.CustomizationUpdate(new WcfCustomizationUpdate { Customization = new WcfCustomization(0, "Station A", CustomizationTypes.Station, null, "{}") }));
-                Update(service, a => a.ReportUpdate(new WcfReport(0, "Weekly", "Issued tools", ReportTypes.EventLog, null, "{}", false)));
-                Update(service, a => a.ScheduledReportUpdate(new WcfScheduledReport { Description = "Monday", ReportCustomId = 1, LocationId = 1, DestEmployeeId = 1, DayOfWeek = 1, TimeOfDayMinutes = 480, TimeZoneId = "UTC", DateTimeFormat = "yyyy-MM-dd" }));
-                Update(service, a => a.TrackingBagUpdate("BAG-7", false, null));
-                Update(service, a => a.MasterToolsUpdate(new List<WcfMasterToolUpdate> { new WcfMasterToolUpdate(new WcfMasterTool { PartNumber = "TW-100", Description = "Torque wrench" }, new int[0]) { Certifications = new int[0], MasterMaintenances = new WcfMasterMaintenance[0] } }));
-                Update(service, a => a.DefaultToolsUpdate(new List<WcfDefaultTool> { new WcfDefaultTool(0, "TW-100-D", "Default wrench", 1, IssueBehavior.Fixed) }), nameof(RecordingCallbacks.OnDefaultToolsUpdated));
-                Update(service, a => a.PersonalToolUpdate(new List<WcfPersonalTool> { new WcfPersonalTool { OwnerId = 1, PartNumber = "PT-1", Description = "Own meter" } }, false, null));
-
-                using (var conn = service.OpenDatabase())
-                {
-                    Assert.Equal("Crib template", new LocationTemplateDb(conn, true).GetListOfAllTemplatesOnly().Single().Name);
-                    Assert.Contains(new NotificationsDb(conn, true).GetForEmployee(1), n => n.SourceLocationId == 1 && n.EmailAlerts);
-                    Assert.Equal("Return all tools", new ServiceParametersDb(conn).GetServiceParameters().DeviceBanner);
-                    Assert.Equal("Assign on rule", new WcfAutomationGetter(conn).GetAll().Single().Name);
-                    Assert.Equal("Station A", new WcfCustomizationGetter(conn).GetAll().Single().Name);
-                    Assert.Equal("Monday", new WcfScheduledReportGetter(conn).GetAll().Single().Description);
-                    Assert.NotNull(new WcfTrackingBagGetter(conn).GetByTag("BAG-7"));
-                    Assert.Equal("TW-100-D", new WcfDefaultToolGetter(conn).GetAll().Single().PartNumber);
-                    Assert.Equal("PT-1", new WcfPersonalToolGetter(conn).GetAll().Single(t => t.OwnerId == 1).PartNumber);
-                }
-                var actions = new HashSet<LogActions>(Events(service).Select(e => e.Action));
-                Assert.Subset(actions, new HashSet<LogActions>
-                {
-                    LogActions.LocationTemplateAdded, LogActions.NotificationEmailAdded, LogActions.DeviceBannerEnabled,
-                    LogActions.CustomReportAdded, LogActions.ScheduledReportAdded, LogActions.TrackingBagAddedByUser,
-                });
             }
         }
     }

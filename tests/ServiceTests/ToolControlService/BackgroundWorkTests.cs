@@ -75,6 +75,7 @@ namespace ServiceTests
                     service.Mediator.ReportEventLogs(new List<WcfEventLog>
                 {
                     new WcfEventLog { EventTime = DateTime.UtcNow, Action = LogActions.Toolcheckin, ToolId = 1, LocationSourceID = 2, DataType = EventLogDataTypes.StatusType, DataIDIs = (int)ToolStatuses.RepairRequested },
+                    new WcfEventLog { EventTime = DateTime.UtcNow, Action = LogActions.ToolRemovedFromInventory, ToolId = 1, LocationSourceID = 1 },
                     new WcfEventLog { EventTime = DateTime.UtcNow.AddDays(-60), Action = LogActions.AuditCompleted, LocationSourceID = 1, Data = "old" },
                     new WcfEventLog { EventTime = DateTime.UtcNow.AddDays(-10), Action = LogActions.AuditCompleted, LocationSourceID = 1, Data = "recent" },
                 });
@@ -89,7 +90,7 @@ namespace ServiceTests
                 var at = DateTime.UtcNow.AddMinutes(1);
                 Execute(service, new ScheduledReportServiceUpdater(new WcfScheduledReport
                 {
-                    Description = "Daily events", ReportStandardId = (int)ReportTypes.EventLog, LocationId = 1, DestEmployeeId = employee.Id, DayOfWeek = 127,
+                    Description = "Daily events", ReportStandardId = (int)ReportTypes.ToolActivity, LocationId = 1, DestEmployeeId = employee.Id, DayOfWeek = 127,
                     TimeOfDayMinutes = at.Hour * 60 + at.Minute, TimeZoneId = "UTC", DateTimeFormat = "en-US", Language = Languages.English, AttachmentType = ReportAttachmentTypes.Html
                 }));
                 using (var scheduler = new ScheduledReportQueue(service.Mediator))
@@ -97,10 +98,10 @@ namespace ServiceTests
                     scheduler.OnScheduledReportUpdated(-1);
                     var report = WaitForMail(address, TimeSpan.FromSeconds(60));
                     Assert.Contains("Subject: Daily events", report);
-                    // The attachment is the event-log report, with the status change logged above.
+                    // The attachment is the tool-activity report, with the tool taken out logged above.
                     var attachment = report.Substring(report.IndexOf("content-disposition: attachment", StringComparison.OrdinalIgnoreCase)).Split('\n')
                         .Skip(1).Select(l => l.Trim()).SkipWhile(l => l.Length == 0).TakeWhile(l => l.Length > 0 && !l.StartsWith("--"));
-                    Assert.Contains("Toolcheckin", Encoding.UTF8.GetString(Convert.FromBase64String(string.Concat(attachment))));
+                    Assert.Contains(nameof(LogActions.ToolRemovedFromInventory), Encoding.UTF8.GetString(Convert.FromBase64String(string.Concat(attachment))));
                 }
 
                 // Event-log retention of 30 days, as the service runs it at its start and after midnight.

@@ -58,8 +58,10 @@ namespace ServiceTests
                 var employees = Read<List<WcfEmployee>>(service.ConnectStreaming().DbStream(new WcfDbStreamRequest { DataType = DbStreamDataTypes.Employee }, token));
                 Assert.Equal("dora", employees.Single().UserName);
 
-                // The event-log report: the rows logged so far (the device's own tool and its connection).
-                var rows = Read<List<string[]>>(service.ConnectStreaming().PullSectionReportData(new WcfReportRequestData(ReportTypes.EventLog, null, "en-US", "UTC", 1, null, (long)ReportTypes.EventLog), token));
+                // The tool-activity report: a tool returned at the location.
+                using (new System.Transactions.TransactionScope(System.Transactions.TransactionScopeOption.Suppress))
+                    service.Mediator.ReportEventLogs(new System.Collections.Generic.List<WcfEventLog> { new WcfEventLog { EventTime = DateTime.UtcNow, Action = LogActions.ToolReturned, ToolId = 1, LocationSourceID = 1 } });
+                var rows = Read<List<string[]>>(service.ConnectStreaming().PullSectionReportData(new WcfReportRequestData(ReportTypes.ToolActivity, null, "en-US", "UTC", 1, null, (long)ReportTypes.ToolActivity), token));
                 Assert.NotEmpty(rows);
             }
         }
@@ -76,7 +78,7 @@ namespace ServiceTests
                 Assert.Equal("Hello world", Read<string>(service.ConnectStreaming().DbStream(new WcfDbStreamRequest { DataType = DbStreamDataTypes.Test }, null)));
                 Assert.Equal(ConditionCodes.InvalidToken, Refusal(s => s.DbStream(new WcfDbStreamRequest { DataType = DbStreamDataTypes.Employee }, "not a token")));
                 Assert.Equal(ConditionCodes.InvalidToken, Refusal(s => s.PullFile(new WcfFileTransferRequest { Type = FileTypes.Picture, FileName = "p.png", StreamToken = "not a token" })));
-                Assert.Equal(ConditionCodes.InvalidToken, Refusal(s => s.PullSectionReportData(new WcfReportRequestData(ReportTypes.EventLog, null, "en-US", "UTC", 1, null, 0), null)));
+                Assert.Equal(ConditionCodes.InvalidToken, Refusal(s => s.PullSectionReportData(new WcfReportRequestData(ReportTypes.ToolActivity, null, "en-US", "UTC", 1, null, 0), null)));
 
                 // No update file is present: each download answers that the file is not found.
                 foreach (var download in new Func<IFileStreamService, Stream>[] { s => s.DownloadAdminUpdate(), s => s.DownloadAdminUpdateLocalUser(), s => s.DownloadDeviceUpdate(),

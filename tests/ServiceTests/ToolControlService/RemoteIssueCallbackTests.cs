@@ -77,7 +77,7 @@ namespace ServiceTests
             listener.Start();
             var address = $"net.tcp://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}/device";
             listener.Stop();
-            var binding = new NetTcpBinding(SecurityMode.None);
+            var binding = ServiceOnStandIn.Binding();
             var host = new ServiceHost(typeof(Registration));
             host.AddServiceEndpoint(typeof(IDeviceRegistration), binding, address);
             try

@@ -50,11 +50,13 @@ namespace ServiceTests
             System.Transactions.Transaction.Current = null;
         }
 
+        // The hosts stay open (Retire): a session left idle ends after ReceiveTimeout, which holds the test process at its
+        // end (Mono waits for the sessions' threads), so it is shorter than the default 10 minutes.
         public static NetTcpBinding Binding() =>
-            new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = 2097152, ReaderQuotas = { MaxStringContentLength = 1048576 } };
+            new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = 2097152, ReaderQuotas = { MaxStringContentLength = 1048576 }, ReceiveTimeout = TimeSpan.FromMinutes(2) };
 
         public static NetTcpBinding StreamingBinding() =>
-            new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = 67108864, TransferMode = TransferMode.Streamed, ReaderQuotas = { MaxStringContentLength = 1048576 } };
+            new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = 67108864, TransferMode = TransferMode.Streamed, ReaderQuotas = { MaxStringContentLength = 1048576 }, ReceiveTimeout = TimeSpan.FromMinutes(2) };
 
         public DbConnection OpenDatabase()
         {
