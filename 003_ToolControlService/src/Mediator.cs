@@ -217,10 +217,10 @@ namespace ToolControlService
 
             // These managers are created only by the background initialization, so they are null
             // if it has not run or has failed.
-            mEmailManager.Dispose();
-            mReportScheduler.Dispose();
-            mNotificationsMgr.Dispose();
-            mDeviceOnlineMgr.Dispose();
+            mEmailManager?.Dispose();
+            mReportScheduler?.Dispose();
+            mNotificationsMgr?.Dispose();
+            mDeviceOnlineMgr?.Dispose();
             ((IDisposable)UserDefinedFieldCache)?.Dispose();
             mAutomatedDataRetentionManager?.Dispose();
         }
