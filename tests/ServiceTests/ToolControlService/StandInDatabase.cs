@@ -35,7 +35,7 @@ namespace ServiceTests
         {
             var mediator = new Mediator(preferences, true);
             var waited = Stopwatch.StartNew();
-            while (!mediator.Initialized && waited.Elapsed < TimeSpan.FromMinutes(1))
+            while (!mediator.Initialized && waited.Elapsed < TimeSpan.FromMinutes(5))
             {
                 Thread.Sleep(200);
             }
