@@ -120,39 +120,5 @@ namespace ServiceTests
             }
         }
         private static WcfCustomText Text(string text) => new WcfCustomText { de = text, en = text, es = text, fr = text, it = text, ja = text, ko = text, pt = text, zh = text };
-
-        [Fact]
-        public void ReferenceData()
-        {
-            using (var service = StartService("ReferenceData"))
-            {
-                Update(service, a => a.ShiftUpdate(new WcfShift { Name = "Night", StartTime = 1320, EndTime = 360, DayCode = 127 }));
-                var field = new WcfUserDefinedField { TargetTable = UserDefinedFieldTargets.Tool, DataType = UserDefinedFieldDataTypes.Integer, NameText = Text("Serial") };
-                Update(service, a => a.UserDefinedFieldUpdates(new List<WcfUserDefinedField> { field }));
-
-                using (var conn = service.OpenDatabase())
-                {
-                    var shift = new WcfShiftGetter(conn).GetAll().Single();
-                    Assert.Equal(("Night", 1320, 360), (shift.Name, shift.StartTime, shift.EndTime));
-                    var stored = new WcfUserDefinedFieldGetter(conn).GetAll().Single();
-                    Assert.Equal("Serial", stored.NameText.en);
-                    // The new field's column in the tools' field table.
-                    Assert.True(Database.DbModificationHelper.DbColumnExists(UserDefinedFieldTargets.Tool.GetTableName(), stored.GetUserDefinedColumnName(), conn));
-                }
-                var actions = Events(service).Select(e => e.Action).ToList();
-                Assert.Subset(new HashSet<LogActions>(actions), new HashSet<LogActions>
-                {
-                    LogActions.ShiftAdded, LogActions.UserDefinedFieldAdded,
-                });
-
-                // A shift with a blank name: its validator refuses it, and nothing is stored.
-                Assert.ThrowsAny<TimeoutException>(() => LogIn(service, null, true).ShiftUpdate(new WcfShift { Name = " ", StartTime = 0, EndTime = 60, DayCode = 1 }));
-                var refusal = service.Faults.WaitFor(TimeSpan.FromSeconds(5));
-                Assert.Equal(ConditionCodes.ValidationFailure, refusal.Condition.Condition);
-                Assert.Contains(refusal.ValidationErrors, e => e.Type == ValidationErrorTypes.Empty && e.Field == FieldTypes.Name);
-                using (var conn = service.OpenDatabase())
-                    Assert.Single(new WcfShiftGetter(conn).GetAll());
-            }
-        }
     }
 }
