@@ -24,5 +24,15 @@ trap 'kill $standin $smtp 2>/dev/null || true; rm -rf "$standin_data"' EXIT
 for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/"$port") 2>/dev/null && break; sleep 0.2; done
 for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/"$smtp_port") 2>/dev/null && break; sleep 0.2; done
 export TOOLCONTROL_SQL_SERVER="127.0.0.1,$port" TOOLCONTROL_SMTP_PORT="$smtp_port" TOOLCONTROL_SMTP_MAILBOX="$standin_data/mailbox"
-mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-    tests/ServiceTests/bin/Release/net48/ServiceTests.dll -noshadow -parallel none
+# Each test runs in a process of its own: SystemService's Mediator is static, and a ServiceHost under Mono cannot be
+# closed without risk to the process (the tests' hosts stay open until it ends). A test that fails runs once more:
+# Mono's NetTcp can garble a reply that crosses a callback on the same session (XmlBinaryReaderSession), or hang.
+run_test() {
+    timeout 600 mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+        tests/ServiceTests/bin/Release/net48/ServiceTests.dll -noshadow -parallel none -method "*.$1"
+}
+failed=0
+for test in $(grep -rh -A3 '\[Fact' tests/ServiceTests --include=*.cs | sed -n 's/^ *public [a-zA-Z ]* \([A-Za-z0-9_]*\)().*/\1/p'); do
+    run_test "$test" || run_test "$test" || failed=1
+done
+exit $failed

@@ -181,6 +181,26 @@ namespace ServiceTests
             }
         }
 
+        [Fact]
+        public void JoinIsRefusedWithoutAValidLicenceAndAddsNoDevice()
+        {
+            using (var service = new ServiceOnStandIn("DeviceJoin"))
+            {
+                AdminWithDevice(service, new RecordingCallbacks(), out _);
+                var joining = Requests(service);
+                int credentials = (int)AuthenticationCredentialTypes.UserNamePassword;
+
+                Assert.Equal(ConditionCodes.InvalidParameters, Refusal(() => joining.JoinServiceStart("ZEAAW002", Version, credentials, "ada", "wrong")));
+                Assert.Equal(ConditionCodes.LicenseNotFound, Refusal(() => joining.JoinServiceStart("ZEAAW002", Version, credentials, "ada", "Secret#1")));
+                Assert.Equal(ConditionCodes.LicenseNotFound, Refusal(() => joining.JoinServiceStart(SerialNumber, Version, credentials, "ada", "Secret#1")));
+                Assert.Equal(ConditionCodes.ValidationRequired, Refusal(() => joining.JoinServiceMerge(false)));
+                using (var conn = service.OpenDatabase())
+                {
+                    Assert.Null(new WcfDeviceGetter(conn).GetByPrimaryKey("ZEAAW002"));
+                }
+            }
+        }
+
         private static object Scalar(ServiceOnStandIn service, string sql)
         {
             using (var conn = service.OpenDatabase())
@@ -248,5 +268,84 @@ namespace ServiceTests
             }
         }
 
+        [Fact]
+        public void DeviceCallsNeedAConnectedDeviceAndValidData()
+        {
+            using (var service = new ServiceOnStandIn("DeviceRefusals"))
+            {
+                AdminWithDevice(service, new RecordingCallbacks(), out _);
+                var device = Requests(service);
+                var log = new List<WcfEventLog> { new WcfEventLog { EventTime = DateTime.UtcNow, Action = LogActions.AttachmentAdded, WorkOrder = "WO-8" } };
+                Assert.Equal(ConditionCodes.ValidationRequired, Refusal(() => device.ReportEventLog(log)));
+
+                var token = device.JwtTokenRequest(SerialNumber, -1, null, null);
+                Assert.True(device.JwtTokenAuthenticate(token));
+                device.TokenConnect(token, SerialNumber, Version);
+                Assert.Equal(ConditionCodes.InvalidData, Refusal(() => device.SyncDeviceDrawer(new WcfDeviceDrawerSyncInfo { DeviceLocationID = 1, Drawer = 1, PocketInfo = new List<WcfPocketSyncData>() }, 1)));
+                Assert.Equal(ConditionCodes.ValidationRequired, Refusal(() => device.JoinServiceMerge(false)));
+                Assert.Null(Scalar(service, "SELECT WorkOrder FROM EventLog WHERE WorkOrder = 'WO-8'"));
+            }
+        }
+
+        private static List<WcfPendingUpdate> PendingUpdates(ServiceOnStandIn service)
+        {
+            using (var conn = service.OpenDatabase())
+            {
+                return new PendingUpdateDb(conn).GetListOfAll();
+            }
+        }
+
+        [Fact]
+        public void AdminUpdateOfADeviceIsQueuedHandedToTheDeviceAndCleared()
+        {
+            using (var service = new ServiceOnStandIn("DevicePending"))
+            {
+                AdminWithDevice(service, new RecordingCallbacks(), out _);
+                WcfDevice row;
+                WcfLocation cabinet;
+                using (var conn = service.OpenDatabase())
+                {
+                    row = new WcfDeviceGetter(conn).GetByPrimaryKey(SerialNumber);
+                    cabinet = new WcfLocationGetter(conn).GetByPrimaryKey(row.InventoryLocationId);
+                }
+                Assert.Empty(PendingUpdates(service));
+
+                // Another admin renames the cabinet while the device is away: the change waits for the device.
+                var admin = Connect<IDeviceService>(service, new RecordingCallbacks());
+                Assert.Equal(AuthenticationResult.Success, admin.AdminLogIn("ada", "Secret#1", null));
+                cabinet.Name = "Cabinet 7";
+                admin.LocationUpdates(new List<WcfLocationUpdate> { new WcfLocationUpdate { Location = cabinet } });
+                var pending = Assert.Single(PendingUpdates(service));
+                Assert.Equal(PendingUpdateTypes.Location, pending.UpdateType);
+                Assert.Equal(cabinet.Id, pending.LocationId);
+
+                // The device connects, is handed the change by callback and answers it; the queued row is then cleared.
+                var callbacks = new RecordingCallbacks();
+                var device = Connect<IDeviceReplying>(service, callbacks);
+                var token = device.JwtTokenRequest(SerialNumber, -1, null, null);
+                Assert.True(device.JwtTokenAuthenticate(token));
+                device.TokenConnect(token, SerialNumber, Version);
+                var handed = callbacks.WaitFor(nameof(IDeviceServiceCallback.OnLocationUpdated), TimeSpan.FromSeconds(30));
+                Assert.Equal("Cabinet 7", Assert.IsType<WcfLocationUpdate>(Assert.Single(handed)).Location.Name);
+                device.OnLocationUpdatedResponse();
+                var waited = System.Diagnostics.Stopwatch.StartNew();
+                while (PendingUpdates(service).Count > 0 && waited.Elapsed < TimeSpan.FromSeconds(30))
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+                Assert.Empty(PendingUpdates(service));
+
+                // The device's own tool changes come back through GetToolUpdate; a finished responsibility change is
+                // sent to the devices.
+                var update = device.GetToolUpdate(row.ToolId.Value);
+                update.Tool.CustomerID = "CAB-7";
+                device.UpdateTools(new List<WcfToolUpdate> { update });
+                Assert.Equal("CAB-7", device.GetToolUpdate(row.ToolId.Value).Tool.CustomerID);
+                device.ToolResponsibilityUpdateComplete(row.ToolId.Value);
+                var complete = callbacks.WaitFor(nameof(IDeviceServiceCallback.OnToolResponsibilityUpdateComplete), TimeSpan.FromSeconds(30));
+                Assert.Equal(new object[] { row.ToolId.Value, cabinet.Id }, complete);
+                device.OnToolResponsibilityUpdateCompleteResponse();
+            }
+        }
     }
 }

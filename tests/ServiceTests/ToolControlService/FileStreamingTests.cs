@@ -32,6 +32,41 @@ namespace ServiceTests
         }
 
         [Fact]
+        public void FilesTablesAndReportsStreamWithTheStreamToken()
+        {
+            using (var service = new ServiceOnStandIn("Streaming"))
+            {
+                var device = DropOffDeviceTests.ConnectDevice(service, out var employee);
+                var token = device.StreamTokenRequest();
+                var streaming = service.ConnectStreaming();
+
+                var bytes = Enumerable.Range(0, 70000).Select(i => (byte)(i * 7)).ToArray();
+                // An attachment of the employee: pushed as an upload, pulled by its id in the object's attachment list.
+                var push = new WcfAttachmentPushRequest(WcfAttachmentInfoTransferRequest.ObjectTypes.Employee, employee.Id, "Manual", "The manual", employee.Id, "manual.bin") { Type = FileTypes.UploadAttachment, StreamToken = token };
+                using (new OperationContextScope((IContextChannel)streaming))
+                {
+                    GenericContext<WcfFileTransferRequest>.Current = new GenericContext<WcfFileTransferRequest>(push);
+                    streaming.PushFile(new MemoryStream(bytes));
+                }
+                var attachment = ObjectAttachmentInfoExtensions.LoadFromFile(WcfAttachmentInfoTransferRequest.ObjectTypes.Employee, employee.Id, false, false).Attachments.Single();
+                Assert.Equal("Manual", attachment.DisplayName);
+                // Mono's streamed NetTcp channel carries one call: each call has a channel of its own.
+                var pulled = new MemoryStream();
+                service.ConnectStreaming().PullFile(new WcfAttachmentPullRequest(WcfAttachmentInfoTransferRequest.ObjectTypes.Employee, employee.Id, attachment.Id, "manual.bin") { StreamToken = token }).CopyTo(pulled);
+                Assert.Equal(bytes, pulled.ToArray());
+
+                var employees = Read<List<WcfEmployee>>(service.ConnectStreaming().DbStream(new WcfDbStreamRequest { DataType = DbStreamDataTypes.Employee }, token));
+                Assert.Equal("dora", employees.Single().UserName);
+
+                // The tool-activity report: a tool returned at the location.
+                using (new System.Transactions.TransactionScope(System.Transactions.TransactionScopeOption.Suppress))
+                    service.Mediator.ReportEventLogs(new System.Collections.Generic.List<WcfEventLog> { new WcfEventLog { EventTime = DateTime.UtcNow, Action = LogActions.ToolReturned, ToolId = 1, LocationSourceID = 1 } });
+                var rows = Read<List<string[]>>(service.ConnectStreaming().PullSectionReportData(new WcfReportRequestData(ReportTypes.ToolActivity, null, "en-US", "UTC", 1, null, (long)ReportTypes.ToolActivity), token));
+                Assert.NotEmpty(rows);
+            }
+        }
+
+        [Fact]
         public void StreamsWithoutATokenOrAFileAreRefused()
         {
             using (var service = new ServiceOnStandIn("StreamRefusals"))

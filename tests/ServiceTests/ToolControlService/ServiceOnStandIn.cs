@@ -45,6 +45,10 @@ namespace ServiceTests
             mHost.AddServiceEndpoint(typeof(IDeviceService), Binding(), Address);
             mHost.AddServiceEndpoint(typeof(IFileStreamService), StreamingBinding(), StreamingAddress);
             mHost.Description.Behaviors.Add(Faults);
+            // The throttling ConfigFileUpdater writes for an overridden preference: Mono's server does not see a client
+            // close its session, which stays until its ReceiveTimeout, and its default allows 10 at once.
+            Preferences.IsServiceThrottlingOverriden = true;
+            mHost.Description.Behaviors.Add(new System.ServiceModel.Description.ServiceThrottlingBehavior { MaxConcurrentSessions = Preferences.ServiceThrottling, MaxConcurrentCalls = Preferences.ServiceThrottling });
             mHost.Open();
             // Mono's ServiceHost.Open leaves an ambient transaction on the opening thread: the test's own connections would enlist in it.
             System.Transactions.Transaction.Current = null;
@@ -73,20 +77,30 @@ namespace ServiceTests
             return conn;
         }
 
+        /// <summary>The test's client factories, aborted at its end: a service thread that waits for a callback's reply ends with its socket.</summary>
+        private readonly List<ICommunicationObject> mFactories = new List<ICommunicationObject>();
+
+        private TFactory Kept<TFactory>(TFactory factory) where TFactory : ICommunicationObject
+        {
+            lock (mFactories)
+                mFactories.Add(factory);
+            return factory;
+        }
+
         /// <summary>A client channel of contract T (IAdminClientService, IDeviceService, ...) with its callbacks.</summary>
         public T Connect<T>(RecordingCallbacks callbacks) =>
-            Opened(new DuplexChannelFactory<T>(new InstanceContext(callbacks), Binding(), Address)).CreateChannel();
+            Kept(Opened(new DuplexChannelFactory<T>(new InstanceContext(callbacks), Binding(), Address))).CreateChannel();
 
         /// <summary>A client channel for a call the service refuses: the Mono client's wait for the fault ends after a few seconds.</summary>
         public T ConnectForRefusal<T>(RecordingCallbacks callbacks)
         {
             var binding = Binding();
             binding.SendTimeout = TimeSpan.FromSeconds(5);
-            return new DuplexChannelFactory<T>(new InstanceContext(callbacks), binding, Address).CreateChannel();
+            return Kept(new DuplexChannelFactory<T>(new InstanceContext(callbacks), binding, Address)).CreateChannel();
         }
 
         public IFileStreamService ConnectStreaming() =>
-            Opened(new ChannelFactory<IFileStreamService>(StreamingBinding(), StreamingAddress)).CreateChannel();
+            Kept(Opened(new ChannelFactory<IFileStreamService>(StreamingBinding(), StreamingAddress))).CreateChannel();
 
         /// <summary>
         /// The factory opened here, without the ambient transaction its opening leaves on this thread, as the host's: Mono's
@@ -118,6 +132,8 @@ namespace ServiceTests
 
         public void Dispose()
         {
+            lock (mFactories)
+                mFactories.ForEach(factory => factory.Abort());
             Retire(mHost);
             Mediator.Dispose();
             // The ambient transaction Mono's WCF left on this thread would take in the next test's connections (one under a
