@@ -139,6 +139,44 @@ namespace ServiceTests
             return device;
         }
 
+        /// <summary>Whether the device's tool holds the Offline status, waited for up to 30 s to become expected.</summary>
+        private static bool Offline(ServiceOnStandIn service, int toolId, bool expected)
+        {
+            var waited = System.Diagnostics.Stopwatch.StartNew();
+            while (true)
+            {
+                using (var conn = service.OpenDatabase())
+                {
+                    var offline = new WcfToolStatusGetter(conn).GetByToolIdAndStatusId(toolId, StatusId.Offline) != null;
+                    if (offline == expected || waited.Elapsed > TimeSpan.FromSeconds(30))
+                        return offline;
+                }
+                System.Threading.Thread.Sleep(200);
+            }
+        }
+
+        [Fact]
+        public void ADeviceIsOnlineWhileItsChannelIsOpenAndOfflineAfterItEnds()
+        {
+            using (var service = new ServiceOnStandIn("DeviceOnline"))
+            {
+                AdminWithDevice(service, new RecordingCallbacks(), out _);
+                WcfDevice row;
+                using (var conn = service.OpenDatabase())
+                    row = new WcfDeviceGetter(conn).GetByPrimaryKey(SerialNumber);
+
+                var device = ConnectDevice(service, new RecordingCallbacks());
+                Assert.False(Offline(service, row.ToolId.Value, false));
+                // The device's end of the channel goes away. Mono's server sees it when it next sends the device a command,
+                // which fails and closes the channel.
+                ((ICommunicationObject)device).Abort();
+                var admin = Connect<IDeviceService>(service, new RecordingCallbacks());
+                Assert.Equal(AuthenticationResult.Success, admin.AdminLogIn("ada", "Secret#1", null));
+                System.Threading.Tasks.Task.Run(() => admin.DeviceFileTransferRequest(new WcfFileTransferRequest { Type = FileTypes.DeviceLog, TypeIndex = 1 }, row.InventoryLocationId));
+                Assert.True(Offline(service, row.ToolId.Value, true));
+            }
+        }
+
         [Fact]
         public void KnownDeviceConnectsWithItsTokenAndAnUnknownOneIsRefused()
         {
