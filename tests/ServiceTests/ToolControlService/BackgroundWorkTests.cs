@@ -22,8 +22,8 @@ namespace ServiceTests
 {
     /// <summary>
     /// The service's own work while it runs, on the stand-in: a scheduled report and a status-change notification mailed
-    /// to the SMTP server build-and-test.sh starts (aiosmtpd, its Maildir in TOOLCONTROL_SMTP_MAILBOX), a closed device
-    /// channel marked offline, event-log retention at start and the daily cleanup when the date changes.
+    /// to the SMTP server build-and-test.sh starts (aiosmtpd, its Maildir in TOOLCONTROL_SMTP_MAILBOX), event-log
+    /// retention at start and the daily cleanup when the date changes (a device marked offline: DeviceServiceTests).
     /// </summary>
     [Collection(ProgramDataCollection.Name)]
     public class BackgroundWorkTests
