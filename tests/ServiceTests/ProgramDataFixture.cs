@@ -1,5 +1,7 @@
 using System;
+using System.Data.Common;
 using System.IO;
+using Database;
 using ToolControlSystem.FileTransfer;
 using Xunit;
 
@@ -16,6 +18,23 @@ namespace ServiceTests
         static ProgramDataFixture()
         {
             Environment.SetEnvironmentVariable(FileTypesLocator.PROGRAM_DATA_OVERRIDE_VARIABLE, Folder);
+        }
+
+        /// <summary>
+        /// A new SQLite service database at path, made by DbUpdater, with DalFactory.SQLEngine set to SQLite (the test
+        /// sets it back). Its connections do not enlist: Mono's WCF leaves an ambient transaction on a thread that opened
+        /// a ServiceHost or channel factory (an earlier test may have).
+        /// </summary>
+        public static DbConnectionStringBuilder SqliteServiceDatabase(string path)
+        {
+            DalFactory.SQLEngine = DalFactory.SQLEngineType.SQLite;
+            Directory.CreateDirectory(Folder);
+            File.WriteAllBytes(path, new byte[0]);
+            var connectionString = DalFactory.CreateSqliteFileDatabaseConnectionString("Service");
+            connectionString["Data Source"] = path;
+            connectionString["Enlist"] = false;
+            new DbUpdater(connectionString, false).DbUpdate();
+            return connectionString;
         }
     }
 

@@ -227,8 +227,8 @@ namespace Database.Getters
         /// </summary>
         public List<WcfEventLog> FilterByActionsAtLocation(List<int> actions, int locationId)
         {
-            var filters = new List<string> { Alias + ".ActionId IN (" + string.Join(", ", actions) + ")" };
-            var parameters = new List<DbParameter>();
+            var filters = new List<string> { Alias + ".ActionId IN (" + string.Join(", ", actions.Select((a, i) => "@action" + i)) + ")" };
+            var parameters = actions.Select((a, i) => DalFactory.GetDbParameter("@action" + i, SqlDbType.Int, a)).ToList();
             if (locationId != EventLog.ROOT_LOCATION_ID)
             {
                 var columns = new[] { "LocationSourceID", "ParentAffEmpID", "ParentSourceID", "ParentDestID", "ParentGroupID", "LocationDestID" }.Select(c => Alias + "." + c);

@@ -26,15 +26,7 @@ namespace ServiceTests.ServiceConfig
             var path = Path.Combine(ProgramDataFixture.Folder, "purge-" + Guid.NewGuid().ToString("N") + ".db");
             try
             {
-                DalFactory.SQLEngine = DalFactory.SQLEngineType.SQLite;
-                Directory.CreateDirectory(ProgramDataFixture.Folder);
-                File.WriteAllBytes(path, new byte[0]);
-                var connectionString = DalFactory.CreateSqliteFileDatabaseConnectionString("Service");
-                connectionString["Data Source"] = path;
-                // Mono's WCF leaves an ambient transaction on a thread that opened a ServiceHost or
-                // channel factory (an earlier test may have); the purge is not about it.
-                connectionString["Enlist"] = false;
-                new DbUpdater(connectionString, false).DbUpdate();
+                var connectionString = ProgramDataFixture.SqliteServiceDatabase(path);
 
                 using (var conn = DalFactory.GetDbConnection(connectionString))
                 {

@@ -75,31 +75,9 @@ namespace ServiceTests
         private const string Version = "9.18.1.0403";
         private const string SerialNumber = "ZEAAW001";
 
-        /// <summary>The condition of the CustomFault the call answers, Success when it answers normally.</summary>
-        private static ConditionCodes Refusal(Action call)
-        {
-            try
-            {
-                call();
-            }
-            catch (FaultException<CustomFault> fault)
-            {
-                return fault.Detail.Condition.Condition;
-            }
-            return ConditionCodes.Success;
-        }
-
         private static IDeviceRequests Requests(ServiceOnStandIn service)
         {
             var channel = new ChannelFactory<IDeviceRequests>(ServiceOnStandIn.Binding(), service.Address).CreateChannel();
-            System.Transactions.Transaction.Current = null;
-            return channel;
-        }
-
-        private static T Connect<T>(ServiceOnStandIn service, RecordingCallbacks callbacks)
-        {
-            var channel = service.Connect<T>(callbacks);
-            // Mono's channel factory leaves an ambient transaction on the opening thread, as the host does.
             System.Transactions.Transaction.Current = null;
             return channel;
         }
@@ -112,7 +90,7 @@ namespace ServiceTests
         private static IDeviceService AdminWithDevice(ServiceOnStandIn service, RecordingCallbacks callbacks, out WcfLocation site, bool pendDeviceUpdate = false)
         {
             var employee = service.AddEmployee("ada", "Secret#1");
-            var admin = Connect<IDeviceService>(service, callbacks);
+            var admin = service.Connect<IDeviceService>(callbacks);
             admin.AdminConnect("test-admin", Version);
             Assert.Equal(AuthenticationResult.Success, admin.AdminLogIn("ada", "Secret#1", null));
             site = admin.LocationUpdates(new List<WcfLocationUpdate>
@@ -131,7 +109,7 @@ namespace ServiceTests
         /// <summary>The device's connection as DeviceServiceConnectionManager makes it when its token is new or expired.</summary>
         private static IDeviceService ConnectDevice(ServiceOnStandIn service, RecordingCallbacks callbacks)
         {
-            var device = Connect<IDeviceService>(service, callbacks);
+            var device = service.Connect<IDeviceService>(callbacks);
             Assert.Equal(Version, device.Connect(SerialNumber, Version).SoftwareVersion);
             var token = device.JwtTokenRequest(SerialNumber, -1, null, null);
             Assert.True(device.JwtTokenAuthenticate(token));
@@ -170,7 +148,7 @@ namespace ServiceTests
                 // The device's end of the channel goes away. Mono's server sees it when it next sends the device a command,
                 // which fails and closes the channel.
                 ((ICommunicationObject)device).Abort();
-                var admin = Connect<IDeviceService>(service, new RecordingCallbacks());
+                var admin = service.Connect<IDeviceService>(new RecordingCallbacks());
                 Assert.Equal(AuthenticationResult.Success, admin.AdminLogIn("ada", "Secret#1", null));
                 System.Threading.Tasks.Task.Run(() => admin.DeviceFileTransferRequest(new WcfFileTransferRequest { Type = FileTypes.DeviceLog, TypeIndex = 1 }, row.InventoryLocationId));
                 Assert.True(Offline(service, row.ToolId.Value, true));
@@ -184,7 +162,7 @@ namespace ServiceTests
             {
                 AdminWithDevice(service, new RecordingCallbacks(), out _);
 
-                var device = Connect<IDeviceService>(service, new RecordingCallbacks());
+                var device = service.Connect<IDeviceService>(new RecordingCallbacks());
                 var info = device.Connect(SerialNumber, Version);
                 Assert.Equal(Version, info.SoftwareVersion);
                 Assert.Equal(service.Preferences.ServiceStreamingPort, info.StreamingPort);
@@ -203,19 +181,19 @@ namespace ServiceTests
 
                 // The stored token lets the device in again; a token request without credentials is then refused.
                 var again = Requests(service);
-                Assert.Equal(ConditionCodes.ValidationRequired, Refusal(() => again.GetServiceInfo()));
-                Assert.Equal(ConditionCodes.InvalidToken, Refusal(() => again.TokenConnect(token, "ZEAAW002", Version)));
-                Assert.Equal(ConditionCodes.TokenAlreadyExists, Refusal(() => again.JwtTokenRequest(SerialNumber, -1, null, null)));
-                var reconnected = Connect<IDeviceService>(service, new RecordingCallbacks());
+                Assert.Equal(ConditionCodes.ValidationRequired, AdminReadTests.Refusal(() => again.GetServiceInfo()));
+                Assert.Equal(ConditionCodes.InvalidToken, AdminReadTests.Refusal(() => again.TokenConnect(token, "ZEAAW002", Version)));
+                Assert.Equal(ConditionCodes.TokenAlreadyExists, AdminReadTests.Refusal(() => again.JwtTokenRequest(SerialNumber, -1, null, null)));
+                var reconnected = service.Connect<IDeviceService>(new RecordingCallbacks());
                 Assert.Equal(Version, reconnected.TokenConnect(token, SerialNumber, Version).SoftwareVersion);
                 Assert.Equal(service.Preferences.ServicePort, reconnected.GetServiceInfo().Port);
 
                 // A device the service does not know gets the version, then no token and no connection.
                 var unknown = Requests(service);
                 Assert.Equal(Version, device.Connect("ZEAAW002", Version).SoftwareVersion);
-                Assert.Equal(ConditionCodes.DeviceNotFound, Refusal(() => unknown.JwtTokenRequest("ZEAAW002", -1, null, null)));
-                Assert.Equal(ConditionCodes.InvalidToken, Refusal(() => unknown.TokenConnect("not a token", "ZEAAW002", Version)));
-                Assert.Equal(ConditionCodes.ValidationRequired, Refusal(() => unknown.GetServiceInfo()));
+                Assert.Equal(ConditionCodes.DeviceNotFound, AdminReadTests.Refusal(() => unknown.JwtTokenRequest("ZEAAW002", -1, null, null)));
+                Assert.Equal(ConditionCodes.InvalidToken, AdminReadTests.Refusal(() => unknown.TokenConnect("not a token", "ZEAAW002", Version)));
+                Assert.Equal(ConditionCodes.ValidationRequired, AdminReadTests.Refusal(() => unknown.GetServiceInfo()));
             }
         }
 
@@ -228,10 +206,10 @@ namespace ServiceTests
                 var joining = Requests(service);
                 int credentials = (int)AuthenticationCredentialTypes.UserNamePassword;
 
-                Assert.Equal(ConditionCodes.InvalidParameters, Refusal(() => joining.JoinServiceStart("ZEAAW002", Version, credentials, "ada", "wrong")));
-                Assert.Equal(ConditionCodes.LicenseNotFound, Refusal(() => joining.JoinServiceStart("ZEAAW002", Version, credentials, "ada", "Secret#1")));
-                Assert.Equal(ConditionCodes.LicenseNotFound, Refusal(() => joining.JoinServiceStart(SerialNumber, Version, credentials, "ada", "Secret#1")));
-                Assert.Equal(ConditionCodes.ValidationRequired, Refusal(() => joining.JoinServiceMerge(false)));
+                Assert.Equal(ConditionCodes.InvalidParameters, AdminReadTests.Refusal(() => joining.JoinServiceStart("ZEAAW002", Version, credentials, "ada", "wrong")));
+                Assert.Equal(ConditionCodes.LicenseNotFound, AdminReadTests.Refusal(() => joining.JoinServiceStart("ZEAAW002", Version, credentials, "ada", "Secret#1")));
+                Assert.Equal(ConditionCodes.LicenseNotFound, AdminReadTests.Refusal(() => joining.JoinServiceStart(SerialNumber, Version, credentials, "ada", "Secret#1")));
+                Assert.Equal(ConditionCodes.ValidationRequired, AdminReadTests.Refusal(() => joining.JoinServiceMerge(false)));
                 using (var conn = service.OpenDatabase())
                 {
                     Assert.Null(new WcfDeviceGetter(conn).GetByPrimaryKey("ZEAAW002"));
@@ -263,7 +241,7 @@ namespace ServiceTests
                 }
                 int location = row.InventoryLocationId, tool = row.ToolId.Value;
                 var watcherCallbacks = new RecordingCallbacks();
-                var watcher = Connect<IDeviceService>(service, watcherCallbacks);
+                var watcher = service.Connect<IDeviceService>(watcherCallbacks);
                 Assert.Equal(AuthenticationResult.Success, watcher.AdminLogIn("ada", "Secret#1", null));
 
                 device.ReportEventLog(new List<WcfEventLog> { new WcfEventLog { EventTime = DateTime.UtcNow, Action = LogActions.AttachmentAdded, ToolId = tool, LocationSourceID = location, EmployeeId = 1, WorkOrder = "WO-7" } });
@@ -314,13 +292,13 @@ namespace ServiceTests
                 AdminWithDevice(service, new RecordingCallbacks(), out _);
                 var device = Requests(service);
                 var log = new List<WcfEventLog> { new WcfEventLog { EventTime = DateTime.UtcNow, Action = LogActions.AttachmentAdded, WorkOrder = "WO-8" } };
-                Assert.Equal(ConditionCodes.ValidationRequired, Refusal(() => device.ReportEventLog(log)));
+                Assert.Equal(ConditionCodes.ValidationRequired, AdminReadTests.Refusal(() => device.ReportEventLog(log)));
 
                 var token = device.JwtTokenRequest(SerialNumber, -1, null, null);
                 Assert.True(device.JwtTokenAuthenticate(token));
                 device.TokenConnect(token, SerialNumber, Version);
-                Assert.Equal(ConditionCodes.InvalidData, Refusal(() => device.SyncDeviceDrawer(new WcfDeviceDrawerSyncInfo { DeviceLocationID = 1, Drawer = 1, PocketInfo = new List<WcfPocketSyncData>() }, 1)));
-                Assert.Equal(ConditionCodes.ValidationRequired, Refusal(() => device.JoinServiceMerge(false)));
+                Assert.Equal(ConditionCodes.InvalidData, AdminReadTests.Refusal(() => device.SyncDeviceDrawer(new WcfDeviceDrawerSyncInfo { DeviceLocationID = 1, Drawer = 1, PocketInfo = new List<WcfPocketSyncData>() }, 1)));
+                Assert.Equal(ConditionCodes.ValidationRequired, AdminReadTests.Refusal(() => device.JoinServiceMerge(false)));
                 Assert.Null(Scalar(service, "SELECT WorkOrder FROM EventLog WHERE WorkOrder = 'WO-8'"));
             }
         }
@@ -349,7 +327,7 @@ namespace ServiceTests
                 Assert.Empty(PendingUpdates(service));
 
                 // Another admin renames the cabinet while the device is away: the change waits for the device.
-                var admin = Connect<IDeviceService>(service, new RecordingCallbacks());
+                var admin = service.Connect<IDeviceService>(new RecordingCallbacks());
                 Assert.Equal(AuthenticationResult.Success, admin.AdminLogIn("ada", "Secret#1", null));
                 cabinet.Name = "Cabinet 7";
                 admin.LocationUpdates(new List<WcfLocationUpdate> { new WcfLocationUpdate { Location = cabinet } });
@@ -359,7 +337,7 @@ namespace ServiceTests
 
                 // The device connects, is handed the change by callback and answers it; the queued row is then cleared.
                 var callbacks = new RecordingCallbacks();
-                var device = Connect<IDeviceReplying>(service, callbacks);
+                var device = service.Connect<IDeviceReplying>(callbacks);
                 var token = device.JwtTokenRequest(SerialNumber, -1, null, null);
                 Assert.True(device.JwtTokenAuthenticate(token));
                 device.TokenConnect(token, SerialNumber, Version);

@@ -82,13 +82,7 @@ namespace ServiceTests
             host.AddServiceEndpoint(typeof(IDeviceRegistration), binding, address);
             try
             {
-                DalFactory.SQLEngine = DalFactory.SQLEngineType.SQLite;
-                Directory.CreateDirectory(ProgramDataFixture.Folder);
-                File.WriteAllBytes(path, new byte[0]);
-                var connectionString = DalFactory.CreateSqliteFileDatabaseConnectionString("Service");
-                connectionString["Data Source"] = path;
-                connectionString["Enlist"] = false;
-                new DbUpdater(connectionString, false).DbUpdate();
+                var connectionString = ProgramDataFixture.SqliteServiceDatabase(path);
                 Registration.ConnectionString = connectionString;
 
                 host.Open();

@@ -25,13 +25,7 @@ namespace ServiceTests.ToolControlService
             var path = Path.Combine(ProgramDataFixture.Folder, "report-" + Guid.NewGuid().ToString("N") + ".db");
             try
             {
-                DalFactory.SQLEngine = DalFactory.SQLEngineType.SQLite;
-                Directory.CreateDirectory(ProgramDataFixture.Folder);
-                File.WriteAllBytes(path, new byte[0]);
-                var connectionString = DalFactory.CreateSqliteFileDatabaseConnectionString("Service");
-                connectionString["Data Source"] = path;
-                connectionString["Enlist"] = false;
-                new DbUpdater(connectionString, false).DbUpdate();
+                var connectionString = ProgramDataFixture.SqliteServiceDatabase(path);
 
                 using (var conn = DalFactory.GetDbConnection(connectionString))
                 {

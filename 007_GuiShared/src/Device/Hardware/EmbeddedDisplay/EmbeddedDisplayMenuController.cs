@@ -39,8 +39,6 @@ namespace GuiShared.Device.Hardware.EmbeddedDisplay
 
         protected readonly string[] mDisplayStrings;
 
-        private readonly Common.Timers.OneShotTimer mTimeoutTimer;
-
         #endregion
 
         #region ctors/intializers
@@ -62,14 +60,6 @@ namespace GuiShared.Device.Hardware.EmbeddedDisplay
             }
 
             mMenuCancelCommand = menuCancelCommand;
-
-            // With overrideTimeoutSeconds the menu cancels itself after that many seconds without
-            // a button press; null leaves it without a timeout of its own.
-            if (overrideTimeoutSeconds > 0)
-            {
-                mTimeoutTimer = new Common.Timers.OneShotTimer(() => mMenuCancelCommand?.Execute(null), overrideTimeoutSeconds.Value * 1000);
-                mTimeoutTimer.Start();
-            }
 
             // With no display, or fewer than 2 lines, nothing is registered and mDisplayStrings
             // stays null, so UpdateTopLine would fail.
@@ -135,7 +125,6 @@ namespace GuiShared.Device.Hardware.EmbeddedDisplay
 
         public virtual void Dispose()
         {
-            mTimeoutTimer?.Dispose();
             mInfo.EventManager.GetEvent<Events.LogInCompleteEvent>().Unsubscribe(OnLogInComplete);
 
             if (mDisplayRegistration != null)
@@ -238,7 +227,6 @@ namespace GuiShared.Device.Hardware.EmbeddedDisplay
         public virtual bool OnButtonPressed(EmbeddedDisplayButtons button)
         {
             bool consumed = false;
-            mTimeoutTimer?.Reset();
             // A parent that overrides button presses gets the first chance at every press, and a
             // press it consumes never reaches this menu.
             if (mParentController?.OverridesButtonPress ?? false)
