@@ -32,7 +32,7 @@ run_test() {
         tests/ServiceTests/bin/Release/net48/ServiceTests.dll -noshadow -parallel none -method "*.$1"
 }
 failed=0
-for test in $(grep -rh -A3 '\[Fact' tests/ServiceTests --include=*.cs | sed -n 's/^ *public [a-zA-Z ]* \([A-Za-z0-9_]*\)().*/\1/p'); do
+for test in $(grep -rh -A4 '\[\(Fact\|Theory\)' tests/ServiceTests --include=*.cs | sed -n 's/^ *public [a-zA-Z ]* \([A-Za-z0-9_]*\)(.*/\1/p'); do
     run_test "$test" || run_test "$test" || failed=1
 done
 exit $failed

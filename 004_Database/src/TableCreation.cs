@@ -89,7 +89,7 @@ namespace Database
         /// <summary>
         /// Fills the rows every database needs: event-log action texts, one Profiles column per
         /// permission and the default status types. The service database also gets the root
-        /// location and the protected profiles.
+        /// location, the protected profiles and the service parameters' defaults.
         /// </summary>
         public void DefaultTableInitialization(bool isServiceDb)
         {
@@ -106,6 +106,7 @@ namespace Database
                 if (isServiceDb)
                 {
                     ProfilesTableFiller.InitializeDefaultProfiles(mDbConnection, true, logs);
+                    new ServiceParametersDb(mDbConnection).ValidateServiceParameters();
                 }
             }
             finally

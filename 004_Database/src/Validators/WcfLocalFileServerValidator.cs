@@ -59,10 +59,12 @@ namespace Database.Validators
 
                 // A path with characters no path may hold is invalid.
                 if (lfs.ServerPath.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0)
-                result.Add(new ToolControlSystem.ValidationError(lfs.Id,
-                    ToolControlSystem.Enums.ValidationErrorTypes.Invalid,
-                    ToolControlSystem.Enums.FieldTypes.FolderPath,
-                    lfs.ServerPath, "to do : validate path"));
+                {
+                    result.Add(new ToolControlSystem.ValidationError(lfs.Id,
+                        ToolControlSystem.Enums.ValidationErrorTypes.Invalid,
+                        ToolControlSystem.Enums.FieldTypes.FolderPath,
+                        lfs.ServerPath, "to do : validate path"));
+                }
             }
 
             return result;

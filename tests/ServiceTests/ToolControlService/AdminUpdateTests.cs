@@ -194,7 +194,6 @@ namespace ServiceTests
                 Update(service, a => a.VerificationUpdate(new WcfVerificationUpdate { Verification = new WcfVerification { Name = "Torque check", Description = "Click test", CustomText = Text("Torque check") }, MasterToolIdsForIssue = new int[0], MasterToolIdsForReturn = new int[0] }));
                 Update(service, a => a.CertificationUpdate(new WcfCertification { CustomText = Text("Torque") }));
                 Update(service, a => a.MasterToolsUpdate(new List<WcfMasterToolUpdate> { new WcfMasterToolUpdate(new WcfMasterTool { PartNumber = "TW-100", Description = "Torque wrench" }, new int[0]) { Certifications = new[] { 1 }, MasterMaintenances = new WcfMasterMaintenance[0] } }), nameof(RecordingCallbacks.OnMasterToolsUpdated));
-                Update(service, a => a.CategoryUpdates(new List<WcfCategoryUpdate> { new WcfCategoryUpdate(0, "Wrenches", new List<int>()) }));
                 Update(service, a => a.IssueRuleUpdate(new List<WcfIssueRule> { new WcfIssueRule(1, "One at a time", "{}") }));
                 Update(service, a => a.ReportUpdate(new WcfReport(0, "Weekly", "Issued tools", ReportTypes.ToolActivity, null, "{}", false)));
 

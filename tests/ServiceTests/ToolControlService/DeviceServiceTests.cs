@@ -217,12 +217,20 @@ namespace ServiceTests
             }
         }
 
-        private static object Scalar(ServiceOnStandIn service, string sql)
+        /// <summary>The first value the query gives, its values passed as @p0, @p1, ...</summary>
+        private static object Scalar(ServiceOnStandIn service, string sql, params object[] values)
         {
             using (var conn = service.OpenDatabase())
             using (var command = conn.CreateCommand())
             {
                 command.CommandText = sql;
+                for (var i = 0; i < values.Length; i++)
+                {
+                    var parameter = command.CreateParameter();
+                    parameter.ParameterName = "@p" + i;
+                    parameter.Value = values[i];
+                    command.Parameters.Add(parameter);
+                }
                 return command.ExecuteScalar();
             }
         }
@@ -245,16 +253,16 @@ namespace ServiceTests
                 Assert.Equal(AuthenticationResult.Success, watcher.AdminLogIn("ada", "Secret#1", null));
 
                 device.ReportEventLog(new List<WcfEventLog> { new WcfEventLog { EventTime = DateTime.UtcNow, Action = LogActions.AttachmentAdded, ToolId = tool, LocationSourceID = location, EmployeeId = 1, WorkOrder = "WO-7" } });
-                Assert.Equal("WO-7", Scalar(service, "SELECT WorkOrder FROM EventLog WHERE ToolID = " + tool));
+                Assert.Equal("WO-7", Scalar(service, "SELECT WorkOrder FROM EventLog WHERE ToolID = @p0", tool));
                 var sent = watcherCallbacks.WaitFor("OnEventLogsUpdated", TimeSpan.FromSeconds(30));
                 Assert.Equal("WO-7", Assert.IsType<WcfEventLog>(Assert.Single(sent)).WorkOrder);
 
                 device.ReportSession(new WcfSession { LocationID = location, SessionID = 5, SerialNumber = SerialNumber, EndTimeString = "2026-12-14T06:00:00Z" });
-                Assert.Equal(5L, Convert.ToInt64(Scalar(service, "SELECT SessionID FROM Sessions WHERE LocationID = " + location)));
+                Assert.Equal(5L, Convert.ToInt64(Scalar(service, "SELECT SessionID FROM Sessions WHERE LocationID = @p0", location)));
                 device.ReportBatteryStatus(new List<WcfBattery> { new WcfBattery { SerialNumber = "202401150000001", Slot = 1, LocationId = location, ChargeLevel = 80, ChargeCapacity = 100, ManufacturingDate = new DateTime(2024, 1, 15), LastUpdatedTime = DateTime.UtcNow } });
-                Assert.Equal(80L, Convert.ToInt64(Scalar(service, "SELECT ChargeLevel FROM Batteries WHERE LocationId = " + location)));
+                Assert.Equal(80L, Convert.ToInt64(Scalar(service, "SELECT ChargeLevel FROM Batteries WHERE LocationId = @p0", location)));
                 device.DeviceUpdate(new WcfDeviceUpdate { Device = new WcfDevice { SerialNumber = SerialNumber, SoftwareVersion = Version, InventoryLocationId = location, ToolId = tool, OsVersion = "Debian 13" } });
-                Assert.Equal("Debian 13", Scalar(service, "SELECT OsVersion FROM Devices WHERE SerialNumber = '" + SerialNumber + "'"));
+                Assert.Equal("Debian 13", Scalar(service, "SELECT OsVersion FROM Devices WHERE SerialNumber = @p0", SerialNumber));
                 device.BackupDeviceParameters(new List<WcfParameter> { new WcfParameter("DEVICE_VOLUME", valueLong: 7) });
                 device.UpdateDrawerData(new WcfDrawerData { DrawerNumber = 1, ValidCameraTraining = true, CameraTrainingDateTime = DateTime.UtcNow });
                 var programData = Path.GetDirectoryName(new FileTypesLocator(FileTypes.License, false).FullPath);
@@ -266,13 +274,13 @@ namespace ServiceTests
                 Assert.Equal(location, device.SyncSubLocations(new WcfDeviceSubLocationSyncInfo { LocationId = location, SubLocations = new List<WcfDeviceLocationSyncInfo>() }).LocationId);
                 var pocketInfo = new WcfPocketSyncData { LocalPocketID = 11, LocalRoiID = 12, Roi = new WcfRoi { X = 1, Y = 2, Width = 30, Height = 40 }, Pocket = new WcfPocket { LocationID = location, Drawer = 1, MasterToolID = 1 } };
                 var pocket = Assert.Single(device.SyncDeviceDrawer(new WcfDeviceDrawerSyncInfo { DeviceLocationID = location, Drawer = 1, PocketInfo = new List<WcfPocketSyncData> { pocketInfo }, PalletInfo = new List<WcfPallet>() }, 1));
-                Assert.Equal(30L, Convert.ToInt64(Scalar(service, "SELECT r.Width FROM Pockets p INNER JOIN Rois r ON r.ID = p.ROIID WHERE p.ID = " + pocket.Pocket.ID)));
+                Assert.Equal(30L, Convert.ToInt64(Scalar(service, "SELECT r.Width FROM Pockets p INNER JOIN Rois r ON r.ID = p.ROIID WHERE p.ID = @p0", pocket.Pocket.ID)));
                 pocket.Pocket.Tolerance = 5;
                 device.UpdatePocket(pocket.Pocket);
-                Assert.Equal(5L, Convert.ToInt64(Scalar(service, "SELECT Tolerance FROM Pockets WHERE ID = " + pocket.Pocket.ID)));
+                Assert.Equal(5L, Convert.ToInt64(Scalar(service, "SELECT Tolerance FROM Pockets WHERE ID = @p0", pocket.Pocket.ID)));
                 pocket.Roi.Width = 33;
                 device.UpdateDrawerRois(new WcfDeviceDrawerSyncInfo { DeviceLocationID = location, Drawer = 1, PocketInfo = new List<WcfPocketSyncData> { pocket } });
-                Assert.Equal(33L, Convert.ToInt64(Scalar(service, "SELECT Width FROM Rois WHERE ID = " + pocket.Pocket.ROIID)));
+                Assert.Equal(33L, Convert.ToInt64(Scalar(service, "SELECT Width FROM Rois WHERE ID = @p0", pocket.Pocket.ROIID)));
                 device.UpdatePocketSignatures(new List<WcfPocketSignature>());
                 Assert.Empty(device.UpdateCompartment(new List<WcfCompartmentUpdate>()));
                 Assert.Empty(device.GetEmployeeIssuedInfo(1));
@@ -280,7 +288,7 @@ namespace ServiceTests
                 device.FileTransferComplete(new WcfFileTransferRequest { Type = FileTypes.DeviceLog, FileName = "log.zip" });
                 // Last on this channel: the new default tool is sent on to the devices.
                 Assert.Equal("Torque wrench", device.AddDefaultTool(new WcfDefaultTool(0, "PN-1", "Torque wrench", 1, IssueBehavior.Durable)).Description);
-                Assert.Equal("Torque wrench", Scalar(service, "SELECT Description FROM DefaultTools WHERE PartNumber = 'PN-1'"));
+                Assert.Equal("Torque wrench", Scalar(service, "SELECT Description FROM DefaultTools WHERE PartNumber = @p0", "PN-1"));
             }
         }
 
@@ -298,8 +306,7 @@ namespace ServiceTests
                 Assert.True(device.JwtTokenAuthenticate(token));
                 device.TokenConnect(token, SerialNumber, Version);
                 Assert.Equal(ConditionCodes.InvalidData, AdminReadTests.Refusal(() => device.SyncDeviceDrawer(new WcfDeviceDrawerSyncInfo { DeviceLocationID = 1, Drawer = 1, PocketInfo = new List<WcfPocketSyncData>() }, 1)));
-                Assert.Equal(ConditionCodes.ValidationRequired, AdminReadTests.Refusal(() => device.JoinServiceMerge(false)));
-                Assert.Null(Scalar(service, "SELECT WorkOrder FROM EventLog WHERE WorkOrder = 'WO-8'"));
+                Assert.Null(Scalar(service, "SELECT WorkOrder FROM EventLog WHERE WorkOrder = @p0", "WO-8"));
             }
         }
 

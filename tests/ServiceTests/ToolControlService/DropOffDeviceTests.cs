@@ -98,7 +98,10 @@ namespace ServiceTests
 
                 // Logged out: the operations that need the employee are refused.
                 device.LogOut();
-                Assert.ThrowsAny<Exception>(() => device.TrackingBagPickupListGet());
+                Assert.ThrowsAny<TimeoutException>(() => device.TrackingBagPickupListGet());
+                var refusal = service.Faults.WaitFor(TimeSpan.FromSeconds(5)).Condition;
+                Assert.Equal(ConditionCodes.ValidationRequired, refusal.Condition);
+                Assert.Equal(ConditionLocations.TrackingBagPickupListGet, refusal.Location);
             }
         }
     }

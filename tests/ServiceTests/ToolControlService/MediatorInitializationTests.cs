@@ -2,13 +2,15 @@ using System.IO;
 using System.Linq;
 using Common;
 using Database;
+using Database.Update;
+using ToolControlSystem.Enums;
 using Xunit;
 
 namespace ServiceTests
 {
     /// <summary>
     /// The real Mediator starts on the SQL Server stand-in: its initialization creates the service database's tables,
-    /// then runs the rest of InitializeLongRunning with no SqlException; updating the database again adds nothing.
+    /// and the service parameters, then runs the rest of InitializeLongRunning with no SqlException; updating the database again adds nothing.
     /// </summary>
     [Collection(ProgramDataCollection.Name)]
     public class MediatorInitializationTests
@@ -31,6 +33,12 @@ namespace ServiceTests
                 Assert.Contains("System initialization complete", log);
                 Assert.Contains("Database tables updated (0 tables or columns added)", log);
                 Assert.DoesNotContain("SqlException", log);
+                // The service's own start stores the service parameters that a log-in reads.
+                using (var conn = DalFactory.GetDbConnection(mediator.DbConnectionString))
+                {
+                    conn.Open();
+                    Assert.Equal((int)AuthenticationMode.OFF, new ServiceParametersDb(conn).Get(ParameterNamesService.AUTHENTICATION_MODE).ValueLong);
+                }
             }
             finally
             {

@@ -22,7 +22,7 @@ namespace ServiceTests
     /// A tool issued to a location from another client, queued as ToolsInProcessServiceUpdater
     /// queues it, reaches the device's channel (registered over NetTcp as
     /// Mediator.RegisterDeviceChannel registers it) through DeviceCallbackRetriever. The queue is
-    /// a SQLite database made by DbUpdater: the service's SQL Server is not here.
+    /// a SQLite database made by DbUpdater.
     /// </summary>
     [Collection(ProgramDataCollection.Name)]
     public class RemoteIssueCallbackTests

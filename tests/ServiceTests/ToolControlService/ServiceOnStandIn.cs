@@ -35,11 +35,6 @@ namespace ServiceTests
             Preferences = StandInDatabase.Preferences(name);
             Mediator = StandInDatabase.StartMediator(Preferences);
             SystemService.mMediator = Mediator;
-            using (var conn = OpenDatabase())
-            {
-                // The service parameters with their defaults, which Service_Config stores in a new database.
-                new ServiceParametersDb(conn).ValidateServiceParameters();
-            }
 
             mHost = new ServiceHost(typeof(SystemService));
             mHost.AddServiceEndpoint(typeof(IDeviceService), Binding(), Address);

@@ -13,7 +13,7 @@ namespace ServiceTests.ToolControlService
 {
     /// <summary>
     /// A scheduled standard report is built as ScheduledReportQueue builds it: request, factory by
-    /// type, headers, rows. Run on a SQLite database made by DbUpdater (no SQL Server here).
+    /// type, headers, rows. Run on a SQLite database made by DbUpdater.
     /// </summary>
     [Collection(ProgramDataCollection.Name)]
     public class ToolActivityReportTests
