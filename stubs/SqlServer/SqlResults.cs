@@ -54,6 +54,5 @@ namespace SqlServerStandIn
         public string Name;
         public SqlColumnType Type;
         public object Value;
-        public bool IsOutput;
     }
 }

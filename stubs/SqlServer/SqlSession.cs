@@ -191,16 +191,12 @@ namespace SqlServerStandIn
                 Declare(t, state);
             else if (first.Is("SET"))
                 Set(t, state);
-            else if (first.Is("BEGIN") || first.Is("COMMIT") || first.Is("ROLLBACK") || first.Is("SAVE"))
+            else if (first.Is("BEGIN") || first.Is("COMMIT") || first.Is("ROLLBACK"))
                 TransactionStatement(t);
             else if (first.Is("EXEC") || first.Is("EXECUTE"))
                 Exec(t, state, results);
-            else if (first.Is("PRINT"))
-                return;
             else if (first.Is("USE") && t.Count > 1)
                 ChangeDatabase(t[1].Text);
-            else if (first.Is("TRUNCATE") && t.Count > 2)
-                Plain(TSqlToken.Tokenize("DELETE FROM " + t[2].Render()), state, new List<StatementResult>());
             else if (first.Is("SELECT") && t.Count > 2 && t[1].Kind == TSqlTokenKind.Variable && t[2].IsSymbol("=")
                      && !state.TableVariables.Contains(t[1].Text))
                 SelectAssign(t, state);
@@ -227,7 +223,7 @@ namespace SqlServerStandIn
                         new TSqlToken(TSqlTokenKind.Word, "CREATE"), new TSqlToken(TSqlTokenKind.Word, "TABLE"), new TSqlToken(TSqlTokenKind.Word, name, true)
                     };
                     create.AddRange(part.GetRange(k + 1, part.Count - k - 1));
-                    Run(TSqlTranslator.Rewrite(create, state.Context), state, false);
+                    Run(TSqlTranslator.Rewrite(create, state.Context), state);
                     continue;
                 }
                 if (TSqlTranslator.IsStringType(part[k].Text))
@@ -338,7 +334,7 @@ namespace SqlServerStandIn
                 results.Add(new StatementResult { ResultSet = set, RowsAffected = set.Rows.Count });
                 return;
             }
-            int count = Run(rewritten, state, modifies);
+            int count = Run(rewritten, state);
             if (modifies)
             {
                 mRowCount = count;
@@ -409,7 +405,7 @@ namespace SqlServerStandIn
 
             const string src = "\"#__merge_source\"";
             TryNonQuery("DROP TABLE IF EXISTS temp." + src);
-            Run(TSqlTranslator.Rewrite(Tokens("CREATE TEMP TABLE " + src + " AS", source), state.Context), state, false);
+            Run(TSqlTranslator.Rewrite(Tokens("CREATE TEMP TABLE " + src + " AS", source), state.Context), state);
             var outputRows = new List<object[]>();
             int changed = 0;
             // one statement on SQL Server: all of it or none
@@ -432,7 +428,7 @@ namespace SqlServerStandIn
                     var action = clause.Value.action;
                     if (action[0].Is("DELETE"))
                     {
-                        Run(Tokens("DELETE FROM " + target + " WHERE rowid = " + pair[0]), state, true);
+                        Run(Tokens("DELETE FROM " + target + " WHERE rowid = " + pair[0]), state);
                         changed++;
                         AddOutput(output, before, null, outputRows, state);
                         continue;
@@ -443,7 +439,7 @@ namespace SqlServerStandIn
                         update = Join(update, Tokens("FROM"), sourceAs, Tokens("WHERE " + sourceAlias + ".rowid = " + pair[1] + " AND " + targetAlias + ".rowid = " + pair[0]));
                     else
                         update = Join(update, Tokens("WHERE " + targetAlias + ".rowid = " + pair[0]));
-                    Run(TSqlTranslator.Rewrite(update, state.Context), state, true);
+                    Run(TSqlTranslator.Rewrite(update, state.Context), state);
                     changed++;
                     AddOutput(output, before, RowById(target, pair[0]), outputRows, state);
                 }
@@ -458,7 +454,7 @@ namespace SqlServerStandIn
                     int values = TSqlTranslator.IndexOfTop(action, 0, "VALUES");
                     var insert = Join(Tokens("INSERT INTO"), targetTokens, action.GetRange(1, values - 1), Tokens("SELECT"),
                         action.GetRange(values + 2, action.Count - values - 3), Tokens("FROM"), sourceAs, Tokens("WHERE " + sourceAlias + ".rowid = " + row[0]));
-                    Run(TSqlTranslator.Rewrite(insert, state.Context), state, true);
+                    Run(TSqlTranslator.Rewrite(insert, state.Context), state);
                     changed++;
                     AddOutput(output, null, RowById(target, Scalar(Tokens("SELECT last_insert_rowid()"), state)), outputRows, state);
                 }
@@ -573,7 +569,7 @@ namespace SqlServerStandIn
             return command;
         }
 
-        private int Run(List<TSqlToken> tokens, BatchState state, bool modifies)
+        private int Run(List<TSqlToken> tokens, BatchState state)
         {
             using (var command = Command(tokens, state))
             {
@@ -729,11 +725,11 @@ namespace SqlServerStandIn
                 }
             }
             if (state.Context.SystemViews.Count == 0) return;
-            var tables = new List<(string name, string sql)>();
-            using (var command = new SQLiteCommand("SELECT name, sql FROM main.sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%'", mConnection))
+            var tables = new List<string>();
+            using (var command = new SQLiteCommand("SELECT name FROM main.sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%'", mConnection))
             using (var reader = command.ExecuteReader())
                 while (reader.Read())
-                    tables.Add((reader.GetString(0), reader.IsDBNull(1) ? "" : reader.GetString(1)));
+                    tables.Add(reader.GetString(0));
             foreach (var view in state.Context.SystemViews)
             {
                 var name = "temp.\"" + TSqlTranslator.SystemViewTable(view) + "\"";
@@ -742,31 +738,13 @@ namespace SqlServerStandIn
                 switch (view)
                 {
                     case "INFORMATION_SCHEMA.TABLES":
-                    case "SYS.TABLES":
-                        NonQuery($"CREATE TABLE {name} (TABLE_CATALOG nvarchar(128), TABLE_SCHEMA nvarchar(128), TABLE_NAME nvarchar(128) COLLATE NOCASE, TABLE_TYPE varchar(10), name nvarchar(128) COLLATE NOCASE)");
-                        rows.AddRange(tables.Select(x => new object[] { Database, "dbo", x.name, "BASE TABLE", x.name }));
+                        NonQuery($"CREATE TABLE {name} (TABLE_CATALOG nvarchar(128), TABLE_SCHEMA nvarchar(128), TABLE_NAME nvarchar(128) COLLATE NOCASE, TABLE_TYPE varchar(10))");
+                        rows.AddRange(tables.Select(x => new object[] { Database, "dbo", x, "BASE TABLE" }));
                         break;
                     case "INFORMATION_SCHEMA.COLUMNS":
                         NonQuery($"CREATE TABLE {name} (TABLE_CATALOG nvarchar(128), TABLE_SCHEMA nvarchar(128), TABLE_NAME nvarchar(128) COLLATE NOCASE, COLUMN_NAME nvarchar(128) COLLATE NOCASE, ORDINAL_POSITION int, IS_NULLABLE varchar(3), DATA_TYPE nvarchar(128))");
                         foreach (var table in tables)
-                            rows.AddRange(TableInfo(table.name).Select((c, i) => new object[] { Database, "dbo", table.name, c.name, i + 1, c.notNull ? "NO" : "YES", Regex.Replace(c.type, @"\(.*", "") }));
-                        break;
-                    case "INFORMATION_SCHEMA.TABLE_CONSTRAINTS":
-                        NonQuery($"CREATE TABLE {name} (CONSTRAINT_CATALOG nvarchar(128), CONSTRAINT_SCHEMA nvarchar(128), CONSTRAINT_NAME nvarchar(128) COLLATE NOCASE, TABLE_NAME nvarchar(128) COLLATE NOCASE, CONSTRAINT_TYPE varchar(11))");
-                        foreach (var table in tables)
-                        {
-                            if (Regex.IsMatch(table.sql, @"PRIMARY\s+KEY", RegexOptions.IgnoreCase))
-                                rows.Add(new object[] { Database, "dbo", "PK_" + table.name, table.name, "PRIMARY KEY" });
-                            foreach (Match match in Regex.Matches(table.sql, @"CONSTRAINT\s+""?(\w+)""?\s+(UNIQUE|FOREIGN|CHECK)", RegexOptions.IgnoreCase))
-                                rows.Add(new object[] { Database, "dbo", match.Groups[1].Value, table.name, match.Groups[2].Value.ToUpperInvariant() });
-                        }
-                        break;
-                    case "SYS.INDEXES":
-                        NonQuery($"CREATE TABLE {name} (name nvarchar(128) COLLATE NOCASE, object_id int, index_id int)");
-                        using (var command = new SQLiteCommand("SELECT name, tbl_name FROM main.sqlite_master WHERE type = 'index'", mConnection))
-                        using (var reader = command.ExecuteReader())
-                            while (reader.Read())
-                                rows.Add(new object[] { reader.GetString(0), tables.FindIndex(x => x.name == reader.GetString(1)) + 1, 2 });
+                            rows.AddRange(TableInfo(table).Select((c, i) => new object[] { Database, "dbo", table, c.name, i + 1, c.notNull ? "NO" : "YES", Regex.Replace(c.type, @"\(.*", "") }));
                         break;
                     default:
                         throw Error(208, $"Invalid object name '{view}'.");
@@ -829,7 +807,7 @@ namespace SqlServerStandIn
             catch (Exception ex)
             {
                 if (own) TryNonQuery("ROLLBACK");
-                // as SQL Server numbers it (547 for a foreign key the bulk copy checks, 2627 for a duplicate key)
+                // as SQL Server numbers it (2627 for a duplicate key)
                 var error = ToSqlServerError(ex);
                 throw Error(error.Number, error.Message);
             }
@@ -1015,8 +993,6 @@ namespace SqlServerStandIn
                 return new SqlServerError { Number = 2705, Message = $"Column names in each table must be unique. Column name '{m.Groups[1].Value}' is specified more than once." };
             if ((m = Regex.Match(message, @"NOT NULL constraint failed: (\w+)\.(\w+)")).Success)
                 return new SqlServerError { Number = 515, Message = $"Cannot insert the value NULL into column '{m.Groups[2].Value}', table '{m.Groups[1].Value}'; column does not allow nulls." };
-            if (message.Contains("FOREIGN KEY constraint failed"))
-                return new SqlServerError { Number = 547, Message = "The statement conflicted with a FOREIGN KEY constraint." };
             if (message.Contains("database is locked") || message.Contains("database table is locked"))
                 return new SqlServerError { Number = 1205, Class = 13, Message = "Transaction was deadlocked on lock resources with another process and has been chosen as the deadlock victim. Rerun the transaction." };
             if ((m = Regex.Match(message, @"near ""([^""]*)"": syntax error")).Success)

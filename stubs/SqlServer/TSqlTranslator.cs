@@ -13,13 +13,11 @@ namespace SqlServerStandIn
     {
         public const string DateTimeFormat = "yyyy-MM-dd HH:mm:ss.fff";
         private const string UtcNow = "strftime('%Y-%m-%d %H:%M:%f','now')";
-        private const string LocalNow = "strftime('%Y-%m-%d %H:%M:%f','now','localtime')";
-        private const string NewGuid = "(SELECT lower(substr(h,1,8)||'-'||substr(h,9,4)||'-'||substr(h,13,4)||'-'||substr(h,17,4)||'-'||substr(h,21)) FROM (SELECT hex(randomblob(16)) AS h))";
 
         private static readonly HashSet<string> StatementWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "IF", "ELSE", "BEGIN", "END", "COMMIT", "ROLLBACK",
-            "CREATE", "DROP", "ALTER", "MERGE", "WITH", "EXEC", "EXECUTE", "TRUNCATE", "PRINT", "RETURN", "USE"
+            "CREATE", "DROP", "ALTER", "MERGE", "WITH", "EXEC", "EXECUTE", "USE"
         };
 
         private static readonly HashSet<string> StringTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -211,7 +209,7 @@ namespace SqlServerStandIn
         {
             public Func<string, bool> IsTableVariable = n => false;
             public Func<string, bool> IsStringVariable = n => false;
-            /// <summary>System views (INFORMATION_SCHEMA.TABLES, sys.indexes ...) the statement reads.</summary>
+            /// <summary>System views (INFORMATION_SCHEMA.TABLES, INFORMATION_SCHEMA.COLUMNS) the statement reads.</summary>
             public HashSet<string> SystemViews = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         }
 
@@ -236,74 +234,21 @@ namespace SqlServerStandIn
                     t.RemoveAt(i);
                     i--;
                 }
-                else if ((token.Is("INFORMATION_SCHEMA") || token.Is("sys")) && i + 2 < t.Count && t[i + 1].IsSymbol("."))
+                else if (token.Is("INFORMATION_SCHEMA") && i + 2 < t.Count && t[i + 1].IsSymbol("."))
                 {
                     var view = token.Text.ToUpperInvariant() + "." + t[i + 2].Text.ToUpperInvariant();
                     context.SystemViews.Add(view);
                     t.RemoveRange(i, 3);
                     t.Insert(i, new TSqlToken(TSqlTokenKind.Word, SystemViewTable(view), true));
                 }
-                else if (emptyCall && (token.Is("GETUTCDATE") || token.Is("SYSUTCDATETIME")))
+                else if (emptyCall && token.Is("GETUTCDATE"))
                 {
                     t.RemoveRange(i, 3);
                     t.Insert(i, Raw(UtcNow));
                 }
-                else if (emptyCall && (token.Is("GETDATE") || token.Is("SYSDATETIME")))
-                {
-                    t.RemoveRange(i, 3);
-                    t.Insert(i, Raw(LocalNow));
-                }
-                else if (token.Is("CURRENT_TIMESTAMP"))
-                {
-                    t[i] = Raw(LocalNow);
-                }
-                else if (emptyCall && token.Is("NEWID"))
-                {
-                    t.RemoveRange(i, 3);
-                    t.Insert(i, Raw(NewGuid));
-                }
-                else if (emptyCall && token.Is("SCOPE_IDENTITY"))
-                {
-                    t.RemoveRange(i, 3);
-                    t.Insert(i, Raw("last_insert_rowid()"));
-                }
                 else if (call && token.Is("ISNULL"))
                 {
                     t[i] = Raw("IFNULL");
-                }
-                else if (call && (token.Is("LEN") || token.Is("DATALENGTH")))
-                {
-                    t[i] = Raw("LENGTH");
-                }
-                else if (call && token.Is("CHARINDEX"))
-                {
-                    // CHARINDEX(find, in) is instr(in, find)
-                    int close = Matching(t, i + 1);
-                    var args = SplitTop(t.GetRange(i + 2, close - i - 2));
-                    if (args.Count == 2)
-                    {
-                        var replacement = new List<TSqlToken> { Raw("instr"), Raw("(") };
-                        replacement.AddRange(args[1]);
-                        replacement.Add(Raw(","));
-                        replacement.AddRange(args[0]);
-                        replacement.Add(Raw(")"));
-                        t.RemoveRange(i, close - i + 1);
-                        t.InsertRange(i, replacement);
-                    }
-                }
-                else if (call && token.Is("CONVERT"))
-                {
-                    // CONVERT(type, expr[, style]) is CAST(expr AS type)
-                    int close = Matching(t, i + 1);
-                    var args = SplitTop(t.GetRange(i + 2, close - i - 2));
-                    var replacement = new List<TSqlToken> { new TSqlToken(TSqlTokenKind.Word, "CAST"), Raw("(") };
-                    replacement.AddRange(args[1]);
-                    replacement.Add(new TSqlToken(TSqlTokenKind.Word, "AS"));
-                    replacement.AddRange(args[0]);
-                    replacement.Add(Raw(")"));
-                    t.RemoveRange(i, close - i + 1);
-                    t.InsertRange(i, replacement);
-                    i--;
                 }
                 else if (call && token.Is("CAST"))
                 {
@@ -317,41 +262,12 @@ namespace SqlServerStandIn
                         t.Insert(asIndex + 1, Raw(CastType(type)));
                     }
                 }
-                else if (call && token.Is("DATEADD"))
-                {
-                    int close = Matching(t, i + 1);
-                    var args = SplitTop(t.GetRange(i + 2, close - i - 2));
-                    var replacement = new List<TSqlToken> { Raw("strftime('%Y-%m-%d %H:%M:%f',") };
-                    replacement.AddRange(args[2]);
-                    replacement.Add(Raw(","));
-                    replacement.Add(Raw("("));
-                    replacement.AddRange(args[1]);
-                    replacement.Add(Raw(")||' " + DatePart(args[0][0].Text) + "')"));
-                    t.RemoveRange(i, close - i + 1);
-                    t.InsertRange(i, replacement);
-                }
-                else if (call && token.Is("DATEDIFF"))
-                {
-                    int close = Matching(t, i + 1);
-                    var args = SplitTop(t.GetRange(i + 2, close - i - 2));
-                    var unit = DatePart(args[0][0].Text);
-                    double factor = unit == "days" ? 1 : unit == "hours" ? 24 : unit == "minutes" ? 1440 : 86400;
-                    var replacement = new List<TSqlToken> { Raw("CAST(((julianday(") };
-                    replacement.AddRange(args[2]);
-                    replacement.Add(Raw(") - julianday("));
-                    replacement.AddRange(args[1]);
-                    replacement.Add(Raw(")) * " + factor.ToString(System.Globalization.CultureInfo.InvariantCulture) + ") AS INTEGER)"));
-                    t.RemoveRange(i, close - i + 1);
-                    t.InsertRange(i, replacement);
-                }
                 else if (token.Kind == TSqlTokenKind.Variable)
                 {
                     if (token.Text.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase))
                         t[i] = new TSqlToken(TSqlTokenKind.Variable, "@__rowcount");
                     else if (token.Text.Equals("@@TRANCOUNT", StringComparison.OrdinalIgnoreCase))
                         t[i] = new TSqlToken(TSqlTokenKind.Variable, "@__trancount");
-                    else if (token.Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase))
-                        t[i] = Raw("last_insert_rowid()");
                     else if (context.IsTableVariable(token.Text))
                         t[i] = new TSqlToken(TSqlTokenKind.Word, token.Text, true);
                 }
@@ -379,22 +295,7 @@ namespace SqlServerStandIn
                 RewriteDdl(t);
             if (t.Count > 0 && t[0].Is("UPDATE"))
                 RewriteUpdateFrom(t);
-            if (t.Count > 0 && t[0].Is("DELETE"))
-                RewriteDeleteFrom(t);
             return t;
-        }
-
-        private static string DatePart(string part)
-        {
-            switch (part.ToLowerInvariant())
-            {
-                case "year": case "yy": case "yyyy": return "years";
-                case "month": case "mm": case "m": return "months";
-                case "day": case "dd": case "d": return "days";
-                case "hour": case "hh": return "hours";
-                case "minute": case "mi": case "n": return "minutes";
-                default: return "seconds";
-            }
         }
 
         private static string CastType(string type)
@@ -564,7 +465,7 @@ namespace SqlServerStandIn
         private static bool IsStringCall(List<TSqlToken> t, int name, int open, int close, Context context)
         {
             var function = name >= 0 ? t[name].Text.ToUpperInvariant() : string.Empty;
-            if (function == "COUNT" || function == "SUM" || function == "AVG" || function == "LENGTH" || function == "LEN" || function == "INSTR")
+            if (function == "COUNT" || function == "SUM" || function == "AVG")
                 return false;
             if (function == "CAST" || function == "IFNULL")
                 return Enumerable.Range(open, close - open).Any(k => IsStringToken(t[k], context));
@@ -588,8 +489,6 @@ namespace SqlServerStandIn
             bool table = t.Count > 2 && t[1].Is("TABLE");
             if (t[0].Is("CREATE"))
             {
-                if (t.Count > 2 && (t[1].Is("NONCLUSTERED") || t[1].Is("CLUSTERED"))) t.RemoveAt(1);
-                if (t.Count > 3 && t[1].Is("UNIQUE") && (t[2].Is("NONCLUSTERED") || t[2].Is("CLUSTERED"))) t.RemoveAt(2);
                 if (table && (t[2].Text.StartsWith("#", StringComparison.Ordinal) || t[2].Text.StartsWith("@", StringComparison.Ordinal)))
                     t.Insert(1, new TSqlToken(TSqlTokenKind.Word, "TEMP"));
             }
@@ -697,19 +596,6 @@ namespace SqlServerStandIn
             }
             t.Clear();
             t.AddRange(result);
-        }
-
-        /// <summary>DELETE a FROM T a JOIN ... WHERE w  ->  DELETE FROM T WHERE rowid IN (SELECT a.rowid FROM T a JOIN ... WHERE w)</summary>
-        private static void RewriteDeleteFrom(List<TSqlToken> t)
-        {
-            if (t.Count < 4 || t[1].Is("FROM") || !t[2].Is("FROM")) return;
-            var alias = t[1];
-            var table = t[3];
-            var select = new List<TSqlToken> { t[0], new TSqlToken(TSqlTokenKind.Word, "FROM"), table, Raw("WHERE rowid IN (SELECT"), alias, Raw("."), Raw("rowid") };
-            select.AddRange(t.GetRange(2, t.Count - 2));
-            select.Add(Raw(")"));
-            t.Clear();
-            t.AddRange(select);
         }
 
         private static bool IsJoinWord(TSqlToken token)

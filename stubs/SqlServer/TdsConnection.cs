@@ -1,12 +1,11 @@
 // SQL Server stand-in (see Program.cs): one client connection. It answers PRELOGIN (no encryption, MARS on) and
-// LOGIN7 (SQL login: user, password and database are read, no user list is kept), then reads the socket: SMP
+// LOGIN7 (SQL login: user and database are read, no user list is kept), then reads the socket: SMP
 // packets (SYN, DATA, ACK, FIN) for the MARS sessions, or plain TDS packets when the client runs without MARS.
 // Its sessions share one SqlSession, which they call one at a time.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
-using System.Text;
 
 namespace SqlServerStandIn
 {
@@ -232,7 +231,7 @@ namespace SqlServerStandIn
             return answer.ToArray();
         }
 
-        /// <summary>LOGIN7: user, password and database; the database is opened (made when missing).</summary>
+        /// <summary>LOGIN7: user and database; the database is opened (made when missing).</summary>
         private byte[] Login(byte[] packet)
         {
             var reader = new TdsReader(packet[8..]);
@@ -247,11 +246,6 @@ namespace SqlServerStandIn
             reader.Position = 8;
             var packetSize = reader.ReadInt32();
             var user = Field(40);
-            var password = new StringBuilder();
-            foreach (var c in Field(44))
-            {
-                password.Append(Unscramble(c));
-            }
             var database = Field(68);
             if (string.IsNullOrEmpty(database))
             {
@@ -284,18 +278,6 @@ namespace SqlServerStandIn
             writer.WriteLoginAck("Microsoft SQL Server");
             writer.WriteDone(0xFD, TdsWriter.DoneFinal, 0, 0);
             return writer.ToArray();
-        }
-
-        /// <summary>LOGIN7 password bytes: nibbles swapped, then XOR 0xA5.</summary>
-        private static char Unscramble(char c)
-        {
-            var bytes = BitConverter.GetBytes(c);
-            for (var i = 0; i < 2; i++)
-            {
-                var b = bytes[i] ^ 0xA5;
-                bytes[i] = (byte)(((b & 0x0F) << 4) | (b >> 4));
-            }
-            return BitConverter.ToChar(bytes, 0);
         }
 
         /// <summary>The RESETCONNECTION bit of a pooled connection's next request: back to the login's state.</summary>

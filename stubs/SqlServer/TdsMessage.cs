@@ -4,7 +4,7 @@ namespace SqlServerStandIn
     public class TdsMessage
     {
         public const byte SqlBatch = 0x01, Rpc = 0x03, Attention = 0x06, BulkLoad = 0x07, TransactionManager = 0x0E,
-            Login7 = 0x10, PreLogin = 0x12;
+            Login7 = 0x10;
         public const byte StatusEndOfMessage = 0x01, StatusResetConnection = 0x08, StatusResetConnectionSkipTran = 0x10;
 
         public byte Type;

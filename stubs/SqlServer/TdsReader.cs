@@ -60,27 +60,10 @@ namespace SqlServerStandIn
         /// <summary>B_VARCHAR: a byte of length in characters, then UCS-2.</summary>
         public string ReadBVarChar() => ReadUnicode(ReadByte());
 
-        /// <summary>US_VARCHAR: two bytes of length in characters, then UCS-2.</summary>
-        public string ReadUsVarChar() => ReadUnicode(ReadUInt16());
-
-        /// <summary>Skips ALL_HEADERS (SQL batch, RPC, transaction manager) and returns the transaction descriptor in it.</summary>
-        public long ReadAllHeaders()
+        /// <summary>Skips ALL_HEADERS (SQL batch, RPC, transaction manager).</summary>
+        public void ReadAllHeaders()
         {
-            var start = Position;
-            var total = ReadInt32();
-            long descriptor = 0;
-            while (Position < start + total)
-            {
-                var headerStart = Position;
-                var length = ReadInt32();
-                if (ReadUInt16() == 2)
-                {
-                    descriptor = ReadInt64();
-                }
-                Position = headerStart + length;
-            }
-            Position = start + total;
-            return descriptor;
+            Position += BitConverter.ToInt32(data, Position);
         }
 
         public TdsTypeInfo ReadTypeInfo()
@@ -99,7 +82,7 @@ namespace SqlServerStandIn
                 case TdsTypeInfo.DecimalN:
                 case TdsTypeInfo.NumericN:
                     info.Length = ReadByte();
-                    info.Precision = ReadByte();
+                    ReadByte(); // precision
                     info.Scale = ReadByte();
                     break;
                 case TdsTypeInfo.Date:

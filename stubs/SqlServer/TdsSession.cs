@@ -197,11 +197,11 @@ namespace SqlServerStandIn
             while (!reader.AtEnd)
             {
                 var name = reader.ReadBVarChar();
-                var status = reader.ReadByte();
+                reader.ReadByte(); // status
                 var type = reader.ReadTypeInfo();
                 parameters.Add(new BatchParameter
                 {
-                    Name = name, Type = type.ColumnType, Value = reader.ReadValue(type), IsOutput = (status & 1) != 0
+                    Name = name, Type = type.ColumnType, Value = reader.ReadValue(type)
                 });
             }
             if (procedure != "#10" && !procedure.EndsWith("sp_executesql", StringComparison.OrdinalIgnoreCase))

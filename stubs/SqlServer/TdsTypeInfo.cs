@@ -18,7 +18,6 @@ namespace SqlServerStandIn
 
         public byte Token;
         public int Length;
-        public byte Precision;
         public byte Scale;
 
         public bool IsUShortLength => Token == NVarChar || Token == NChar || Token == VarChar || Token == Char
