@@ -14,8 +14,8 @@ namespace ToolControlSystem.EventLog.DbChange
         #region Added
 
         /// <summary>
-        /// No DataType or DataIDIs is set here, so scheduledReportId is not recorded on the added
-        /// entry, unlike every other method in this class.
+        /// Records the added report's description along with its ids, like every other method in
+        /// this class.
         /// </summary>
         public static WcfEventLog Added(DateTime? eventTime, int locationId, int parentLocId, int employeeId, int? destEmployeeId, int? destGroupId, int scheduledReportId, string scheduledReportDescription)
         {
@@ -28,6 +28,8 @@ namespace ToolControlSystem.EventLog.DbChange
                 EmployeeId = employeeId,
                 AffectedEmployeeId = destEmployeeId,
                 GroupID = destGroupId,
+                DataType = EventLogDataTypes.ScheduledReports,
+                DataIDIs = scheduledReportId,
                 Data = scheduledReportDescription
             };
         }
