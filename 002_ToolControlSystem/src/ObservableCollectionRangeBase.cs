@@ -11,8 +11,8 @@ using Common;
 namespace ToolControlSystem
 {
     /// <summary>
-    /// Every read and write funnels through one lock, and writes are marshalled to the UI thread
-    /// while that lock is held, so a background enumeration never sees a half-applied batch.
+    /// Background reads and every write funnel through one lock, and writes are marshalled to the
+    /// UI thread while that lock is held, so a background enumeration never sees a half-applied batch.
     /// </summary>
     public class ObservableCollectionRangeBase<T> : ObservableCollection<T>, IEnumerable<T>, System.Collections.IEnumerable, ICollection<T>
     {
@@ -71,8 +71,8 @@ namespace ToolControlSystem
         public new T this[int index]
         {
             // Reads take the lock only, without hopping to the UI thread, so a background thread
-            // can index while another batch waits for the UI.
-            get => ExecuteInLock(() => base[index]);
+            // can index while another batch waits for the UI; a UI-thread read needs no lock.
+            get => mIsOnUIThread() ? base[index] : ExecuteInLock(() => base[index]);
             // The setter goes through the UI thread so PropertyChanged and CollectionChanged are
             // raised where bound views expect them.
             set => ExecuteLockedOnUIThread(() =>
@@ -387,7 +387,14 @@ namespace ToolControlSystem
 
         private T_RESULT EnumerableReadOverride<T_RESULT>(Func<IEnumerable<T>, T_RESULT> readFunction)
         {
-            return ReadWithUIThreadCheck(() => ExecuteInLock(() => { return readFunction(GetEnumerableUnsafe()); }));
+            // Modifications run on the UI thread, so a UI-thread read needs no lock and cannot
+            // wait on a batch that is itself waiting for the UI.
+            if (mIsOnUIThread())
+            {
+                return readFunction(GetEnumerableUnsafe());
+            }
+
+            return ExecuteInLock(() => { return readFunction(GetEnumerableUnsafe()); });
         }
 
         private void EnumerableReadOverride(Action<IEnumerable<T>> readAction)
@@ -397,41 +404,6 @@ namespace ToolControlSystem
                 readAction(items);
                 return null;
             });
-        }
-
-        private T_RESULT ReadWithUIThreadCheck<T_RESULT>(Func<T_RESULT> readOnlyFunc)
-        {
-            // On the UI thread the read is moved to a background task so the lock is taken off the
-            // UI thread; the UI thread still blocks on WaitOne until it finishes.
-            if (mIsOnUIThread())
-            {
-                using (var resetEvent = new ManualResetEvent(false))
-                {
-                    var returnValue = default(T_RESULT);
-
-                    BaseExceptionHelper.BackgroundTaskWithExceptionLoggingAsync(() =>
-                    {
-                        try
-                        {
-                            returnValue = readOnlyFunc();
-                        }
-                        finally
-                        {
-                            // Set in finally so the waiting UI thread is released even if the read
-                            // throws; the exception is then only logged and the default value
-                            // returned.
-                            resetEvent.Set();
-                        }
-                    });
-                    resetEvent.WaitOne();
-
-                    return returnValue;
-                }
-            }
-            else
-            {
-                return readOnlyFunc();
-            }
         }
     }
 }
