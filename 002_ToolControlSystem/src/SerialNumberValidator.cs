@@ -441,7 +441,7 @@ namespace ToolControlSystem
         public static string GetSerialNumberPrefix(LocationTypes type, DateTime theDate)
         {
             //Determine the two-letter Model Number
-            var mn = ValidModelNumbers.First(m => m.Value.Type == type).Key;
+            var mn = ValidModelNumbers.First(m => m.Value.Type == type && !m.Value.IsEmulator).Key;
 
             //Determine the letter for the given year
             YearCodes.TryGetValue(theDate.Year, out var year);
