@@ -82,7 +82,7 @@ namespace ToolControlSystem.Wcf
 
             // The Y bound checks against the 48 slots of one frame. X may not reach past the
             // rightmost frame edge: with maxWidth 12, X + Width - 1 may be at most 12.
-            if (!(X >= 0 && Y >= 0 && Width >= 1 && X + Width - 1 <= maxWidth && Height >= 1) || Y + Height - 1 > FxSetupInfo.FX_FRAME_RACK_HEIGHT_SLOTS)
+            if (!(X >= 0 && Y >= 0 && Width >= 1 && X + Width - 1 <= maxWidth && Height >= 1) || Y + Height - 1 >= FxSetupInfo.FX_FRAME_RACK_HEIGHT_SLOTS)
             {
                 validationResults.Add(new ValidationError(-1, ValidationErrorTypes.Invalid, FieldTypes.GeneralMember, $"{X}, {Y} <{Width} x {Height}>", "out of bounds"));
             }
