@@ -166,7 +166,7 @@ namespace ToolControlSystem.Wcf
             if (FileName != null)
             {
                 // This is a big security check
-                if (Path.GetFileName(FileName) != FileName)
+                if (Path.GetFileName(FileName) != FileName || FileName == "..")
                 {
                     throw new ArgumentException("Invalid FileName");
                 }
@@ -175,7 +175,7 @@ namespace ToolControlSystem.Wcf
             if (SerialNumber != null)
             {
                 // This is a big security check
-                if (Path.GetFileName(SerialNumber) != SerialNumber)
+                if (Path.GetFileName(SerialNumber) != SerialNumber || SerialNumber == "..")
                 {
                     throw new ArgumentException("Invalid SerialNumber");
                 }
