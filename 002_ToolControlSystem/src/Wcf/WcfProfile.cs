@@ -92,13 +92,16 @@ namespace ToolControlSystem.Wcf
                 // Find a match for each of our permissions in the incoming array
                 foreach (WcfPermission perm in Permissions)
                 {
-                    // Only our permissions are checked against the other profile. Any extra tasks
-                    // in other.Permissions are ignored, so A.ProfilesMatch(B) can be true while
-                    // B.ProfilesMatch(A) is false. If a task appears twice, only its first entry
-                    // counts. Throws if other is null.
+                    // Our permissions are checked against the other profile, and then the other
+                    // profile's permissions against ours. Throws if other is null.
                     WcfPermission match = other.Permissions.FirstOrDefault((p) => (p.Task == perm.Task));
                     if (match == null || match.Allowed != perm.Allowed) return false;
                     // if we get here, the permission we found matched
+                }
+                foreach (WcfPermission perm in other.Permissions)
+                {
+                    WcfPermission match = Permissions.FirstOrDefault((p) => (p.Task == perm.Task));
+                    if (match == null || match.Allowed != perm.Allowed) return false;
                 }
                 return true;
             }
