@@ -142,9 +142,9 @@ namespace ToolControlSystem.Wcf
 			List<WcfToolsParentChild> GetDescendants(int toolIdRecursive)
 			{
 				var children = parentChilds.GetChildren(toolIdRecursive);
-				// Every child link reached here must have a ChildId, or .Value throws; order is
+				// Links without a ChildId are listed but not descended into; order is
 				// breadth of direct children first, then each subtree.
-				return children.Concat(children.SelectMany(tpc => GetDescendants(tpc.ChildId.Value))).ToList();
+				return children.Concat(children.Where(tpc => tpc.ChildId.HasValue).SelectMany(tpc => GetDescendants(tpc.ChildId.Value))).ToList();
 			}
 		}
 
