@@ -80,9 +80,8 @@ namespace ToolControlService.CallbackManagement
                     }
                     catch (ToolControlException)
                     {
-                        // Stops on a failed send but leaves mCallbackBusy true, so later
-                        // AddCallback calls only enqueue and no worker restarts for this channel.
-                        callbackQueueProcessing = false;
+                        // A failed send is skipped and the worker goes on; it stops only at an
+                        // empty queue, which clears mCallbackBusy.
                     }
                 }
                 else
