@@ -232,6 +232,7 @@ namespace ToolControlService.CallbackManagement
                                         tce.Condition.Condition == ConditionCodes.CommunicationError)
                                     {
                                         keepSending = false;
+                                        GiveUpAndTryAgainLater();
                                     }
                                 }
                             }
@@ -273,12 +274,15 @@ namespace ToolControlService.CallbackManagement
                                             {
                                                 keepSending = false;
                                                 // As in the split path, `continue` exits with
-                                                // keepSending false, so the row is neither deleted
-                                                // nor retried by a timer.
+                                                // keepSending false, so the row is not deleted;
+                                                // the retry timer is armed first.
                                                 if (tce.Condition.Condition == ConditionCodes.ChannelClosed ||
                                                     tce.Condition.Condition == ConditionCodes.CommunicationTimeout ||
                                                     tce.Condition.Condition == ConditionCodes.CommunicationError)
+                                                {
+                                                    GiveUpAndTryAgainLater();
                                                     continue;
+                                                }
                                             }
                                         }
                                     }
@@ -376,6 +380,7 @@ namespace ToolControlService.CallbackManagement
                                 || tce.Condition.Condition == ConditionCodes.CommunicationError)
                             {
                                 keepSending = false;
+                                GiveUpAndTryAgainLater();
                             }
                         }
                     }
@@ -432,8 +437,9 @@ namespace ToolControlService.CallbackManagement
                                         {
                                             // A `continue` in a do-while jumps to the condition.
                                             // keepSending is false at that point, so the loop
-                                            // exits without deleting the row or arming the retry
-                                            // timer, and mCallbackBusy is left true.
+                                            // exits without deleting the row, after the retry
+                                            // timer is armed here.
+                                            GiveUpAndTryAgainLater();
                                             continue;
                                         }
                                     }
