@@ -201,9 +201,8 @@ namespace ToolControlService
                         var getter = new WcfCustomizationRelation_Location_Getter(dbConnection);
                         if (request.DataKey != null)
                         {
-                            // Any non-null DataKey filters by the root location id; the key's own
-                            // value is not used.
-                            return getter.FilterByOwnerId(EventLog.ROOT_LOCATION_ID);
+                            // A non-null DataKey filters by that location id.
+                            return getter.FilterByOwnerId((int) request.DataKey);
                         }
                         return getter.GetAll();
                     }
