@@ -283,7 +283,16 @@ namespace ToolControlService.FileManagement
             if (answer)
             {
                 // make sure it is not read-only
-                fi.IsReadOnly = false;
+                try
+                {
+                    fi.IsReadOnly = false;
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    Common.Log.Write(ex);
+                    mMessageCallback(fi.Name + ": " + GUIStrings.NotAvailable, DeleteImageFiles, false);
+                    return;
+                }
                 // A second failure has already started its own callback, so carrying on here would
                 // start two runs at once.
                 if (!DeleteFile(fi))
