@@ -306,7 +306,7 @@ namespace ToolControlService.LegacyWebService
             // no maintenance rows for that type, and the due dates come back null.
             calTypeId = -1;
             inspectTypeId = -1;
-            const string SqlCommandText = @"SELECT ValueLong FROM Parameters AS p
+            const string SqlCommandText = @"SELECT p.NAME, ValueLong FROM Parameters AS p
                 WHERE p.NAME = @calType OR p.NAME = @inpsectType";
 
             using (DbCommand command = DalFactory.GetDbCommand(SqlCommandText, this.mDbConnection))
@@ -324,16 +324,19 @@ namespace ToolControlService.LegacyWebService
 
                 using (DbDataReader dr = command.ExecuteReader())
                 {
-                    // The query has no ORDER BY. The first row read goes to calibration and the
-                    // second to inspection.
-                    if (dr.Read())
+                    // The query has no ORDER BY. Each row is assigned by its NAME, so the row
+                    // order does not matter.
+                    while (dr.Read())
                     {
-                        calTypeId = Convert.ToInt32(dr["ValueLong"]);
-                    }
-
-                    if (dr.Read())
-                    {
-                        inspectTypeId = Convert.ToInt32(dr["ValueLong"]);
+                        string name = Convert.ToString(dr["NAME"]);
+                        if (string.Equals(name, ParameterNamesService.WEB_SERVICE_CALIBRATION_MAP_ID.ToString(), StringComparison.OrdinalIgnoreCase))
+                        {
+                            calTypeId = Convert.ToInt32(dr["ValueLong"]);
+                        }
+                        else if (string.Equals(name, ParameterNamesService.WEB_SERVICE_INSPECTION_MAP_ID.ToString(), StringComparison.OrdinalIgnoreCase))
+                        {
+                            inspectTypeId = Convert.ToInt32(dr["ValueLong"]);
+                        }
                     }
                 }
             }
@@ -358,7 +361,7 @@ namespace ToolControlService.LegacyWebService
             this.GetMaintenaceTypes(out calType, out inspectType);
 
             // Extract sql read
-            const string SqlCommandText = @"SELECT ValueText FROM Parameters AS p
+            const string SqlCommandText = @"SELECT p.NAME, ValueText FROM Parameters AS p
                 WHERE p.NAME = @user01 OR p.NAME = @user02;  SELECT t.ID,
                 p.Drawer,
                 t.Deactivated,
@@ -429,20 +432,22 @@ namespace ToolControlService.LegacyWebService
                 int lastToolID = -1;
                 using (DbDataReader dr = command.ExecuteReader())
                 {
-                    if (dr.Read())
+                    // Each title row is assigned by its NAME, so the row order does not matter.
+                    while (dr.Read())
                     {
                         // A missing title row leaves the label null. A tool's field value is still
                         // returned, just without a label.
-                        userdefined1Title = Convert.IsDBNull(dr["ValueText"])
+                        string title = Convert.IsDBNull(dr["ValueText"])
                                                 ? null
                                                 : Convert.ToString(dr["ValueText"]);
-                    }
-
-                    if (dr.Read())
-                    {
-                        userdefined2Title = Convert.IsDBNull(dr["ValueText"])
-                                                ? null
-                                                : Convert.ToString(dr["ValueText"]);
+                        if (Convert.ToString(dr["NAME"]) == ParameterNamesService.USER_DEFINED_FIELD_TITLE_TOOL_01.ToString())
+                        {
+                            userdefined1Title = title;
+                        }
+                        else
+                        {
+                            userdefined2Title = title;
+                        }
                     }
 
                     // Moves from the two-row title result to the tool rows. The Parameters query
@@ -574,7 +579,7 @@ namespace ToolControlService.LegacyWebService
             this.GetMaintenaceTypes(out calType, out inspectType);
 
             // Extract sql read
-            const string SqlCommandText = @"SELECT ValueText FROM Parameters AS p
+            const string SqlCommandText = @"SELECT p.NAME, ValueText FROM Parameters AS p
                 WHERE p.NAME = @user01 OR p.NAME = @user02;  SELECT p.Drawer,
                 t.Deactivated,
                 t.User01,
@@ -639,18 +644,20 @@ namespace ToolControlService.LegacyWebService
                 List<int> currentStatuses = new List<int>();
                 using (DbDataReader dr = command.ExecuteReader())
                 {
-                    if (dr.Read())
+                    // Each title row is assigned by its NAME, so the row order does not matter.
+                    while (dr.Read())
                     {
-                        userdefined1Title = Convert.IsDBNull(dr["ValueText"])
+                        string title = Convert.IsDBNull(dr["ValueText"])
                                                 ? null
                                                 : Convert.ToString(dr["ValueText"]);
-                    }
-
-                    if (dr.Read())
-                    {
-                        userdefined2Title = Convert.IsDBNull(dr["ValueText"])
-                                                ? null
-                                                : Convert.ToString(dr["ValueText"]);
+                        if (Convert.ToString(dr["NAME"]) == ParameterNamesService.USER_DEFINED_FIELD_TITLE_TOOL_01.ToString())
+                        {
+                            userdefined1Title = title;
+                        }
+                        else
+                        {
+                            userdefined2Title = title;
+                        }
                     }
 
                     dr.NextResult();
@@ -746,7 +753,7 @@ namespace ToolControlService.LegacyWebService
             this.GetMaintenaceTypes(out calType, out inspectType);
 
             // Extract sql read
-            const string SqlCommandText = @"SELECT ValueText FROM Parameters AS p
+            const string SqlCommandText = @"SELECT p.NAME, ValueText FROM Parameters AS p
                 WHERE p.NAME = @user01 OR p.NAME = @user02;  SELECT t.ID,
                 p.Drawer,
                 t.Deactivated,
@@ -820,18 +827,20 @@ namespace ToolControlService.LegacyWebService
                 int lastToolID = -1;
                 using (DbDataReader dr = command.ExecuteReader())
                 {
-                    if (dr.Read())
+                    // Each title row is assigned by its NAME, so the row order does not matter.
+                    while (dr.Read())
                     {
-                        userdefined1Title = Convert.IsDBNull(dr["ValueText"])
+                        string title = Convert.IsDBNull(dr["ValueText"])
                                                 ? null
                                                 : Convert.ToString(dr["ValueText"]);
-                    }
-
-                    if (dr.Read())
-                    {
-                        userdefined2Title = Convert.IsDBNull(dr["ValueText"])
-                                                ? null
-                                                : Convert.ToString(dr["ValueText"]);
+                        if (Convert.ToString(dr["NAME"]) == ParameterNamesService.USER_DEFINED_FIELD_TITLE_TOOL_01.ToString())
+                        {
+                            userdefined1Title = title;
+                        }
+                        else
+                        {
+                            userdefined2Title = title;
+                        }
                     }
 
                     dr.NextResult();
@@ -929,7 +938,7 @@ namespace ToolControlService.LegacyWebService
         {
             // Extract sql read
             const string SqlCommandText = @"SELECT ValueText FROM Parameters AS p
-                WHERE p.NAME = @user01 OR p.NAME = @user02;
+                WHERE p.NAME = @user01 OR p.NAME = @user02 ORDER BY p.NAME;
             ";
 
 
