@@ -589,7 +589,7 @@ namespace ToolControlService
         {
             return ExecuteRequest(ConditionLocations.EmployeeUpdate, () =>
             {
-                ExecuteUpdater(updates.Select(u => new PersonalToolServiceUpdater(u, isDeleting)).ToList<IServiceUpdateManager>());
+                ExecuteUpdater(updates.Select(u => new PersonalToolServiceUpdater(u, isDeleting)).ToList<IServiceUpdateManager>(), deviceLoggedInEmployeeIdOverride);
                 return updates;
             }, LoggedInValidationTypes.Device | LoggedInValidationTypes.Employee);
         }
