@@ -67,6 +67,11 @@ namespace ToolControlService.Web_Service.Controllers
                 (DbConnection dbConnection, out int locationId) => {
 
                     WcfToolMaintenance maint = new WcfToolMaintenanceGetter(dbConnection).GetByToolIdAndMasterMaintenanceId(id, id2);
+                    if (maint == null)
+                    {
+                        locationId = -1;
+                        return null;
+                    }
                     // Falls back to the root location when the tool cannot be found, so the push
                     // still has a target.
                     locationId = new WcfToolGetter(dbConnection).GetByPrimaryKey(maint.ToolId)?.DeviceLocationID ?? EventLog.EventLog.ROOT_LOCATION_ID;
