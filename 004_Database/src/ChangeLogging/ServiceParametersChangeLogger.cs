@@ -110,8 +110,9 @@ namespace Database.ChangeLogging
 
          if (update.AuthenticationParams != null)
          {
-            // Unlike the other sections, no default is made for a missing stored authentication
-            // section.
+            if (old.AuthenticationParams == null)
+               old.AuthenticationParams = new AuthenticationParameters();
+
             if (update.AuthenticationParams.Mode != old.AuthenticationParams.Mode)
             {
                ret.Add(ParameterLogBuilder.AuthenticationModeChanged(info.LogTime, info.EmployeeId,
@@ -261,14 +262,14 @@ namespace Database.ChangeLogging
          if (update.BadgeScannerFormat != null)
          {
             // A new timestamp on an active format logs a clear of the old one, then a set of the
-            // new one. The stored format is assumed present here.
-            if (old.BadgeScannerFormat.Active &&
+            // new one. A missing stored format counts as inactive.
+            if (old.BadgeScannerFormat?.Active == true &&
                 (!update.BadgeScannerFormat.Active || update.BadgeScannerFormat.ConfigFileTimeStamp != old.BadgeScannerFormat.ConfigFileTimeStamp))
             {
                ret.Add(ParameterLogBuilder.BadgeFormattingCleared(info.LogTime, info.EmployeeId, old.BadgeScannerFormat.ConfigFileTimeStamp));
             }
             if (update.BadgeScannerFormat.Active &&
-                (!old.BadgeScannerFormat.Active || update.BadgeScannerFormat.ConfigFileTimeStamp != old.BadgeScannerFormat.ConfigFileTimeStamp))
+                (old.BadgeScannerFormat?.Active != true || update.BadgeScannerFormat.ConfigFileTimeStamp != old.BadgeScannerFormat.ConfigFileTimeStamp))
             {
                ret.Add(ParameterLogBuilder.BadgeFormattingSet(info.LogTime, info.EmployeeId, update.BadgeScannerFormat.ConfigFileTimeStamp));
             }
