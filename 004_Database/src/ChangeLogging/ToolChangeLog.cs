@@ -108,9 +108,8 @@ namespace Database.ChangeLogging {
             WcfToolsParentChild[] updatedKitTools = (update.ToolChange?.Deactivated) == true ? new WcfToolsParentChild[0] : update.KitTools;
 
             if(updatedKitTools != null) {
-                // The returned list from the kit child logger is discarded here, so kit
-                // parent/child changes add nothing to the logs this method returns.
-                ToolParentChildChangeLogger.LogChanges(updatedKitTools, previousTool, homeLocationId, toolHomeParentId, info);
+                // Kit parent/child changes are added to the logs this method returns.
+                logs.AddRange(ToolParentChildChangeLogger.LogChanges(updatedKitTools, previousTool, homeLocationId, toolHomeParentId, info));
             }
 
             if(update.IssuedToolChange != null) {
@@ -258,12 +257,24 @@ namespace Database.ChangeLogging {
                                 issuedUpdate.QuantityToReturn,
                                 false
                             );
+                            WcfIssuedTool previousChildRecord = prevIssued == null ? null : new WcfIssuedTool {
+                                ToolId = childId,
+                                LoggingToolId = childId,
+                                IssueBehavior = childTool.IssueBehavior,
+                                EmployeeId = prevIssued.EmployeeId,
+                                LocationId = prevIssued.LocationId,
+                                GenericId = prevIssued.GenericId,
+                                WorkOrder = prevIssued.WorkOrder,
+                                IssuedTime = info.LogTime,
+                                InTransit = prevIssued.InTransit,
+                                Quantity = 1,
+                            };
                             // Each child is logged as one unit issued to the same employee,
                             // location, generic and work order, but with the parent's issue and
-                            // return quantities and the parent's previous record, and without
-                            // admin override. The recursion also walks the child's own kit
-                            // children.
-                            logs.AddRange(CreateIssuedToolLogs(childId, issuedUpdate2, prevIssued, toolHomeLocationId, toolHomeParentId, workLocationLookup, info, eventLogInfo, userDefinedFieldCache, childTool));
+                            // return quantities and a previous record for the child built from
+                            // the parent's previous record, and without admin override. The
+                            // recursion also walks the child's own kit children.
+                            logs.AddRange(CreateIssuedToolLogs(childId, issuedUpdate2, previousChildRecord, toolHomeLocationId, toolHomeParentId, workLocationLookup, info, eventLogInfo, userDefinedFieldCache, childTool));
                         }
                     }
                 });
