@@ -718,7 +718,7 @@ namespace Database
 
             // Leave transaction while also committing or rolling back
             // - SQLSERVER: Must declare 'COMMIT TRANSACTION', 'ROLLBACK TRANSACTION'
-            sb.Append(commitTransaction ? "COMMIT TRANSACTION" : SQLEngine == SQLEngineType.SQLite ? "END TRANSACTION" : "ROLLBACK TRANSACTION");
+            sb.Append(commitTransaction ? "COMMIT TRANSACTION" : "ROLLBACK TRANSACTION");
             return sb.ToString();
         }
     }
