@@ -279,8 +279,13 @@ namespace Database.Getters
                         FROM Data_CTE 
                         CROSS JOIN Count_CTE
                         WHERE {primaryKey} IN  (
-                            SELECT {primaryKey} FROM Grouped_CTE
-                            {(orderByOverride ?? "ORDER BY "+primaryKey)} 
+                            SELECT {primaryKey} FROM 
+                            (
+                                SELECT {primaryKey}, ROW_NUMBER() OVER ({(orderByOverride ?? "ORDER BY "+primaryKey)}) AS Ordered_RowNum
+                                FROM Data_CTE
+                            ) AS Ordered_Rows
+                            GROUP BY {primaryKey}
+                            ORDER BY MIN(Ordered_RowNum) 
                             OFFSET @offset ROWS 
                             FETCH NEXT @limit ROWS ONLY)
                         {(orderByOverride ?? orderBy)}";
