@@ -51,7 +51,7 @@ namespace Database.Getters
         {
             // Joined getters hold their own connection, so they are refreshed before the base
             // connection to keep every result set on the same connection.
-            foreach (var multiQuery in MultiQueries)
+            foreach (var multiQuery in MultiQueries ?? Enumerable.Empty<MultiQuery>())
                 foreach (var getter in multiQuery.JoinedGetters)
                     getter.RefreshDbConnection(newConnection);
             base.RefreshDbConnection(newConnection);
