@@ -302,7 +302,7 @@ namespace Database.Getters
 
             // Only events that carry a tool id can be remapped, so rows without a tool keep a null
             // ToolId.
-            if (obj.ToolId != null)
+            if (obj?.ToolId != null)
             {
                 // If LoggingToolID is not null replace original tool id
                 var loggingToolId = ReadNullableInt(dr, "LoggingToolID");
