@@ -238,8 +238,8 @@ namespace Database.Update
                         case ParameterNamesDevice.SerialNumber:
                             deviceParams.SerialNumber = newP.ValueText;
                             break;
-                        // Validation accepts any value for this setting, so a stored null
-                        // ValueLong would throw here.
+                        // Validation requires a ValueLong for this setting, so the read below
+                        // has a value.
                         case ParameterNamesDevice.ServiceLockoutFailedAttempts:
                             deviceParams.ServiceLockoutFailedAttempts = newP.ValueLong.Value;
                             break;
@@ -426,7 +426,7 @@ namespace Database.Update
                         ret= true;
                         break;
                     case ParameterNamesDevice.ServiceLockoutFailedAttempts:
-                        ret = true;
+                        ret = parameter.ValueLong != null;
                         break;
                     case ParameterNamesDevice.SecondaryBadgeReaderDeviceID:
                         ret = true;
