@@ -671,7 +671,7 @@ ON perms.Descendant = t.HomeLocationID
         /// </summary>
         public List<WcfEmployee> GetEmployeesWithIssuedTools()
         {
-            using (DbCommand _getListOfAll = DalFactory.GetDbCommand(SelectClause + " INNER JOIN (Select distinct employeeId AS eit FROM ISSUEDTOOLS) ON eit = e.Id", mDbConnection))
+            using (DbCommand _getListOfAll = DalFactory.GetDbCommand(SelectClause + " INNER JOIN (Select distinct employeeId AS eit FROM ISSUEDTOOLS) AS its ON its.eit = e.Id", mDbConnection))
             {
                 using (DbDataReader dr = _getListOfAll.ExecuteReader())
                 {
