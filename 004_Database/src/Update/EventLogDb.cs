@@ -159,7 +159,7 @@ INSERT INTO EventLog
     LEFT JOIN Pockets p ON p.ID = t.PocketID
     LEFT JOIN ToolsParentChild tpc ON tpc.ChildId = t.ID
     LEFT JOIN Tools parentT ON parentT.ID = tpc.TopParentId
-    LEFT JOIN Pockets parentP ON parentP.ID = parentT.ID
+    LEFT JOIN Pockets parentP ON parentP.ID = parentT.PocketID
     WHERE t.ID = @toolID
   ") + @"
 ;
@@ -239,6 +239,10 @@ INSERT INTO EventLog
             // This must run before Add, because Add copies the parent fields exactly as they
             // stand.
             HandleDeferredParentLookups(events);
+            foreach (var l in events)
+            {
+                HandleDeferredProcessLookup(l, null);
+            }
             Add(events, false);
         }
 
@@ -1174,6 +1178,9 @@ FROM
   (SELECT 
       @eventTime AS EventTime
      ,@toolID AS ToolID
+     ,@evtActionID AS ActionID
+     ,@evtDeviceID AS DeviceID
+     ,@evtDrawer AS Drawer
      ,@employeeID AS EmployeeID
      ,@affectedEmployeeID AS AffectedEmployeeID
      ,@locationSourceID AS LocationSourceID
@@ -1240,6 +1247,11 @@ FROM
                     wcfEvent.DataIDIs.HasValue ? wcfEvent.DataIDIs.Value : (object) DBNull.Value));
                 dbCommand.Parameters.Add(DalFactory.GetDbParameter("@dataIDWas", SqlDbType.Int,
                     wcfEvent.DataIDWas.HasValue ? wcfEvent.DataIDWas.Value : (object) DBNull.Value));
+                dbCommand.Parameters.Add(DalFactory.GetDbParameter("@evtActionID", SqlDbType.Int, (int) wcfEvent.Action));
+                dbCommand.Parameters.Add(DalFactory.GetDbParameter("@evtDeviceID", SqlDbType.Int,
+                    wcfEvent.DeviceID.HasValue ? wcfEvent.DeviceID.Value : (object) DBNull.Value));
+                dbCommand.Parameters.Add(DalFactory.GetDbParameter("@evtDrawer", SqlDbType.Int,
+                    wcfEvent.Drawer.HasValue ? wcfEvent.Drawer.Value : (object) DBNull.Value));
 
                 // Column indexes 0 to 13 follow the SELECT list above. IDs and plain values come
                 // from wcfEvent, and only the names come from the query.
