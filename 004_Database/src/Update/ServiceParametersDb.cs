@@ -18,6 +18,8 @@ namespace Database.Update
             : base(dbConnection)
         { }
 
+        private bool mUpdateFailed;
+
         public WcfParameter Get(ParameterNamesService paramName)
         {
             return GetByName(paramName.ToString());
@@ -299,6 +301,7 @@ namespace Database.Update
         {
             // begin with success == true. If any parameter fails to update, set success = false.
             bool success = true;
+            mUpdateFailed = false;
 
             //Authentication Mode
             if (parameters.AllValid || parameters.AuthenticationParams != null)
@@ -312,6 +315,13 @@ namespace Database.Update
                 {
                     new UserDomainsDb(mDbConnection).UpdateToNewList(parameters.AuthenticationParams.UserDomains ?? new string[0]);
                 }
+            }
+            //Card Scanner Config
+            if (parameters.AllValid)
+            {
+                UpdateSingleParameter(
+                    ParameterNamesService.CARD_SCANNER_CONFIG,
+                    valueLong: (int?) parameters.CardScannerConfig);
             }
             //Device Banner
             if (parameters.AllValid || parameters.DeviceBanner != null || parameters.DeviceBannerFontSize != null)
@@ -484,6 +494,11 @@ namespace Database.Update
                         valueDateTime: parameters.BadgeScannerFormat.ConfigFileTimeStamp,
                         valueBoolean: parameters.BadgeScannerFormat.UseStringFormatting);
                 }
+            }
+
+            if (mUpdateFailed)
+            {
+                success = false;
             }
 
             return success;
@@ -771,7 +786,7 @@ namespace Database.Update
 
         /// <summary>
         /// Builds the whole row from the arguments, so any argument left out is stored as null
-        /// rather than kept. The Update result is not checked. An invalid value is logged and then
+        /// rather than kept. A failed Update is recorded for UpdateServiceParameters. An invalid value is logged and then
         /// thrown as ArgumentException, and nothing is written for it.
         /// </summary>
         public void UpdateSingleParameter(ParameterNamesService paramName, string valueText = null, DateTime? valueDateTime = null,
@@ -780,7 +795,10 @@ namespace Database.Update
             var data = new WcfParameter(paramName, valueText, valueDateTime, valueLong, valueDouble, valueBoolean);
             if (IsValidServiceParameter(paramName, data))
             {
-                Update(data);
+                if (!Update(data))
+                {
+                    mUpdateFailed = true;
+                }
             }
             else
             {
