@@ -86,12 +86,15 @@ namespace Database.UpdateManagers
             // The record as it was before this update. Null means the customization is new, and
             // the change logger then sees an add.
             mPreviousItem = customizationGetter.GetByPrimaryKey(mUpdate.Customization.ID);
-            // A delete for an ID with no stored row falls into this branch and adds the row. The
+            // A delete for an ID with no stored row falls into this branch and adds nothing. The
             // later default handling is still skipped because Delete is set.
             if (mPreviousItem == null)
             {
                 //add
-                customizationUpdater.Add(mUpdate.Customization);
+                if (!mUpdate.Delete)
+                {
+                    customizationUpdater.Add(mUpdate.Customization);
+                }
             }
             else
             {
