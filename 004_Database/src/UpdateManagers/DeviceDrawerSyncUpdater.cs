@@ -108,6 +108,8 @@ namespace Database.UpdateManagers
 
             // An empty PocketInfo leaves the list of old pockets unchanged, so every pocket in the
             // drawer is deleted.
+            var translatedPalletPockets = new List<object>();
+            var translatedToolPockets = new List<object>();
             foreach (var pocketInfo in mUpdate.PocketInfo)
             {
                 //make sure the client ROI is added
@@ -136,10 +138,16 @@ namespace Database.UpdateManagers
                         // translate pallet pocket ids as well
                         foreach (var pallet in mUpdate.PalletInfo)
                         {
-                            if (pallet.PalletPocketID == pocketInfo.LocalPocketID)
+                            if (pallet.PalletPocketID == pocketInfo.LocalPocketID && !translatedPalletPockets.Any(p => ReferenceEquals(p, pallet)))
+                            {
                                 pallet.PalletPocketID = pocketInfo.Pocket.ID;
-                            if (pallet.ToolPocketID == pocketInfo.LocalPocketID)
+                                translatedPalletPockets.Add(pallet);
+                            }
+                            if (pallet.ToolPocketID == pocketInfo.LocalPocketID && !translatedToolPockets.Any(p => ReferenceEquals(p, pallet)))
+                            {
                                 pallet.ToolPocketID = pocketInfo.Pocket.ID;
+                                translatedToolPockets.Add(pallet);
+                            }
                         }
                     }
                 }
