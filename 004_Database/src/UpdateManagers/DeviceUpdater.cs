@@ -218,7 +218,7 @@ namespace Database.UpdateManagers
                 locationUpdater.Update(previousDeviceLocation);
 
                 //reactivate the tool also.
-                if (mUpdate.Device.ToolId.HasValue)
+                if (mUpdate.Device.ToolId.HasValue || (!deleteToolEntry && mPreviousItem.ToolId.HasValue))
                 {
                     if (mPreviousItem.ToolId.HasValue)
                     {
