@@ -100,9 +100,9 @@ namespace Database.UpdateManagers
 
             mPreviousItem = wcfpGetter.GetByPrimaryKey(mUpdate.Id);
 
-            // A stored profile whose new name is protected must keep that name; only the letter
+            // A stored profile whose stored name is protected must keep that name; only the letter
             // case may differ.
-            if (mPreviousItem != null && ProfileDefaults.ProtectedNames.Any(pd => string.Equals(pd, mUpdate.Name, System.StringComparison.OrdinalIgnoreCase)))
+            if (mPreviousItem != null && ProfileDefaults.ProtectedNames.Any(pd => string.Equals(pd, mPreviousItem.Name, System.StringComparison.OrdinalIgnoreCase)))
             {
                 if (!string.Equals(mUpdate.Name, mPreviousItem.Name, System.StringComparison.OrdinalIgnoreCase))
                 {
