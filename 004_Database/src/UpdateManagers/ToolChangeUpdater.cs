@@ -110,6 +110,7 @@ namespace Database.UpdateManagers
         private readonly List<UpdateCache> mUpdateCache;
         private readonly EventLogInfo mEventLogInfo;
         private readonly IUserDefinedFieldCacheProvider mUdfCache;
+        private int mNextLocalToolId;
 
         public ConditionLocations ConditionLocation { get; } = ConditionLocations.DbToolChangeManager;
         private readonly List<WcfEventLog> mEventLogs = new List<WcfEventLog>();
@@ -609,7 +610,7 @@ namespace Database.UpdateManagers
         {
             PendingUpdateDb pendingUpdateDb = new PendingUpdateDb(logInfo.DbConnection);
 
-            int maxToolId = Math.Max(
+            mNextLocalToolId = Math.Max(
                 new WcfToolGetter(logInfo.DbConnection, null).GetNextAvailableLocalId(),
                 pendingUpdateDb.GetMaxLocalToolId() + 1);
 
@@ -650,7 +651,7 @@ namespace Database.UpdateManagers
                     }
                     else
                     {
-                        update.Id = maxToolId++;
+                        update.Id = mNextLocalToolId++;
                         update.ToolChange.ID = update.Id;
                         updateCache.NewLocalTool = true;
                     }
@@ -677,7 +678,7 @@ namespace Database.UpdateManagers
                 }
             }
 
-            if (maxToolId > 100000)
+            if (mNextLocalToolId > 100000)
             {
                 throw new ToolControlValidationException(ConditionLocations.DbToolChangeManager,
                                                          new List<ValidationError>
@@ -850,7 +851,9 @@ namespace Database.UpdateManagers
         {
             WcfTool pToolHeld = parentTool.Tool;
 
-            int nextToolId = new WcfToolGetter(logInfo.DbConnection, null).GetNextAvailableLocalId();
+            int nextToolId = Math.Max(new WcfToolGetter(logInfo.DbConnection, null).GetNextAvailableLocalId(),
+                                      mNextLocalToolId);
+            mNextLocalToolId = nextToolId + 1;
 
             var tool = new WcfTool(pToolHeld.MasterToolID, pToolHeld.DefaultToolID, pToolHeld.DeviceLocationID,
                                    pToolHeld.HomeLocationID, null, nextToolId)
