@@ -275,8 +275,17 @@ namespace Database.UpdateManagers
             // Must have unique TrackingIDs, or if same TrackingID then it must be for the same Location
             if (!IsDeleting)
             {
-                // Updates with no TrackingID are not grouped and are never checked for mixed
-                // locations.
+                // With a bag tag every update is put in one bag, so all must share one location.
+                if (mBagTag != null)
+                {
+                    var bagLocations = Updates.Select(u => u.LocationId).Distinct().ToList();
+                    if (bagLocations.Count > 1)
+                        errors.Add(new ValidationError(Updates.First().Id, ValidationErrorTypes.CannotHaveValues, FieldTypes.LocationID, bagLocations[1].ToString(),
+                                string.Format("Multiple Locations are not allowed for a single tracking ID: Tag={0}; Locations={1}",
+                                    mBagTag, string.Join(",", bagLocations))));
+                }
+                // Without a bag tag, updates with no TrackingID are not grouped and are never
+                // checked for mixed locations.
                 var grouped = Updates.Where(u => u.TrackingID != null).GroupBy(u => u.TrackingID);
                 foreach (var g in grouped)
                 {
