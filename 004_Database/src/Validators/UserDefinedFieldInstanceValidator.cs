@@ -95,7 +95,7 @@ namespace Database.Validators
                                 {
                                     // Dates outside the SQL Server datetime range, which begins at
                                     // 1753-01-01, are reported here rather than failing on save.
-                                    if (d < SqlDateTime.MinValue || d > SqlDateTime.MaxValue)
+                                    if (d < SqlDateTime.MinValue.Value || d > SqlDateTime.MaxValue.Value)
                                         errors.Add(new ValidationError(objectId, ValidationErrorTypes.InvalidFormat, FieldTypes.UserDefinedField, "Date out of range", currentDefinedField.NameText.ToString()));
                                 }
                                 else
