@@ -35,9 +35,9 @@ namespace Database.Validators
                 errors.Add(new ValidationError(update.Id, ValidationErrorTypes.MissingRequiredField, FieldTypes.Name, string.Empty));
             }
 
-            // This runs even when the name was reported missing, so a null Name would throw here
-            // rather than produce an error.
-            if (update.Name.Length > AUTOMATION_NAME_MAX_LENGTH)
+            // This runs even when the name was reported missing, so a null Name is skipped here
+            // rather than checked for length.
+            if (update.Name != null && update.Name.Length > AUTOMATION_NAME_MAX_LENGTH)
             {
                 errors.Add(new ValidationError(update.Id, ValidationErrorTypes.StringTooLong, FieldTypes.Name, update.Name));
             }
