@@ -41,9 +41,9 @@ namespace Database.Validators
                     errors.Add(new ValidationError(update.Category.Id, ValidationErrorTypes.MissingRequiredField, FieldTypes.Name, string.Empty));
                 }
 
-                // This runs even when the name was reported missing, so a null Name would throw
+                // This runs even when the name was reported missing, so a null Name is skipped
                 // here.
-                if (update.Category.Name.Length > CATEGORY_NAME_MAX_LENGTH)
+                if (update.Category.Name?.Length > CATEGORY_NAME_MAX_LENGTH)
                 {
                     errors.Add(new ValidationError(update.Category.Id, ValidationErrorTypes.StringTooLong, FieldTypes.Name, update.Category.Name));
                 }
