@@ -33,8 +33,8 @@ namespace Database.Validators
 					eList.Add(new ValidationError(itemId, ValidationErrorTypes.DoesNotMatch, field, string.Empty));
 				}
 
-				// Throws if de is null; the missing check above does not stop execution.
-				if( item.de.Length > maximumTextLength )
+				// The missing check above does not stop execution, so de may be null here.
+				if( item.de?.Length > maximumTextLength )
 				{
 					eList.Add(new ValidationError(itemId, ValidationErrorTypes.TooLong, field, null, $"({maximumTextLength})"));
 				}
@@ -43,9 +43,9 @@ namespace Database.Validators
 			{
 				// Localized text is limited per language; any one over the limit adds a single
 				// TooLong error.
-				if( item.en.Length > maximumTextLength || item.es.Length > maximumTextLength || item.fr.Length > maximumTextLength || item.it.Length > maximumTextLength
-					|| item.de.Length > maximumTextLength || item.pt.Length > maximumTextLength || item.ja.Length > maximumTextLength || item.ko.Length > maximumTextLength || 
-					item.zh.Length > maximumTextLength )
+				if( item.en?.Length > maximumTextLength || item.es?.Length > maximumTextLength || item.fr?.Length > maximumTextLength || item.it?.Length > maximumTextLength
+					|| item.de?.Length > maximumTextLength || item.pt?.Length > maximumTextLength || item.ja?.Length > maximumTextLength || item.ko?.Length > maximumTextLength || 
+					item.zh?.Length > maximumTextLength )
 				{
 					eList.Add(new ValidationError(itemId, ValidationErrorTypes.TooLong, field, null, $"({maximumTextLength})"));
 				}
