@@ -45,8 +45,8 @@ namespace Database.Validators
 
             // On the service database, this blocks any change that would leave no active employee
             // able to edit profiles. The lookup runs only when the update could affect that right.
-            // Note that the condition also fires for every employee who is still active.
-            if (isServiceDb && (!update.Employee.Deactivated || (update.EmployeeAccess?.Delete ?? false) || update.LocationProfiles != null))
+            // Note that the condition also fires for every employee being deactivated.
+            if (isServiceDb && (update.Employee.Deactivated || (update.EmployeeAccess?.Delete ?? false) || update.LocationProfiles != null))
             {
                 EmployeeDb employeeDb = new EmployeeDb(logInfo.DbConnection, isServiceDb);
                 List<int> empIDsWhoCanEditProfiles = employeeDb.GetActiveEmployeeIdsWhoCanEditProfiles();
