@@ -36,7 +36,7 @@ namespace Database.Validators
 			var errors = new List<ValidationError>();
 
 			// A missing Location is reported, but the later checks that use update.Location are
-			// guarded by the null-conditional or by ParentId.
+			// guarded by the null-conditional or by a null check.
 			if (update.Location == null)
 			{
 				errors.Add(new ValidationError(-1, ValidationErrorTypes.RequiredFieldMissing, FieldTypes.Completely, string.Empty, "Location"));
@@ -122,9 +122,9 @@ namespace Database.Validators
 						errors.Add(new ValidationError(oldItem?.Location.Id ?? -1, ValidationErrorTypes.InvalidValue, FieldTypes.Location, update.ParentId.Value.ToString(), $"Parent Location ID {update.ParentId.Value} is not active."));
 					}
 
-					// Dereferences update.Location; the check assumes a ParentId always comes with
-					// a Location.
-					if (!update.Location.LocationType.IsParentTypeValid(parent.LocationType))
+					// Dereferences update.Location, so it is only checked when a Location was given;
+					// a missing Location is already reported above.
+					if (update.Location != null && !update.Location.LocationType.IsParentTypeValid(parent.LocationType))
 					{
 						errors.Add(new ValidationError(oldItem?.Location.Id ?? -1, ValidationErrorTypes.InvalidValue, FieldTypes.Location, string.Empty, $"Cannot set location of type {update.Location.LocationType} as a child of type {parent.LocationType}."));
 					}
