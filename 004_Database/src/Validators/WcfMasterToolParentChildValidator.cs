@@ -17,17 +17,21 @@ namespace Database.Validators
 		#region Validate
 
 		/// <summary>
-		/// Each template row is one child in a kit. A ChildId with no master tool would give a null
-		/// master and fail the checks below.
+		/// Each template row is one child in a kit. A ChildId with no master tool gives a validation
+		/// error and is skipped by the checks below.
 		/// </summary>
 		public static List<ValidationError> Validate(this WcfMasterToolParentChild[] template, DbConnection dbConnection, IUserDefinedFieldCacheProvider udfCache)
 		{
 			var errors = new List<ValidationError>();
 
 			var masterTools = new WcfMasterToolGetter(dbConnection, udfCache);
-			// Lazy query: each of the two AddRange calls enumerates it, so GetByPrimaryKey runs
-			// twice per row.
-			var kitWithMasterTools = template.Select(t => (kit: t, master: masterTools.GetByPrimaryKey(t.ChildId)));
+			// Materialized once, so GetByPrimaryKey runs once per row; rows without a master tool
+			// are reported and then left out of the checks below.
+			var kitWithMasterTools = template.Select(t => (kit: t, master: masterTools.GetByPrimaryKey(t.ChildId))).ToList();
+			errors.AddRange(kitWithMasterTools
+				.Where(twc => twc.master == null)
+				.Select(twc => new ValidationError(twc.kit.ParentId, ValidationErrorTypes.InvalidValue, FieldTypes.Completely, $"ChildId={twc.kit.ChildId}")));
+			kitWithMasterTools.RemoveAll(twc => twc.master == null);
 			errors.AddRange(kitWithMasterTools
 				.Where(twc => !twc.master.IssueBehavior.ValidToolChild())
 				.Select(twc => WcfToolsParentChildValidator.CreateIssueBehaviorValidationError(twc.kit.ParentId, twc.kit.ChildId, twc.master.IssueBehavior)));
