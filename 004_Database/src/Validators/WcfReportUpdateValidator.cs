@@ -26,21 +26,21 @@ namespace Database.Validators
                 errors.Add(new ValidationError(-1, ValidationErrorTypes.Null, FieldTypes.Default, string.Empty, "WcfReport"));
                 return errors;
             }
-            // Trim runs before the empty checks, so a name of spaces only counts as empty. Name
-            // and Description must not be null when they reach here.
-            update.Name = update.Name.Trim();
-            update.Description = update.Description.Trim();
+            // Trim runs before the empty checks, so a name of spaces only counts as empty. A null
+            // Name or Description stays null and is reported by the empty checks.
+            update.Name = update.Name?.Trim();
+            update.Description = update.Description?.Trim();
             if (string.IsNullOrEmpty(update.Name)) {
                 errors.Add(new ValidationError(update.Id, ValidationErrorTypes.Null, FieldTypes.Name, update.Name, null));
             }
-            if (update?.Name.Length > REPORT_NAME_MAX_LENGTH) {
+            if (update?.Name?.Length > REPORT_NAME_MAX_LENGTH) {
                 errors.Add(new ValidationError(update.Id, ValidationErrorTypes.StringTooLong, FieldTypes.Name, update.Name,
                     $"{GUIStrings.Max} = {REPORT_NAME_MAX_LENGTH}"));
             }
             if (string.IsNullOrEmpty(update.Description)) {
                 errors.Add(new ValidationError(update.Id, ValidationErrorTypes.Null, FieldTypes.Description, update.Description, null));
             }
-            if (update?.Description.Length > REPORT_DESCRIPTION_MAX_LENGTH) {
+            if (update?.Description?.Length > REPORT_DESCRIPTION_MAX_LENGTH) {
                 errors.Add(new ValidationError(update.Id, ValidationErrorTypes.StringTooLong, FieldTypes.Description, update.Description,
                     $"{GUIStrings.Max} = {REPORT_DESCRIPTION_MAX_LENGTH}"));
             }
