@@ -187,6 +187,7 @@ namespace Database.Validators
                             // Validates the compartment as if already assigned to this tool,
                             // without rechecking the tool itself.
                             var revisedExisting = new WcfCompartment(found.ID, found.LocationID, found.Type, found.CompartmentNumber, u.Id);
+                            compartments[compartments.IndexOf(found)] = revisedExisting;
                             var update = new WcfCompartmentUpdate(revisedExisting, false);
                             errors.AddRange(WcfCompartmentUpdateValidator.ValidateWithoutToolCheck(new List<WcfCompartmentUpdate> { update }));
                         }
