@@ -82,9 +82,9 @@ namespace Database.Validators
                     }
 
                     // The limit is 20 fields per target table, with the item itself counted.
-                    // otherItems may already contain this item when it is stored, so it would
-                    // count twice. This is reported under Tool_User01.
-                    if (otherItems.Count + 1 > 20)
+                    // otherItems may already contain this item when it is stored, so it is
+                    // left out of the count. This is reported under Tool_User01.
+                    if (otherItems.FindAll(o => o.ID != item.ID).Count + 1 > 20)
                     {
                         errors.Add(new ValidationError(item.ID, ValidationErrorTypes.TooMany, FieldTypes.Tool_User01, item.TargetTable.GetUserFacingObjectTypeName(), 20.ToString()));
                     }
