@@ -71,7 +71,7 @@ namespace Service_Config.Database.LegacyImport
 		}
 
 		/// <summary>
-		/// Test constructor: no callback, no UDF cache, and ExecuteImporter does not restart the
+		/// Test constructor: no callback, no UDF cache, and the import does not restart the
 		/// service or end the process.
 		/// </summary>
 		internal LegacyImporter(IServiceConfigScreenManager manager) : base(manager)
@@ -197,20 +197,23 @@ namespace Service_Config.Database.LegacyImport
 							// All imported records share one transaction: any exception before
 							// Complete rolls back everything, and the error handler still restarts
 							// the service.
-							using (var scope = new TransactionScope())
+							using (var scope = new TransactionScope(TransactionScopeOption.Required, TransactionManager.MaximumTimeout))
 							{
 								using (var conn = DalFactory.GetDbConnection(mManager.DbConnectionString))
 								{
 									conn.Open();
 									var logInfo = new LogInfo(conn, 1, DateTime.UtcNow);
-									// On success ExecuteImporter restarts the service itself,
-									// before the transaction is completed; in test mode it does
-									// not.
+									// On success the service is restarted below, after the
+									// transaction is completed; in test mode it is not.
 									ExecuteImporter((LegacyServiceData)state, logInfo);
 								}
 								scope.Complete();
 							}
 
+							if (!mIsTestMode)
+							{
+								FinishProcessWithServiceRestart(true);
+							}
 						}, ConditionLocations.LegacyDatabaseImporter_ExecutionBackgroundwork
 					);
 				},
@@ -282,11 +285,6 @@ namespace Service_Config.Database.LegacyImport
 				// Writes the employee mapping that CheckForPreviouslyImportedMarker looks for on
 				// the next run. Test mode may have no directory, so nothing is written.
 				Serializer.SerializeEmployeeMappingData(mLegacyEmployeeMapping, mImportDirectoryPath);
-			}
-
-			if (!mIsTestMode)
-			{
-				FinishProcessWithServiceRestart(true);
 			}
 		}
 
