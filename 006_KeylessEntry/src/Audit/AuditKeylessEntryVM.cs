@@ -107,8 +107,8 @@ internal class AuditKeylessEntryVM : AbstractStandardDeviceOverlayBaseVM
         lock (mStateLock)
         {
             // A cancel while waiting for a badge goes back to the three options instead of ending
-            // the audit. mUserResponse keeps the earlier choice until the next response replaces
-            // it.
+            // the audit. mUserResponse keeps the earlier choice until the next response or a
+            // cancel replaces it.
             if (mCurrentState == AuditStates.WaitForBadgeScan)
             {
                 mCurrentState = AuditStates.WaitForUserResponse;
@@ -118,6 +118,7 @@ internal class AuditKeylessEntryVM : AbstractStandardDeviceOverlayBaseVM
             {
                 Common.Log.Write("Audit cancelled");
                 mCurrentState = AuditStates.Finish;
+                mUserResponse = null;
                 base.CancelCommandExecute();
             }
         }
