@@ -105,7 +105,7 @@ namespace KeylessEntry
 		private void OnCurrentEmployeeUpdated(WcfEmployee employee)
 		{
 			// Sticky spot, display is not used for anything
-			mHomeStrings[2] = mInfo.EmbeddedDisplay.TrimLineToFit(mInfo.CurrentEmployee.DisplayName);
+			mHomeStrings[2] = mInfo.EmbeddedDisplay.TrimLineToFit(mInfo.CurrentEmployee?.DisplayName ?? "LOCKED");
 			
 			mHomeStrings[3] = mInfo.IsEmployeeLoggedIn ?
 				mInfo.EmbeddedDisplay.TrimLineToFit(mInfo.HardwareLayerBase.LogOutMessage) : //e.g. "PRESS X TO LOCK"
