@@ -31,7 +31,7 @@ internal class Initializer : IHardwareInitializer
     private LcdHardware mLcdHardware;
 
     [SuppressMessage("ReSharper", "InconsistentNaming")]
-    private const string SplashScreenLine1 = "  Dortatro Level 5   ";
+    private const string SplashScreenLine1 = "  Dortatro Level 5  ";
     [SuppressMessage("ReSharper", "InconsistentNaming")]
     private const string SplashScreenLine2 = "   Keyless Entry    ";
     [SuppressMessage("ReSharper", "InconsistentNaming")]
