@@ -12,6 +12,7 @@ internal class I2cProviderLinux : II2cProvider, II2cOps
 	/// </summary>
 	private static readonly object mLockObject = new object();
 	private static I2cBus? mController;
+	private static int mUserCount;
 
 	private I2cDevice? mDevice;
 
@@ -19,18 +20,16 @@ internal class I2cProviderLinux : II2cProvider, II2cOps
 	{
 		mDevice = await Task.Run(() =>
 		{
-			// Double-checked creation: the second check under the lock stops two threads from each
-			// opening the bus.
-			if (mController == null)
+			// The bus is opened and the device counted under one lock, so a Dispose on another
+			// instance cannot close the bus in between.
+			lock (mLockObject)
 			{
-				lock (mLockObject)
-				{
-					if (mController == null)
-						mController = I2cBus.Create(1);
-				}
+				if (mController == null)
+					mController = I2cBus.Create(1);
+				var device = mController.CreateDevice(slaveAddress);
+				mUserCount++;
+				return device;
 			}
-
-			return mController.CreateDevice(slaveAddress);
 		});
 
 		return this;
@@ -38,17 +37,19 @@ internal class I2cProviderLinux : II2cProvider, II2cOps
 
 	public void Dispose()
 	{
+		bool hadDevice = mDevice != null;
 		if (mDevice != null)
 		{
 			mDevice.Dispose();
 			mDevice = null;
 		}
 
-		// Disposing any one instance closes the shared bus, and devices other instances created on
-		// it are left with a closed bus.
+		// The shared bus is closed only when the last instance holding a device on it is disposed.
 		lock (mLockObject)
 		{
-			if (mController != null)
+			if (hadDevice)
+				mUserCount--;
+			if (mController != null && mUserCount <= 0)
 			{
 				mController.Dispose();
 				mController = null;
