@@ -270,7 +270,7 @@ internal class TimeSetupManager_Linux : BaseEmbeddedInfoDisplayVM
                 // appended.
                 string? newActiveValue = ntpCommentLines.FirstOrDefault(line => line == $"#{newNtpLine}" || line == $"#{NTP_SERVER_LABEL}");
                 if (newActiveValue != null)
-                    FileStreamEditor_ReplaceStartOfLine(newActiveValue, newNtpLine, TIME_SYNC_FILE);
+                    FileStreamEditor($"'0,/^{newActiveValue}$/s/^{newActiveValue}$/{newNtpLine}/'", TIME_SYNC_FILE);
                 else
                     FileStreamEditor_Append(newNtpLine, TIME_SYNC_FILE);
             }
