@@ -303,7 +303,7 @@ namespace GuiShared
 
             // While locked, nag only at EscalateUntilMyAction; while logged in, nag at any level
             // but Off.
-            if (currentEmployee.Id == EmployeeDefaults.EmployeeLocked.Id)
+            if ((currentEmployee?.Id ?? EmployeeDefaults.EmployeeLocked.Id) == EmployeeDefaults.EmployeeLocked.Id)
             {
                 mSoundManager?.ChangeNagSetting(SoundManagerNagLevel == AudioAlertLevel.EscalateUntilMyAction);
             }

@@ -76,7 +76,7 @@ namespace GuiShared
 
         protected virtual void OnCurrentEmployeeUpdatedEvent(WcfEmployee employee)
         {
-            LoginUpdated(employee.Id == EmployeeDefaults.EmployeeLocked.Id);
+            LoginUpdated((employee?.Id ?? EmployeeDefaults.EmployeeLocked.Id) == EmployeeDefaults.EmployeeLocked.Id);
         }
 
         protected void LoginUpdated(bool isLoggedOut)
