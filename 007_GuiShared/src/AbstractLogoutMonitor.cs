@@ -109,11 +109,11 @@ namespace GuiShared
         protected void Reset_NonStatic(bool writeLog = false)
         {
             // After Dispose the timer is null and Reset does nothing.
-            if (mTimer == null)
-                return;
-
             lock (mLockObject)
             {
+                if (mTimer == null)
+                    return;
+
                 Stop();
 
                 // Stop runs first, so even when logged out or in ignore mode any running countdown
@@ -195,6 +195,8 @@ namespace GuiShared
             {
                 // Runs under the lock so it can't overlap a Reset. Stopping the one-shot timer
                 // makes Enabled false for the next Stop.
+                if (mTimer == null)
+                    return;
                 mTimer.Stop();
 
                 if (mIsLoggedOut || mIsIgnoreMode)
