@@ -383,7 +383,7 @@ namespace GuiShared.Automations
             //Handle employee ids
             void LoadEmployeeIdsIsTrueValues()
             {
-                LoadNotSpecificIdsConditionalIsTrueValue(conditionalTypeLookup, AutomationConditionalType.EmployeeIds, () => AssignedEmpIdCache);
+                LoadSpecificIdsConditionalIsTrueValue(conditionalTypeLookup, AutomationConditionalType.EmployeeIds, () => AssignedEmpIdCache);
             }
 
             //Handle current status ids
