@@ -125,6 +125,9 @@ namespace GuiShared.BadgeScanners
         // to save the last badge data when it's returned so that we can pass it along.
         private string mLastBadgeData = null;
 
+        // Index of the reader that produced mLastBadgeData.
+        private short mLastBadgeDeviceIndex = 0;
+
         /// <summary>
         /// Constructor for the RFID Handler object
         /// </summary>
@@ -719,14 +722,18 @@ namespace GuiShared.BadgeScanners
                                                ? UserScanSources.SECONDARY_SCANNER
                                                : UserScanSources.PRIMARY_SCANNER,
                                              mDeviceIdList[mActiveDeviceIndex],
-                                             badgeData == mLastBadgeData));
+                                             badgeData == mLastBadgeData && mActiveDeviceIndex == mLastBadgeDeviceIndex));
                         useExtendedPollTime = true;
                     }
 
-                    // This is set on every poll, including empty ones, so a null read between two
-                    // scans of the same badge clears it. The repeat flag is true only for
-                    // back-to-back reads with no empty poll between them.
-                    mLastBadgeData = badgeData;
+                    // This is set on every read, and on empty polls of the reader that gave the last
+                    // data, so a null read between two scans of the same badge clears it. The repeat
+                    // flag is true only for back-to-back reads with no empty poll between them.
+                    if (badgeData != null || mActiveDeviceIndex == mLastBadgeDeviceIndex)
+                    {
+                        mLastBadgeData = badgeData;
+                        mLastBadgeDeviceIndex = mActiveDeviceIndex;
+                    }
                 }
             }
             catch (Exception ex)
@@ -859,8 +866,11 @@ namespace GuiShared.BadgeScanners
                 {
                     Log.Write("Badge format file downloaded, re-initializing badge reader");
                     // stop polling, initialize, restart.
-                    StopReadingBadges();
-                    Initialize();
+                    lock (mApiLock)
+                    {
+                        StopReadingBadges();
+                        Initialize();
+                    }
                 });
             }
         }
