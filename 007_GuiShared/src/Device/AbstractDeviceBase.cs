@@ -864,6 +864,10 @@ namespace GuiShared.Device
 
         private void OnLocationUpdated( int updatedId )
         {
+            if( DeviceLocation == null )
+            {
+                return;
+            }
             WcfConfig config;
             using( DbConnection conn = DalFactory.GetDbConnection( DbConnectionString ) )
             {
