@@ -715,6 +715,7 @@ namespace GuiShared.Device
         private void InitiateShutdown()
         {
             Log.Write("Ready for shutdown");
+            mShutdownRequested = false;
             if (HardwareInterface != null)
             {
                 DeviceSpecificShutdownExtraFunctions();
