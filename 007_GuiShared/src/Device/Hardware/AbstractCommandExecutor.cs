@@ -80,19 +80,19 @@ namespace GuiShared.Device.Hardware
             }
             // The send happens outside the lock, so a slow write or retry setup does not block
             // callers that are queueing.
-            SendCommandToDevice(provider.GetHardwareCommand(), provider.GetCommandPayload(), provider.TimeoutMillisecs);
+            SendCommandToDevice(provider.GetHardwareCommand(), provider.GetCommandPayload(), provider.TimeoutMillisecs, provider);
         }
 
 
-        void SendCommandToDevice(TCmd command, byte[] payload, int timeoutMillisecs)
+        void SendCommandToDevice(TCmd command, byte[] payload, int timeoutMillisecs, IGenericCommandProvider<TCmd> provider)
         {
-            mRetryMonitor.SendCommandWithRetry(() => mHardwareInterface.CommandSend(command, payload), OnRetryMonitorFailed, timeoutMillisecs, command.ToString());
+            mRetryMonitor.SendCommandWithRetry(() => mHardwareInterface.CommandSend(command, payload), () => OnRetryMonitorFailed(provider), timeoutMillisecs, command.ToString());
         }
 
-        void OnRetryMonitorFailed()
+        void OnRetryMonitorFailed(IGenericCommandProvider<TCmd> provider)
         {
             Common.Log.Write(Common.Log.Type.IMPORTANT, "Retry monitor failed");
-            CompleteCommandProvider();
+            CompleteCommandProvider(provider);
         }
 
         /// <summary>
@@ -102,10 +102,18 @@ namespace GuiShared.Device.Hardware
         /// </summary>
         void CompleteCommandProvider()
         {
-            var temp = mActiveCommandProvider;
+            CompleteCommandProvider(null);
+        }
 
+        void CompleteCommandProvider(IGenericCommandProvider<TCmd> expected)
+        {
             lock (mCommandQueueLock)
             {
+                var temp = mActiveCommandProvider;
+                if (temp == null || (expected != null && !ReferenceEquals(temp, expected)))
+                {
+                    return;
+                }
                 mActiveCommandProvider = null;
                 BaseExceptionHelper.BackgroundTaskWithExceptionLoggingAsync(() =>
                 {
@@ -126,18 +134,18 @@ namespace GuiShared.Device.Hardware
             bool restartTimerOnIncomplete = false)
         {
             var origProvider = mActiveCommandProvider;
-            if (mActiveCommandProvider != null)
+            if (origProvider != null)
             {
-                if (mActiveCommandProvider.ProcessResponse(payload))
+                if (origProvider.ProcessResponse(payload))
                 {
                     mRetryMonitor.CommandWasSuccessful();
-                    CompleteCommandProvider();
+                    CompleteCommandProvider(origProvider);
                 }
                 else if (restartTimerOnIncomplete)
                 {
                     // Multi-part responses keep the timeout alive between parts, so a slow
                     // multi-packet reply is not retried midway.
-                    mRetryMonitor.RefreshTimeoutTimer(mActiveCommandProvider.TimeoutMillisecs);
+                    mRetryMonitor.RefreshTimeoutTimer(origProvider.TimeoutMillisecs);
                 }
             }
             else
