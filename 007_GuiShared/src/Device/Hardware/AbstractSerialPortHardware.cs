@@ -153,23 +153,31 @@ namespace GuiShared.Device.Hardware
                 while (mPutIndex + bytesToRead > CIRCULAR_BUFFER_SIZE)
                 {
                     /* Read up to end of read buffer */
+                    var tailBytesRead = 0;
                     try
                     {
-                        mSerialPort.Read(mReadBuffer, mPutIndex, CIRCULAR_BUFFER_SIZE - mPutIndex);
+                        tailBytesRead = mSerialPort.Read(mReadBuffer, mPutIndex, CIRCULAR_BUFFER_SIZE - mPutIndex);
                     }
                     catch (Exception ex)
                     {
                         Common.Log.Write(Common.Log.Type.IMPORTANT, $"Failed trying to read {mHardwareName} serial port to end of read buffer: {ex}");
                     }
 
+                    // After a short read the rest is left for the next read, and is not counted.
                     bytesToRead -= CIRCULAR_BUFFER_SIZE - mPutIndex;
-                    mPutIndex = 0;
+                    if (tailBytesRead < CIRCULAR_BUFFER_SIZE - mPutIndex)
+                    {
+                        mBufferedBytes = Math.Max(0, mBufferedBytes - bytesToRead - (CIRCULAR_BUFFER_SIZE - mPutIndex - tailBytesRead));
+                        bytesToRead = 0;
+                    }
+                    mPutIndex = (mPutIndex + tailBytesRead) & CBUFF_INDEX_MASK;
                 }
 
                 /* Read the rest of the bytes at the front of the buffer */
+                var bytesRead = 0;
                 try
                 {
-                    mSerialPort.Read(mReadBuffer, mPutIndex, bytesToRead);
+                    bytesRead = mSerialPort.Read(mReadBuffer, mPutIndex, bytesToRead);
                 }
                 catch (Exception ex)
                 {
@@ -177,8 +185,11 @@ namespace GuiShared.Device.Hardware
                         $"{mHardwareName}: Failed trying to read serial buffer: size {bytesToRead} putIndex {mPutIndex} : {ex}");
                 }
 
+                // Only the bytes actually read are counted as buffered.
+                mBufferedBytes = Math.Max(0, mBufferedBytes - (bytesToRead - bytesRead));
+
                 // The put index always stays in 0..511.
-                mPutIndex = (mPutIndex + bytesToRead) & CBUFF_INDEX_MASK;
+                mPutIndex = (mPutIndex + bytesRead) & CBUFF_INDEX_MASK;
 
                 SearchCircularBufferForValidPackets();
             }
