@@ -141,9 +141,10 @@ namespace GuiShared.Device.Hardware
             }
             else
             {
+                Action failureCallback = mFailureCallback;
                 BaseExceptionHelper.BackgroundTaskWithExceptionLoggingAsync(() =>
                 {
-                    mFailureCallback?.Invoke();
+                    failureCallback?.Invoke();
                 });
                 FinishCommand();
             }
