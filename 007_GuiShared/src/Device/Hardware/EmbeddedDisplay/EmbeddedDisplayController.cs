@@ -188,10 +188,10 @@ namespace GuiShared.Device.Hardware.EmbeddedDisplay
 			int preFormatLength = preFormattedText != null ? preFormattedText.Length : 0;
 			string[] textLines = null;
 
-			// A scroll column is reserved up front when the text is forced unscrolled, has no
-			// close command, or has a pre-formatted header, or when the header alone overflows.
+			// A scroll column is reserved up front when scrolling is forced, there is a close
+			// command, or there is a pre-formatted header, or when the header alone overflows.
 			// Otherwise a full-width fit is tried first.
-			bool needScollbarFreeText = (!forceScrollingEnabled && (mCloseOverlayCommand == null || preFormatLength != 0)) ||
+			bool needScollbarFreeText = (forceScrollingEnabled || mCloseOverlayCommand != null || preFormatLength != 0) ||
 				preFormatLength > mInfo.EmbeddedDisplay.DisplayLines;
 			if (!needScollbarFreeText)
 			{
