@@ -169,7 +169,7 @@ namespace GuiShared.Device.Hardware.Mocks
                 // the saved non-error battery.
                 if(IsChargeError || IsFailedError)
                 {
-                    UpdateErrorFlags();
+                    UpdateErrorFlags(IsDataError, IsChargeError, IsFailedError);
                 }
             }
         }
@@ -326,8 +326,8 @@ namespace GuiShared.Device.Hardware.Mocks
 
         /// <summary>
         /// Error display works on a clone: the clean battery is kept in mNonErrorBattery and
-        /// restored, carrying the current charge level, before new flags are applied. Flags not
-        /// passed in are cleared.
+        /// restored, carrying the current charge level unless a data error blanked it, before new
+        /// flags are applied. Flags not passed in are cleared.
         /// </summary>
         private void UpdateErrorFlags(bool dataError = false, bool chargeError = false, bool failedError = false)
         {
@@ -335,7 +335,8 @@ namespace GuiShared.Device.Hardware.Mocks
             // lose its original values.
             if(IsError)
             {
-                mNonErrorBattery.ChargeLevel = Battery.ChargeLevel;
+                if (!IsDataError)
+                    mNonErrorBattery.ChargeLevel = Battery.ChargeLevel;
                 Battery = mNonErrorBattery;
                 IsDataError = false;
                 IsChargeError = false;
