@@ -46,11 +46,11 @@ namespace GuiShared.Diagnostics
         {
             get
             {
-                // In the Failed and Warning states Result is expected to be set, because Finish
-                // assigns it before setting the state.
+                // In the Failed and Warning states Result may still be null, because a null result
+                // counts as a failure.
                 if (mCurrentState == DiagnosticsTestStateValues.Failed || mCurrentState == DiagnosticsTestStateValues.Warning)
                 {
-                    return Result.ShortDisplay;
+                    return Result?.ShortDisplay;
                 }
 
                 return null;
@@ -76,7 +76,7 @@ namespace GuiShared.Diagnostics
 
             if (logResult)
             {
-                Log.Write("Finish diagnostics " + DisplayName + ": " + Result.DevInfo());
+                Log.Write("Finish diagnostics " + DisplayName + ": " + Result?.DevInfo());
             }
 
             // The result is stored before the state changes, so bindings refreshed by the state
