@@ -995,7 +995,7 @@ namespace GuiShared.ServiceInterface
                                     WcfToolUpdate toolUpdate = DeviceService.GetToolUpdate(updateToolId);
                                     if (toolUpdate.KitTools != null)
                                     {
-                                        foreach (var kitTool in toolUpdate.KitTools)
+                                        foreach (var kitTool in toolUpdate.KitTools.Where(kt => kt.ChildId.HasValue))
                                         {
                                             AddToolUpdateWithKitTools(kitTool.ChildId.Value);
                                         }
@@ -1396,8 +1396,8 @@ namespace GuiShared.ServiceInterface
                     if (parentToTopParentRelationship != null)
                     {
                         Log.Write(string.Format("Pending kit tool update for {0} has un-synced child id {1}.  Syncing child instead.", toolId, parentToTopParentRelationship.Id));
-                        // The relationship's own Id is passed here as a tool id, which differs
-                        // from the parent branch that passes a tool id.
+                        // The relationship's Id is its ChildId, so a tool id is passed here, as in
+                        // the parent branch.
                         HandleToolPendingUpdate(parentToTopParentRelationship.Id, pendingUpdateDb, dbConnection, out idRemapRequired);
                         return;
                     }
