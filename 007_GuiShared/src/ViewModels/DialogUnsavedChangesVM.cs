@@ -54,16 +54,20 @@ namespace GuiShared.ViewModels
         private void Answered(bool answer)
         {
             Log.Write("User selected " + (answer ? "save changes" : "discard changes"));
-            // Unlike DialogOverlayVM, the callback here is not cleared, so each call to Answered
+            // The callback is cleared before it is invoked, so only the first answer or cancel
             // invokes it.
+            var callback = mCallback;
+            mCallback = null;
             OnFinished();
-            mCallback?.Invoke(answer);
+            callback?.Invoke(answer);
         }
 
         private void CancelExecute()
         {
+            var callback = mCallback;
+            mCallback = null;
             OnFinished();
-            mCallback?.Invoke(null);
+            callback?.Invoke(null);
         }
 
         protected override void OnFinished()
