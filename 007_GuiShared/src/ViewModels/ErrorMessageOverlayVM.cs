@@ -119,7 +119,7 @@ namespace GuiShared.ViewModels
                 }
                 string stackTraceInformation;
                 // never put inner exception details on the device. Those should go into the logs or display after being processed by end user
-                if (stackTraceIndex >= 0 && TechInfo.Length > stackTraceIndex + 2)
+                if (stackTraceIndex < 0 || TechInfo.Length <= stackTraceIndex + 2)
                 {
                     stackTraceInformation = string.Empty;
                 }
