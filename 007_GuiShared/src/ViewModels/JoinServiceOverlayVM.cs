@@ -315,6 +315,7 @@ namespace GuiShared.ViewModels
 						// monitor, so the final message reports the TCP result; the ping is extra
 						// information only.
 						var finish = mCurrentMonitor.Result;
+						FinishCondition = new ConditionInfo(finish.Condition, finish.Location);
 						PingTestWrapped();
 						// Cleared so the final message does not finish the ping monitor again.
 						mCurrentMonitor = null;
