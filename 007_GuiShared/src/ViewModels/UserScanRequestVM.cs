@@ -29,6 +29,7 @@ namespace GuiShared.ViewModels
         #region Member
         private readonly object mTimerLockObject = new object();
         private bool mActivated = false;
+        private bool mFinished = false;
         #endregion end member
 
         #region Constructors (public)
@@ -99,7 +100,7 @@ namespace GuiShared.ViewModels
                                             // Stops the timer while still inside the lock so no
                                             // further tick can add time after the limit is
                                             // reached.
-                                            mTimer.Stop();
+                                            mTimer?.Stop();
                                         }
                                     }
 
@@ -172,6 +173,14 @@ namespace GuiShared.ViewModels
         /// <param name="result">Result from the overlay</param>
         private void Finish(string result)
         {
+            lock(mTimerLockObject)
+            {
+                if(mFinished)
+                {
+                    return;
+                }
+                mFinished = true;
+            }
             OnFinished();
             // On a timeout the result is null. Every path to this call goes through OnFinished and
             // Dispose first, so the timer and display are already released.
@@ -224,15 +233,18 @@ namespace GuiShared.ViewModels
         /// </summary>
         private void Dispose()
         {
-            if(mDisplayController != null)
+            lock(mTimerLockObject)
             {
-                mDisplayController.Dispose();
-                mDisplayController = null;
-            }
-            if(mTimer != null)
-            {
-                mTimer.Dispose();
-                mTimer = null;
+                if(mDisplayController != null)
+                {
+                    mDisplayController.Dispose();
+                    mDisplayController = null;
+                }
+                if(mTimer != null)
+                {
+                    mTimer.Dispose();
+                    mTimer = null;
+                }
             }
 
 
