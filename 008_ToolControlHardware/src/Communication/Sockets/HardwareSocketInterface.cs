@@ -18,6 +18,11 @@ namespace ToolControlHardware.Communication.Sockets
         /// </summary>
         private CurrentDataSet mCurrentDataSet = null;
 
+        /// <summary>
+        /// Not null only while a header is split across reads; holds the header bytes received so far.
+        /// </summary>
+        private byte[] mPartialHeader = null;
+
         public abstract void StartConnecting();
 
         public bool Connected
@@ -87,6 +92,15 @@ namespace ToolControlHardware.Communication.Sockets
         {
             int bytesRead = 0;
 
+            if (mPartialHeader != null)
+            {
+                byte[] joined = new byte[mPartialHeader.Length + data.Length];
+                Array.Copy(mPartialHeader, 0, joined, 0, mPartialHeader.Length);
+                Array.Copy(data, 0, joined, mPartialHeader.Length, data.Length);
+                data = joined;
+                mPartialHeader = null;
+            }
+
             try
             {
                 while (bytesRead < data.Length)
@@ -127,9 +141,11 @@ namespace ToolControlHardware.Communication.Sockets
                         {
                             Common.Log.Write(Common.Log.Type.ErrorAlert, string.Format("id {0} Not enough data to parse command: data.Length: {1}, bytesRead: {2}", mHardwareSocket?.mIdentifier, data.Length, bytesRead));
                             Common.Log.Write(string.Format("id {0} mLastSuccessfulDataSet: {1}\n{2}: {3}; data.Length: {4}; data: {5}", mHardwareSocket?.mIdentifier, mLastSuccessfulDataSet?.LogInfo(), nameof(bytesRead), bytesRead, data?.Length, data?.ToHexString()));
-                            bytesRead += 6;
+                            mPartialHeader = new byte[data.Length - bytesRead];
+                            Array.Copy(data, bytesRead, mPartialHeader, 0, mPartialHeader.Length);
+                            bytesRead = data.Length;
                             //we need at least the header to be able to parse further.
-                            continue;
+                            break;
                         }
                         //get command
                         int command = (data[bytesRead++] << 0) | (data[bytesRead++] << 8);
