@@ -101,9 +101,9 @@ namespace ToolControlHardware.LockBoardPi.PowerSystem
         public override void Reset()
         {
             base.Reset();
-            // A reset clears the device's channel, so the cached one is rewritten with force; it
-            // throws if the cache is -1.
-            Switch(mCurrentChannel, retry: false, force: true);
+            // A reset clears the device's channel, so the cached one is rewritten with force; if
+            // the cache is -1 no channel is known, and the next Switch writes one.
+            if (mCurrentChannel >= 0) Switch(mCurrentChannel, retry: false, force: true);
         }
     }
 }
