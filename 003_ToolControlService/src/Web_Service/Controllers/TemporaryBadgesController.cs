@@ -176,11 +176,9 @@ namespace ToolControlService.Web_Service.Controllers
             return ApiControllerHelper.PatchHelper(id, tempBadge, this.Request, Permissions.RemoveEmployee,
                 (DbConnection dbConnection, out int locationId) =>
                 {
-                    // The result is dereferenced on the next line, so this getter must return an
-                    // update object even for an unknown id.
                     employeeUpdate = new WcfEmployeeUpdateGetter(dbConnection).GetByPrimaryKey(id);
 
-                    if (employeeUpdate.Employee == null)
+                    if (employeeUpdate?.Employee == null)
                         throw new ToolControlException(new ConditionInfo(ConditionCodes.rcInvalidData, ConditionLocations.rlWCF_Service, "Invalid employee ID"));
 
                     // A patch only edits an existing badge; creating one goes through the post
