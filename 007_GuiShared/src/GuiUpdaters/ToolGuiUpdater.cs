@@ -44,9 +44,9 @@ namespace GuiShared.GuiUpdaters
         {
             if (update.KitTools != null)
             {
-                // Every kit entry is assumed to have a ChildId; .Value throws if one is null. The
-                // kit's own id is added so the parent refreshes too.
-                var ids = update.KitTools.Select(kt => kt.ChildId.Value).ToList();
+                // Kit entries without a ChildId are skipped. The kit's own id is added so the
+                // parent refreshes too.
+                var ids = update.KitTools.Where(kt => kt.ChildId.HasValue).Select(kt => kt.ChildId.Value).ToList();
                 ids.Add(update.ToolID);
                 eventAggregator.GetEvent<Events.ToolUpdateEvent>().Publish(ids);
             }
