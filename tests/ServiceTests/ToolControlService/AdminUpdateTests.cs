@@ -127,6 +127,11 @@ namespace ServiceTests
                 Assert.Contains(events, e => e.Action == LogActions.EmployeeAdded);
                 Assert.Contains(events, e => e.Action == LogActions.EmployeeAccessAdded);
                 Assert.Contains(events, e => e.Action == LogActions.BadgeAdded && e.Data == "B-1001");
+
+                // The default Administrator profile keeps its name.
+                Assert.NotNull(Refusal(service, a => a.ProfileUpdate(new WcfProfile { Id = profileId, Name = "Boss", Permissions = new WcfPermission[0] })));
+                using (var conn = service.OpenDatabase())
+                    Assert.Equal("Administrator", new WcfProfileGetter(conn).GetByPrimaryKey(profileId).Name);
             }
         }
         private static WcfCustomText Text(string text) => new WcfCustomText { de = text, en = text, es = text, fr = text, it = text, ja = text, ko = text, pt = text, zh = text };
@@ -241,6 +246,7 @@ namespace ServiceTests
                 Update(service, a => a.DefaultToolsUpdate(new List<WcfDefaultTool> { new WcfDefaultTool(0, "TW-100-D", "Default wrench", 1, IssueBehavior.Fixed) }), nameof(RecordingCallbacks.OnDefaultToolsUpdated));
                 Update(service, a => a.PersonalToolUpdate(new List<WcfPersonalTool> { new WcfPersonalTool { OwnerId = 1, PartNumber = "PT-1", Description = "Own meter" } }, false, null));
 
+                WcfScheduledReport scheduledReport;
                 using (var conn = service.OpenDatabase())
                 {
                     Assert.Equal("Crib template", new LocationTemplateDb(conn, true).GetListOfAllTemplatesOnly().Single().Name);
@@ -248,7 +254,8 @@ namespace ServiceTests
                     Assert.Equal("Return all tools", new ServiceParametersDb(conn).GetServiceParameters().DeviceBanner);
                     Assert.Equal("Assign on rule", new WcfAutomationGetter(conn).GetAll().Single().Name);
                     Assert.Equal("Station A", new WcfCustomizationGetter(conn).GetAll().Single().Name);
-                    Assert.Equal("Monday", new WcfScheduledReportGetter(conn).GetAll().Single().Description);
+                    scheduledReport = new WcfScheduledReportGetter(conn).GetAll().Single();
+                    Assert.Equal("Monday", scheduledReport.Description);
                     Assert.NotNull(new WcfTrackingBagGetter(conn).GetByTag("BAG-7"));
                     Assert.Equal("TW-100-D", new WcfDefaultToolGetter(conn).GetAll().Single().PartNumber);
                     Assert.Equal("PT-1", new WcfPersonalToolGetter(conn).GetAll().Single(t => t.OwnerId == 1).PartNumber);
@@ -259,6 +266,9 @@ namespace ServiceTests
                     LogActions.LocationTemplateAdded, LogActions.NotificationEmailAdded, LogActions.DeviceBannerEnabled,
                     LogActions.CustomReportAdded, LogActions.ScheduledReportAdded, LogActions.TrackingBagAddedByUser,
                 });
+                // The scheduled report's audit entry is linked to it.
+                var reportAdded = Events(service).Single(e => e.Action == LogActions.ScheduledReportAdded);
+                Assert.Equal((EventLogDataTypes.ScheduledReports, scheduledReport.Id), (reportAdded.DataType, reportAdded.DataIDIs));
             }
         }
 

@@ -96,8 +96,11 @@ namespace ServiceTests
                 device.CompleteToolProcesses(new List<int>(), new List<int> { processes[1].PersonalToolID.Value }, true);
                 Assert.Empty(device.ToolsInProcessFilterByLocationIdOrDestLocationId(deviceLocationId));
 
-                // Logged out: the operations that need the employee are refused.
+                // Logged out: a personal tool sent with the employee as the override is stored, and the operations that
+                // need the employee are refused.
                 device.LogOut();
+                var own = new WcfPersonalTool { Id = -1, OwnerId = employee.Id, PartNumber = "PT-3", Description = "Own file" };
+                Assert.True(device.PersonalToolUpdate(new List<WcfPersonalTool> { own }, false, employee.Id).Single().Id > 0);
                 Assert.ThrowsAny<TimeoutException>(() => device.TrackingBagPickupListGet());
                 var refusal = service.Faults.WaitFor(TimeSpan.FromSeconds(5)).Condition;
                 Assert.Equal(ConditionCodes.ValidationRequired, refusal.Condition);

@@ -76,6 +76,56 @@ namespace UnitTests.ToolControlHardware
         }
     }
 
+    // 008's framing on the board's end of the link, when a header arrives in two reads.
+    public class SocketLinkTests
+    {
+        [Fact]
+        public void AHeaderSplitAcrossTwoReadsIsJoinedWithTheRest()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            var received = new BlockingCollection<(HardwareCommands Command, byte[] Data)>();
+            var connected = new ManualResetEventSlim();
+            using var board = new SocketLink(port, isServer: true);
+            board.MessageReceived += (command, data) => received.Add((command, data));
+            board.ConnectionChangedEvent += (link, isConnected) => { if (isConnected) connected.Set(); };
+            board.StartConnecting();
+
+            var deadline = DateTime.UtcNow + Board.Timeout;
+            TcpClient pc;
+            while (true)
+            {
+                pc = new TcpClient { NoDelay = true };
+                try
+                {
+                    pc.Connect(IPAddress.Loopback, port);
+                    break;
+                }
+                catch (SocketException) when (DateTime.UtcNow < deadline)
+                {
+                    pc.Dispose();
+                    Thread.Sleep(50);
+                }
+            }
+            using (pc)
+            {
+                Assert.True(connected.Wait(Board.Timeout));
+                // SetPowerState with a 2-byte payload: the header's command and first size byte,
+                // then the rest of the header and the payload.
+                pc.GetStream().Write(new byte[] { 0x0D, 0x00, 0x02 });
+                Thread.Sleep(200);
+                pc.GetStream().Write(new byte[] { 0x00, 0x00, 0x00, 0x11, 0x01 });
+
+                Assert.True(received.TryTake(out var message, Board.Timeout));
+                Assert.Equal(HardwareCommands.SetPowerState, message.Command);
+                Assert.Equal(new byte[] { 0x11, 0x01 }, message.Data);
+            }
+        }
+    }
+
     /// <summary>
     /// The board as LockBoardPiMediatorAUI sets it up, on the stand-in I2C bus and GPIO, with the
     /// PC end of its link.
