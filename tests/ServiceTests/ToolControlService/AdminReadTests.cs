@@ -13,7 +13,7 @@ using ObjectTypes = ToolControlSystem.Wcf.WcfAttachmentInfoTransferRequest.Objec
 namespace ServiceTests
 {
     /// <summary>
-    /// Job 3 of issue 19: an admin client reads sessions, ROIs, personal tools and their tool in process, and keeps an
+    /// An admin client reads sessions, ROIs, personal tools and their tool in process, and keeps an
     /// employee's attachment links, over NetTcp against SystemService on the stand-in.
     /// </summary>
     [Collection(ProgramDataCollection.Name)]

@@ -10,7 +10,7 @@ using Xunit;
 namespace ServiceTests
 {
     /// <summary>
-    /// Job 1 of the admin clients, the session, over NetTcp against SystemService on the stand-in: connect, log in
+    /// The admin clients' session, over NetTcp against SystemService on the stand-in: connect, log in
     /// (wrong, blank, right password; a forced password change), the log-in check, the stream token, log-out, and
     /// the refusals of a check after log-out and of GetServiceInfo (a device's request) to an admin.
     /// </summary>

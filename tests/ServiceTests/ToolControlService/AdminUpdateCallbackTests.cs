@@ -9,7 +9,7 @@ using Xunit;
 namespace ServiceTests
 {
     /// <summary>
-    /// Job 4 of issue 19: with two admins logged in over NetTcp, an update by one reaches the other's
+    /// With two admins logged in over NetTcp, an update by one reaches the other's
     /// IAdminClientServiceCallback (the first callback on a channel: Mono's duplex does not return its reply).
     /// </summary>
     [Collection(ProgramDataCollection.Name)]

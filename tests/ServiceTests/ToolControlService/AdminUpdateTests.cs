@@ -13,7 +13,7 @@ using Xunit;
 namespace ServiceTests
 {
     /// <summary>
-    /// Job 2 of the admin clients: master-data and configuration updates over NetTcp against SystemService on the
+    /// The admin clients' master-data and configuration updates over NetTcp against SystemService on the
     /// stand-in, each read back through its getter, with its change in the event log and its callback to the admin.
     /// Mono's duplex channel takes the client's next request for the reply of the update's callback, so each update
     /// goes on a newly logged-in admin channel.

@@ -12,7 +12,7 @@ using Xunit;
 namespace ServiceTests
 {
     /// <summary>
-    /// Job 5 of issue 19: an admin's remote commands go on to the device's callback channel. A device connects over
+    /// An admin's remote commands go on to the device's callback channel. A device connects over
     /// NetTcp as 007's DeviceServiceConnectionManager does (IDeviceService.Connect, a JWT requested and confirmed,
     /// TokenConnect); with none connected the admin gets ToolNotConnected.
     /// </summary>

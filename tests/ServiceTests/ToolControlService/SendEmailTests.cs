@@ -12,7 +12,7 @@ using Xunit;
 namespace ServiceTests
 {
     /// <summary>
-    /// Job 7 of issue 19: an admin sets the SMTP settings of the service parameters and sends a mail, which arrives at
+    /// An admin sets the SMTP settings of the service parameters and sends a mail, which arrives at
     /// the SMTP server that build-and-test.sh starts (Debian's python3-aiosmtpd, Mailbox handler): its port in
     /// TOOLCONTROL_SMTP_PORT, its maildir in TOOLCONTROL_SMTP_MAILBOX.
     /// </summary>

@@ -5,7 +5,7 @@ using Xunit;
 namespace ServiceTests
 {
     /// <summary>
-    /// Job 6 of issue 19: tool-crib seats are behind the licence, and no licence can be made here: the seat request
+    /// Tool-crib seats are behind the licence, and no licence can be made here: the seat request
     /// answers NoValidLicense, and the session and log-out requests that rest on a granted seat are refused.
     /// </summary>
     [Collection(ProgramDataCollection.Name)]
