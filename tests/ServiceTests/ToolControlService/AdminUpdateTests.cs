@@ -273,6 +273,21 @@ namespace ServiceTests
         }
 
         [Fact]
+        public void TheLastEmployeeWhoCanEditProfilesIsNotDeactivated()
+        {
+            using (var service = StartService("LastProfileEditor"))
+            using (var conn = service.OpenDatabase())
+            {
+                var ada = new WcfEmployeeUpdateGetter(conn).GetAll().Single(e => e.Employee.UserName == "ada").Employee;
+                ada.Deactivated = true;
+                // Validated for another employee (-1), so the rule against deactivating oneself stays out of it.
+                var errors = new Database.UpdateManagers.EmployeeUpdater(new WcfEmployeeUpdate { Employee = ada }, true)
+                    .Validate(new Database.ChangeLogging.LogInfo(conn, -1, DateTime.UtcNow));
+                Assert.Contains(errors, e => e.Type == ValidationErrorTypes.ProhibitedValueDetected && e.ItemId == ada.Id);
+            }
+        }
+
+        [Fact]
         public void ToolsAreScrappedAtTheCompanyButNotInADevice()
         {
             using (var service = StartService("ToolScrap"))

@@ -115,6 +115,22 @@ namespace UnitTests.Database
             }
         }
 
+        [Fact]
+        public void TwoToolsOfOneBatchCannotClaimTheSameCompartment()
+        {
+            using (var conn = mDb.Open())
+            using (var udfCache = new UdfCacheManager(mDb.ConnectionString))
+            {
+                new MasterToolDb(conn, false, udfCache).Add(new WcfMasterTool { Id = 9, PartNumber = "HX-4", Description = "Hex key" });
+                foreach (var id in new[] { 301, 302 })
+                    Apply(conn, udfCache, new WcfTool(id, false, 9, 0, 11, 11, null, null, "C-" + id, null, null, null, 1, null, null, null));
+                new CompartmentDb(conn, false, true).Add(new WcfCompartment(1, 11, CompartmentTypes.FlexHub_Inventory, 3));
+
+                var errors = new[] { new WcfToolChangeUpdate(301, compartmentNumberUpdate: 3), new WcfToolChangeUpdate(302, compartmentNumberUpdate: 3) }.Validate(conn, udfCache);
+                Assert.Equal(302, Assert.Single(errors, e => e.Type == ValidationErrorTypes.FieldDataMismatch).ItemId);
+            }
+        }
+
         private static void Apply(System.Data.Common.DbConnection conn, UdfCacheManager udfCache, WcfTool tool, WcfToolsParentChild[] kitTools = null)
         {
             var updater = new ToolUpdater(new WcfToolUpdate { ToolID = tool.ID, Tool = tool, KitTools = kitTools }, udfCache, false, false);
