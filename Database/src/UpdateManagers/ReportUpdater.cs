@@ -77,10 +77,12 @@ namespace Database.UpdateManagers
         {
             ReportDb dbReport = new ReportDb(logInfo.DbConnection, mUseDbIdentity);
             mPreviousItem = new WcfReportGetter(logInfo.DbConnection).GetByPrimaryKey(mUpdate.Id);
-            // With no stored report the update is added even when Delete is set, unlike the
-            // scheduled report updater, which throws.
+            // A delete of a missing report throws, as in the scheduled report updater, so the
+            // update fails instead of adding a row.
             if (mPreviousItem == null)
             {
+                if (mUpdate.Delete)
+                    throw new System.ArgumentException($"Cannot delete non-existing report id {mUpdate.Id}");
                 dbReport.Add(mUpdate);
             }
             else

@@ -159,10 +159,6 @@ namespace GuiShared.ServiceInterface
                 throw new ToolControlException(new ConditionInfo(Enums.ConditionCodes.JoinActionFailedLicense, Enums.ConditionLocations.JoinService));
             }
 
-            // The local device key is deleted here and downloaded again from the service near the
-            // end of JoinService. A failure between these two points leaves the device without a
-            // key.
-            DeviceKeyGetter.Delete();
             var cancelled = false;
 
             var proceedEvent = new ManualResetEvent(false);
@@ -178,6 +174,11 @@ namespace GuiShared.ServiceInterface
             {
                 throw new ToolControlException(new ConditionInfo(Enums.ConditionCodes.MethodCancelled, Enums.ConditionLocations.JoinServerServiceTask));
             }
+
+            // The local device key is deleted here, after the restore or merge choice, and
+            // downloaded again from the service near the end of JoinService. A failure between
+            // these two points leaves the device without a key.
+            DeviceKeyGetter.Delete();
 
             // The token handshake runs after the restore or merge choice. A cancellation there
             // therefore leaves no new device token stored.

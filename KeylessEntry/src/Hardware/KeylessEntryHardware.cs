@@ -201,9 +201,7 @@ namespace KeylessEntry.Hardware
                 this.HardwareLayer.BatteryStatusInterface.BatteryStatusUpdated += this.OnHardwareBatteryStatusUpdated;
             }
 
-            // Unlike the battery check above, this line dereferences HardwareLayer without a null
-            // check. Take care if this callback can be reached before the layer exists.
-            if (this.HardwareLayer.LockStatusProvider != null)
+            if (this.HardwareLayer?.LockStatusProvider != null)
             {
                 this.HardwareLayer.LockStatusProvider.UnexpectedIsLockedStatusChange += this.OnUnexpectedLockStatusEvent;
             }

@@ -126,6 +126,8 @@ internal class DeviceStatusKeylessEntryVM : AbstractStandardDeviceOverlayBaseVM
                     DeviceStatuses.Add(item);
                 }
             }
+            // The paged list controller keeps its own copy, so a reload hands it the new list.
+            mEmbeddedDisplay?.ListUpdated(DeviceStatuses);
         });
     }
 }

@@ -201,6 +201,8 @@ namespace ServiceTests
                 Update(service, a => a.MasterToolsUpdate(new List<WcfMasterToolUpdate> { new WcfMasterToolUpdate(new WcfMasterTool { PartNumber = "TW-100", Description = "Torque wrench" }, new int[0]) { Certifications = new[] { 1 }, MasterMaintenances = new WcfMasterMaintenance[0] } }), nameof(RecordingCallbacks.OnMasterToolsUpdated));
                 Update(service, a => a.IssueRuleUpdate(new List<WcfIssueRule> { new WcfIssueRule(1, "One at a time", "{}") }));
                 Update(service, a => a.ReportUpdate(new WcfReport(0, "Weekly", "Issued tools", ReportTypes.ToolActivity, null, "{}", false)));
+                // A delete of a report that is not stored is refused, and stores nothing.
+                Assert.NotNull(Refusal(service, a => a.ReportUpdate(new WcfReport(99, "Gone", "Deleted elsewhere", ReportTypes.ToolActivity, null, "{}", true))));
 
                 using (var conn = service.OpenDatabase())
                 {

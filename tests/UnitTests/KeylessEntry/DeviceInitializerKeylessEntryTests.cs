@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Database;
@@ -147,6 +148,13 @@ namespace UnitTests.KeylessEntry
                 var vm = Activator.CreateInstance(typeof(AvaloniaDeviceInfo).Assembly.GetType("KeylessEntry.ViewModels.DeviceStatusKeylessEntryVM"), info, null);
                 var statuses = (List<WcfToolStatusDisplay>)vm.GetType().GetProperty("DeviceStatuses").GetValue(vm);
                 Assert.Equal((int)ToolStatuses.MissingDevice, Assert.Single(statuses).StatusType.Id);
+
+                // The status cleared and the tool's update published: the reload reaches the LCD list too.
+                Assert.True(DeviceStatusHelper.UpdateDeviceStatusState(false, ToolStatuses.MissingDevice, info, info.Device.ToolId.Value, false, null, false));
+                info.EventManager.GetEvent<ToolUpdateEvent>().Publish(new List<int> { info.Device.ToolId.Value });
+                var lcdList = vm.GetType().GetField("mEmbeddedDisplay", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(vm);
+                var lcdItems = lcdList.GetType().GetField("mItems", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.True(SpinWait.SpinUntil(() => ((List<WcfToolStatusDisplay>)lcdItems.GetValue(lcdList)).Count == 0, TimeSpan.FromSeconds(10)));
             });
         }
 
@@ -180,6 +188,28 @@ namespace UnitTests.KeylessEntry
                     () => LockBoardLockDiagnosticsVM.PreConditionCheck(UnitTests.GuiShared.StandIn<IHardwareCommandExecuter>.Create()), null);
                 access.Activate();
                 Assert.True(access.PreCheckPassed);
+            });
+        }
+
+        // The lock cycle test's Stop, pressed while the first sensor read is out, waits for the first move and then ends it.
+        [Fact]
+        public void LockCycleTestStoppedDuringItsFirstReadEndsAfterTheFirstMove()
+        {
+            StartAfterSerialNumber(info =>
+            {
+                Action<ConditionCodes, bool?> answerRead = null;
+                Action<ConditionCodes> answerMove = null;
+                var vm = new LockCycleTestVM(info, cb => answerRead = cb, (locked, cb) => answerMove = cb, finish => { });
+                // The Start and Stop buttons' actions, run on this thread (the buttons run them on a background task).
+                void Press(string action) => typeof(LockCycleTestVM).GetMethod(action, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(vm, null);
+
+                Press("StartCommandExecute");
+                Press("StopCommandExecute");
+                Assert.True(vm.TestActive);
+                answerRead(ConditionCodes.Ok, true);
+                Assert.True(vm.TestActive);
+                answerMove(ConditionCodes.Ok);
+                Assert.False(vm.TestActive);
             });
         }
 

@@ -4,10 +4,9 @@ using ToolControlSystem.Wcf;
 namespace ToolControlService.Web_Service.Models
 {
     /// <summary>
-    /// Enum-backed model for permissions; its generic argument is IssueBehavior, so its values come
-    /// from that enum.
+    /// Enum-backed model for permissions; its values come from the Permissions enum.
     /// </summary>
-    public class ApiPermission : AbstractApiEnumModel<IssueBehavior>
+    public class ApiPermission : AbstractApiEnumModel<Permissions>
     {
         public const string typeName = "permissions";
 
@@ -22,8 +21,6 @@ namespace ToolControlService.Web_Service.Models
 
         public static string GetDocumentation()
         {
-            // The description talks about permissions, but the values listed come from the
-            // IssueBehavior enum.
             return FormatDocumentation(
                 "The permissions controller provides a localized/translated list of all available permissions in the system.  Each Permission controls a specific activity that, when granted using a profile, an Employee can perform.",
                 AttributeDefinitions, RelationshipDefinitions

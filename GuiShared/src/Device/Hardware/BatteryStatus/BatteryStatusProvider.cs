@@ -232,10 +232,11 @@ namespace GuiShared.Device.Hardware.BatteryStatus
                         refreshNextBattery();
                         return;
                     }
-                    try
+                    var (command, setter) = statusesToGet.Dequeue();
+                    BaseExceptionHelper.BackgroundTaskWithExceptionLoggingAsync(() => 
                     {
-                        var (command, setter) = statusesToGet.Dequeue();
-                        BaseExceptionHelper.BackgroundTaskWithExceptionLoggingAsync(() => 
+                        // A send that throws is caught here, on the task, so the chain goes on.
+                        try
                         {
                             // Spaces out consecutive SMB reads to the board by 100 ms.
                             Thread.Sleep(100);
@@ -246,13 +247,13 @@ namespace GuiShared.Device.Hardware.BatteryStatus
                                 if (r == CommandResults.Success) setter(value);
                                 getNextStatus();
                             }));
-                        });
-                    }
-                    catch (Exception e)
-                    {
-                        Log.Write($"{nextBattery.Slot}: {e}");
-                        getNextStatus();
-                    }
+                        }
+                        catch (Exception e)
+                        {
+                            Log.Write($"{nextBattery.Slot}: {e}");
+                            getNextStatus();
+                        }
+                    });
                 }
                 // make initial call to local recursive function
                 getNextStatus();

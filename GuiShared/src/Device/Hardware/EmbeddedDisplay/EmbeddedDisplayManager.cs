@@ -297,9 +297,8 @@ namespace GuiShared.Device.Hardware.EmbeddedDisplay
                 //create a new one, add it to the list, and set it to active.
                 mActiveRegistration = new Registration(this, requestor) { IsActive = true };
                 mRegistrations.Add(mActiveRegistration);
+                return mActiveRegistration;
             }
-
-            return mActiveRegistration;
         }
 
         public void Unregister(Registration registration)

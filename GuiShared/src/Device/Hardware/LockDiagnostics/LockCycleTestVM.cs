@@ -219,7 +219,9 @@ namespace GuiShared.Device.Hardware.LockDiagnostics
             {
                 TestActive = true;
                 // The first sensor read starts the cycle. If it fails or returns no value, the
-                // test stops before any move is sent.
+                // test stops before any move is sent. A Stop pressed while it is outstanding waits
+                // for the first move's result.
+                mCommandInFlight = true;
                 mGetIsLockedStateFunction(OnGetSensorStateInitialResult);
             }
         }
@@ -242,7 +244,6 @@ namespace GuiShared.Device.Hardware.LockDiagnostics
                 mConsecutivePollingFailures = 0;
                 mLastCommandFailed = false;
                 mExtendedPauseActive = false;
-                mStopRequested = false;
 
                 // Set before issuing the move, so a Stop pressed while the move is running waits
                 // for OnLockMoveResult.
